@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.Json;
+using System.Threading.Tasks;
+using PriteTro.CollectionStuff.Data;
+using static PriteTro.CollectionStuff.Data.Collection;
+using Xamarin.Forms;
+
+namespace PriteTro.CollectionStuff.Converters
+{
+  public class CollectionDynamicFieldGetter : IValueConverter
+  {
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+      if (value != null)
+      {
+        if (value is DataElement cellsData)
+        {
+          if (parameter is string sColName)
+          {
+            string sVal = cellsData.GetValue(sColName);
+
+            if (sVal != null)
+            {
+              if (targetType == typeof(string))
+                return sVal;
+              else
+              if (targetType == typeof(bool))
+              {
+                if (sColName == "setTitle")
+                {
+                  (App.MainPageInstance.Detail as NavigationPage).CurrentPage.Title = sVal;
+                  return false;
+                };
+                var hasValue = bool.TryParse(sVal, out bool val);
+                if (hasValue)
+                  return val;
+                else
+                  return false;
+              }
+              else
+              {
+                sVal = sVal.Trim();
+                if (sVal.Length > 0)
+                {
+                  if (targetType == typeof(ImageSource) )
+                  {
+                    if(sVal.StartsWith("@"))
+                    return ImageSource.FromFile(sVal.Replace("@",""));
+
+                    return ImageSource.FromStream(() =>
+                    {
+                      return CollectionTools.GetImageStream(sVal).ConfigureAwait(false).GetAwaiter().GetResult();
+                    });
+                  }
+                  else
+                  if (targetType == typeof(Color))
+                    return sVal == "Transparent" ? Color.Transparent : Color.FromHex(sVal);
+                  else
+                  if (targetType == typeof(Thickness))
+                  {
+                    double heightPage = Application.Current.MainPage.Height;
+                    double widthPage = Application.Current.MainPage.Width;
+                    var smth = sVal.Split(';');
+                    Thickness thickNess = new Thickness(0);
+                    if (smth.Length == 1)
+                      thickNess = new Thickness(getValueForDouble(smth[0].ToString(), widthPage));
+                    else
+                    if (smth.Length == 2)
+                      thickNess = new Thickness(getValueForDouble(smth[0].ToString(), widthPage), getValueForDouble(smth[1].ToString(), heightPage));
+                    else
+                    if (smth.Length == 4)
+                      thickNess = new Thickness(getValueForDouble(smth[0].ToString(), widthPage)
+                      , getValueForDouble(smth[1].ToString(), heightPage)
+                      , getValueForDouble(smth[2].ToString(), widthPage)
+                      , getValueForDouble(smth[3].ToString(), heightPage));
+
+                    return thickNess;
+                  }
+                  else
+                  if (targetType == typeof(GridLength))
+                  {
+                    if (sVal == "Auto")
+                      return GridLength.Auto;
+                    else
+                    {
+                      GridUnitType typet;
+                      if (sVal.IndexOf("*") >= 0)
+                      {
+                        sVal = sVal.Replace("*", "");
+                        typet = GridUnitType.Star;
+                      }
+                      else
+                        typet = GridUnitType.Absolute;
+
+                      int gridLenght;
+                      if (!int.TryParse(sVal, out gridLenght))
+                        gridLenght = 1;
+
+                      return new GridLength(gridLenght, typet);
+                    }
+                  }
+                  else
+                  if (targetType == typeof(System.Collections.IEnumerable))
+                  {
+                    JsonDocument json;
+                    try
+                    {
+                      json = JsonDocument.Parse(sVal);
+                    }
+                    catch
+                    {
+                      return null;
+                    }
+
+                    var Multiname = new Collection(cellsData.Collection.ID, true);
+                    if (json.RootElement.ValueKind == JsonValueKind.Array)
+                      foreach (JsonElement item in json.RootElement.EnumerateArray())
+                      {
+                        var val = new DataElement(Multiname);
+                        if (item.ValueKind == JsonValueKind.Object)
+                        {
+                          foreach (var citem in item.EnumerateObject())
+                          {
+                            var brVal = new KeyValuePair<string, BrandedValue>(citem.Name, CollectionTools.JsonPropertyToBrandedValue(citem.Value));
+                            val.Add(brVal);
+                          }
+                        }
+                        Multiname.Data.Add(val);
+                      }
+
+                    var obsColl = new System.Collections.ObjectModel.ObservableCollection<CellDynamicBinding>();
+                    Multiname.Data.ForEach(d => obsColl.Add(new CellDynamicBinding(d)));
+                    return obsColl;
+                  }
+                  else
+                  if (targetType == typeof(int))
+                  {
+                    int iVal;
+                    if (int.TryParse(sVal, out iVal))
+                      return iVal;
+                  }
+                  else
+                  if (targetType == typeof(double))
+                  {
+                    var fNL = sVal.Split(':');
+                    if (fNL.Length == 2)
+                    {
+                      double heightPage = Application.Current.MainPage.Height;
+                      double widthPage = Application.Current.MainPage.Width;
+
+                      double result = 0;
+                      result = (fNL[0].ToString().ToLower() == "height") ? getValueForDouble(fNL[1], heightPage) : getValueForDouble(fNL[1], widthPage);
+
+                      return result;
+                    }
+                    else
+                    {
+                      if (double.TryParse(sVal, out double dVal))
+                        return dVal;
+                    }
+                  }
+                }
+              }
+            }
+          }
+        }
+      }
+      return !targetType.IsValueType ? null : Activator.CreateInstance(targetType);
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+      return null;
+    }
+    private double ConvertDoubel(string value, double valueDefault)
+    {
+      var sDoubleStr = value.Replace(':', ',');
+      double result = 0;
+      if (!double.TryParse(sDoubleStr, out result))
+        result = 0;
+
+      if (result != 0 && sDoubleStr.ToString().Length != result.ToString().Length)
+      {
+        sDoubleStr = value.Replace(':', '.');
+        if (!double.TryParse(sDoubleStr, out result))
+          result = 0;
+      }
+
+      if (result != 0)
+        return result;
+      else
+        return valueDefault;
+
+
+
+
+    }
+
+    private double getPersentWidth(double value)
+    {
+      double heightPage = Application.Current.MainPage.Height;
+      double widthPage = Application.Current.MainPage.Width;
+
+      if (Device.RuntimePlatform == Device.iOS && heightPage < widthPage)
+        widthPage -= 90;
+
+      return Math.Round(widthPage * (value / 100), 1);
+    }
+
+    private double getValueForDouble(string val, double i)
+    {
+
+      double result = 0;
+      bool prcnt = false;
+      if (val.ToString().IndexOf('%') != -1)
+      {
+        prcnt = true;
+        val = val.Replace("%", "");
+      }
+      result = ConvertDoubel(val, 0);
+      if (prcnt)
+      {
+        result = Math.Round(i * (result / 100), 1);
+      }
+      return result;
+
+    }
+  }
+}

@@ -1,0 +1,30 @@
+namespace PriteTro
+{
+    public static class AppConstants
+    {
+
+        // app
+        public const string Scheme = "pritetro";
+        public const string DefaultUrl = "https://learning-mobile.example";
+        public const string DatabaseFilename = "WTMobileSQLite.db3";
+        public const string DatafeedUrl = "/mobileservice/datafeed.xml";
+        public const string ServiceUrl = "/mobileservice/service.xml";
+        public const string InstanceIDField = "WTXInstanceID";
+        public const string PasswordField = "WTX_Pwd";
+        public const string PushTokenField = "WTX_pToken";
+        public static bool EnhancedAlert = true;
+        public const string LogoFile = "wtlogo.png";
+        // Page Settings
+        public const bool UseFlexCollection = true;
+        public const bool FCP_Castomization_HeightEqualWidth = true;
+
+        public const int ImageBodyMassIndex = 1048576;
+        public const int BigImageBodyMassIndex = 10485760;
+
+        // Notification
+        public const string NotificationChannelName = "PriteTroChannel";
+
+        // Log
+        public const string DebugTag = "PriteTroNotify";
+    }
+}

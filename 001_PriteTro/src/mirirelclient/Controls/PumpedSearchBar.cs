@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace PriteTro.Controls
+{
+	public class PumpedSearchBar : SearchBar
+	{
+		public PumpedSearchBar()
+		{
+		}
+	}
+}

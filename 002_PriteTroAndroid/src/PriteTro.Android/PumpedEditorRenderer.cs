@@ -1,0 +1,25 @@
+using Android.Content;
+using Android.Graphics;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using WEditorRenderer      = PriteTro.Droid.PumpedEditorRenderer;
+
+[assembly: ExportRenderer(typeof(Editor), typeof(WEditorRenderer))]
+namespace PriteTro.Droid
+{
+    internal class PumpedEditorRenderer : EditorRenderer
+    {
+        public PumpedEditorRenderer(Context context) : base(context)
+        {
+        }
+        
+        protected override void OnElementChanged(ElementChangedEventArgs<Editor> e)
+        {
+            base.OnElementChanged(e);
+            if (Control != null)
+            {
+                Control?.SetBackgroundColor(global::Android.Graphics.Color.Transparent);
+            }
+        }
+    }
+}

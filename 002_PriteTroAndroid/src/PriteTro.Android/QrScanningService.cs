@@ -1,0 +1,37 @@
+using System;
+using System.Threading.Tasks;
+using PriteTro.Services;
+using Xamarin.Essentials;
+using ZXing.Mobile;
+using IQrScanningService   = PriteTro.Droid.IQrScanningService;
+using QrScanningService    = PriteTro.Droid.QrScanningService;
+
+[assembly: Xamarin.Forms.Dependency(typeof(QrScanningService))]
+namespace PriteTro.Droid
+{
+    internal class QrScanningService : IQrScanningService
+    {
+        public async Task<string> ScanAsync(string toptext, string bottomtext)
+        {
+            try
+            {
+                var optionsCustom = new MobileBarcodeScanningOptions();
+
+                var scanner = new MobileBarcodeScanner()
+                {
+                    TopText = toptext,
+                    BottomText = bottomtext
+                };
+
+                var scanResult = await scanner.Scan(optionsCustom);
+
+                return scanResult?.Text;
+            }
+            catch (Exception e)
+            {
+                Tools.DisplayError("ScanAsync error occured: " + e.Message);
+                return null;
+            }
+        }
+    }
+}
