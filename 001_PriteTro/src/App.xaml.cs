@@ -29,7 +29,7 @@ namespace PriteTro
 
             if (RuntimeInfo.FIRST_RUN)
             {
-                Data.Storage.InitializeAsync().SafeFireAndForget();
+                Data.Storage.InitializeAsync().SafeFireAndForget(false);
                 if (MainPageInstance == null)
                     MainPageInstance = new MainPage();
                 Connectivity.ConnectivityChanged += Services.Connector.Connectivity_ConnectivityChanged;

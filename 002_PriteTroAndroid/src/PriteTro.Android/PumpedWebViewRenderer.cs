@@ -107,7 +107,7 @@ namespace PriteTro.Droid
                     webView.Settings.AllowFileAccessFromFileURLs = true;
 
                     webView.SetDownloadListener(new WebViewDwnlddListerner(webView));
-                    webView.ScrollBarStyle = ScrollbarStyles.OutsideOverlay;
+                    webView.ScrollBarStyle = Android.Views.ScrollbarStyles.OutsideOverlay;
                     webView.ScrollbarFadingEnabled = true;
 
                     var WebViewClient = new WebClient(this);

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Threading.Tasks;
 using PriteTro.CollectionStuff.Data;
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 using PriteTro.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
 
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 
 
 namespace PriteTro.CollectionStuff.Controls

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -31,11 +31,6 @@ namespace PriteTro.Views
         private Button IntervalDoButton;
         private Button IntervalDoDeleteButton;
 
-		public TimeTrackerTasksPage()
-		{
-			InitializeComponent();
-		}
-
         private void InitializeComponent()
         {
             var notBool = new NotBoolConverter();
@@ -366,33 +361,6 @@ namespace PriteTro.Views
             return (string)((IMarkupExtension)new WordExtension { Text = key }).ProvideValue(null);
         }
 
-        private void ProjectSearchEntry_Completed(object sender, EventArgs e)
-        {
-            var userState = DependencyService.Get<IUserStateService>();
-            ProjectsList.BeginRefresh();
-            userState.RefreshProjects.Execute(null);
-        }
-
-        private void TaskSearchEntry_Completed(object sender, EventArgs e)
-        {
-            var userState = DependencyService.Get<IUserStateService>();
-            TaskList.BeginRefresh();
-            userState.RefreshTasks.Execute(null);
-        }
-
-        private void StartTask_Clicked(object sender, EventArgs e)
-        {
-            var userState = DependencyService.Get<IUserStateService>();
-            if (userState.SelectedTask.IntervalDateFrom == null)
-            {
-                userState.StartTask.Execute(null);
-            }
-            else
-            {
-                userState.StopTask.Execute(null);
-            }
-        }
-
         private async void DateEntry_Unfocused(object sender, FocusEventArgs e)
         {
 
@@ -401,35 +369,6 @@ namespace PriteTro.Views
         private async void TimeEntry_Unfocused(object sender, FocusEventArgs e)
         {
 
-        }
-
-        private async void HiddenDateSelector_Clicked(object sender, EventArgs e)
-        {
-            ((sender as ImageButton).Parent as StackLayout).Children[2].Focus();
-        }
-
-        private async void HiddenTimeSelector_Clicked(object sender, EventArgs e)
-        {
-            var button = sender as ImageButton;
-            var layout = button.Parent as StackLayout;
-            layout.Children[layout.Children.IndexOf(button) + 1].Focus();
-        }
-
-        private async void DateTimeEntry_Focused(object sender, FocusEventArgs e)
-        {
-            
-        }
-
-        private void IntervalTask_Clicked(object sender, EventArgs e)
-        {
-            var userState = DependencyService.Get<IUserStateService>();
-            userState.IntervalTask.Execute(null);
-        }
-
-        private void IntervalTaskDelete_Clicked(object sender, EventArgs e)
-        {
-            var userState = DependencyService.Get<IUserStateService>();
-            userState.IntervalTaskDelete.Execute(null);
         }
     }
 

@@ -6,7 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using PriteTro.CollectionStuff;
 using PriteTro.CollectionStuff.Data;
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 
 namespace PriteTro.Views
 {

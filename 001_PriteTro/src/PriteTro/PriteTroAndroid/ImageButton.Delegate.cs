@@ -1,7 +1,7 @@
 using System;
 using EmbedIO;
 using PriteTro.CollectionStuff.Data;
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 using PriteTro.Models;
 using PriteTro.Views;
 using Xamarin.Essentials;

@@ -12,7 +12,7 @@ using PriteTro.Data;
 using PriteTro.Models;
 using PriteTro.Resources;
 using PriteTro.Services;
-using PriteTro.TimeTracker.Controls.PeriodGauge;
+using static PriteTro.TimeTracker.Controls.PeriodGauge;
 using PriteTro.Views;
 using Xamarin.Forms;
 using Storage = PriteTro.Data.Storage;

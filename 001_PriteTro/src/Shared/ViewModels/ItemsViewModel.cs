@@ -60,7 +60,7 @@ namespace PriteTro.ViewModels
             UpdateApparel(force);
         }
 
-        public async Task<bool> RebuildDataSet() => Items = new ObservableCollection<Item>(await Storage.GetItemsByParentAsync(CurrentParentItem?.ID)) is { };
+        public async Task<bool> RebuildDataSet() => (Items = new ObservableCollection<Item>(await Storage.GetItemsByParentAsync(CurrentParentItem?.ID))) is { };
 
         async Task ExecuteLoadItemsCommand()
         {

@@ -11,7 +11,6 @@ using System.ComponentModel;
 
 namespace PriteTro.Views
 {
-    [DesignTimeVisible(true)]
     [XamlFilePath("TimeTracker\\Views\\TimeTrackerTasksPage.xaml")]
     public partial class TimeTrackerTasksPage : Controls.PumpedCarouselPage
     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PriteTro.CollectionStuff.Data;
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 using PriteTro.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PriteTro.CollectionStuff.Data;
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 using PriteTro.CollectionStuff.Services;
 using PriteTro.CollectionStuff.Views;
 using PriteTro.Controls;

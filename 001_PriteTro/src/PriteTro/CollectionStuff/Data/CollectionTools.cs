@@ -1196,7 +1196,7 @@ namespace PriteTro.CollectionStuff.Data
                         case "combobox":
                         case "combo":
                         case "multi":
-                            cCol.Type = (typeName == "multi" ? Collection.CollectionType.MultiSelect : Collection.CollectionType.Select);
+                            cCol.Type = (typeName == "multi" ? Collection.CollectionType.Multi : Collection.CollectionType.Select);
                             if (jsonColumn.TryGetProperty("entries", out prop))
                             {
                                 if(prop.ValueKind == JsonValueKind.Array)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PriteTro.ActionForm.Views;
-using PriteTro.CollectionStuff.Data.Collection;
+using static PriteTro.CollectionStuff.Data.Collection;
 using PriteTro.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,7 +1,7 @@
 #pragma warning disable 1591
 
 namespace PriteTro.Droid {
-	[System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "12.2.0.155")]
+	//[System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "12.2.0.155")]
 	public partial class Resource {
 
 		public partial class Style {

@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json.Serialization;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using PriteTro.ViewModels;
 using PriteTro.Data;
 using PriteTro.Services;

@@ -48,6 +48,6 @@ namespace PriteTro.Views
             return cell;
         }
 
-        public enum TTDetailMode { Normal, Edit };
+        public enum TTDetailMode { Normal, New, Edit };
     }
 }

@@ -1,0 +1,5 @@
+// Declared only because Porthole.xaml.cs names it in a `using static` line; nothing from it is used.
+namespace PriteTro.Controls.Agenda
+{
+    internal static class AgendaMonthDayControl { }
+}

@@ -1,0 +1,5 @@
+// Declared only because a `using` line names this namespace; nothing from it is used.
+namespace PriteTro.Data.Models
+{
+    internal static class DataModelsNamespace { }
+}

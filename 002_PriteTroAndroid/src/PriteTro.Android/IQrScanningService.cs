@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace PriteTro.Droid
+{
+    public interface IQrScanningService
+    {
+        Task<string> ScanAsync(string toptext, string bottomtext);
+    }
+}

@@ -1,0 +1,334 @@
+// Stand-in for Xamarin.Essentials: FileSystem, FileBase/ReadOnlyFile/FileResult, Launcher, Browser, FilePicker, MediaPicker, Permissions, Preferences, SecureStorage.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace Xamarin.Essentials
+{
+    public static class FileSystem
+    {
+        // Host contract: settable; default a folder under the temp directory.
+        public static string AppDataDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "PriteTro", "data");
+        public static string CacheDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "PriteTro", "cache");
+
+        public static Task<Stream> OpenAppPackageFileAsync(string filename)
+        {
+            if (filename == null) throw new ArgumentNullException(nameof(filename));
+            var path = Path.Combine(AppContext.BaseDirectory, filename.Replace('\\', Path.DirectorySeparatorChar));
+            if (!File.Exists(path)) throw new FileNotFoundException("The file was not found in the app package.", filename);
+            return Task.FromResult<Stream>(File.OpenRead(path));
+        }
+    }
+
+    public class FileBase
+    {
+        string contentType;
+        public FileBase(string fullPath)
+        {
+            if (fullPath == null) throw new ArgumentNullException(nameof(fullPath));
+            if (string.IsNullOrWhiteSpace(fullPath)) throw new ArgumentException("The file path cannot be an empty string.", nameof(fullPath));
+            if (string.IsNullOrWhiteSpace(Path.GetFileName(fullPath))) throw new ArgumentException("The file path must be a file path.", nameof(fullPath));
+            FullPath = fullPath;
+        }
+        public FileBase(string fullPath, string contentType) : this(fullPath) { this.contentType = contentType; }
+        public FileBase(FileBase file) { FullPath = file.FullPath; contentType = file.contentType; FileName = file.FileName; }
+
+        public string FullPath { get; }
+        public string ContentType
+        {
+            get => contentType ?? (contentType = GuessType(FullPath));
+            set => contentType = value;
+        }
+        string fileName;
+        public string FileName
+        {
+            get => fileName ?? Path.GetFileName(FullPath);
+            set => fileName = value;
+        }
+
+        public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
+
+        static string GuessType(string path)
+        {
+            switch (Path.GetExtension(path)?.ToLowerInvariant())
+            {
+                case ".jpg": case ".jpeg": return "image/jpeg";
+                case ".png": return "image/png";
+                case ".gif": return "image/gif";
+                case ".pdf": return "application/pdf";
+                case ".txt": return "text/plain";
+                case ".htm": case ".html": return "text/html";
+                case ".mp4": return "video/mp4";
+                default: return "application/octet-stream";
+            }
+        }
+    }
+
+    public class ReadOnlyFile : FileBase
+    {
+        public ReadOnlyFile(string fullPath) : base(fullPath) { }
+        public ReadOnlyFile(string fullPath, string contentType) : base(fullPath, contentType) { }
+        public ReadOnlyFile(FileBase file) : base(file) { }
+    }
+
+    public class FileResult : FileBase
+    {
+        public FileResult(string fullPath) : base(fullPath) { }
+        public FileResult(string fullPath, string contentType) : base(fullPath, contentType) { }
+        public FileResult(FileBase file) : base(file) { }
+    }
+
+    public class OpenFileRequest
+    {
+        public OpenFileRequest() { }
+        public OpenFileRequest(string title, ReadOnlyFile file) { Title = title; File = file; }
+        public OpenFileRequest(string title, FileBase file) { Title = title; File = new ReadOnlyFile(file); }
+        public string Title { get; set; }
+        public ReadOnlyFile File { get; set; }
+    }
+
+    public static class Launcher
+    {
+        // Host contract: everything opened (URIs as text, files as their full path).
+        public static List<string> Opened { get; } = new List<string>();
+
+        static void Record(string what) { lock (Opened) Opened.Add(what); }
+
+        public static Task<bool> CanOpenAsync(string uri) => Task.FromResult(!string.IsNullOrWhiteSpace(uri));
+        public static Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(uri != null);
+        public static Task OpenAsync(string uri)
+        {
+            if (string.IsNullOrWhiteSpace(uri)) throw new ArgumentNullException(nameof(uri));
+            Record(uri); return Task.CompletedTask;
+        }
+        public static Task OpenAsync(Uri uri)
+        {
+            if (uri == null) throw new ArgumentNullException(nameof(uri));
+            Record(uri.ToString()); return Task.CompletedTask;
+        }
+        public static Task OpenAsync(OpenFileRequest request)
+        {
+            if (request?.File == null) throw new ArgumentNullException(nameof(request));
+            Record(request.File.FullPath); return Task.CompletedTask;
+        }
+        public static Task<bool> TryOpenAsync(string uri)
+        {
+            if (string.IsNullOrWhiteSpace(uri)) return Task.FromResult(false);
+            Record(uri); return Task.FromResult(true);
+        }
+        public static Task<bool> TryOpenAsync(Uri uri)
+        {
+            if (uri == null) return Task.FromResult(false);
+            Record(uri.ToString()); return Task.FromResult(true);
+        }
+    }
+
+    public enum BrowserLaunchMode { SystemPreferred = 0, External = 1 }
+
+    public class BrowserLaunchOptions
+    {
+        public BrowserLaunchMode LaunchMode { get; set; }
+    }
+
+    public static class Browser
+    {
+        public static Task OpenAsync(string uri) => OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
+        public static Task OpenAsync(string uri, BrowserLaunchMode launchMode) => Launcher.OpenAsync(uri);
+        public static Task<bool> OpenAsync(string uri, BrowserLaunchOptions options) => Launcher.TryOpenAsync(uri);
+        public static Task OpenAsync(Uri uri) => Launcher.OpenAsync(uri);
+        public static Task<bool> OpenAsync(Uri uri, BrowserLaunchMode launchMode) => Launcher.TryOpenAsync(uri);
+        public static Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => Launcher.TryOpenAsync(uri);
+    }
+
+    public class FilePickerFileType
+    {
+        readonly IDictionary<DevicePlatform, IEnumerable<string>> fileTypes;
+        protected FilePickerFileType() { fileTypes = new Dictionary<DevicePlatform, IEnumerable<string>>(); }
+        public FilePickerFileType(IDictionary<DevicePlatform, IEnumerable<string>> fileTypes) { this.fileTypes = fileTypes; }
+        public IEnumerable<string> Value => fileTypes.TryGetValue(DeviceInfo.Platform, out var v) ? v : Enumerable.Empty<string>();
+        public static readonly FilePickerFileType Images = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "image/png", "image/jpeg" } });
+        public static readonly FilePickerFileType Png = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "image/png" } });
+        public static readonly FilePickerFileType Jpeg = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "image/jpeg" } });
+        public static readonly FilePickerFileType Videos = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "video/*" } });
+        public static readonly FilePickerFileType Pdf = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "application/pdf" } });
+    }
+
+    public class PickOptions
+    {
+        public static PickOptions Default => new PickOptions { PickerTitle = null, FileTypes = null };
+        public static PickOptions Images => new PickOptions { PickerTitle = null, FileTypes = FilePickerFileType.Images };
+        public string PickerTitle { get; set; }
+        public FilePickerFileType FileTypes { get; set; }
+    }
+
+    public static class FilePicker
+    {
+        // Host contract: answers a pick (a null result or a null handler = the user cancelled).
+        public static Func<PickOptions, Task<FileResult>> PickHandler { get; set; }
+
+        public static Task<FileResult> PickAsync(PickOptions options = null)
+            => PickHandler?.Invoke(options ?? PickOptions.Default) ?? Task.FromResult<FileResult>(null);
+
+        public static async Task<IEnumerable<FileResult>> PickMultipleAsync(PickOptions options = null)
+        {
+            var r = await PickAsync(options);
+            return r == null ? null : new[] { r };
+        }
+    }
+
+    public class MediaPickerOptions
+    {
+        public string Title { get; set; }
+    }
+
+    public static class MediaPicker
+    {
+        // Host contract: answer a photo/video request (a null result or a null handler = the user cancelled).
+        public static Func<MediaPickerOptions, Task<FileResult>> PickPhotoHandler { get; set; }
+        public static Func<MediaPickerOptions, Task<FileResult>> CapturePhotoHandler { get; set; }
+        public static Func<MediaPickerOptions, Task<FileResult>> PickVideoHandler { get; set; }
+        public static Func<MediaPickerOptions, Task<FileResult>> CaptureVideoHandler { get; set; }
+
+        public static bool IsCaptureSupported => CapturePhotoHandler != null;
+
+        static Task<FileResult> Ask(Func<MediaPickerOptions, Task<FileResult>> handler, MediaPickerOptions options)
+            => handler?.Invoke(options ?? new MediaPickerOptions()) ?? Task.FromResult<FileResult>(null);
+
+        public static Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => Ask(PickPhotoHandler, options);
+        public static Task<FileResult> CapturePhotoAsync(MediaPickerOptions options = null) => Ask(CapturePhotoHandler, options);
+        public static Task<FileResult> PickVideoAsync(MediaPickerOptions options = null) => Ask(PickVideoHandler, options);
+        public static Task<FileResult> CaptureVideoAsync(MediaPickerOptions options = null) => Ask(CaptureVideoHandler, options);
+    }
+
+    public enum PermissionStatus { Unknown = 0, Denied = 1, Disabled = 2, Granted = 3, Restricted = 4 }
+
+    public static partial class Permissions
+    {
+        // Stand-in: the answer every permission check and request gets (settable by the host/tests).
+        public static PermissionStatus Answer { get; set; } = PermissionStatus.Granted;
+
+        public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePermission, new() => new TPermission().CheckStatusAsync();
+        public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : BasePermission, new() => new TPermission().RequestAsync();
+        public static bool ShouldShowRationale<TPermission>() where TPermission : BasePermission, new() => new TPermission().ShouldShowRationale();
+
+        public abstract class BasePermission
+        {
+            public virtual Task<PermissionStatus> CheckStatusAsync() => Task.FromResult(Answer);
+            public virtual Task<PermissionStatus> RequestAsync() => Task.FromResult(Answer);
+            public virtual void EnsureDeclared() { }
+            public virtual bool ShouldShowRationale() => false;
+        }
+
+        public class Battery : BasePermission { }
+        public class CalendarRead : BasePermission { }
+        public class CalendarWrite : BasePermission { }
+        public class Camera : BasePermission { }
+        public class ContactsRead : BasePermission { }
+        public class ContactsWrite : BasePermission { }
+        public class Flashlight : BasePermission { }
+        public class LocationWhenInUse : BasePermission { }
+        public class LocationAlways : BasePermission { }
+        public class Maps : BasePermission { }
+        public class Media : BasePermission { }
+        public class Microphone : BasePermission { }
+        public class NetworkState : BasePermission { }
+        public class Phone : BasePermission { }
+        public class Photos : BasePermission { }
+        public class Reminders : BasePermission { }
+        public class Sensors : BasePermission { }
+        public class Sms : BasePermission { }
+        public class Speech : BasePermission { }
+        public class StorageRead : BasePermission { }
+        public class StorageWrite : BasePermission { }
+        public class Vibrate : BasePermission { }
+    }
+
+    // Key/value stores kept as JSON files under AppDataDirectory so they survive a restart.
+    internal static class JsonStore
+    {
+        static readonly object locker = new object();
+
+        static string FileOf(string name) => Path.Combine(FileSystem.AppDataDirectory, name + ".json");
+
+        public static Dictionary<string, string> Load(string name)
+        {
+            lock (locker)
+            {
+                try
+                {
+                    var f = FileOf(name);
+                    if (File.Exists(f)) return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(f)) ?? new Dictionary<string, string>();
+                }
+                catch (Exception) { }
+                return new Dictionary<string, string>();
+            }
+        }
+
+        public static void Update(string name, Action<Dictionary<string, string>> change)
+        {
+            lock (locker)
+            {
+                var d = Load(name);
+                change(d);
+                Directory.CreateDirectory(FileSystem.AppDataDirectory);
+                File.WriteAllText(FileOf(name), JsonSerializer.Serialize(d));
+            }
+        }
+    }
+
+    public static class Preferences
+    {
+        static string Store(string sharedName) => "Preferences" + (string.IsNullOrEmpty(sharedName) ? "" : "." + sharedName);
+
+        public static bool ContainsKey(string key, string sharedName = null) => JsonStore.Load(Store(sharedName)).ContainsKey(key);
+        public static void Remove(string key, string sharedName = null) => JsonStore.Update(Store(sharedName), d => d.Remove(key));
+        public static void Clear(string sharedName = null) => JsonStore.Update(Store(sharedName), d => d.Clear());
+
+        static T Get<T>(string key, T defaultValue, string sharedName, Func<string, T> parse)
+            => JsonStore.Load(Store(sharedName)).TryGetValue(key, out var s) && s != null ? parse(s) : defaultValue;
+        static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+
+        public static string Get(string key, string defaultValue) => Get(key, defaultValue, null);
+        public static string Get(string key, string defaultValue, string sharedName) => Get(key, defaultValue, sharedName, s => s);
+        public static bool Get(string key, bool defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, bool.Parse);
+        public static int Get(string key, int defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => int.Parse(s, Inv));
+        public static long Get(string key, long defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => long.Parse(s, Inv));
+        public static double Get(string key, double defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => double.Parse(s, Inv));
+        public static float Get(string key, float defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => float.Parse(s, Inv));
+        public static DateTime Get(string key, DateTime defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => DateTime.FromBinary(long.Parse(s, Inv)));
+
+        public static void Set(string key, string value) => Put(key, value, null);
+        public static void Set(string key, string value, string sharedName) => Put(key, value, sharedName);
+        public static void Set(string key, bool value, string sharedName = null) => Put(key, value, sharedName);
+        public static void Set(string key, int value, string sharedName = null) => Put(key, value, sharedName);
+        public static void Set(string key, long value, string sharedName = null) => Put(key, value, sharedName);
+        public static void Set(string key, double value, string sharedName = null) => Put(key, value.ToString("R", Inv), sharedName);
+        public static void Set(string key, float value, string sharedName = null) => Put(key, value.ToString("R", Inv), sharedName);
+        public static void Set(string key, DateTime value, string sharedName = null) => Put(key, value.ToBinary(), sharedName);
+
+        static void Put(string key, object value, string sharedName)
+            => JsonStore.Update(Store(sharedName), d => { if (value == null) d.Remove(key); else d[key] = Convert.ToString(value, Inv); });
+    }
+
+    public static class SecureStorage
+    {
+        const string Store = "SecureStorage";
+        public static Task<string> GetAsync(string key) => Task.FromResult(JsonStore.Load(Store).TryGetValue(key, out var v) ? v : null);
+        public static Task SetAsync(string key, string value)
+        {
+            if (value == null) throw new ArgumentNullException(nameof(value));
+            JsonStore.Update(Store, d => d[key] = value);
+            return Task.CompletedTask;
+        }
+        public static bool Remove(string key)
+        {
+            bool removed = false;
+            JsonStore.Update(Store, d => removed = d.Remove(key));
+            return removed;
+        }
+        public static void RemoveAll() => JsonStore.Update(Store, d => d.Clear());
+    }
+}

@@ -1,0 +1,100 @@
+// Stand-in for Xamarin.Forms: gesture recognizers (tap, pan, swipe) and their event args.
+using System;
+using System.Windows.Input;
+
+namespace Xamarin.Forms
+{
+	public enum GestureStatus { Started = 0, Running = 1, Completed = 2, Canceled = 3 }
+
+	[Flags]
+	public enum SwipeDirection { Right = 1, Left = 2, Up = 4, Down = 8 }
+
+	public class TappedEventArgs : EventArgs
+	{
+		public TappedEventArgs(object parameter) { Parameter = parameter; }
+		public object Parameter { get; }
+	}
+
+	public sealed class TapGestureRecognizer : GestureRecognizer
+	{
+		public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(TapGestureRecognizer), null);
+		public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(TapGestureRecognizer), null);
+		public static readonly BindableProperty NumberOfTapsRequiredProperty = BindableProperty.Create(nameof(NumberOfTapsRequired), typeof(int), typeof(TapGestureRecognizer), 1);
+
+		public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
+		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
+		public int NumberOfTapsRequired { get => (int)GetValue(NumberOfTapsRequiredProperty); set => SetValue(NumberOfTapsRequiredProperty, value); }
+
+		public event EventHandler Tapped;
+
+		// Host entry point: the view carrying this recognizer was tapped (NumberOfTapsRequired times).
+		public void SendTapped(View sender)
+		{
+			var cmd = Command;
+			if (cmd != null && cmd.CanExecute(CommandParameter))
+				cmd.Execute(CommandParameter);
+			Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
+		}
+	}
+
+	public class PanUpdatedEventArgs : EventArgs
+	{
+		public PanUpdatedEventArgs(GestureStatus type, int gestureId) : this(type, gestureId, 0, 0) { }
+		public PanUpdatedEventArgs(GestureStatus type, int gestureId, double totalx, double totaly)
+		{
+			StatusType = type;
+			GestureId = gestureId;
+			TotalX = totalx;
+			TotalY = totaly;
+		}
+		public GestureStatus StatusType { get; }
+		public int GestureId { get; }
+		public double TotalX { get; }
+		public double TotalY { get; }
+	}
+
+	public class PanGestureRecognizer : GestureRecognizer
+	{
+		public static readonly BindableProperty TouchPointsProperty = BindableProperty.Create(nameof(TouchPoints), typeof(int), typeof(PanGestureRecognizer), 1);
+		public int TouchPoints { get => (int)GetValue(TouchPointsProperty); set => SetValue(TouchPointsProperty, value); }
+
+		public event EventHandler<PanUpdatedEventArgs> PanUpdated;
+
+		// Host entry point: one step of a pan (drag) on the view carrying this recognizer.
+		public void SendPan(View sender, GestureStatus status, double totalX, double totalY, int gestureId = 0) =>
+			PanUpdated?.Invoke(sender, new PanUpdatedEventArgs(status, gestureId, totalX, totalY));
+	}
+
+	public class SwipedEventArgs : EventArgs
+	{
+		public SwipedEventArgs(object parameter, SwipeDirection direction) { Parameter = parameter; Direction = direction; }
+		public object Parameter { get; }
+		public SwipeDirection Direction { get; }
+	}
+
+	public sealed class SwipeGestureRecognizer : GestureRecognizer
+	{
+		public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(SwipeGestureRecognizer), null);
+		public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(SwipeGestureRecognizer), null);
+		public static readonly BindableProperty DirectionProperty = BindableProperty.Create(nameof(Direction), typeof(SwipeDirection), typeof(SwipeGestureRecognizer), default(SwipeDirection));
+		public static readonly BindableProperty ThresholdProperty = BindableProperty.Create(nameof(Threshold), typeof(uint), typeof(SwipeGestureRecognizer), 100u);
+
+		public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
+		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
+		public SwipeDirection Direction { get => (SwipeDirection)GetValue(DirectionProperty); set => SetValue(DirectionProperty, value); }
+		public uint Threshold { get => (uint)GetValue(ThresholdProperty); set => SetValue(ThresholdProperty, value); }
+
+		public event EventHandler<SwipedEventArgs> Swiped;
+
+		// Host entry point: a swipe in the given direction.
+		public void SendSwiped(View sender, SwipeDirection direction)
+		{
+			if ((Direction & direction) == 0)
+				return;
+			var cmd = Command;
+			if (cmd != null && cmd.CanExecute(CommandParameter))
+				cmd.Execute(CommandParameter);
+			Swiped?.Invoke(sender, new SwipedEventArgs(CommandParameter, direction));
+		}
+	}
+}

@@ -1,0 +1,117 @@
+// Stand-in for Xamarin.Forms: CheckBox, Switch, Slider, Stepper, ProgressBar, ActivityIndicator and their event args.
+using System;
+using System.Threading.Tasks;
+
+namespace Xamarin.Forms
+{
+	public class CheckedChangedEventArgs : EventArgs
+	{
+		public CheckedChangedEventArgs(bool value) { Value = value; }
+		public bool Value { get; }
+	}
+
+	public class ToggledEventArgs : EventArgs
+	{
+		public ToggledEventArgs(bool value) { Value = value; }
+		public bool Value { get; }
+	}
+
+	public class ValueChangedEventArgs : EventArgs
+	{
+		public ValueChangedEventArgs(double oldValue, double newValue) { OldValue = oldValue; NewValue = newValue; }
+		public double OldValue { get; }
+		public double NewValue { get; }
+	}
+
+	public class CheckBox : View
+	{
+		public static readonly BindableProperty IsCheckedProperty = BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(CheckBox), false, BindingMode.TwoWay,
+			propertyChanged: (b, o, n) => ((CheckBox)b).CheckedChanged?.Invoke(b, new CheckedChangedEventArgs((bool)n)));
+		public static readonly BindableProperty ColorProperty = BindableProperty.Create(nameof(Color), typeof(Color), typeof(CheckBox), Color.Default);
+
+		public bool IsChecked { get => (bool)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
+		public Color Color { get => (Color)GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
+
+		public event EventHandler<CheckedChangedEventArgs> CheckedChanged;
+	}
+
+	public class Switch : View
+	{
+		public static readonly BindableProperty IsToggledProperty = BindableProperty.Create(nameof(IsToggled), typeof(bool), typeof(Switch), false, BindingMode.TwoWay,
+			propertyChanged: (b, o, n) => ((Switch)b).Toggled?.Invoke(b, new ToggledEventArgs((bool)n)));
+		public static readonly BindableProperty OnColorProperty = BindableProperty.Create(nameof(OnColor), typeof(Color), typeof(Switch), Color.Default);
+		public static readonly BindableProperty ThumbColorProperty = BindableProperty.Create(nameof(ThumbColor), typeof(Color), typeof(Switch), Color.Default);
+
+		public bool IsToggled { get => (bool)GetValue(IsToggledProperty); set => SetValue(IsToggledProperty, value); }
+		public Color OnColor { get => (Color)GetValue(OnColorProperty); set => SetValue(OnColorProperty, value); }
+		public Color ThumbColor { get => (Color)GetValue(ThumbColorProperty); set => SetValue(ThumbColorProperty, value); }
+
+		public event EventHandler<ToggledEventArgs> Toggled;
+	}
+
+	public class Slider : View
+	{
+		public static readonly BindableProperty MinimumProperty = BindableProperty.Create(nameof(Minimum), typeof(double), typeof(Slider), 0d);
+		public static readonly BindableProperty MaximumProperty = BindableProperty.Create(nameof(Maximum), typeof(double), typeof(Slider), 1d);
+		public static readonly BindableProperty ValueProperty = BindableProperty.Create(nameof(Value), typeof(double), typeof(Slider), 0d, BindingMode.TwoWay,
+			coerceValue: (b, v) => { var s = (Slider)b; return Math.Min(s.Maximum, Math.Max(s.Minimum, (double)v)); },
+			propertyChanged: (b, o, n) => ((Slider)b).ValueChanged?.Invoke(b, new ValueChangedEventArgs((double)o, (double)n)));
+		public static readonly BindableProperty MinimumTrackColorProperty = BindableProperty.Create(nameof(MinimumTrackColor), typeof(Color), typeof(Slider), Color.Default);
+		public static readonly BindableProperty MaximumTrackColorProperty = BindableProperty.Create(nameof(MaximumTrackColor), typeof(Color), typeof(Slider), Color.Default);
+		public static readonly BindableProperty ThumbColorProperty = BindableProperty.Create(nameof(ThumbColor), typeof(Color), typeof(Slider), Color.Default);
+
+		public Slider() { }
+		public Slider(double min, double max, double val) { Maximum = max; Minimum = min; Value = val; }
+
+		public double Minimum { get => (double)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
+		public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
+		public double Value { get => (double)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
+		public Color MinimumTrackColor { get => (Color)GetValue(MinimumTrackColorProperty); set => SetValue(MinimumTrackColorProperty, value); }
+		public Color MaximumTrackColor { get => (Color)GetValue(MaximumTrackColorProperty); set => SetValue(MaximumTrackColorProperty, value); }
+		public Color ThumbColor { get => (Color)GetValue(ThumbColorProperty); set => SetValue(ThumbColorProperty, value); }
+
+		public event EventHandler<ValueChangedEventArgs> ValueChanged;
+	}
+
+	public class Stepper : View
+	{
+		public static readonly BindableProperty MinimumProperty = BindableProperty.Create(nameof(Minimum), typeof(double), typeof(Stepper), 0d);
+		public static readonly BindableProperty MaximumProperty = BindableProperty.Create(nameof(Maximum), typeof(double), typeof(Stepper), 100d);
+		public static readonly BindableProperty ValueProperty = BindableProperty.Create(nameof(Value), typeof(double), typeof(Stepper), 0d, BindingMode.TwoWay,
+			coerceValue: (b, v) => { var s = (Stepper)b; return Math.Min(s.Maximum, Math.Max(s.Minimum, (double)v)); },
+			propertyChanged: (b, o, n) => ((Stepper)b).ValueChanged?.Invoke(b, new ValueChangedEventArgs((double)o, (double)n)));
+		public static readonly BindableProperty IncrementProperty = BindableProperty.Create(nameof(Increment), typeof(double), typeof(Stepper), 1d);
+
+		public double Minimum { get => (double)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
+		public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
+		public double Value { get => (double)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
+		public double Increment { get => (double)GetValue(IncrementProperty); set => SetValue(IncrementProperty, value); }
+
+		public event EventHandler<ValueChangedEventArgs> ValueChanged;
+	}
+
+	public class ProgressBar : View
+	{
+		public static readonly BindableProperty ProgressProperty = BindableProperty.Create(nameof(Progress), typeof(double), typeof(ProgressBar), 0d,
+			coerceValue: (b, v) => Math.Min(1, Math.Max(0, (double)v)));
+		public static readonly BindableProperty ProgressColorProperty = BindableProperty.Create(nameof(ProgressColor), typeof(Color), typeof(ProgressBar), Color.Default);
+
+		public double Progress { get => (double)GetValue(ProgressProperty); set => SetValue(ProgressProperty, value); }
+		public Color ProgressColor { get => (Color)GetValue(ProgressColorProperty); set => SetValue(ProgressColorProperty, value); }
+
+		public Task<bool> ProgressTo(double value, uint length, Easing easing)
+		{
+			Progress = value;
+			return Task.FromResult(true);
+		}
+	}
+
+	public class ActivityIndicator : View
+	{
+		public static readonly BindableProperty IsRunningProperty = BindableProperty.Create(nameof(IsRunning), typeof(bool), typeof(ActivityIndicator), false);
+		public static readonly BindableProperty ColorProperty = BindableProperty.Create(nameof(Color), typeof(Color), typeof(ActivityIndicator), Color.Default);
+
+		public bool IsRunning { get => (bool)GetValue(IsRunningProperty); set => SetValue(IsRunningProperty, value); }
+		public Color Color { get => (Color)GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
+	}
+}
