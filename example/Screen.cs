@@ -109,6 +109,8 @@ namespace PriteTro.Example
             return names.TryGetValue(e, out var n) ? n : null;
         }
 
+        static int opened;
+
         public static string Render()
         {
             var sb = new StringBuilder();
@@ -145,6 +147,12 @@ namespace PriteTro.Example
                 foreach (var t in Android.Widget.Toast.Shown) sb.AppendLine("-- toast: " + Flat(t?.ToString()));
                 Android.Widget.Toast.Shown.Clear();
             }
+            lock (Xamarin.Essentials.Launcher.Opened)
+            {
+                var all = Xamarin.Essentials.Launcher.Opened;   // what the app opened since the last screen
+                foreach (var o in all.Skip(Math.Min(opened, all.Count))) sb.AppendLine("-- opened: " + o);
+                opened = all.Count;
+            }
             lock (Android.App.NotificationManager.Notifications)
                 foreach (var n in Android.App.NotificationManager.Notifications)
                     sb.AppendLine($"-- notification {n.Id}: {Flat(n.Extras.GetString(Android.App.Notification.ExtraTitle))}: {Flat(n.Extras.GetString(Android.App.Notification.ExtraText))}");
@@ -169,7 +177,7 @@ namespace PriteTro.Example
         {
             switch (e)
             {
-                case Label l: return Empty(LabelText(l)) ? null : Q(LabelText(l));
+                case Label l: return Empty(LabelText(l)) ? null : Q(LabelText(l)) + (l.TextColor.IsDefault ? "" : " color=" + l.TextColor.ToHex());
                 case Button b: return !Empty(b.Text) ? Q(b.Text) : FileName(b.ImageSource);
                 case Entry en: return Q(en.IsPassword ? new string('*', (en.Text ?? "").Length) : en.Text) + Placeholder(en.Placeholder);
                 case Editor ed: return Q(ed.Text) + Placeholder(ed.Placeholder);

@@ -14,7 +14,6 @@ namespace Xamarin.Forms.StyleSheets
     public sealed class StyleSheet
     {
         internal readonly List<Rule> Rules = new List<Rule>();
-        int order;
 
         static StyleSheet()
         {
@@ -67,7 +66,7 @@ namespace Xamarin.Forms.StyleSheets
                 foreach (var sel in prelude.Split(','))
                 {
                     var selector = Selector.Parse(sel.Trim());
-                    if (selector != null) Rules.Add(new Rule { Selector = selector, Declarations = decls, Order = order++ });
+                    if (selector != null) Rules.Add(new Rule { Selector = selector, Declarations = decls });
                 }
             }
         }
@@ -140,8 +139,7 @@ namespace Xamarin.Forms.StyleSheets
                     if (r.Selector.Matches(element)) matches.Add(r);
             if (matches.Count == 0) return;
             var values = new Dictionary<BindableProperty, object>();
-            int seq = 0;
-            foreach (var r in matches.Select(r => new { r, s = seq++ }).OrderBy(x => x.r.Selector.Specificity).ThenBy(x => x.s).Select(x => x.r))
+            foreach (var r in matches.Select((r, i) => new { r, i }).OrderBy(x => x.r.Selector.Specificity).ThenBy(x => x.i).Select(x => x.r))
                 foreach (var d in r.Declarations)
                     CssProperties.Resolve(element, d.Key, d.Value, values);
             var mine = applied.GetOrCreateValue(element);
@@ -163,19 +161,10 @@ namespace Xamarin.Forms.StyleSheets
         // Properties that a style sheet set on an element (values set otherwise are not overridden).
         static readonly ConditionalWeakTable<BindableObject, HashSet<BindableProperty>> applied = new ConditionalWeakTable<BindableObject, HashSet<BindableProperty>>();
 
-        // Applies this sheet to an element and all its logical descendants.
-        internal void Apply(Element root)
-        {
-            var sheets = new[] { this };
-            if (root is VisualElement ve) ApplySheets(ve, sheets);
-            foreach (var d in root.Descendants()) if (d is VisualElement dv) ApplySheets(dv, sheets);
-        }
-
         internal sealed class Rule
         {
             public Selector Selector;
             public List<KeyValuePair<string, string>> Declarations;
-            public int Order;
         }
     }
 }

@@ -393,7 +393,18 @@ namespace Xamarin.Forms.Xaml
                 return Bp != null && o is BindableObject b ? b.GetValue(Bp) : null;
             }
 
+            static readonly Dictionary<(Type, string), Member> cache = new Dictionary<(Type, string), Member>();
+
             public static Member Find(Type t, string name)
+            {
+                lock (cache)
+                {
+                    if (!cache.TryGetValue((t, name), out var m)) cache[(t, name)] = m = Lookup(t, name);
+                    return m;
+                }
+            }
+
+            static Member Lookup(Type t, string name)
             {
                 var m = new Member { Name = name };
                 for (var b = t; b != null && (m.Bp == null || m.Prop == null || m.Event == null); b = b.BaseType)
@@ -692,8 +703,8 @@ namespace Xamarin.Forms.Xaml
             var key = xmlns + "|" + clrName + "|" + root.GetType().Assembly.FullName;
             Type t;
             lock (typeCache)
-                if (!typeCache.TryGetValue(key, out t))
-                    typeCache[key] = t = LookUp(xmlns, clrName);
+                if (!typeCache.TryGetValue(key, out t) && (t = LookUp(xmlns, clrName)) != null)
+                    typeCache[key] = t;
             if (t != null && typeArgs != null) t = t.MakeGenericType(typeArgs);
             return t;
         }

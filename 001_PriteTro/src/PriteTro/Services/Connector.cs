@@ -444,7 +444,7 @@ namespace PriteTro.Services
                         lResourceLinker.Add(new Tuple<string, string, ResourceFlags>(sItemId, item.LogoID, ResourceFlags.None));
                     }
                     // извлечь inline файлы в формате [[[filename]]] *
-                    if (item.Type == ItemType.None || item.Type == ItemType.Welcome) {
+                    if (item.Type == ItemType.None || item.Type == ItemType.Welcome || item.Type == ItemType.Document) {
                         string sRawLinkers = ConvertOr.XmlNString((string)elItem.Attribute("files"));
                         sRawLinkers?.Split(',').ToList().ForEach(s => lResourceLinker.Add(new Tuple<string, string, ResourceFlags>(sItemId, s, ResourceFlags.Corporeal)));
                         if (!string.IsNullOrEmpty(item.Text)) {
@@ -550,7 +550,7 @@ namespace PriteTro.Services
                             if (!string.IsNullOrEmpty(sFileContents)) {
                                 sFileContents = Regex.Replace(sFileContents, @"((?:\.|\#)?\w+)\s+((?:\.|\#)?\w+)(?!.*\*\/)", "$1@@$2");
                                 foreach (string fstr in Regex.Split(sFileContents.Replace("\t", string.Empty).Replace(" ", string.Empty).Replace(Environment.NewLine, string.Empty), @"/\*(\[\w+\])\*/").Where(s => !string.IsNullOrEmpty(s))) {
-                                    if (fstr.StartsWith("[PriteTro_") && fstr.EndsWith("]")) sLastPageTag = fstr.Substring(17, fstr.Length - 18);
+                                    if (fstr.StartsWith("[PriteTro_") && fstr.EndsWith("]")) sLastPageTag = fstr.Substring(10, fstr.Length - 11);
                                     else if (!string.IsNullOrEmpty(sLastPageTag)) {
                                         if (Enum.TryParse(sLastPageTag, out Pages sPagePart)) {
                                             lBlobLinkIDs.Add(new KeyValuePair<string, string>("CStyle_" + sLastPageTag, fstr.Replace("@@", " ")));

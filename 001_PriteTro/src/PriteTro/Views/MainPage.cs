@@ -35,11 +35,20 @@ namespace PriteTro.Views
                 BBSelected = item;
                 await NavigateFromMenuBlind(item?.Id, item?.ItemId);
             });
-            Flyout = new MenuPage();
-            Flyout.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(MenuPage.MenuItems)) OnPropertyChanged(nameof(BBSource)); };
+            renewMenu();
             var home = new ItemsPage();
             SetTitleView(home);
             Detail = navigation(string.IsNullOrEmpty(Storage.Setting(SettingType.@default)) ? "default" : null, home);
+        }
+
+        // after a login the menu follows the user's settings (the favorites entry)
+        static MainPage() => Connector.AuthCompleted += () => Device.BeginInvokeOnMainThread(() => current?.renewMenu());
+
+        void renewMenu()
+        {
+            Flyout = new MenuPage();
+            Flyout.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(MenuPage.MenuItems)) OnPropertyChanged(nameof(BBSource)); };
+            OnPropertyChanged(nameof(BBSource));
         }
 
         protected override void OnAppearing()
@@ -113,7 +122,8 @@ namespace PriteTro.Views
                     Tools.Toast("Web server: " + TinyWebServer.Start());
                     break;
                 case "settings":
-                    break; // the settings page comes with its own issue
+                    await show(id, () => Task.FromResult<Page>(new SettingsPage()), push, false);
+                    break;
                 case "?":
                     var item = await Storage.GetItemByID(itemId);
                     if (item != null) await show("?" + itemId, () => pageFor(item, false, false), push);

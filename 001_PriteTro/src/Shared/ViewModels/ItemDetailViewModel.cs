@@ -38,7 +38,7 @@ namespace PriteTro.ViewModels
         {
             IsBusy = true;
             var item = Item;
-            Title = item?.Description;
+            base.Title = Title = item?.Description;
             var htmlText = new StringBuilder(item?.Text!);
             if (htmlText.Length > 0)
             {
