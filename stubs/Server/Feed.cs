@@ -140,7 +140,8 @@ namespace MirirelStandIn
 
         // A text is a string or an array of lines.
         static string Text(JsonNode n) =>
-            n is JsonArray a ? string.Join("\n", a.Select(l => (string)l)) : (string)n ?? "";
+            n is JsonArray a ? string.Join("\n", a.Select(l => (string)l)) : n is JsonObject o ? ObjectText(o) : (string)n ?? "";
+        public static Func<JsonObject, string> ObjectText = o => o.ToJsonString(Json);   // an area may turn an object text into its own form
 
         static string Css() => Text(D["css"]) + "\n";
 
