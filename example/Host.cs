@@ -11,6 +11,10 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using Firebase.Messaging;
+using Android.App;
+using Application = Xamarin.Forms.Application;
+using AndroidPlatform = Xamarin.Forms.Platform.Android.Platform;
 
 namespace PriteTro.Example
 {
@@ -20,7 +24,8 @@ namespace PriteTro.Example
         readonly Thread thread;
         readonly List<string> notes = new List<string>();
         readonly Action<Exception> onError;
-        bool disposed;
+        readonly HashSet<VisualElement> rendered = new HashSet<VisualElement>(ReferenceEqualityComparer.Instance);
+        bool disposed, asleep;
 
         public string DataFolder { get; }
         public PriteTro.Droid.MegaActivity Activity { get; private set; }
@@ -34,6 +39,9 @@ namespace PriteTro.Example
             Xamarin.Essentials.FileSystem.AppDataDirectory = DataFolder;
             Xamarin.Essentials.FileSystem.CacheDirectory = cache;
             ui.Error = Fail;
+            Xamarin.Essentials.FilePicker.PickHandler = _ => Pick();
+            Xamarin.Essentials.MediaPicker.PickPhotoHandler = _ => Pick();
+            Xamarin.Essentials.MediaPicker.CapturePhotoHandler = _ => Pick();   // the camera's shot: a file too
             thread = new Thread(ui.Loop) { Name = "UI", IsBackground = true };
             thread.Start();
             try { Start(); }
@@ -49,17 +57,64 @@ namespace PriteTro.Example
                 Device.MainThreadId = Environment.CurrentManagedThreadId;
                 // a start in a process that already ran the app behaves like the start of a new process
                 RuntimeInfo.FIRST_RUN = true;
+                DialogRequest.Pending.Clear();   // the alerts of an earlier run went with it
                 typeof(App).GetProperty(nameof(App.MainPageInstance))?.SetValue(null, null);
                 var activity = new PriteTro.Droid.MegaActivity();
                 Activity = activity;
                 activity.PerformCreate(null);   // OnCreate, OnStart, OnResume
+                Application.Current.DescendantAdded += (s, e) => Render(e.Element);
                 Application.Current.SendStart();
             });
         }
 
         // as Android pauses and resumes the activity: the app goes to sleep and comes back
-        public void Sleep() => Invoke(() => { Activity.PerformPause(); Application.Current.SendSleep(); });
-        public void Resume() => Invoke(() => { Activity.PerformResume(); Application.Current.SendResume(); });
+        public void Sleep() => Invoke(() => { asleep = true; Activity.PerformPause(); Application.Current.SendSleep(); });
+        public void Resume() => Invoke(() => { asleep = false; Activity.PerformResume(); Application.Current.SendResume(); });
+
+        // as Android does when an element comes on screen: its renderer, when its type has one ([ExportRenderer])
+        bool Render(Element e)
+        {
+            if (!(e is VisualElement ve) || AndroidPlatform.GetRendererType(ve.GetType()) == null || !rendered.Add(ve)) return false;
+            try { AndroidPlatform.CreateRendererWithContext(ve, Activity); }
+            catch (Exception x) { Note("! renderer of " + ve.GetType().Name + ": " + Short(x)); }
+            return true;
+        }
+
+        bool RenderShown() => Screen.Nodes(Screen.TopPage(out _)).Count(n => Render(n.Element)) > 0;
+
+        // device inputs: a push message or token from Firebase, a tap on a notification, the camera, a link in the web page
+        void Input(string cmd, string rest)
+        {
+            if (cmd == "push")
+            {
+                var p = (rest + "|||").Split('|').Select(x => x.Trim()).ToArray();
+                var data = new Dictionary<string, string> { ["message"] = p[1] };
+                if (p[2] != "") data["travel"] = p[2];
+                if (p[3] != "") data["badge"] = p[3];
+                FirebaseMessagingService.Deliver(new RemoteMessage(data, p[0] == "" ? null : new RemoteMessage.Notification(p[0], p[1]))).Wait();
+            }
+            else if (cmd == "token") FirebaseMessagingService.DeliverToken(rest).Wait();
+            else Invoke(() =>
+            {
+                var scanner = ZXing.Mobile.MobileBarcodeScanner.Scanning;
+                var web = Screen.Nodes(Screen.TopPage(out _)).Select(n => Screen.NativeWeb(n.Element)).FirstOrDefault(w => w != null);
+                List<Notification> shown;
+                lock (NotificationManager.Notifications) shown = NotificationManager.Notifications.ToList();
+                var n = rest == "" ? shown.LastOrDefault() : shown.FirstOrDefault(x => x.Id.ToString(CultureInfo.InvariantCulture) == rest);
+                if (cmd == "tapnotification" && n == null) Note("! no notification " + rest);
+                else if (cmd == "tapnotification")
+                {
+                    NotificationManager.Tap(n.Id);
+                    if (asleep && Activity.IsResumed) { asleep = false; Application.Current.SendResume(); }
+                }
+                else if (cmd == "link" && web == null) Note("! no web page on screen");
+                else if (cmd == "link") web.FollowLink(rest);
+                else if (scanner == null) Note("! no scan is open");
+                else if (rest == "") scanner.Cancel();
+                else if (!System.IO.File.Exists(rest)) scanner.Deliver(rest);
+                else if (!scanner.DeliverImage(rest)) Note("! no code found in " + rest);
+            });
+        }
 
         public string Run(string commandLine)
         {
@@ -75,6 +130,10 @@ namespace PriteTro.Example
                     case "sleep": Sleep(); break;
                     case "resume": Resume(); break;
                     case "menu": case "back": case "tap": case "type": case "pick": Invoke(() => Command(cmd, rest)); break;
+                    case "push": case "token": case "tapnotification": case "scan": case "link": Input(cmd, rest); break;
+                    case "file": Invoke(() => File(rest)); break;
+                    case "scroll": Invoke(() => Scroll(rest)); break;
+                    case "touch": Invoke(() => Touch(rest)); break;
                     default: Note("! unknown command: " + cmd); break;
                 }
             }
@@ -86,6 +145,7 @@ namespace PriteTro.Example
         public string Show()
         {
             var text = Invoke(() => Screen.Render());
+            if (picking != null) text += "-- picking a file: file <path> | file cancel\n";
             lock (notes) { if (notes.Count > 0) text += string.Join("\n", notes) + "\n"; notes.Clear(); }
             return text;
         }
@@ -156,7 +216,7 @@ namespace PriteTro.Example
         {
             switch (n.Element)
             {
-                case Entry en: return () => { en.Text = value; en.SendCompleted(); };
+                case Entry en: return () => { en.Focus(); en.Text = value; en.SendCompleted(); en.Unfocus(); };   // tap, type, done: the focus leaves
                 case SearchBar sb: return () => { sb.Text = value; sb.OnSearchButtonPressed(); };
                 case Editor ed: return () => { ed.Text = value; ed.SendCompleted(); };
             }
@@ -176,7 +236,7 @@ namespace PriteTro.Example
                     if (i < 0) throw new FormatException($"no item '{value}' in {string.Join(", ", items)}");
                     p.SelectedIndex = i;
                 };
-                case DatePicker d: return () => d.Date = DateTime.ParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                case DatePicker d: return () => { d.Date = DateTime.ParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture); if (!d.IsVisible) d.Unfocus(); };   // a hidden picker's dialog closes
                 case TimePicker t: return () => t.Time = TimeSpan.Parse(value, CultureInfo.InvariantCulture);
                 case CheckBox c: return () => c.IsChecked = Bool(value);
                 case Switch s: return () => s.IsToggled = Bool(value);
@@ -195,6 +255,51 @@ namespace PriteTro.Example
             throw new FormatException("true or false, not " + v);
         }
 
+        // The device's file/photo picker: a pick waits for "file <path>" or "file cancel"; one given before the pick answers it.
+        TaskCompletionSource<Xamarin.Essentials.FileResult> picking;
+        (bool given, Xamarin.Essentials.FileResult file) nextPick;
+
+        Task<Xamarin.Essentials.FileResult> Pick()
+        {
+            if (nextPick.given) { var f = nextPick.file; nextPick = default; return Task.FromResult(f); }
+            picking = new TaskCompletionSource<Xamarin.Essentials.FileResult>();
+            return picking.Task;
+        }
+
+        void File(string path)
+        {
+            var cancel = path == "cancel";
+            if (!cancel && !System.IO.File.Exists(path)) { Note("! no such file: " + path); return; }
+            var f = cancel ? null : new Xamarin.Essentials.FileResult(Path.GetFullPath(path));
+            var p = picking;
+            picking = null;
+            if (p != null) p.SetResult(f); else nextPick = (true, f);
+        }
+
+        // scrolls a list to its end: a list that wants more items (RemainingItemsThreshold >= 0) is told so
+        void Scroll(string name)
+        {
+            var target = Screen.Find(name, n => n.Element is ItemsView || n.Element is ScrollView ? () => { } : null).FirstOrDefault();
+            if (target == null) Note("! nothing to scroll: " + name);
+            else if (target.Element is ItemsView iv && iv.RemainingItemsThreshold >= 0) iv.SendRemainingItemsThresholdReached();
+            else if (target.Element is ScrollView sv) sv.SetScrolledPosition(0, Math.Max(0, sv.ContentSize.Height - sv.Height));   // to its end
+        }
+
+        // a finger on a canvas: "touch <name> x y" taps, "touch <name> x y x2 y2" drags from x y to x2 y2 (the canvas's pixels)
+        void Touch(string rest)
+        {
+            var w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            int n = w.Length >= 5 ? 4 : 2;
+            var p = w.Skip(Math.Max(0, w.Length - n)).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            var target = Screen.Find(string.Join(" ", w.Take(w.Length - n)), x => x.Element is SkiaSharp.Views.Forms.SKCanvasView ? () => { } : null).FirstOrDefault();
+            if (target == null || p.Length < 2) { Note("! nothing to touch: " + rest); return; }
+            var canvas = (SkiaSharp.Views.Forms.SKCanvasView)target.Element;
+            SkiaSharp.SKPoint at = new SkiaSharp.SKPoint(p[0], p[1]), to = n == 4 ? new SkiaSharp.SKPoint(p[2], p[3]) : at;
+            canvas.SendTouch(new SkiaSharp.Views.Forms.SKTouchEventArgs(1, SkiaSharp.Views.Forms.SKTouchAction.Pressed, at, true));
+            if (n == 4) canvas.SendTouch(new SkiaSharp.Views.Forms.SKTouchEventArgs(1, SkiaSharp.Views.Forms.SKTouchAction.Moved, to, true));
+            canvas.SendTouch(new SkiaSharp.Views.Forms.SKTouchEventArgs(1, SkiaSharp.Views.Forms.SKTouchAction.Released, to, false));
+        }
+
         // Android's back key: the top modal page, else the main page (the open flyout closes, the navigation stack pops)
         void Back()
         {
@@ -209,7 +314,8 @@ namespace PriteTro.Example
             var sw = Stopwatch.StartNew();
             while (sw.Elapsed < max)
             {
-                if (ui.Idle(150) && (!untilNotBusy || !Invoke(Screen.Busy))) return;
+                if (ui.Idle(150) && !Invoke(RenderShown) && Android.Webkit.WebView.Loading == 0 && DownloadManager.Running == 0
+                    && (!untilNotBusy || !Invoke(Screen.Busy))) return;
                 Thread.Sleep(20);
             }
             Note(untilNotBusy ? "! still busy after " + (int)max.TotalSeconds + " s" : "! the UI thread did not come to rest");

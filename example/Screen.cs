@@ -6,6 +6,8 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using AndroidPlatform = Xamarin.Forms.Platform.Android.Platform;
 
 namespace PriteTro.Example
 {
@@ -73,11 +75,13 @@ namespace PriteTro.Example
 
         static void Walk(Element e, List<Element> chain, List<Node> list, HashSet<Element> seen)
         {
-            if (e == null || !seen.Add(e) || e is VisualElement ve && !ve.IsVisible) return;
+            if (e == null || !seen.Add(e) || e is VisualElement ve && !ve.IsVisible && !(ve.IsFocused && (e is DatePicker || e is TimePicker))) return;   // a focused hidden picker: its dialog is open
+            if (e is VisualElement off && Application.Current?.MainPage?.Height > 0 && off.TranslationY >= Application.Current.MainPage.Height) return;   // moved below the screen
             chain.Add(e);
             list.Add(new Node { Element = e, Chain = chain.ToArray() });
             IEnumerable<Element> children = e.LogicalChildren ?? (IEnumerable<Element>)Array.Empty<Element>();
             if (e is CarouselView cv) children = children.Skip(cv.Position).Take(1);   // a phone shows one page of a carousel
+            if (e is CarouselPage cp) children = children.Where(c => c == cp.CurrentPage);
             foreach (var c in children.ToList()) Walk(c, chain, list, seen);
             chain.RemoveAt(chain.Count - 1);
         }
@@ -109,7 +113,7 @@ namespace PriteTro.Example
             return names.TryGetValue(e, out var n) ? n : null;
         }
 
-        static int opened;
+        static int opened, settingsShown;
 
         public static string Render()
         {
@@ -122,6 +126,7 @@ namespace PriteTro.Example
                 if (!string.IsNullOrWhiteSpace(page.Title)) sb.Append(" ").Append(Q(page.Title));
                 if (modal) sb.Append(" (modal)");
                 if (Busy()) sb.Append(" (busy)");
+                if (PriteTro.Droid.MegaActivity.Instance?.IsFullScreen == true) sb.Append(" (full screen)");
                 sb.AppendLine();
                 var nodes = Nodes(page);
                 if (page.Parent is TabbedPage tp)
@@ -153,9 +158,14 @@ namespace PriteTro.Example
                 foreach (var o in all.Skip(Math.Min(opened, all.Count))) sb.AppendLine("-- opened: " + o);
                 opened = all.Count;
             }
+            if (Xamarin.Essentials.AppInfo.SettingsUIShown > settingsShown) sb.AppendLine("-- app settings shown");   // the OS settings page of the app
+            settingsShown = Xamarin.Essentials.AppInfo.SettingsUIShown;
             lock (Android.App.NotificationManager.Notifications)
                 foreach (var n in Android.App.NotificationManager.Notifications)
-                    sb.AppendLine($"-- notification {n.Id}: {Flat(n.Extras.GetString(Android.App.Notification.ExtraTitle))}: {Flat(n.Extras.GetString(Android.App.Notification.ExtraText))}");
+                    sb.AppendLine($"-- notification {n.Id}: {Flat(n.Extras.GetString(Android.App.Notification.ExtraTitle))}: {Flat(n.Extras.GetString(Android.App.Notification.ExtraText))}"
+                        + (n.Number > 0 ? $" (badge {n.Number})" : ""));
+            var badge = PriteTro.Droid.Badge.Badge.Implementation?.Count ?? 0;
+            if (badge > 0) sb.AppendLine("-- badge: " + badge);
             return sb.ToString();
         }
 
@@ -169,7 +179,7 @@ namespace PriteTro.Example
             var tap = e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
             if (what == null && name == null && !tap && (e.GetType().Assembly == XF || e is Layout || e is Cell)) return null;
             return e.GetType().Name + (name != null ? "#" + name : "") + (what != null ? " " + what : "")
-                + (tap ? " (tap)" : "") + (e is VisualElement ve && !ve.IsEnabled ? " (disabled)" : "");
+                + (tap ? " (tap)" : "") + Native(e) + (e is VisualElement ve && !ve.IsEnabled ? " (disabled)" : "");
         }
 
         // what an element has to say: text, value, checked state, source
@@ -178,8 +188,8 @@ namespace PriteTro.Example
             switch (e)
             {
                 case Label l: return Empty(LabelText(l)) ? null : Q(LabelText(l)) + (l.TextColor.IsDefault ? "" : " color=" + l.TextColor.ToHex());
-                case Button b: return !Empty(b.Text) ? Q(b.Text) : FileName(b.ImageSource);
-                case Entry en: return Q(en.IsPassword ? new string('*', (en.Text ?? "").Length) : en.Text) + Placeholder(en.Placeholder);
+                case Button b: return (!Empty(b.Text) ? Q(b.Text) : FileName(b.ImageSource)) + (b.GetType().GetProperty("IsToggled")?.GetValue(b) is true ? " [on]" : "");   // a toggle button's state
+                case Entry en: return Q(en.IsPassword ? new string('*', (en.Text ?? "").Length) : en.Text) + Placeholder(en.Placeholder) + (en.BackgroundColor.IsDefault ? "" : " bg=" + en.BackgroundColor.ToHex());
                 case Editor ed: return Q(ed.Text) + Placeholder(ed.Placeholder);
                 case SearchBar sb: return Q(sb.Text) + Placeholder(sb.Placeholder);
                 case CheckBox c: return c.IsChecked ? "[x]" : "[ ]";
@@ -191,13 +201,20 @@ namespace PriteTro.Example
                 case ActivityIndicator ai: return ai.IsRunning ? "running" : null;
                 case ImageButton ib: return FileName(ib.Source);
                 case Image im: return FileName(im.Source);
-                case WebView w: return Web(w.Source);
+                case WebView w: return NativeWeb(w) is Android.Webkit.WebView a && a.LoadedData == null && a.Url != null
+                    ? a.Url + (a.Html == null ? " (loading)" : " " + Q(a.Title)) : Web(w.Source);
+                case Xamarin.Forms.Shapes.Line ln: return $"x {ln.X1:0}-{ln.X2:0}" + (ln.Stroke is SolidColorBrush sc ? " color=" + sc.Color.ToHex() : "");
+                case SkiaSharp.Views.Forms.SKCanvasView sk: return Canvas(sk);
                 case CarouselView cv: return $"{cv.Position + 1}/{e.LogicalChildren.Count}";
                 case ListView lv: return $"({e.LogicalChildren.Count} items)";
                 case SelectableItemsView si: return $"({e.LogicalChildren.Count} items)";
             }
             return null;
         }
+
+        // a canvas: the size it paints, and the bitmap it holds (a photo view's CroppedBitmap)
+        static string Canvas(SkiaSharp.Views.Forms.SKCanvasView v) =>
+            $"canvas {v.CanvasSize.Width}x{v.CanvasSize.Height}" + (v.GetType().GetProperty("CroppedBitmap")?.GetValue(v) is SkiaSharp.SKBitmap b ? $" image {b.Width}x{b.Height}" : "");
 
         static string LabelText(Label l) => !Empty(l.Text) ? l.Text
             : l.FormattedText == null ? null : string.Concat(l.FormattedText.Spans.Select(s => s.Text));
@@ -211,8 +228,44 @@ namespace PriteTro.Example
                 case null: return null;
                 case FileImageSource f: return f.File;
                 case UriImageSource u: return u.Uri?.ToString();
+                case StreamImageSource st: return Loaded(st);
             }
             return "(" + src.GetType().Name + ")";
+        }
+
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<StreamImageSource, string> loaded = new System.Runtime.CompilerServices.ConditionalWeakTable<StreamImageSource, string>();
+
+        // a stream image as a phone draws it: its bytes read once, off the UI thread
+        static string Loaded(StreamImageSource src) => loaded.GetValue(src, s =>
+        {
+            var open = s.Stream;
+            var t = System.Threading.Tasks.Task.Run(async () =>
+            {
+                using (var stream = open == null ? null : await open(System.Threading.CancellationToken.None))
+                {
+                    if (stream == null) return -1L;
+                    var ms = new System.IO.MemoryStream();
+                    await stream.CopyToAsync(ms);
+                    return ms.Length;
+                }
+            });
+            try { return !t.Wait(20000) ? "(image loading)" : t.Result < 0 ? "(no image)" : $"(image {t.Result} bytes)"; }
+            catch { return "(no image)"; }
+        });
+
+        // the native web view of a web view's renderer: what it loaded (address, title)
+        public static Android.Webkit.WebView NativeWeb(Element e) => e is WebView w && AndroidPlatform.GetRenderer(w) is WebViewRenderer r ? r.Control : null;
+
+        // what a renderer did to its native view: an entry's image, an image button's tint
+        static string Native(Element e)
+        {
+            switch (e is VisualElement ve ? AndroidPlatform.GetRenderer(ve) : null)
+            {
+                case EntryRenderer r when r.Control?.CompoundDrawables[0] != null: return " (image left)";
+                case EntryRenderer r when r.Control?.CompoundDrawables[2] != null: return " (image right)";
+                case ImageButtonRenderer r when r.ColorFilter is Android.Graphics.PorterDuffColorFilter f: return " (tint " + f.Color + ")";
+            }
+            return "";
         }
 
         static string Web(WebViewSource src)
@@ -294,6 +347,7 @@ namespace PriteTro.Example
                     case Button b: return () => b.SendClicked();
                     case ImageButton ib: return () => ib.SendClicked();
                     case CheckBox c: return () => c.IsChecked = !c.IsChecked;
+                    case Entry en: return () => en.Focus();
                     case Switch s: return () => s.IsToggled = !s.IsToggled;
                     case View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                         var t = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();

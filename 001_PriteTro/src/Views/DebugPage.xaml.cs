@@ -46,7 +46,7 @@ namespace PriteTro.Views
                 }
             }
         }
-        public string ServerName => "https://mobile-app.example";
+        public string ServerName => Storage.Setting(SettingType.wturl);
         public string FeaturesSupport => DependencyService.Get<IFork>().Support();
         public string InstanceID { get; set; }
         async private void DebugLogo_Tapped(object sender, EventArgs e)

@@ -3,7 +3,10 @@ using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
+using Android.Webkit;
 using Xamarin.Forms.Platform.Android;
+using PriteTro.Data;
+using PriteTro.Services;
 
 namespace PriteTro.Droid
 {
@@ -22,6 +25,7 @@ namespace PriteTro.Droid
         {
             Instance = this;
             base.OnCreate(bundle);
+            global::Xamarin.Essentials.Platform.Init(this, bundle);
             global::Xamarin.Forms.Forms.Init(this, bundle);
 
             if ((int)Build.VERSION.SdkInt >= 26)
@@ -30,29 +34,56 @@ namespace PriteTro.Droid
                 NotificationManager.FromContext(this).CreateNotificationChannel(channel);
             }
 
-            Travel = Intent?.GetStringExtra("travel");
             LoadApplication(new App());
+            GoTravel(Intent);
         }
 
         protected override void OnNewIntent(Intent intent)
         {
             base.OnNewIntent(intent);
             Intent = intent;
-            Travel = intent?.GetStringExtra("travel");
+            GoTravel(intent);
         }
 
+        // A push's "travel" names an item id (opened over the current page) or else a menu route.
+        private void GoTravel(Intent intent)
+        {
+            Travel = intent?.GetStringExtra("travel");
+            var travel = Travel;
+            if (!string.IsNullOrEmpty(travel))
+                global::Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
+                {
+                    if (!await App.MainPageInstance.NavigateToItem(travel)) await App.MainPageInstance.NavigateFromMenuBlind(travel);
+                });
+        }
+
+        // A web page's video in full screen: the window hides the status bar meanwhile.
         public void setFullScreen(bool on)
         {
             IsFullScreen = on;
         }
 
+        // A web page's download: the system's download manager fetches it with the page's cookies and user agent
+        // (and the login for the app's server) into the app's Download folder.
         public void DownloadIntention(string url, string userAgent, string contentDisposition, string mimetype, long contentLength)
         {
-            StartActivity(new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(url)));
+            var name = URLUtil.GuessFileName(url, contentDisposition, mimetype);
+            var request = new DownloadManager.Request(global::Android.Net.Uri.Parse(url))
+                .AddRequestHeader("Cookie", CookieManager.Instance.GetCookie(url))
+                .AddRequestHeader("User-Agent", userAgent)
+                .SetMimeType(mimetype)
+                .SetTitle(name)
+                .SetNotificationVisibility(DownloadVisibility.VisibleNotifyCompleted)
+                .SetDestinationInExternalFilesDir(this, global::Android.OS.Environment.DirectoryDownloads, name);
+            if (System.Uri.TryCreate(Storage.Setting(SettingType.Backend) ?? "", System.UriKind.Absolute, out var backend)
+                && System.Uri.TryCreate(url, System.UriKind.Absolute, out var u) && u.Authority == backend.Authority)
+                request.AddRequestHeader("Authorization", $"{Connector.AuthScheme} {Connector.CachedAuthString}");
+            ((DownloadManager)GetSystemService(DownloadService)).Enqueue(request);
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
+            global::Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
     }

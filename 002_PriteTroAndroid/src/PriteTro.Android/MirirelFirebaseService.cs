@@ -9,7 +9,7 @@ using Storage            = PriteTro.Data.Storage;
 
 namespace PriteTro.Droid
 {
-    [Service]
+    [Service(Name = "com.mirirel.pritetro.MirirelFirebaseService", Exported = false)]
     [IntentFilter(new string[] { "com.google.firebase.MESSAGING_EVENT" })]
     public class MirirelFirebaseService : FirebaseMessagingService
     {
@@ -65,7 +65,7 @@ namespace PriteTro.Droid
             if (travel != null)
                 intent.PutExtra("travel", travel);
 
-            PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot);
+            PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
 
             var notificationBuilder = new NotificationCompat.Builder(this, "PriteTroChannel")
                 .SetContentTitle(title)

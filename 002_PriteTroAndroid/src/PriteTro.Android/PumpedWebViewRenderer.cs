@@ -45,6 +45,10 @@ namespace PriteTro.Droid
             return base.ShouldOverrideUrlLoading(view, request);
         }
 
+        private WebNavigationResult _result = WebNavigationResult.Success;
+        public override void OnReceivedError(global::Android.Webkit.WebView view, IWebResourceRequest request, WebResourceError error) => _result = WebNavigationResult.Failure;
+        public override void OnReceivedHttpError(global::Android.Webkit.WebView view, IWebResourceRequest request, WebResourceResponse errorResponse) => _result = WebNavigationResult.Failure;
+
         public override void OnPageFinished(global::Android.Webkit.WebView view, string url)
         {
             base.OnPageFinished(view, url);
@@ -54,7 +58,8 @@ namespace PriteTro.Droid
                 Url = url
             };
 
-            var webNavigated = new WebNavigatedEventArgs(WebNavigationEvent.NewPage, webSource, url, WebNavigationResult.Success);
+            var webNavigated = new WebNavigatedEventArgs(WebNavigationEvent.NewPage, webSource, url, _result);
+            _result = WebNavigationResult.Success;
             _renderer.Element?.SendNavigated(webNavigated);
         }
 

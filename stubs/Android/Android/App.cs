@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android: Android.App (Activity, Application, Service, notifications, PendingIntent, attributes).
+// Stand-in for Mono.Android: Android.App (Activity, Application, Service, notifications, PendingIntent, DownloadManager, attributes).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -216,6 +216,17 @@ namespace Android.App
             }
         }
 
+        // The system's own notifications (e.g. a finished download) need no channel of the app.
+        internal void NotifyAsSystem(int id, Notification notification)
+        {
+            notification.Id = id;
+            lock (Notifications)
+            {
+                Notifications.RemoveAll(n => n.Id == id);
+                Notifications.Add(notification);
+            }
+        }
+
         public void Cancel(int id)
         {
             lock (Notifications) Notifications.RemoveAll(n => n.Id == id);
@@ -234,6 +245,80 @@ namespace Android.App
             if (n == null) return;
             if (n.Flags.HasFlag(NotificationFlags.AutoCancel)) instance.Cancel(id);
             n.ContentIntent?.Send();
+        }
+    }
+
+    public enum DownloadVisibility { Visible = 0, VisibleNotifyCompleted = 1, Hidden = 2, VisibleNotifyOnlyCompletion = 3 }
+
+    // The system's download service: an HTTP GET with the request's headers, saved to its destination
+    // (the app's files folder); a finished download shows a notification.
+    public class DownloadManager : Java.Lang.Object
+    {
+        private static readonly System.Net.Http.HttpClient http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseCookies = false });
+        private static int running;
+        private static long lastId = 1000;
+        internal static readonly DownloadManager Instance = new DownloadManager();
+
+        // Host-facing: downloads under way; the files saved and the failures ("url: message"), in order.
+        public static int Running => System.Threading.Volatile.Read(ref running);
+        public static readonly List<string> Saved = new List<string>();
+        public static readonly List<string> Failed = new List<string>();
+
+        public class Request : Java.Lang.Object
+        {
+            public Request(Android.Net.Uri uri) { Uri = uri; }
+            public Android.Net.Uri Uri { get; }
+            public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>();
+            public string Destination { get; private set; }
+            public string Title { get; private set; }
+            public string MimeType { get; private set; }
+            public DownloadVisibility Visibility { get; private set; }
+
+            public Request AddRequestHeader(string header, string value) { if (value != null) Headers[header] = value; return this; }
+            public Request SetTitle(string title) { Title = title; return this; }
+            public Request SetMimeType(string mimeType) { MimeType = mimeType; return this; }
+            public Request SetNotificationVisibility(DownloadVisibility visibility) { Visibility = visibility; return this; }
+            public Request SetDestinationInExternalFilesDir(Context context, string dirType, string subPath)
+            {
+                Destination = System.IO.Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory ?? "", dirType ?? "", subPath);
+                return this;
+            }
+        }
+
+        public long Enqueue(Request request)
+        {
+            var id = System.Threading.Interlocked.Increment(ref lastId);
+            System.Threading.Interlocked.Increment(ref running);
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                string text;
+                try
+                {
+                    var msg = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, request.Uri.ToString());
+                    foreach (var h in request.Headers) msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                    using var response = await http.SendAsync(msg);
+                    response.EnsureSuccessStatusCode();
+                    var path = request.Destination ?? System.IO.Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "Download", Android.Webkit.URLUtil.GuessFileName(request.Uri.ToString(), null, null));
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                    System.IO.File.WriteAllBytes(path, await response.Content.ReadAsByteArrayAsync());
+                    lock (Saved) Saved.Add(path);
+                    text = "Download complete";
+                }
+                catch (Exception e)
+                {
+                    lock (Failed) Failed.Add(request.Uri + ": " + e.Message);
+                    text = "Download unsuccessful";
+                }
+                if (request.Visibility != DownloadVisibility.Hidden)
+                {
+                    var n = new Notification { Flags = NotificationFlags.AutoCancel };
+                    n.Extras.PutString(Notification.ExtraTitle, request.Title ?? Android.Webkit.URLUtil.GuessFileName(request.Uri.ToString(), null, null));
+                    n.Extras.PutString(Notification.ExtraText, text);
+                    NotificationManager.FromContext(null).NotifyAsSystem((int)id, n);
+                }
+                System.Threading.Interlocked.Decrement(ref running);
+            });
+            return id;
         }
     }
 

@@ -41,8 +41,10 @@ namespace Android.Content
             activity.PerformCreate(null);
         }
 
-        public virtual object GetSystemService(string name) => name == NotificationService ? Android.App.NotificationManager.FromContext(this) : null;
+        public virtual object GetSystemService(string name) => name == NotificationService ? Android.App.NotificationManager.FromContext(this)
+            : name == DownloadService ? Android.App.DownloadManager.Instance : (object)null;
         public const string NotificationService = "notification";
+        public const string DownloadService = "download";
     }
 
     public class ContextWrapper : Context { }

@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android: Android.OS (Build, Bundle) and Android.Net.Uri.
+// Stand-in for Mono.Android: Android.OS (Build, Environment, Bundle) and Android.Net.Uri.
 using System;
 using System.Collections.Generic;
 
@@ -15,6 +15,11 @@ namespace Android.OS
         {
             public static BuildVersionCodes SdkInt { get; set; } = BuildVersionCodes.Tiramisu;
         }
+    }
+
+    public static class Environment
+    {
+        public const string DirectoryDownloads = "Download";
     }
 
     public class Bundle : Java.Lang.Object

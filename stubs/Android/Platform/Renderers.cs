@@ -115,6 +115,7 @@ namespace Xamarin.Forms.Platform.Android
     public class FormsWebViewClient : global::Android.Webkit.WebViewClient
     {
         private readonly WebViewRenderer renderer;
+        private WebNavigationResult result = WebNavigationResult.Success;
         public FormsWebViewClient(WebViewRenderer renderer) { this.renderer = renderer; }
 
         public override bool ShouldOverrideUrlLoading(AWebView view, global::Android.Webkit.IWebResourceRequest request)
@@ -126,10 +127,24 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         public override void OnPageStarted(AWebView view, string url, global::Android.Graphics.Bitmap favicon)
-            => renderer.Element?.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url));
+        {
+            result = WebNavigationResult.Success;
+            renderer.Element?.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url));
+        }
+
+        // A failed main-frame request makes the navigation's result Failure (Timeout for a timeout).
+        public override void OnReceivedError(AWebView view, global::Android.Webkit.IWebResourceRequest request, global::Android.Webkit.WebResourceError error)
+        {
+            if (request?.IsForMainFrame != false) result = error.ErrorCode == global::Android.Webkit.ClientError.Timeout ? WebNavigationResult.Timeout : WebNavigationResult.Failure;
+        }
+
+        public override void OnReceivedHttpError(AWebView view, global::Android.Webkit.IWebResourceRequest request, global::Android.Webkit.WebResourceResponse errorResponse)
+        {
+            if (request?.IsForMainFrame != false) result = WebNavigationResult.Failure;
+        }
 
         public override void OnPageFinished(AWebView view, string url)
-            => renderer.Element?.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url, WebNavigationResult.Success));
+            => renderer.Element?.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url, result));
     }
 
     public class EntryRenderer : ViewRenderer<Entry, FormsEditText>

@@ -261,7 +261,7 @@ namespace Xamarin.Forms
                     if (Binding.StringFormat != null && value != null && (property.ReturnType == typeof(string) || property.ReturnType == typeof(object)))
                         value = string.Format(culture, Binding.StringFormat, value);
                     if (value == null && Binding.TargetNullValue != null) value = Binding.TargetNullValue;
-                    if (!property.TryConvert(ref value)) ok = false;
+                    if (!property.TryConvert(ref value)) return;   // as XF: a value it can't convert leaves the target as it is
                 }
             }
             if (!ok)

@@ -513,7 +513,7 @@ namespace Xamarin.Forms.Xaml
                     b.SetValue(m.Bp, Coerce(v, m.Bp.ReturnType, m.ConverterSource, e, ctx));
                     return;
                 }
-                if (m.Prop != null && m.Prop.CanWrite && m.Prop.SetMethod.IsPublic)
+                if (m.Prop != null && m.Prop.CanWrite && (m.Prop.SetMethod.IsPublic || m.Prop.SetMethod.DeclaringType == root.GetType()))   // as XF: a private setter of the root's own class
                 {
                     m.Prop.SetValue(o, Coerce(v, m.Prop.PropertyType, m.Prop, e, ctx));
                     return;

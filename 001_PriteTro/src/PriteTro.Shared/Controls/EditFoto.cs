@@ -576,7 +576,7 @@ namespace PriteTro.Controls
 
                 var stream = SKImage.FromPixels(items.PeekPixels()).Encode().AsStream();
                 
-                var newFile = System.IO.Path.Combine(FileSystem.AppDataDirectory, file.FileName ?? "");
+                var newFile = System.IO.Path.Combine(FileSystem.AppDataDirectory, Path.ChangeExtension(file.FileName ?? "", "png"));
 
                 using (var newStream = File.Create(newFile))
                     await stream.CopyToAsync(newStream);

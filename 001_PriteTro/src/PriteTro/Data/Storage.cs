@@ -103,9 +103,13 @@ namespace PriteTro.Data
         #region items
         public static Task<Item> GetItemByID(string id) => Run(d => id == null ? null : d.Find<Item>(id));
 
-        public static Task<IEnumerable<Item>> GetItemsByParentAsync(string parentId) => Run<IEnumerable<Item>>(d =>
-            d.Query<Item>("select * from Item where ParentId is ? order by rowid", parentId)
-             .Where(i => !i.Flags.HasFlag(ItemFlags.Hidden) && i.Type != ItemType.Welcome).ToList());
+        // The home page asks from inside App's constructor, before App.MainPage is set: its answer always comes later.
+        public static async Task<IEnumerable<Item>> GetItemsByParentAsync(string parentId)
+        {
+            await Task.Yield();
+            return await Run<IEnumerable<Item>>(d => d.Query<Item>("select * from Item where ParentId is ? order by rowid", parentId)
+                .Where(i => !i.Flags.HasFlag(ItemFlags.Hidden) && i.Type != ItemType.Welcome).ToList());
+        }
 
         public static async Task<List<Item>> GetWelcome(bool cull)
         {

@@ -23,7 +23,7 @@ namespace PriteTro
             switch (type)
             {
                 case "time":
-                    Type ttracker = Type.GetType("PriteTro.MODULE_TimeTracker.Views.TimeTrackerPage");
+                    Type ttracker = Type.GetType("PriteTro.Views.TimeTrackerPage");
                     if(ttracker != null)
                     page = Activator.CreateInstance(ttracker) as Page;
                     break;

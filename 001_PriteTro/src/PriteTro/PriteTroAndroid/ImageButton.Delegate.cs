@@ -76,6 +76,7 @@ namespace PriteTro.Views
 			this.ToolbarItems.Add(PlatformSpecific.DummyToolbarItem());
 
 			this.BindingContext = this.viewModel = viewModel;
+			viewModel.PropertyChanged += (s, e) => { if (e.PropertyName == "Data") Device.BeginInvokeOnMainThread(Populate); };
 			RenderCustomNavigationBar();
 
 			fEBindingList = new System.Collections.Generic.List<FlexElement>();

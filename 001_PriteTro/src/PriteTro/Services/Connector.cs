@@ -313,7 +313,7 @@ namespace PriteTro.Services
             Logger.Get?.WriteLine("Load WT Data START");
             string sMessage = null;
             List<Item> lWelcomes = null;
-            List<HomeMenuItem> lMenus = null;
+            List<HomeMenuItem> lMenus = new();
 
             var resDataFeed = await XHR(ConnectorTarget.Data).ConfigureAwait(false);
             HashSet<string> hDeleted = null;

@@ -132,6 +132,12 @@ namespace PriteTro.ViewModels
 				}
 				return;
 			}
+			// ACTION=code?aux alone (a template's button): there is no collection row, so it goes to the server as this form's submit.
+			if (result.StartsWith("ACTION=") && !result.Contains(';'))
+			{
+				_ = Submit(null, result.Substring(7));
+				return;
+			}
 			CollectionTools.ProcessCommand(result, null);
 		}
 

@@ -93,7 +93,10 @@ namespace PriteTro.Views
             }
             switch (id)
             {
-                case null:
+                case null:   // home anew: after a load, a purge or the welcome pages
+                    await DropPagesCache(true);
+                    await show("default", homePage, push);
+                    break;
                 case "default":
                     await show("default", homePage, push);
                     break;
@@ -251,6 +254,7 @@ namespace PriteTro.Views
                 if (kv.Value != Detail) foreach (var p in kv.Value.Navigation.NavigationStack) cleanse(p);
             }
             if (all) homebrew.Clear();
+            renewMenu();   // the menu follows the debug mode and the stored data
             return Task.CompletedTask;
         }
 

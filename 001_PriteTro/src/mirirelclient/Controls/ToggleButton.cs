@@ -29,11 +29,11 @@ namespace PriteTro.Controls
 
 		public bool IsToggled
 		{
-			get => _isToggled;
+			get => (bool)GetValue(IsToggledProperty);
 			set
 			{
 				_isToggled = value;
-				OnPropertyChanged("IsToggled");
+				SetValue(IsToggledProperty, value);
 			}
 		}
 
@@ -45,7 +45,7 @@ namespace PriteTro.Controls
 
 		public void SetToggle(bool toggle)
 		{
-			_isToggled = toggle;
+			IsToggled = toggle;
 		}
 
 		static void OnIsToggledChanged(BindableObject bindable, object oldValue, object newValue)

@@ -161,7 +161,7 @@ namespace PriteTro.Views
 											var elemName = name;
 											EventHandler <TextChangedEventArgs> ev = (sender, arg) => {
 												Interlocked.Exchange (ref throttleCts, new CancellationTokenSource ()).Cancel ();
-												Task.Delay (TimeSpan.FromMilliseconds (500), throttleCts.Token).ContinueWith (t => {
+												Task.Delay (TimeSpan.FromMilliseconds (0), throttleCts.Token).ContinueWith (t => {
 													SetFormData (elemName, arg.NewTextValue);
 												}, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext ());
 											};
@@ -196,7 +196,7 @@ namespace PriteTro.Views
 											var elemName = name;
 											EventHandler <TextChangedEventArgs> ev = (sender, arg) => {
 												Interlocked.Exchange (ref throttleCts, new CancellationTokenSource ()).Cancel ();
-												Task.Delay (TimeSpan.FromMilliseconds (500), throttleCts.Token).ContinueWith (t => {
+												Task.Delay (TimeSpan.FromMilliseconds (0), throttleCts.Token).ContinueWith (t => {
 													if (isDouble)
 													{
 														if (double.TryParse (arg.NewTextValue, out double dnum)) {
@@ -231,7 +231,7 @@ namespace PriteTro.Views
 											var elemName = name;
 											EventHandler <TextChangedEventArgs> ev = (sender, arg) => {
 												Interlocked.Exchange (ref throttleCts, new CancellationTokenSource ()).Cancel ();
-												Task.Delay (TimeSpan.FromMilliseconds (500), throttleCts.Token).ContinueWith (t => {
+												Task.Delay (TimeSpan.FromMilliseconds (0), throttleCts.Token).ContinueWith (t => {
 													SetFormData (elemName, arg.NewTextValue);
 												}, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext ());
 											};
@@ -310,7 +310,7 @@ namespace PriteTro.Views
 											var throttleCts = new CancellationTokenSource ();
 											EventHandler <CheckedChangedEventArgs> ev = (sender, arg) => {
 												Interlocked.Exchange (ref throttleCts, new CancellationTokenSource ()).Cancel ();
-												Task.Delay (TimeSpan.FromMilliseconds (500), throttleCts.Token).ContinueWith (t => {
+												Task.Delay (TimeSpan.FromMilliseconds (0), throttleCts.Token).ContinueWith (t => {
 													SetFormData (elemName, arg.Value);
 												}, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext ());
 											};

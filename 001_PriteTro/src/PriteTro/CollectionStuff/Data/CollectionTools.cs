@@ -874,7 +874,7 @@ namespace PriteTro.CollectionStuff.Data
             if (requestUri != null)
             {
                 DbResource resource = new DbResource();
-                if (await Connector.DownloadFile(requestUri, resource, maxSize: maxSize) == null)
+                if (await Connector.DownloadFile(requestUri, resource, maxSize: maxSize) == null && resource.Data != null)
                 {
                     if(maxSize > 0)
                     {

@@ -115,7 +115,7 @@ namespace PriteTro.Converters
             if (value != null)
             {
                 if (value is int)
-                    span = TimeSpan.FromMinutes((int)value);
+                    span = TimeSpan.FromSeconds((int)value);
                 else if (value is TimeSpan)
                     span = (TimeSpan)value;
                 if (span != default(TimeSpan))

@@ -62,7 +62,7 @@ namespace PriteTro.Views
         {
             if(!string.IsNullOrEmpty(Storage.Setting(SettingType.wtlogin)))
             {
-                string aux_p = System.Web.HttpUtility.UrlEncode("data=1");
+                string aux_p = "data=1";
                 var httpClient = Connector.Client;
                 var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, Connector.BuildUri("/mobileservice/web/basic-list.xml"))
                 {

@@ -185,7 +185,7 @@ namespace PriteTro.ViewModels {
 						var _b = new string[fla.Length + _a.Length];
 						fla.CopyTo(_b, 0);
 						_a.CopyTo(_b, fla.Length);
-						fla = _a;
+						fla = _b;
 					}
 
 					fla.Select((v) => {
@@ -356,7 +356,7 @@ namespace PriteTro.ViewModels {
 				foreach(JsonElement filter in data.EnumerateArray()) {
 					if(filter.TryGetProperty("id", out var s) && s.ValueKind == JsonValueKind.String) {
 						var id = s.GetString();
-						var tabfromfilter = filter.GetProperty("tab").GetString();
+						var tabfromfilter = filter.TryGetProperty("tab", out var t) ? t.GetString() : null;
 						if(id == "@filter_action" && !string.IsNullOrEmpty(tabfromfilter)) {
 							var json = await CollectionTools.ExecuteCollection(tabfromfilter, "").ConfigureAwait(false);
 							if(JsonDocument.Parse(!string.IsNullOrEmpty(json) ? json : "{\"data\":[]}").RootElement.TryGetProperty("data", out var filtersArray))
