@@ -57,6 +57,7 @@ namespace PriteTro.Example
                 Device.MainThreadId = Environment.CurrentManagedThreadId;
                 // a start in a process that already ran the app behaves like the start of a new process
                 RuntimeInfo.FIRST_RUN = true;
+                RuntimeInfo.DebugMode = false;
                 DialogRequest.Pending.Clear();   // the alerts of an earlier run went with it
                 typeof(App).GetProperty(nameof(App.MainPageInstance))?.SetValue(null, null);
                 var activity = new PriteTro.Droid.MegaActivity();

@@ -11,6 +11,7 @@ using PriteTro.Example;
 using PriteTro.Resources;
 using Xamarin.Forms;
 using Xunit;
+using static PriteTro.Tests.UserSteps;
 using AndroidPlatform = Xamarin.Forms.Platform.Android.Platform;
 
 namespace PriteTro.Tests
@@ -27,18 +28,6 @@ namespace PriteTro.Tests
         {
             NotificationManager.FromContext(null).CancelAll();
             try { Directory.Delete(dir, true); } catch { }
-        }
-
-        // runs the commands one by one; no command may fail; returns the last screen
-        static string Run(Host host, params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
         }
 
         // logs in and closes the welcome pages: the home page

@@ -13,6 +13,7 @@ using PriteTro.Resources;
 using Xamarin.Forms;
 using Xamarin.Forms.StyleSheets;
 using Xunit;
+using static PriteTro.Tests.UserSteps;
 
 namespace PriteTro.Tests
 {
@@ -25,17 +26,6 @@ namespace PriteTro.Tests
         public CalendarTests(ServerFixture server) => this.server = server;
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
-
-        static string Run(Host host, params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
-        }
 
         // logs in as anna and opens a card of the Planner folder
         string Open(Host host, string card) => Run(host, "menu", "tap " + Language.Menu_Settings, "type Server " + server.Url,

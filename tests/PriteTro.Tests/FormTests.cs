@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 using PriteTro.Example;
 using PriteTro.Resources;
 using Xunit;
+using static PriteTro.Tests.UserSteps;
 
 namespace PriteTro.Tests
 {
@@ -31,17 +32,6 @@ namespace PriteTro.Tests
         {
             Xamarin.Essentials.Permissions.Answer = Xamarin.Essentials.PermissionStatus.Granted;
             try { Directory.Delete(dir, true); } catch { }
-        }
-
-        static string Run(Host host, params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
         }
 
         // logs in as anna and opens the form item from the Forms folder

@@ -4,6 +4,7 @@ using System.Linq;
 using PriteTro.Example;
 using PriteTro.Resources;
 using Xunit;
+using static PriteTro.Tests.UserSteps;
 
 namespace PriteTro.Tests
 {
@@ -16,18 +17,6 @@ namespace PriteTro.Tests
         public LoginTests(ServerFixture server) => this.server = server;
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
-
-        // runs the commands one by one; no command may fail; returns the last screen
-        static string Run(Host host, params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
-        }
 
         string LogIn(Host host, string login, string password, string server = null) => Run(host, "menu", "tap " + Language.Menu_Settings,
             "type Server " + (server ?? this.server.Url), "type Login " + login, "type Password " + password, "tap Log in", "wait");

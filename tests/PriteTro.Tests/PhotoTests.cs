@@ -12,6 +12,7 @@ using PriteTro.Resources;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xunit;
+using static PriteTro.Tests.UserSteps;
 
 namespace PriteTro.Tests
 {
@@ -37,17 +38,6 @@ namespace PriteTro.Tests
         }
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
-
-        static string Run(Host host, params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
-        }
 
         // logs in as anna and opens the photo card
         string OpenCard(Host host) => Run(host, "menu", "tap " + Language.Menu_Settings, "type Server " + server.Url,

@@ -9,6 +9,7 @@ using System.Threading;
 using PriteTro.Example;
 using PriteTro.Resources;
 using Xunit;
+using static PriteTro.Tests.UserSteps;
 
 namespace PriteTro.Tests
 {
@@ -22,17 +23,6 @@ namespace PriteTro.Tests
         public RouteTests(ServerFixture server) => this.server = server;
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
-
-        static string Run(Host host, params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
-        }
 
         static string LogIn(Host host, string url)
         {
@@ -49,6 +39,23 @@ namespace PriteTro.Tests
         }
 
         static string Debug(Host host) => Run(host, new[] { "menu", "tap " + Language.Menu_About }.Concat(Enumerable.Repeat("tap splashlogo.png", 7)).ToArray());
+
+        [Fact]
+        public void InDebugModeTheStartedWebserverServesAnUnpackedPackageOverLoopback()
+        {
+            using var host = new Host(dir);
+            LogIn(host, server.Url);
+            Debug(host);
+            Run(host, "pick DebugModeChk true", "menu");
+            var started = Run(host, "tap Start Webserver");
+            var url = started.Split('\n').Single(l => l.StartsWith("-- toast: Web server: ")).Substring("-- toast: Web server: ".Length).Trim();
+            Assert.StartsWith("http://127.0.0.1:", url);
+            Run(host, "menu", "tap " + Language.Home, "tap Documents", "tap Manuals", "tap Course", "tap course.zip", "tap Yep", "tap horosho");
+            Assert.Contains("OBRELINWebView#ContentHtml " + url + "/1/start.html \"Course start\"", Run(host, "wait"));
+            using var http = new HttpClient();
+            Assert.Contains("Lesson 1", http.GetStringAsync(url + "/1/start.html").Result);
+            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync(url + "/../pritetro.log").Result.StatusCode);
+        }
 
         [Fact]
         public void AboutShowsAppLoginAndServerNamePortalAndTuningAndSevenTapsOnTheLogoOpenDebug()

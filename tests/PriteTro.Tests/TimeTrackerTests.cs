@@ -10,6 +10,7 @@ using System.Xml.Linq;
 using PriteTro.Example;
 using PriteTro.Resources;
 using Xunit;
+using static PriteTro.Tests.UserSteps;
 
 namespace PriteTro.Tests
 {
@@ -24,18 +25,6 @@ namespace PriteTro.Tests
         public TimeTrackerTests(ServerFixture server) => this.server = server;
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
-
-        // runs the commands one by one; no command may fail; returns the last screen
-        static string Run(Host host, params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
-        }
 
         // logs anna in, closes the welcome pages and opens the time tracker from its feed item
         string Open(Host host)

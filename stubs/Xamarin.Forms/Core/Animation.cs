@@ -24,12 +24,7 @@ namespace Xamarin.Forms
         public static implicit operator Easing(Func<double, double> func) => new Easing(func);
 
         public static readonly Easing Linear = new Easing(x => x);
-        public static readonly Easing SinOut = new Easing(x => Math.Sin(x * Math.PI * 0.5));
         public static readonly Easing SinIn = new Easing(x => 1.0 - Math.Cos(x * Math.PI * 0.5));
-        public static readonly Easing SinInOut = new Easing(x => -Math.Cos(Math.PI * x) / 2.0 + 0.5);
-        public static readonly Easing CubicIn = new Easing(x => x * x * x);
-        public static readonly Easing CubicOut = new Easing(x => Math.Pow(x - 1.0, 3.0) + 1.0);
-        public static readonly Easing CubicInOut = new Easing(x => x < 0.5 ? Math.Pow(x * 2.0, 3.0) / 2.0 : (Math.Pow((x - 1) * 2.0, 3.0) + 2.0) / 2.0);
         public static readonly Easing BounceOut = new Easing(p =>
         {
             if (p < 1 / 2.75f) return 7.5625f * p * p;
@@ -37,7 +32,6 @@ namespace Xamarin.Forms
             if (p < 2.5f / 2.75f) { p -= 2.25f / 2.75f; return 7.5625f * p * p + .9375f; }
             p -= 2.625f / 2.75f; return 7.5625f * p * p + .984375f;
         });
-        public static readonly Easing BounceIn = new Easing(p => 1.0 - BounceOut.Ease(1 - p));
         public static readonly Easing SpringIn = new Easing(x => x * x * ((1.70158 + 1) * x - 1.70158));
         public static readonly Easing SpringOut = new Easing(x => (x - 1) * (x - 1) * ((1.70158 + 1) * (x - 1) + 1.70158) + 1);
     }
@@ -65,15 +59,8 @@ namespace Xamarin.Forms
         }
 
         public Animation Insert(double beginAt, double finishAt, Animation animation) { Add(beginAt, finishAt, animation); return this; }
-        public Animation WithConcurrent(Animation animation, double beginAt = 0.0f, double finishAt = 1.0f) { Add(beginAt, finishAt, animation); return this; }
-        public Animation WithConcurrent(Action<double> callback, double start = 0.0f, double end = 1.0f, Easing easing = null, double beginAt = 0.0f, double finishAt = 1.0f)
-        {
-            children.Add((beginAt, finishAt, new Animation(callback, start, end, easing))); return this;
-        }
 
         public IEnumerator GetEnumerator() => children.Select(c => c.animation).GetEnumerator();
-
-        public Action<double> GetCallback() => t => { step?.Invoke(start + (end - start) * easing.Ease(t)); foreach (var c in children) c.animation.GetCallback()(t); };
 
         internal void RunToEnd()
         {
@@ -110,26 +97,15 @@ namespace Xamarin.Forms
             finished?.Invoke(v, false);
         }
 
-        public static bool AbortAnimation(this IAnimatable self, string handle) => false;
-        public static bool AnimationIsRunning(this IAnimatable self, string handle) => false;
     }
 
     public static class ViewExtensions
     {
         static readonly Task<bool> Done = Task.FromResult(false);
 
-        public static void CancelAnimations(VisualElement view) { }
-
         public static Task<bool> FadeTo(this VisualElement view, double opacity, uint length = 250, Easing easing = null) { view.Opacity = opacity; return Done; }
-        public static Task<bool> LayoutTo(this VisualElement view, Rectangle bounds, uint length = 250, Easing easing = null) { view.Layout(bounds); return Done; }
         public static Task<bool> RelRotateTo(this VisualElement view, double drotation, uint length = 250, Easing easing = null) { view.Rotation += drotation; return Done; }
-        public static Task<bool> RelScaleTo(this VisualElement view, double dscale, uint length = 250, Easing easing = null) { view.Scale += dscale; return Done; }
-        public static Task<bool> RotateTo(this VisualElement view, double rotation, uint length = 250, Easing easing = null) { view.Rotation = rotation; return Done; }
-        public static Task<bool> RotateXTo(this VisualElement view, double rotation, uint length = 250, Easing easing = null) { view.RotationX = rotation; return Done; }
-        public static Task<bool> RotateYTo(this VisualElement view, double rotation, uint length = 250, Easing easing = null) { view.RotationY = rotation; return Done; }
         public static Task<bool> ScaleTo(this VisualElement view, double scale, uint length = 250, Easing easing = null) { view.Scale = scale; return Done; }
-        public static Task<bool> ScaleXTo(this VisualElement view, double scale, uint length = 250, Easing easing = null) { view.ScaleX = scale; return Done; }
-        public static Task<bool> ScaleYTo(this VisualElement view, double scale, uint length = 250, Easing easing = null) { view.ScaleY = scale; return Done; }
         public static Task<bool> TranslateTo(this VisualElement view, double x, double y, uint length = 250, Easing easing = null) { view.TranslationX = x; view.TranslationY = y; return Done; }
     }
 }

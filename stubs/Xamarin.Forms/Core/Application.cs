@@ -164,13 +164,6 @@ namespace Xamarin.Forms
             }
         }
 
-        public Task SavePropertiesAsync()
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(PropertiesFile));
-            File.WriteAllText(PropertiesFile, JsonSerializer.Serialize(Properties));
-            return Task.CompletedTask;
-        }
-
         public IPlatformElementConfiguration<T, Application> On<T>() where T : IConfigPlatform => platformConfigurationRegistry.Value.On<T>();
 
         // ---- lifecycle ----

@@ -70,11 +70,6 @@ namespace Xamarin.Forms
             CoerceValueDelegate coerceValue = null, CreateDefaultValueDelegate defaultValueCreator = null)
             => new BindablePropertyKey(new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, validateValue, propertyChanged, propertyChanging, coerceValue, defaultValueCreator, true, false));
 
-        public static BindablePropertyKey CreateAttachedReadOnly(string propertyName, Type returnType, Type declaringType, object defaultValue, BindingMode defaultBindingMode = BindingMode.OneWayToSource,
-            ValidateValueDelegate validateValue = null, BindingPropertyChangedDelegate propertyChanged = null, BindingPropertyChangingDelegate propertyChanging = null,
-            CoerceValueDelegate coerceValue = null, CreateDefaultValueDelegate defaultValueCreator = null)
-            => new BindablePropertyKey(new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, validateValue, propertyChanged, propertyChanging, coerceValue, defaultValueCreator, true, true));
-
         internal object GetDefaultValue(BindableObject bindable) => DefaultValueCreator != null ? DefaultValueCreator(bindable) : DefaultValue;
 
         internal bool TryConvert(ref object value) => TryConvertTo(ReturnType, ref value);
@@ -178,7 +173,6 @@ namespace Xamarin.Forms
             if (!slots.TryGetValue(p, out var s) && create) slots[p] = s = new Slot { Value = p.GetDefaultValue(this) };
             return s;
         }
-        internal IEnumerable<KeyValuePair<BindableProperty, Slot>> Slots => slots.ToList();
 
         public object GetValue(BindableProperty property)
         {
@@ -333,11 +327,6 @@ namespace Xamarin.Forms
                 if (kv.Key != BindingContextProperty && kv.Value.Binding != null && kv.Value.Binding.UsesContext) kv.Value.Binding.Apply();
         }
 
-        protected void UnapplyBindings()
-        {
-            foreach (var s in slots.Values.ToList()) s.Binding?.Unapply();
-        }
-
         internal void ReapplyRelativeBindings()
         {
             foreach (var s in slots.Values.ToList())
@@ -384,10 +373,5 @@ namespace Xamarin.Forms
         public static void SetBinding(this BindableObject self, BindableProperty targetProperty, string path, BindingMode mode = BindingMode.Default, IValueConverter converter = null, string stringFormat = null)
             => self.SetBinding(targetProperty, new Binding(path, mode, converter, stringFormat: stringFormat));
 
-        public static void SetOnAppTheme<T>(this BindableObject self, BindableProperty targetProperty, T light, T dark)
-            => self.SetValue(targetProperty, Application.Current?.RequestedTheme == OSAppTheme.Dark ? dark : light);
-
-        public static void SetAppThemeColor(this BindableObject self, BindableProperty targetProperty, Color light, Color dark)
-            => self.SetOnAppTheme(targetProperty, light, dark);
     }
 }

@@ -24,18 +24,12 @@ namespace Xamarin.Forms
         public string StringFormat { get; set; }
         public object TargetNullValue { get; set; }
         public object FallbackValue { get; set; }
-        internal bool HasTargetNullValue => TargetNullValue != null;
-
-        public static void EnableCollectionSynchronization(IEnumerable collection, object context, CollectionSynchronizationCallback callback) { }
-        public static void DisableCollectionSynchronization(IEnumerable collection) { }
 
         internal abstract string PathText { get; }
         internal virtual object SourceObject => null;
         internal virtual IValueConverter ConverterObject => null;
         internal virtual object ConverterParameterObject => null;
     }
-
-    public delegate void CollectionSynchronizationCallback(IEnumerable collection, object context, Action accessMethod, bool writeAccess);
 
     public sealed class Binding : BindingBase
     {
@@ -49,7 +43,6 @@ namespace Xamarin.Forms
         public object Source { get; set; }
         public IValueConverter Converter { get; set; }
         public object ConverterParameter { get; set; }
-        public string UpdateSourceEventName { get; set; }
 
         internal override string PathText => Path;
         internal override object SourceObject => Source;

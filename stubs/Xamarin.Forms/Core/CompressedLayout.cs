@@ -4,11 +4,8 @@ namespace Xamarin.Forms
     public static class CompressedLayout
     {
         public static readonly BindableProperty IsHeadlessProperty = BindableProperty.CreateAttached("IsHeadless", typeof(bool), typeof(CompressedLayout), false);
-        static readonly BindablePropertyKey HeadlessOffsetPropertyKey = BindableProperty.CreateAttachedReadOnly("HeadlessOffset", typeof(Point), typeof(CompressedLayout), default(Point));
-        public static readonly BindableProperty HeadlessOffsetProperty = HeadlessOffsetPropertyKey.BindableProperty;
 
         public static bool GetIsHeadless(BindableObject bindable) => (bool)bindable.GetValue(IsHeadlessProperty);
         public static void SetIsHeadless(BindableObject bindable, bool value) => bindable.SetValue(IsHeadlessProperty, value);
-        public static Point GetHeadlessOffset(BindableObject bindable) => (Point)bindable.GetValue(HeadlessOffsetProperty);
     }
 }

@@ -14,10 +14,6 @@ namespace Xamarin.Forms
         public const string iOS = "iOS";
         public const string Android = "Android";
         public const string UWP = "UWP";
-        public const string macOS = "macOS";
-        public const string GTK = "GTK";
-        public const string Tizen = "Tizen";
-        public const string WPF = "WPF";
 
         // Host contract: the UI thread's context (posts go there; when null they run inline) and its thread id.
         public static SynchronizationContext MainThreadContext { get; set; }
@@ -26,7 +22,6 @@ namespace Xamarin.Forms
         public static string RuntimePlatform { get; set; } = Android;
         public static TargetIdiom Idiom { get; set; } = TargetIdiom.Phone;
         public static FlowDirection FlowDirection { get; set; } = FlowDirection.LeftToRight;
-        public static bool IsInvokeRequired => !IsOnMainThread;
 
         internal static bool IsOnMainThread => MainThreadContext == null || MainThreadId < 0 || Thread.CurrentThread.ManagedThreadId == MainThreadId;
 
@@ -64,8 +59,6 @@ namespace Xamarin.Forms
             });
             return tcs.Task;
         }
-
-        public static SynchronizationContext GetMainThreadSynchronizationContextAsync() => MainThreadContext;
 
         // Runs callback every interval on the main thread while it returns true.
         public static void StartTimer(TimeSpan interval, Func<bool> callback)
@@ -106,17 +99,6 @@ namespace Xamarin.Forms
             }
         }
 
-        public static void OpenUri(Uri uri) => Xamarin.Essentials.Launcher.OpenAsync(uri);
-
-        public static class Styles
-        {
-            public const string TitleStyleKey = "TitleStyle";
-            public const string SubtitleStyleKey = "SubtitleStyle";
-            public const string BodyStyleKey = "BodyStyle";
-            public const string ListItemTextStyleKey = "ListItemTextStyle";
-            public const string ListItemDetailTextStyleKey = "ListItemDetailTextStyle";
-            public const string CaptionStyleKey = "CaptionStyle";
-        }
     }
 
     [ContentProperty("Platforms")]
@@ -220,11 +202,6 @@ namespace Xamarin.Forms
             lock (locker) { types[typeof(T)] = typeof(TImpl); instances.Remove(typeof(T)); }
         }
 
-        public static void RegisterSingleton<T>(T instance) where T : class
-        {
-            lock (locker) { types[typeof(T)] = instance.GetType(); instances[typeof(T)] = instance; }
-        }
-
         // Registers a type under itself and every interface it implements.
         public static void Register(Type implementorType)
         {
@@ -320,8 +297,6 @@ namespace Xamarin.Forms
                 subscriptions.RemoveAll(s => ReferenceEquals(s.Subscriber.Target, subscriber) && s.SenderType == senderType && s.ArgsType == argsType && s.Message == message);
         }
 
-        // Stand-in helper for tests: forget all subscriptions.
-        public static void ClearSubscribers() { lock (subscriptions) subscriptions.Clear(); }
     }
 
     public class Command : ICommand
@@ -347,7 +322,6 @@ namespace Xamarin.Forms
         public bool CanExecute(object parameter) => canExecute == null || canExecute(parameter);
         public void Execute(object parameter) => execute(parameter);
         public event EventHandler CanExecuteChanged;
-        public void ChangeCanExecute() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public sealed class Command<T> : Command

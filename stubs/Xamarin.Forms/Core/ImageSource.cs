@@ -22,12 +22,6 @@ namespace Xamarin.Forms
         }
         public static ImageSource FromStream(Func<Stream> stream) => new StreamImageSource { Stream = token => Task.Run(stream, token) };
         public static ImageSource FromStream(Func<CancellationToken, Task<Stream>> stream) => new StreamImageSource { Stream = stream };
-        public static ImageSource FromResource(string resource, Type resolvingType) => FromResource(resource, resolvingType.GetTypeInfo().Assembly);
-        public static ImageSource FromResource(string resource, Assembly sourceAssembly = null)
-        {
-            sourceAssembly = sourceAssembly ?? Assembly.GetCallingAssembly();
-            return FromStream(() => sourceAssembly.GetManifestResourceStream(resource));
-        }
 
         public static implicit operator ImageSource(string source)
             => source == null ? null : Uri.TryCreate(source, UriKind.Absolute, out var uri) && uri.Scheme != "file" ? FromUri(uri) : FromFile(source);
@@ -68,8 +62,6 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((UriImageSource)b).OnSourceChanged());
         public override bool IsEmpty => Uri == null;
         public Uri Uri { get => (Uri)GetValue(UriProperty); set => SetValue(UriProperty, value); }
-        public TimeSpan CacheValidity { get; set; } = TimeSpan.FromDays(1);
-        public bool CachingEnabled { get; set; } = true;
         public override string ToString() => "Uri: " + Uri;
     }
 

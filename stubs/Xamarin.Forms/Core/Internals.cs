@@ -61,19 +61,6 @@ namespace Xamarin.Forms.Internals
         // Effect id ("ResolutionGroupName.ExportEffect id") -> effect type; filled by RegisterEffects / the platform init.
         public static Dictionary<string, Type> Effects { get; } = new Dictionary<string, Type>();
 
-        public static void RegisterEffects(string resolutionName, ExportEffectAttribute[] effectAttributes)
-        {
-            foreach (var attr in effectAttributes) Effects[resolutionName + "." + attr.Id] = attr.Type;
-        }
-
-        // Registers the effects exported by an assembly ([assembly: ResolutionGroupName] + [assembly: ExportEffect]).
-        public static void RegisterEffects(System.Reflection.Assembly assembly)
-        {
-            var group = (ResolutionGroupNameAttribute)Attribute.GetCustomAttribute(assembly, typeof(ResolutionGroupNameAttribute));
-            var name = group?.ShortName ?? "Xamarin";
-            foreach (ExportEffectAttribute attr in Attribute.GetCustomAttributes(assembly, typeof(ExportEffectAttribute)))
-                Effects[name + "." + attr.Id] = attr.Type;
-        }
     }
 }
 

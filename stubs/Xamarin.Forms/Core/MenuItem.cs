@@ -10,13 +10,11 @@ namespace Xamarin.Forms
 
     public class MenuItem : BaseMenuItem
     {
-        public static readonly BindableProperty AcceleratorProperty = BindableProperty.CreateAttached("Accelerator", typeof(string), typeof(MenuItem), null);
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(MenuItem), null,
             propertyChanging: (b, o, n) => ((MenuItem)b).CommandChanging((ICommand)o),
             propertyChanged: (b, o, n) => ((MenuItem)b).CommandChanged((ICommand)n));
         public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(MenuItem), null,
             propertyChanged: (b, o, n) => ((MenuItem)b).UpdateCanExecute());
-        public static readonly BindableProperty IsDestructiveProperty = BindableProperty.Create(nameof(IsDestructive), typeof(bool), typeof(MenuItem), false);
         public static readonly BindableProperty IconImageSourceProperty = BindableProperty.Create(nameof(IconImageSource), typeof(ImageSource), typeof(MenuItem), null);
         public static readonly BindableProperty IsEnabledProperty = BindableProperty.Create(nameof(IsEnabled), typeof(bool), typeof(MenuItem), true);
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(MenuItem), null);
@@ -26,12 +24,8 @@ namespace Xamarin.Forms
         public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
         public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
         public ImageSource IconImageSource { get => (ImageSource)GetValue(IconImageSourceProperty); set => SetValue(IconImageSourceProperty, value); }
-        public bool IsDestructive { get => (bool)GetValue(IsDestructiveProperty); set => SetValue(IsDestructiveProperty, value); }
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
         public bool IsEnabled { get => (bool)GetValue(IsEnabledProperty) && commandCanExecute; set => SetValue(IsEnabledProperty, value); }
-
-        public static string GetAccelerator(BindableObject bindable) => (string)bindable.GetValue(AcceleratorProperty);
-        public static void SetAccelerator(BindableObject bindable, string value) => bindable.SetValue(AcceleratorProperty, value);
 
         public event EventHandler Clicked;
 

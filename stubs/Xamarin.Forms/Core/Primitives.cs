@@ -29,7 +29,6 @@ namespace Xamarin.Forms
         public double Height { get; set; }
         public Size(double width, double height) { Width = width; Height = height; }
         public static readonly Size Zero = default(Size);
-        public bool IsZero => Width == 0 && Height == 0;
         public static bool operator ==(Size a, Size b) => a.Width == b.Width && a.Height == b.Height;
         public static bool operator !=(Size a, Size b) => !(a == b);
         public static Size operator +(Size a, Size b) => new Size(a.Width + b.Width, a.Height + b.Height);
@@ -58,7 +57,6 @@ namespace Xamarin.Forms
         public Rectangle(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
         public Rectangle(Point loc, Size sz) : this(loc.X, loc.Y, sz.Width, sz.Height) { }
         public static Rectangle Zero = new Rectangle();
-        public static Rectangle FromLTRB(double l, double t, double r, double b) => new Rectangle(l, t, r - l, b - t);
         public double Left { get => X; set => X = value; }
         public double Top { get => Y; set => Y = value; }
         public double Right => X + Width;
@@ -69,9 +67,7 @@ namespace Xamarin.Forms
         public bool IsEmpty => Width <= 0 || Height <= 0;
         public bool Contains(Point p) => p.X >= X && p.X <= Right && p.Y >= Y && p.Y <= Bottom;
         public bool Contains(double x, double y) => Contains(new Point(x, y));
-        public bool IntersectsWith(Rectangle r) => !(r.X > Right || r.Right < X || r.Y > Bottom || r.Bottom < Y);
         public Rectangle Offset(double dx, double dy) => new Rectangle(X + dx, Y + dy, Width, Height);
-        public Rectangle Inflate(double w, double h) => new Rectangle(X - w, Y - h, Width + 2 * w, Height + 2 * h);
         public static bool operator ==(Rectangle a, Rectangle b) => a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;
         public static bool operator !=(Rectangle a, Rectangle b) => !(a == b);
         public override bool Equals(object o) => o is Rectangle r && r == this;
@@ -118,9 +114,6 @@ namespace Xamarin.Forms
     }
 
     public enum LayoutAlignment { Start = 0, Center = 1, End = 2, Fill = 3 }
-
-    [Flags]
-    public enum LayoutExpandFlag { Expand = 4 }
 
     [TypeConverter(typeof(LayoutOptionsConverter))]
     public struct LayoutOptions
@@ -189,7 +182,6 @@ namespace Xamarin.Forms
     public enum TargetIdiom { Unsupported, Phone, Tablet, Desktop, TV, Watch }
     public enum OSAppTheme { Unspecified, Light, Dark }
     public enum FlyoutLayoutBehavior { Default = 0, SplitOnLandscape = 1, Split = 2, Popover = 3, SplitOnPortrait = 4 }
-    public enum TargetPlatform { Other, iOS, Android, WinPhone, Windows }
 
     public struct Font
     {
@@ -199,12 +191,6 @@ namespace Xamarin.Forms
         public FontAttributes FontAttributes { get; private set; }
         public bool IsDefault => FontFamily == null && FontSize == 0 && NamedSize == NamedSize.Default && FontAttributes == FontAttributes.None;
         public static Font Default => default(Font);
-        public static Font SystemFontOfSize(double size) => new Font { FontSize = size };
-        public static Font SystemFontOfSize(NamedSize size) => new Font { NamedSize = size };
-        public static Font SystemFontOfSize(double size, FontAttributes attributes) => new Font { FontSize = size, FontAttributes = attributes };
-        public static Font OfSize(string name, double size) => new Font { FontFamily = name, FontSize = size };
-        public Font WithSize(double size) => new Font { FontFamily = FontFamily, FontSize = size, FontAttributes = FontAttributes };
-        public Font WithAttributes(FontAttributes attributes) => new Font { FontFamily = FontFamily, FontSize = FontSize, NamedSize = NamedSize, FontAttributes = attributes };
     }
 
     [TypeConverter(typeof(KeyboardTypeConverter))]
@@ -213,11 +199,7 @@ namespace Xamarin.Forms
         readonly string name;
         Keyboard(string name) { this.name = name; }
         public static Keyboard Default { get; } = new Keyboard("Default");
-        public static Keyboard Chat { get; } = new Keyboard("Chat");
-        public static Keyboard Email { get; } = new Keyboard("Email");
         public static Keyboard Numeric { get; } = new Keyboard("Numeric");
-        public static Keyboard Plain { get; } = new Keyboard("Plain");
-        public static Keyboard Telephone { get; } = new Keyboard("Telephone");
         public static Keyboard Text { get; } = new Keyboard("Text");
         public static Keyboard Url { get; } = new Keyboard("Url");
         public static Keyboard Create(KeyboardFlags flags) => new Keyboard("Custom:" + flags);

@@ -32,7 +32,6 @@ namespace Xamarin.Forms
         void Changed() => ValuesChanged?.Invoke(this, EventArgs.Empty);
 
         public ICollection<ResourceDictionary> MergedDictionaries => merged;
-        public Type MergedWith { get; set; }
         public Uri Source { get; set; }
 
         public IList<StyleSheets.StyleSheet> StyleSheets { get; } = new List<StyleSheets.StyleSheet>();

@@ -127,8 +127,6 @@ namespace Xamarin.Forms
 
         protected virtual void OnApplyTemplate() { }
 
-        protected object GetTemplateChild(string name) => templateRoot?.FindByName(name);
-
         protected override void LayoutChildren(double x, double y, double width, double height)
         {
             foreach (var c in InternalChildren.OfType<VisualElement>()) Page.LayoutChild(c, new Rectangle(x, y, width, height));

@@ -21,7 +21,6 @@ namespace Xamarin.Forms
 
     public abstract class TypeConverter
     {
-        public virtual bool CanConvertFrom(Type sourceType) => sourceType == typeof(string);
         [Obsolete("ConvertFrom is obsolete as of version 2.2.0. Please use ConvertFromInvariantString (string) instead.")]
         public virtual object ConvertFrom(object o) => null;
         [Obsolete("ConvertFrom is obsolete as of version 2.2.0. Please use ConvertFromInvariantString (string) instead.")]
@@ -227,29 +226,12 @@ namespace Xamarin.Forms
         public override string ConvertToInvariantString(object value) => value is IEnumerable<string> l ? string.Join(", ", l) : null;
     }
 
-    public class UriTypeConverter : TypeConverter
-    {
-        public override object ConvertFromInvariantString(string value) => string.IsNullOrWhiteSpace(value) ? null : new Uri(value, UriKind.RelativeOrAbsolute);
-    }
-
     public class ImageSourceConverter : TypeConverter
     {
         public override object ConvertFromInvariantString(string value)
         {
             if (value == null) return null;
             return Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme != "file" ? ImageSource.FromUri(uri) : ImageSource.FromFile(value);
-        }
-    }
-
-    public class FlowDirectionConverter : TypeConverter
-    {
-        public override object ConvertFromInvariantString(string value)
-        {
-            var v = (value ?? "").Trim().Replace("FlowDirection.", "");
-            if (v.Equals("ltr", StringComparison.OrdinalIgnoreCase)) return FlowDirection.LeftToRight;
-            if (v.Equals("rtl", StringComparison.OrdinalIgnoreCase)) return FlowDirection.RightToLeft;
-            if (v.Equals("inherit", StringComparison.OrdinalIgnoreCase)) return FlowDirection.MatchParent;
-            return Enum.TryParse<FlowDirection>(v, true, out var f) ? f : throw Fail(value, typeof(FlowDirection));
         }
     }
 

@@ -34,8 +34,6 @@ namespace Xamarin.Forms
         public static IList<VisualStateGroup> GetVisualStateGroups(VisualElement visualElement) => (IList<VisualStateGroup>)visualElement.GetValue(VisualStateGroupsProperty);
         public static void SetVisualStateGroups(VisualElement visualElement, VisualStateGroupList value) => visualElement.SetValue(VisualStateGroupsProperty, value);
 
-        public static bool HasVisualStateGroups(this VisualElement element) => element.IsSet(VisualStateGroupsProperty) && GetVisualStateGroups(element).Count > 0;
-
         public static bool GoToState(VisualElement visualElement, string name)
         {
             if (visualElement == null || !visualElement.IsSet(VisualStateGroupsProperty)) return false;

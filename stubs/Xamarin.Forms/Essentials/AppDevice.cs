@@ -32,11 +32,7 @@ namespace Xamarin.Essentials
         DevicePlatform(string name) { this.name = name; }
         public static DevicePlatform Android { get; } = new DevicePlatform("Android");
         public static DevicePlatform iOS { get; } = new DevicePlatform("iOS");
-        public static DevicePlatform macOS { get; } = new DevicePlatform("macOS");
-        public static DevicePlatform tvOS { get; } = new DevicePlatform("tvOS");
-        public static DevicePlatform Tizen { get; } = new DevicePlatform("Tizen");
         public static DevicePlatform UWP { get; } = new DevicePlatform("UWP");
-        public static DevicePlatform watchOS { get; } = new DevicePlatform("watchOS");
         public static DevicePlatform Unknown { get; } = new DevicePlatform("Unknown");
         public static DevicePlatform Create(string devicePlatform) => new DevicePlatform(devicePlatform);
         public bool Equals(DevicePlatform other) => string.Equals(name, other.name, StringComparison.Ordinal);
@@ -94,12 +90,6 @@ namespace Xamarin.Essentials
         public DisplayRotation Rotation { get; }
     }
 
-    public static class DeviceDisplay
-    {
-        public static bool KeepScreenOn { get; set; }
-        public static DisplayInfo MainDisplayInfo => new DisplayInfo(400, 800, 1, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
-    }
-
     public enum NetworkAccess { Unknown = 0, None = 1, Local = 2, ConstrainedInternet = 3, Internet = 4 }
     public enum ConnectionProfile { Unknown = 0, Bluetooth = 1, Cellular = 2, Ethernet = 3, WiFi = 4 }
 
@@ -146,6 +136,5 @@ namespace Xamarin.Essentials
         public static Task<T> InvokeOnMainThreadAsync<T>(Func<T> func) => Xamarin.Forms.Device.InvokeOnMainThreadAsync(func);
         public static Task InvokeOnMainThreadAsync(Func<Task> funcTask) => Xamarin.Forms.Device.InvokeOnMainThreadAsync(funcTask);
         public static Task<T> InvokeOnMainThreadAsync<T>(Func<Task<T>> funcTask) => Xamarin.Forms.Device.InvokeOnMainThreadAsync(funcTask);
-        public static Task<SynchronizationContext> GetMainThreadSynchronizationContextAsync() => Task.FromResult(Xamarin.Forms.Device.MainThreadContext);
     }
 }

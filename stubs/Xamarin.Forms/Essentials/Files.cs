@@ -14,13 +14,6 @@ namespace Xamarin.Essentials
         public static string AppDataDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "PriteTro", "data");
         public static string CacheDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "PriteTro", "cache");
 
-        public static Task<Stream> OpenAppPackageFileAsync(string filename)
-        {
-            if (filename == null) throw new ArgumentNullException(nameof(filename));
-            var path = Path.Combine(AppContext.BaseDirectory, filename.Replace('\\', Path.DirectorySeparatorChar));
-            if (!File.Exists(path)) throw new FileNotFoundException("The file was not found in the app package.", filename);
-            return Task.FromResult<Stream>(File.OpenRead(path));
-        }
     }
 
     public class FileBase
@@ -48,8 +41,6 @@ namespace Xamarin.Essentials
             get => fileName ?? Path.GetFileName(FullPath);
             set => fileName = value;
         }
-
-        public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
 
         static string GuessType(string path)
         {
@@ -97,8 +88,6 @@ namespace Xamarin.Essentials
 
         static void Record(string what) { lock (Opened) Opened.Add(what); }
 
-        public static Task<bool> CanOpenAsync(string uri) => Task.FromResult(!string.IsNullOrWhiteSpace(uri));
-        public static Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(uri != null);
         public static Task OpenAsync(string uri)
         {
             if (string.IsNullOrWhiteSpace(uri)) throw new ArgumentNullException(nameof(uri));
@@ -149,17 +138,13 @@ namespace Xamarin.Essentials
         protected FilePickerFileType() { fileTypes = new Dictionary<DevicePlatform, IEnumerable<string>>(); }
         public FilePickerFileType(IDictionary<DevicePlatform, IEnumerable<string>> fileTypes) { this.fileTypes = fileTypes; }
         public IEnumerable<string> Value => fileTypes.TryGetValue(DeviceInfo.Platform, out var v) ? v : Enumerable.Empty<string>();
-        public static readonly FilePickerFileType Images = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "image/png", "image/jpeg" } });
         public static readonly FilePickerFileType Png = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "image/png" } });
         public static readonly FilePickerFileType Jpeg = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "image/jpeg" } });
-        public static readonly FilePickerFileType Videos = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "video/*" } });
-        public static readonly FilePickerFileType Pdf = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.Android] = new[] { "application/pdf" } });
     }
 
     public class PickOptions
     {
         public static PickOptions Default => new PickOptions { PickerTitle = null, FileTypes = null };
-        public static PickOptions Images => new PickOptions { PickerTitle = null, FileTypes = FilePickerFileType.Images };
         public string PickerTitle { get; set; }
         public FilePickerFileType FileTypes { get; set; }
     }
@@ -172,11 +157,6 @@ namespace Xamarin.Essentials
         public static Task<FileResult> PickAsync(PickOptions options = null)
             => PickHandler?.Invoke(options ?? PickOptions.Default) ?? Task.FromResult<FileResult>(null);
 
-        public static async Task<IEnumerable<FileResult>> PickMultipleAsync(PickOptions options = null)
-        {
-            var r = await PickAsync(options);
-            return r == null ? null : new[] { r };
-        }
     }
 
     public class MediaPickerOptions
@@ -192,15 +172,11 @@ namespace Xamarin.Essentials
         public static Func<MediaPickerOptions, Task<FileResult>> PickVideoHandler { get; set; }
         public static Func<MediaPickerOptions, Task<FileResult>> CaptureVideoHandler { get; set; }
 
-        public static bool IsCaptureSupported => CapturePhotoHandler != null;
-
         static Task<FileResult> Ask(Func<MediaPickerOptions, Task<FileResult>> handler, MediaPickerOptions options)
             => handler?.Invoke(options ?? new MediaPickerOptions()) ?? Task.FromResult<FileResult>(null);
 
         public static Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => Ask(PickPhotoHandler, options);
         public static Task<FileResult> CapturePhotoAsync(MediaPickerOptions options = null) => Ask(CapturePhotoHandler, options);
-        public static Task<FileResult> PickVideoAsync(MediaPickerOptions options = null) => Ask(PickVideoHandler, options);
-        public static Task<FileResult> CaptureVideoAsync(MediaPickerOptions options = null) => Ask(CaptureVideoHandler, options);
     }
 
     public enum PermissionStatus { Unknown = 0, Denied = 1, Disabled = 2, Granted = 3, Restricted = 4 }
@@ -212,38 +188,18 @@ namespace Xamarin.Essentials
 
         public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePermission, new() => new TPermission().CheckStatusAsync();
         public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : BasePermission, new() => new TPermission().RequestAsync();
-        public static bool ShouldShowRationale<TPermission>() where TPermission : BasePermission, new() => new TPermission().ShouldShowRationale();
 
         public abstract class BasePermission
         {
             public virtual Task<PermissionStatus> CheckStatusAsync() => Task.FromResult(Answer);
             public virtual Task<PermissionStatus> RequestAsync() => Task.FromResult(Answer);
-            public virtual void EnsureDeclared() { }
-            public virtual bool ShouldShowRationale() => false;
         }
 
-        public class Battery : BasePermission { }
-        public class CalendarRead : BasePermission { }
-        public class CalendarWrite : BasePermission { }
         public class Camera : BasePermission { }
-        public class ContactsRead : BasePermission { }
-        public class ContactsWrite : BasePermission { }
-        public class Flashlight : BasePermission { }
-        public class LocationWhenInUse : BasePermission { }
-        public class LocationAlways : BasePermission { }
-        public class Maps : BasePermission { }
-        public class Media : BasePermission { }
         public class Microphone : BasePermission { }
-        public class NetworkState : BasePermission { }
         public class Phone : BasePermission { }
         public class Photos : BasePermission { }
-        public class Reminders : BasePermission { }
-        public class Sensors : BasePermission { }
-        public class Sms : BasePermission { }
-        public class Speech : BasePermission { }
         public class StorageRead : BasePermission { }
-        public class StorageWrite : BasePermission { }
-        public class Vibrate : BasePermission { }
     }
 
     // Key/value stores kept as JSON files under AppDataDirectory so they survive a restart.
@@ -317,12 +273,6 @@ namespace Xamarin.Essentials
     {
         const string Store = "SecureStorage";
         public static Task<string> GetAsync(string key) => Task.FromResult(JsonStore.Load(Store).TryGetValue(key, out var v) ? v : null);
-        public static Task SetAsync(string key, string value)
-        {
-            if (value == null) throw new ArgumentNullException(nameof(value));
-            JsonStore.Update(Store, d => d[key] = value);
-            return Task.CompletedTask;
-        }
         public static bool Remove(string key)
         {
             bool removed = false;

@@ -49,9 +49,6 @@ namespace Xamarin.Forms.PlatformConfiguration
     public sealed class Android : IConfigPlatform { }
     public sealed class iOS : IConfigPlatform { }
     public sealed class Windows : IConfigPlatform { }
-    public sealed class Tizen : IConfigPlatform { }
-    public sealed class macOS : IConfigPlatform { }
-    public sealed class GTK : IConfigPlatform { }
 }
 
 namespace Xamarin.Forms.PlatformConfiguration.AndroidSpecific
@@ -68,11 +65,6 @@ namespace Xamarin.Forms.PlatformConfiguration.AndroidSpecific
         public static WindowSoftInputModeAdjust GetWindowSoftInputModeAdjust(BindableObject element) => (WindowSoftInputModeAdjust)element.GetValue(WindowSoftInputModeAdjustProperty);
         public static void SetWindowSoftInputModeAdjust(BindableObject element, WindowSoftInputModeAdjust value) => element.SetValue(WindowSoftInputModeAdjustProperty, value);
         public static WindowSoftInputModeAdjust GetWindowSoftInputModeAdjust(this IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Android, FormsElement> config) => GetWindowSoftInputModeAdjust(config.Element);
-        public static IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Android, FormsElement> UseWindowSoftInputModeAdjust(this IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Android, FormsElement> config, WindowSoftInputModeAdjust value)
-        {
-            SetWindowSoftInputModeAdjust(config.Element, value);
-            return config;
-        }
     }
 }
 
@@ -92,7 +84,6 @@ namespace Xamarin.Forms.PlatformConfiguration.iOSSpecific
             SetUseSafeArea(config.Element, value);
             return config;
         }
-        public static bool UsingSafeArea(this IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.iOS, FormsPage> config) => GetUseSafeArea(config.Element);
     }
 
     public static class Application
@@ -121,9 +112,7 @@ namespace Xamarin.Forms.PlatformConfiguration.WindowsSpecific
     {
         public static readonly BindableProperty ImageDirectoryProperty = BindableProperty.CreateAttached("ImageDirectory", typeof(string), typeof(FormsApplication), string.Empty);
 
-        public static string GetImageDirectory(BindableObject config) => (string)config.GetValue(ImageDirectoryProperty);
         public static void SetImageDirectory(BindableObject config, string value) => config.SetValue(ImageDirectoryProperty, value);
-        public static string GetImageDirectory(this IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Windows, FormsApplication> config) => GetImageDirectory(config.Element);
         public static IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Windows, FormsApplication> SetImageDirectory(this IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Windows, FormsApplication> config, string value)
         {
             SetImageDirectory(config.Element, value);
@@ -135,9 +124,7 @@ namespace Xamarin.Forms.PlatformConfiguration.WindowsSpecific
     {
         public static readonly BindableProperty ToolbarDynamicOverflowEnabledProperty = BindableProperty.CreateAttached("ToolbarDynamicOverflowEnabled", typeof(bool), typeof(FormsPage), true);
 
-        public static bool GetToolbarDynamicOverflowEnabled(BindableObject element) => (bool)element.GetValue(ToolbarDynamicOverflowEnabledProperty);
         public static void SetToolbarDynamicOverflowEnabled(BindableObject element, bool value) => element.SetValue(ToolbarDynamicOverflowEnabledProperty, value);
-        public static bool GetToolbarDynamicOverflowEnabled(this IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Windows, FormsPage> config) => GetToolbarDynamicOverflowEnabled(config.Element);
         public static IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Windows, FormsPage> SetToolbarDynamicOverflowEnabled(this IPlatformElementConfiguration<Xamarin.Forms.PlatformConfiguration.Windows, FormsPage> config, bool value)
         {
             SetToolbarDynamicOverflowEnabled(config.Element, value);

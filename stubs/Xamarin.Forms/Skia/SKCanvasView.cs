@@ -41,8 +41,6 @@ namespace SkiaSharp.Views.Forms
 		public SKMouseButton MouseButton { get; }
 		public SKPoint Location { get; }
 		public bool InContact { get; }
-		public int WheelDelta { get; set; }
-		public float Pressure { get; set; } = 1;
 		public bool Handled { get; set; }
 
 		public override string ToString() => $"{{ActionType={ActionType}, DeviceType={DeviceType}, Handled={Handled}, Id={Id}, InContact={InContact}, Location={Location}, MouseButton={MouseButton}}}";
@@ -50,10 +48,8 @@ namespace SkiaSharp.Views.Forms
 
 	public class SKCanvasView : View
 	{
-		public static readonly BindableProperty IgnorePixelScalingProperty = BindableProperty.Create(nameof(IgnorePixelScaling), typeof(bool), typeof(SKCanvasView), false);
 		public static readonly BindableProperty EnableTouchEventsProperty = BindableProperty.Create(nameof(EnableTouchEvents), typeof(bool), typeof(SKCanvasView), false);
 
-		public bool IgnorePixelScaling { get => (bool)GetValue(IgnorePixelScalingProperty); set => SetValue(IgnorePixelScalingProperty, value); }
 		public bool EnableTouchEvents { get => (bool)GetValue(EnableTouchEventsProperty); set => SetValue(EnableTouchEventsProperty, value); }
 		public SKSize CanvasSize { get; private set; }
 
@@ -97,17 +93,5 @@ namespace SkiaSharp.Views.Forms
 
 	public static class Extensions
 	{
-		public static Xamarin.Forms.Point ToFormsPoint(this SKPointI point) => new Xamarin.Forms.Point(point.X, point.Y);
-		public static Xamarin.Forms.Point ToFormsPoint(this SKPoint point) => new Xamarin.Forms.Point(point.X, point.Y);
-		public static SKPoint ToSKPoint(this Xamarin.Forms.Point point) => new SKPoint((float)point.X, (float)point.Y);
-		public static Xamarin.Forms.Size ToFormsSize(this SKSizeI size) => new Xamarin.Forms.Size(size.Width, size.Height);
-		public static Xamarin.Forms.Size ToFormsSize(this SKSize size) => new Xamarin.Forms.Size(size.Width, size.Height);
-		public static SKSize ToSKSize(this Xamarin.Forms.Size size) => new SKSize((float)size.Width, (float)size.Height);
-		public static Xamarin.Forms.Rectangle ToFormsRect(this SKRectI rect) => new Xamarin.Forms.Rectangle(rect.Left, rect.Top, rect.Width, rect.Height);
-		public static Xamarin.Forms.Rectangle ToFormsRect(this SKRect rect) => new Xamarin.Forms.Rectangle(rect.Left, rect.Top, rect.Width, rect.Height);
-		public static SKRect ToSKRect(this Xamarin.Forms.Rectangle rect) => new SKRect((float)rect.Left, (float)rect.Top, (float)rect.Right, (float)rect.Bottom);
-		public static Xamarin.Forms.Color ToFormsColor(this SKColor color) => new Xamarin.Forms.Color(color.Red / 255.0, color.Green / 255.0, color.Blue / 255.0, color.Alpha / 255.0);
-		public static SKColor ToSKColor(this Xamarin.Forms.Color color) =>
-			new SKColor((byte)(color.R * 255), (byte)(color.G * 255), (byte)(color.B * 255), (byte)(color.A * 255));
 	}
 }

@@ -30,22 +30,6 @@ namespace Xamarin.Forms.StyleSheets
             return sheet;
         }
 
-        public static StyleSheet FromReader(TextReader reader)
-        {
-            if (reader == null) throw new ArgumentNullException(nameof(reader));
-            return FromString(reader.ReadToEnd());
-        }
-
-        public static StyleSheet FromResource(string resourcePath, Assembly assembly, IXmlLineInfo lineInfo = null)
-        {
-            var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n == resourcePath)
-                       ?? assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("." + resourcePath.Replace('/', '.').Replace('\\', '.'), StringComparison.OrdinalIgnoreCase))
-                       ?? throw new FileNotFoundException($"Style sheet resource {resourcePath} not found in {assembly.GetName().Name}");
-            using (var s = assembly.GetManifestResourceStream(name))
-            using (var r = new StreamReader(s))
-                return FromReader(r);
-        }
-
         // ---------------------------------------------------------------- parsing
 
         void Parse(string css)

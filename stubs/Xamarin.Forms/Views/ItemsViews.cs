@@ -17,7 +17,6 @@ namespace Xamarin.Forms
 	public enum ItemSizingStrategy { MeasureAllItems, MeasureFirstItem }
 	public enum SelectionMode { None, Single, Multiple }
 	public enum ItemsUpdatingScrollMode { KeepItemsInView = 0, KeepScrollOffset, KeepLastItemInView }
-	public enum IndicatorShape { Circle, Square }
 
 	public interface IItemsLayout : INotifyPropertyChanged { }
 
@@ -103,13 +102,8 @@ namespace Xamarin.Forms
 
 	public class ItemsViewScrolledEventArgs : EventArgs
 	{
-		public double HorizontalDelta { get; set; }
-		public double VerticalDelta { get; set; }
 		public double HorizontalOffset { get; set; }
 		public double VerticalOffset { get; set; }
-		public int FirstVisibleItemIndex { get; set; }
-		public int CenterItemIndex { get; set; }
-		public int LastVisibleItemIndex { get; set; }
 	}
 
 	public class PositionChangedEventArgs : EventArgs
@@ -172,11 +166,6 @@ namespace Xamarin.Forms
 
 		public event EventHandler RemainingItemsThresholdReached;
 		public event EventHandler<ItemsViewScrolledEventArgs> Scrolled;
-
-		public void ScrollTo(int index, int groupIndex = -1, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true) => OnScrollToIndex(index);
-
-		public void ScrollTo(object item, object group = null, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true) =>
-			OnScrollToIndex(ItemsRealizer.ToList(ItemsSource).IndexOf(item));
 
 		internal virtual void OnScrollToIndex(int index) { }
 
@@ -417,17 +406,6 @@ namespace Xamarin.Forms
 			return list;
 		}
 
-		public void UpdateSelectedItems(IList<object> newSelection)
-		{
-			var items = SelectedItems;
-			_updating = true;
-			items.Clear();
-			foreach (var o in newSelection)
-				items.Add(o);
-			_updating = false;
-			RaiseMultiple();
-		}
-
 		void SelectedItemsPropertyChanged(IList<object> oldValue, IList<object> newValue)
 		{
 			if (oldValue is INotifyCollectionChanged o)
@@ -500,13 +478,7 @@ namespace Xamarin.Forms
 
 	public class ReorderableItemsView : GroupableItemsView
 	{
-		public static readonly BindableProperty CanMixGroupsProperty = BindableProperty.Create(nameof(CanMixGroups), typeof(bool), typeof(ReorderableItemsView), false);
-		public static readonly BindableProperty CanReorderItemsProperty = BindableProperty.Create(nameof(CanReorderItems), typeof(bool), typeof(ReorderableItemsView), false);
 
-		public bool CanMixGroups { get => (bool)GetValue(CanMixGroupsProperty); set => SetValue(CanMixGroupsProperty, value); }
-		public bool CanReorderItems { get => (bool)GetValue(CanReorderItemsProperty); set => SetValue(CanReorderItemsProperty, value); }
-
-		public event EventHandler ReorderCompleted;
 	}
 
 	public class CollectionView : ReorderableItemsView
@@ -517,10 +489,6 @@ namespace Xamarin.Forms
 	{
 		public static readonly BindableProperty LoopProperty = BindableProperty.Create(nameof(Loop), typeof(bool), typeof(CarouselView), true);
 		public static readonly BindableProperty PeekAreaInsetsProperty = BindableProperty.Create(nameof(PeekAreaInsets), typeof(Thickness), typeof(CarouselView), default(Thickness));
-		public static readonly BindableProperty IsSwipeEnabledProperty = BindableProperty.Create(nameof(IsSwipeEnabled), typeof(bool), typeof(CarouselView), true);
-		public static readonly BindableProperty IsBounceEnabledProperty = BindableProperty.Create(nameof(IsBounceEnabled), typeof(bool), typeof(CarouselView), true);
-		public static readonly BindableProperty IsScrollAnimatedProperty = BindableProperty.Create(nameof(IsScrollAnimated), typeof(bool), typeof(CarouselView), true);
-		public static readonly BindableProperty NumberOfSideItemsProperty = BindableProperty.Create(nameof(NumberOfSideItems), typeof(int), typeof(CarouselView), 0);
 		public static readonly BindableProperty ItemsLayoutProperty = BindableProperty.Create(nameof(ItemsLayout), typeof(LinearItemsLayout), typeof(CarouselView), null,
 			defaultValueCreator: b => new LinearItemsLayout(ItemsLayoutOrientation.Horizontal) { SnapPointsType = SnapPointsType.MandatorySingle, SnapPointsAlignment = SnapPointsAlignment.Center });
 		public static readonly BindableProperty IndicatorViewProperty = BindableProperty.Create(nameof(IndicatorView), typeof(IndicatorView), typeof(CarouselView), null,
@@ -529,24 +497,17 @@ namespace Xamarin.Forms
 			propertyChanged: (b, o, n) => ((CarouselView)b).OnPositionChanged((int)o, (int)n));
 		public static readonly BindableProperty CurrentItemProperty = BindableProperty.Create(nameof(CurrentItem), typeof(object), typeof(CarouselView), null, BindingMode.TwoWay,
 			propertyChanged: (b, o, n) => ((CarouselView)b).OnCurrentItemChanged(o, n));
-		public static readonly BindableProperty IsDraggingProperty = BindableProperty.Create(nameof(IsDragging), typeof(bool), typeof(CarouselView), false);
 
 		bool _syncing;
 
 		public bool Loop { get => (bool)GetValue(LoopProperty); set => SetValue(LoopProperty, value); }
 		public Thickness PeekAreaInsets { get => (Thickness)GetValue(PeekAreaInsetsProperty); set => SetValue(PeekAreaInsetsProperty, value); }
-		public bool IsSwipeEnabled { get => (bool)GetValue(IsSwipeEnabledProperty); set => SetValue(IsSwipeEnabledProperty, value); }
-		public bool IsBounceEnabled { get => (bool)GetValue(IsBounceEnabledProperty); set => SetValue(IsBounceEnabledProperty, value); }
-		public bool IsScrollAnimated { get => (bool)GetValue(IsScrollAnimatedProperty); set => SetValue(IsScrollAnimatedProperty, value); }
-		public int NumberOfSideItems { get => (int)GetValue(NumberOfSideItemsProperty); set => SetValue(NumberOfSideItemsProperty, value); }
 		[TypeConverter(typeof(CarouselLayoutTypeConverter))]
 		public LinearItemsLayout ItemsLayout { get => (LinearItemsLayout)GetValue(ItemsLayoutProperty); set => SetValue(ItemsLayoutProperty, value); }
 		[TypeConverter(typeof(ReferenceTypeConverter))]
 		public IndicatorView IndicatorView { get => (IndicatorView)GetValue(IndicatorViewProperty); set => SetValue(IndicatorViewProperty, value); }
 		public int Position { get => (int)GetValue(PositionProperty); set => SetValue(PositionProperty, value); }
 		public object CurrentItem { get => GetValue(CurrentItemProperty); set => SetValue(CurrentItemProperty, value); }
-		public bool IsDragging => (bool)GetValue(IsDraggingProperty);
-		public ObservableCollection<View> VisibleViews { get; } = new ObservableCollection<View>();
 
 		public event EventHandler<CurrentItemChangedEventArgs> CurrentItemChanged;
 		public event EventHandler<PositionChangedEventArgs> PositionChanged;
@@ -653,24 +614,16 @@ namespace Xamarin.Forms
 
 	public class IndicatorView : View
 	{
-		public static readonly BindableProperty IndicatorsShapeProperty = BindableProperty.Create(nameof(IndicatorsShape), typeof(IndicatorShape), typeof(IndicatorView), IndicatorShape.Circle);
 		public static readonly BindableProperty PositionProperty = BindableProperty.Create(nameof(Position), typeof(int), typeof(IndicatorView), 0, BindingMode.TwoWay);
 		public static readonly BindableProperty CountProperty = BindableProperty.Create(nameof(Count), typeof(int), typeof(IndicatorView), 0);
-		public static readonly BindableProperty MaximumVisibleProperty = BindableProperty.Create(nameof(MaximumVisible), typeof(int), typeof(IndicatorView), int.MaxValue);
-		public static readonly BindableProperty IndicatorTemplateProperty = BindableProperty.Create(nameof(IndicatorTemplate), typeof(DataTemplate), typeof(IndicatorView), null);
-		public static readonly BindableProperty HideSingleProperty = BindableProperty.Create(nameof(HideSingle), typeof(bool), typeof(IndicatorView), true);
 		public static readonly BindableProperty IndicatorColorProperty = BindableProperty.Create(nameof(IndicatorColor), typeof(Color), typeof(IndicatorView), Color.Default);
 		public static readonly BindableProperty SelectedIndicatorColorProperty = BindableProperty.Create(nameof(SelectedIndicatorColor), typeof(Color), typeof(IndicatorView), Color.Default);
 		public static readonly BindableProperty IndicatorSizeProperty = BindableProperty.Create(nameof(IndicatorSize), typeof(double), typeof(IndicatorView), 6.0);
 		public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(IndicatorView), null,
 			propertyChanged: (b, o, n) => ((IndicatorView)b).OnItemsSourceChanged((IEnumerable)o, (IEnumerable)n));
 
-		public IndicatorShape IndicatorsShape { get => (IndicatorShape)GetValue(IndicatorsShapeProperty); set => SetValue(IndicatorsShapeProperty, value); }
 		public int Position { get => (int)GetValue(PositionProperty); set => SetValue(PositionProperty, value); }
 		public int Count { get => (int)GetValue(CountProperty); set => SetValue(CountProperty, value); }
-		public int MaximumVisible { get => (int)GetValue(MaximumVisibleProperty); set => SetValue(MaximumVisibleProperty, value); }
-		public DataTemplate IndicatorTemplate { get => (DataTemplate)GetValue(IndicatorTemplateProperty); set => SetValue(IndicatorTemplateProperty, value); }
-		public bool HideSingle { get => (bool)GetValue(HideSingleProperty); set => SetValue(HideSingleProperty, value); }
 		public Color IndicatorColor { get => (Color)GetValue(IndicatorColorProperty); set => SetValue(IndicatorColorProperty, value); }
 		public Color SelectedIndicatorColor { get => (Color)GetValue(SelectedIndicatorColorProperty); set => SetValue(SelectedIndicatorColorProperty, value); }
 		public double IndicatorSize { get => (double)GetValue(IndicatorSizeProperty); set => SetValue(IndicatorSizeProperty, value); }

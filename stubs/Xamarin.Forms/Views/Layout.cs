@@ -11,7 +11,6 @@ namespace Xamarin.Forms
 	public abstract class Layout : View
 	{
 		public static readonly BindableProperty IsClippedToBoundsProperty = BindableProperty.Create(nameof(IsClippedToBounds), typeof(bool), typeof(Layout), false);
-		public static readonly BindableProperty CascadeInputTransparentProperty = BindableProperty.Create(nameof(CascadeInputTransparent), typeof(bool), typeof(Layout), true);
 		public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(Layout), default(Thickness),
 			propertyChanged: (b, o, n) => ((Layout)b).InvalidateLayout());
 
@@ -27,7 +26,6 @@ namespace Xamarin.Forms
 		public override IReadOnlyList<Element> LogicalChildren => InternalChildren;
 
 		public bool IsClippedToBounds { get => (bool)GetValue(IsClippedToBoundsProperty); set => SetValue(IsClippedToBoundsProperty, value); }
-		public bool CascadeInputTransparent { get => (bool)GetValue(CascadeInputTransparentProperty); set => SetValue(CascadeInputTransparentProperty, value); }
 		public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
 
 		public event EventHandler LayoutChanged;
@@ -67,20 +65,6 @@ namespace Xamarin.Forms
 		}
 
 		public void ForceLayout() => UpdateChildrenLayout();
-
-		public void RaiseChild(View view)
-		{
-			int i = InternalChildren.IndexOf(view);
-			if (i >= 0 && i != InternalChildren.Count - 1)
-				InternalChildren.Move(i, InternalChildren.Count - 1);
-		}
-
-		public void LowerChild(View view)
-		{
-			int i = InternalChildren.IndexOf(view);
-			if (i > 0)
-				InternalChildren.Move(i, 0);
-		}
 
 		protected virtual void InvalidateLayout()
 		{
@@ -223,7 +207,6 @@ namespace Xamarin.Forms
 	// Rough sizes for views: no renderer measures text, so a view without requests gets core's default measure.
 	internal static class LayoutHelper
 	{
-		public const double DefaultHeight = 40;
 		public const double DefaultWidth = 80;
 
 		public static double Height(View v, double width)

@@ -55,7 +55,6 @@ namespace Xamarin.Forms
 		public static readonly BindableProperty IsPullToRefreshEnabledProperty = BindableProperty.Create(nameof(IsPullToRefreshEnabled), typeof(bool), typeof(ListView), false);
 		public static readonly BindableProperty IsRefreshingProperty = BindableProperty.Create(nameof(IsRefreshing), typeof(bool), typeof(ListView), false, BindingMode.TwoWay);
 		public static readonly BindableProperty RefreshCommandProperty = BindableProperty.Create(nameof(RefreshCommand), typeof(ICommand), typeof(ListView), null);
-		public static readonly BindableProperty RefreshControlColorProperty = BindableProperty.Create(nameof(RefreshControlColor), typeof(Color), typeof(ListView), Color.Default);
 		public static readonly BindableProperty HeaderProperty = BindableProperty.Create(nameof(Header), typeof(object), typeof(ListView), null, propertyChanged: Rerealize);
 		public static readonly BindableProperty HeaderTemplateProperty = BindableProperty.Create(nameof(HeaderTemplate), typeof(DataTemplate), typeof(ListView), null, propertyChanged: Rerealize);
 		public static readonly BindableProperty FooterProperty = BindableProperty.Create(nameof(Footer), typeof(object), typeof(ListView), null, propertyChanged: Rerealize);
@@ -91,7 +90,6 @@ namespace Xamarin.Forms
 		public bool IsPullToRefreshEnabled { get => (bool)GetValue(IsPullToRefreshEnabledProperty); set => SetValue(IsPullToRefreshEnabledProperty, value); }
 		public bool IsRefreshing { get => (bool)GetValue(IsRefreshingProperty); set => SetValue(IsRefreshingProperty, value); }
 		public ICommand RefreshCommand { get => (ICommand)GetValue(RefreshCommandProperty); set => SetValue(RefreshCommandProperty, value); }
-		public Color RefreshControlColor { get => (Color)GetValue(RefreshControlColorProperty); set => SetValue(RefreshControlColorProperty, value); }
 		public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
 		public DataTemplate HeaderTemplate { get => (DataTemplate)GetValue(HeaderTemplateProperty); set => SetValue(HeaderTemplateProperty, value); }
 		public object Footer { get => GetValue(FooterProperty); set => SetValue(FooterProperty, value); }
@@ -122,8 +120,6 @@ namespace Xamarin.Forms
 		public event EventHandler<ItemTappedEventArgs> ItemTapped;
 		public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
 		public event EventHandler Refreshing;
-		public event EventHandler<ItemVisibilityEventArgs> ItemAppearing;
-		public event EventHandler<ItemVisibilityEventArgs> ItemDisappearing;
 		public event EventHandler<ScrolledEventArgs> Scrolled;
 
 		public void BeginRefresh()
@@ -131,8 +127,6 @@ namespace Xamarin.Forms
 			IsRefreshing = true;
 			SendRefreshing();
 		}
-
-		public void EndRefresh() => IsRefreshing = false;
 
 		// Host entry point: the user pulled to refresh.
 		public void SendRefreshing()
@@ -142,9 +136,6 @@ namespace Xamarin.Forms
 				cmd.Execute(null);
 			Refreshing?.Invoke(this, EventArgs.Empty);
 		}
-
-		public void ScrollTo(object item, ScrollToPosition position, bool animated) { }
-		public void ScrollTo(object item, object group, ScrollToPosition position, bool animated) { }
 
 		// Host entry point: a tap on the row of an item (selects it, runs the cell's Tapped, raises ItemTapped).
 		public void NotifyItemTapped(object item)

@@ -99,11 +99,6 @@ namespace Xamarin.Forms
 		public double Progress { get => (double)GetValue(ProgressProperty); set => SetValue(ProgressProperty, value); }
 		public Color ProgressColor { get => (Color)GetValue(ProgressColorProperty); set => SetValue(ProgressColorProperty, value); }
 
-		public Task<bool> ProgressTo(double value, uint length, Easing easing)
-		{
-			Progress = value;
-			return Task.FromResult(true);
-		}
 	}
 
 	public class ActivityIndicator : View

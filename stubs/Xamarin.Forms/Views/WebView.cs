@@ -81,13 +81,9 @@ namespace Xamarin.Forms
 					SetInheritedBindingContext(s, wv.BindingContext);
 				}
 			});
-		public static readonly BindableProperty CanGoBackProperty = BindableProperty.Create(nameof(CanGoBack), typeof(bool), typeof(WebView), false);
-		public static readonly BindableProperty CanGoForwardProperty = BindableProperty.Create(nameof(CanGoForward), typeof(bool), typeof(WebView), false);
 		public static readonly BindableProperty CookiesProperty = BindableProperty.Create(nameof(Cookies), typeof(CookieContainer), typeof(WebView), null);
 
 		public WebViewSource Source { get => (WebViewSource)GetValue(SourceProperty); set => SetValue(SourceProperty, value); }
-		public bool CanGoBack => (bool)GetValue(CanGoBackProperty);
-		public bool CanGoForward => (bool)GetValue(CanGoForwardProperty);
 		public CookieContainer Cookies { get => (CookieContainer)GetValue(CookiesProperty); set => SetValue(CookiesProperty, value); }
 
 		public event EventHandler<WebNavigatedEventArgs> Navigated;
@@ -103,11 +99,7 @@ namespace Xamarin.Forms
 				SetInheritedBindingContext(Source, BindingContext);
 		}
 
-		public void GoBack() { }
-		public void GoForward() { }
 		public void Reload() => OnPropertyChanged(SourceProperty.PropertyName);
-		public Task<string> EvaluateJavaScriptAsync(string script) => Task.FromResult<string>(null);
-		public void Eval(string script) { }
 
 		// Entry points for the platform part (renderer/host): navigation started/finished.
 		public void SendNavigating(WebNavigatingEventArgs args) => Navigating?.Invoke(this, args);

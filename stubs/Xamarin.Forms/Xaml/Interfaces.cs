@@ -14,11 +14,6 @@ namespace Xamarin.Forms.Xaml
         new T ProvideValue(IServiceProvider serviceProvider);
     }
 
-    public interface IValueProvider
-    {
-        object ProvideValue(IServiceProvider serviceProvider);
-    }
-
     public interface IProvideValueTarget
     {
         object TargetObject { get; }
