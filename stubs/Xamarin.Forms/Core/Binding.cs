@@ -217,6 +217,8 @@ namespace Xamarin.Forms
 
         void SourceChanged()
         {
+            // as in Xamarin.Forms, a change made on another thread reaches the view on the UI thread
+            if (!Device.IsOnMainThread) { Device.BeginInvokeOnMainThread(SourceChanged); return; }
             if (applying) return;
             Apply();
         }
