@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using PriteTro.Example;
 using PriteTro.Resources;
@@ -141,7 +140,7 @@ namespace PriteTro.Tests
         [Fact]
         public void ANewerAppOnTheServerOpensTheUpdatePageOnStartWhoseLastPageOpensTheStore()
         {
-            using var newer = new DataServer("routes-newapp.json");
+            using var newer = new ServerFixture("routes-newapp.json");
             using (var host = new Host(dir))
             {
                 Assert.StartsWith("== ItemsPage", LogIn(host, newer.Url));      // the check runs on start and resume only
@@ -163,7 +162,7 @@ namespace PriteTro.Tests
         public void ANewerDataVersionReloadsTheDataOnStartOnceAndTheSameVersionsDoNothing()
         {
             int port;
-            using (var old = new DataServer(null))
+            using (var old = new ServerFixture(null))
             using (var host = new Host(dir))
             {
                 port = new Uri(old.Url).Port;
@@ -173,7 +172,7 @@ namespace PriteTro.Tests
                 Assert.Contains("\"News\"", same);
                 Assert.DoesNotContain("News of data 1.1", same);
             }
-            using var newer = new DataServer("routes-newdata.json", port);
+            using var newer = new ServerFixture("routes-newdata.json", port);
             using var again = new Host(dir);
             string home = again.Show();
             for (int i = 0; i < 50 && !home.Contains("News of data 1.1"); i++) { Thread.Sleep(200); home = again.Run("wait"); }
@@ -186,39 +185,5 @@ namespace PriteTro.Tests
             Assert.Equal(requests + 1, newer.Requests());                               // the check again, no second load
         }
 
-        // The stand-in server with another data file (--data), on a given port so that the app's stored address stays good.
-        sealed class DataServer : IDisposable
-        {
-            readonly Process process;
-            int lines;
-            public string Url { get; }
-
-            public DataServer(string data, int port = 0)
-            {
-                if (port == 0) { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
-                Url = $"http://127.0.0.1:{port}/";
-                var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));   // tests/PriteTro.Tests/bin/<configuration>/<framework>
-                var dll = Path.Combine(bin.FullName, "../../../../../stubs/Server/bin", bin.Parent.Name, bin.Name, "MirirelStandIn.dll");
-                var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-                foreach (var a in new[] { dll, "--urls", Url.TrimEnd('/') }) psi.ArgumentList.Add(a);
-                if (data != null) { psi.ArgumentList.Add("--data"); psi.ArgumentList.Add(Path.Combine(Path.GetDirectoryName(dll), "data", data)); }
-                process = Process.Start(psi);
-                process.OutputDataReceived += (s, e) => { if (e.Data?.StartsWith("POST") == true || e.Data?.StartsWith("GET") == true) Interlocked.Increment(ref lines); };
-                process.BeginOutputReadLine();
-                using var http = new HttpClient();
-                for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 30000; Thread.Sleep(200))
-                    try { if (http.GetAsync(Url + "mobileservice/datafeed.xml?m=server-info").Result.IsSuccessStatusCode) return; } catch { }
-                Dispose();
-                throw new InvalidOperationException("the stand-in server did not start");
-            }
-
-            public int Requests() { Thread.Sleep(1000); return Volatile.Read(ref lines); }
-
-            public void Dispose()
-            {
-                try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(5000); } } catch { }
-                process.Dispose();
-            }
-        }
     }
 }

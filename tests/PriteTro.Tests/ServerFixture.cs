@@ -2,6 +2,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -17,17 +18,24 @@ namespace PriteTro.Tests
 
         public string Url { get; }
 
-        public ServerFixture()
+        public ServerFixture() : this(null) { }
+
+        // data: a feed file of the server's data folder in place of feed.json; port 0: a free one
+        internal ServerFixture(string data, int port = 0)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            if (port == 0)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+            }
             Url = $"http://127.0.0.1:{port}/";
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             psi.ArgumentList.Add(ServerDll());
             psi.ArgumentList.Add("--urls");
             psi.ArgumentList.Add(Url.TrimEnd('/'));
+            if (data != null) { psi.ArgumentList.Add("--data"); psi.ArgumentList.Add(Path.Combine(Path.GetDirectoryName(ServerDll()), "data", data)); }
             process = Process.Start(psi);
             process.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
@@ -41,6 +49,13 @@ namespace PriteTro.Tests
         }
 
         public string Log { get { lock (log) return log.ToString(); } }
+
+        // the requests the server has answered so far (after a second for those on their way)
+        public int Requests()
+        {
+            Thread.Sleep(1000);
+            lock (log) return log.ToString().Split('\n').Count(l => l.StartsWith("GET") || l.StartsWith("POST"));
+        }
 
         // built beside the tests: stubs/Server/bin/<configuration>/<framework>/
         static string ServerDll()

@@ -147,11 +147,12 @@ namespace Xamarin.Forms.Platform.Android
             => renderer.Element?.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url, result));
     }
 
-    public class EntryRenderer : ViewRenderer<Entry, FormsEditText>
+    // The Entry and Editor renderers: an EditText that keeps the element's text.
+    public abstract class InputViewRenderer<TView> : ViewRenderer<TView, FormsEditText> where TView : InputView
     {
-        public EntryRenderer(Context context) : base(context) { }
+        protected InputViewRenderer(Context context) : base(context) { }
 
-        protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
+        protected override void OnElementChanged(ElementChangedEventArgs<TView> e)
         {
             base.OnElementChanged(e);
             if (e.NewElement == null) return;
@@ -162,27 +163,18 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             base.OnElementPropertyChanged(sender, e);
-            if (e.PropertyName == Entry.TextProperty.PropertyName && Control != null) Control.Text = Element.Text;
+            if (e.PropertyName == InputView.TextProperty.PropertyName && Control != null) Control.Text = Element.Text;
         }
     }
 
-    public class EditorRenderer : ViewRenderer<Editor, FormsEditText>
+    public class EntryRenderer : InputViewRenderer<Entry>
+    {
+        public EntryRenderer(Context context) : base(context) { }
+    }
+
+    public class EditorRenderer : InputViewRenderer<Editor>
     {
         public EditorRenderer(Context context) : base(context) { }
-
-        protected override void OnElementChanged(ElementChangedEventArgs<Editor> e)
-        {
-            base.OnElementChanged(e);
-            if (e.NewElement == null) return;
-            if (Control == null) SetNativeControl(new FormsEditText(Context));
-            Control.Text = e.NewElement.Text;
-        }
-
-        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            base.OnElementPropertyChanged(sender, e);
-            if (e.PropertyName == Editor.TextProperty.PropertyName && Control != null) Control.Text = Element.Text;
-        }
     }
 
     public class ImageButtonRenderer : AndroidX.AppCompat.Widget.AppCompatImageButton, IVisualElementRenderer

@@ -170,12 +170,10 @@ namespace Xamarin.Forms
         protected virtual void OnStart() { }
         protected virtual void OnSleep() { }
         protected virtual void OnResume() { }
-        protected virtual void OnAppLinkRequestReceived(Uri uri) { }
 
         public void SendStart() => OnStart();
         public void SendSleep() => OnSleep();
         public void SendResume() => OnResume();
-        public void SendOnAppLinkRequestReceived(Uri uri) => OnAppLinkRequestReceived(uri);
 
         // ---- modal stack (global) ----
         internal IReadOnlyList<Page> ModalStackInternal => modalStack;

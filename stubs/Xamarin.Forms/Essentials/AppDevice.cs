@@ -112,14 +112,6 @@ namespace Xamarin.Essentials
         public static NetworkAccess NetworkAccess => access;
         public static IEnumerable<ConnectionProfile> ConnectionProfiles => profiles.ToList();
         public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
-
-        // Stand-in helper: the host changes the simulated network state; subscribers get ConnectivityChanged.
-        public static void SetNetwork(NetworkAccess networkAccess, params ConnectionProfile[] connectionProfiles)
-        {
-            access = networkAccess;
-            profiles = connectionProfiles?.ToList() ?? new List<ConnectionProfile>();
-            ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs(access, ConnectionProfiles));
-        }
     }
 
     public static class MainThread

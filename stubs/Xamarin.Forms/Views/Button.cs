@@ -38,23 +38,19 @@ namespace Xamarin.Forms
 		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
 
 		public event EventHandler Clicked;
-		public event EventHandler Pressed;
-		public event EventHandler Released;
 
 		// Host entry point: a tap on the button (ignored when disabled or when the command can't execute).
-		public void SendClicked()
+		public void SendClicked() => Tap(this, Command, CommandParameter, Clicked);
+
+		// A tap on a button or an image button: Clicked, then the command.
+		internal static void Tap(View button, ICommand cmd, object parameter, EventHandler clicked)
 		{
-			if (!IsEnabled)
+			if (!button.IsEnabled || cmd != null && !cmd.CanExecute(parameter))
 				return;
-			var cmd = Command;
-			if (cmd != null && !cmd.CanExecute(CommandParameter))
-				return;
-			Clicked?.Invoke(this, EventArgs.Empty);
-			cmd?.Execute(CommandParameter);
+			clicked?.Invoke(button, EventArgs.Empty);
+			cmd?.Execute(parameter);
 		}
 
-		public void SendPressed() { if (IsEnabled) Pressed?.Invoke(this, EventArgs.Empty); }
-		public void SendReleased() { if (IsEnabled) Released?.Invoke(this, EventArgs.Empty); }
 	}
 
 	public class ImageButton : View
@@ -78,28 +74,14 @@ namespace Xamarin.Forms
 		public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
 		public bool IsOpaque { get => (bool)GetValue(IsOpaqueProperty); set => SetValue(IsOpaqueProperty, value); }
 		public bool IsLoading => (bool)GetValue(IsLoadingProperty);
-		public bool IsPressed { get; private set; }
 		public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
 		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
 
 		public event EventHandler Clicked;
-		public event EventHandler Pressed;
-		public event EventHandler Released;
 
 		// Host entry point: a tap on the image button.
-		public void SendClicked()
-		{
-			if (!IsEnabled)
-				return;
-			var cmd = Command;
-			if (cmd != null && !cmd.CanExecute(CommandParameter))
-				return;
-			Clicked?.Invoke(this, EventArgs.Empty);
-			cmd?.Execute(CommandParameter);
-		}
+		public void SendClicked() => Button.Tap(this, Command, CommandParameter, Clicked);
 
-		public void SendPressed() { if (IsEnabled) { IsPressed = true; Pressed?.Invoke(this, EventArgs.Empty); } }
-		public void SendReleased() { if (IsEnabled) { IsPressed = false; Released?.Invoke(this, EventArgs.Empty); } }
 	}
 
 	public class Image : View

@@ -62,35 +62,4 @@ namespace Xamarin.Forms
 		public void SendPan(View sender, GestureStatus status, double totalX, double totalY, int gestureId = 0) =>
 			PanUpdated?.Invoke(sender, new PanUpdatedEventArgs(status, gestureId, totalX, totalY));
 	}
-
-	public class SwipedEventArgs : EventArgs
-	{
-		public SwipedEventArgs(object parameter, SwipeDirection direction) { Parameter = parameter; Direction = direction; }
-		public object Parameter { get; }
-		public SwipeDirection Direction { get; }
-	}
-
-	public sealed class SwipeGestureRecognizer : GestureRecognizer
-	{
-		public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(SwipeGestureRecognizer), null);
-		public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(SwipeGestureRecognizer), null);
-		public static readonly BindableProperty DirectionProperty = BindableProperty.Create(nameof(Direction), typeof(SwipeDirection), typeof(SwipeGestureRecognizer), default(SwipeDirection));
-
-		public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
-		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
-		public SwipeDirection Direction { get => (SwipeDirection)GetValue(DirectionProperty); set => SetValue(DirectionProperty, value); }
-
-		public event EventHandler<SwipedEventArgs> Swiped;
-
-		// Host entry point: a swipe in the given direction.
-		public void SendSwiped(View sender, SwipeDirection direction)
-		{
-			if ((Direction & direction) == 0)
-				return;
-			var cmd = Command;
-			if (cmd != null && cmd.CanExecute(CommandParameter))
-				cmd.Execute(CommandParameter);
-			Swiped?.Invoke(sender, new SwipedEventArgs(CommandParameter, direction));
-		}
-	}
 }

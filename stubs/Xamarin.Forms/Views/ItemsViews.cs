@@ -100,12 +100,6 @@ namespace Xamarin.Forms
 		public IReadOnlyList<object> CurrentSelection { get; }
 	}
 
-	public class ItemsViewScrolledEventArgs : EventArgs
-	{
-		public double HorizontalOffset { get; set; }
-		public double VerticalOffset { get; set; }
-	}
-
 	public class PositionChangedEventArgs : EventArgs
 	{
 		public PositionChangedEventArgs(int previousPosition, int currentPosition) { PreviousPosition = previousPosition; CurrentPosition = currentPosition; }
@@ -165,7 +159,6 @@ namespace Xamarin.Forms
 		public ItemsUpdatingScrollMode ItemsUpdatingScrollMode { get => (ItemsUpdatingScrollMode)GetValue(ItemsUpdatingScrollModeProperty); set => SetValue(ItemsUpdatingScrollModeProperty, value); }
 
 		public event EventHandler RemainingItemsThresholdReached;
-		public event EventHandler<ItemsViewScrolledEventArgs> Scrolled;
 
 		internal virtual void OnScrollToIndex(int index) { }
 
@@ -178,7 +171,6 @@ namespace Xamarin.Forms
 				cmd.Execute(RemainingItemsThresholdReachedCommandParameter);
 		}
 
-		public void SendScrolled(ItemsViewScrolledEventArgs e) => Scrolled?.Invoke(this, e);
 
 		internal virtual bool IsGroupedSource => false;
 

@@ -119,23 +119,7 @@ namespace Xamarin.Forms
 
 		public event EventHandler<ItemTappedEventArgs> ItemTapped;
 		public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
-		public event EventHandler Refreshing;
 		public event EventHandler<ScrolledEventArgs> Scrolled;
-
-		public void BeginRefresh()
-		{
-			IsRefreshing = true;
-			SendRefreshing();
-		}
-
-		// Host entry point: the user pulled to refresh.
-		public void SendRefreshing()
-		{
-			var cmd = RefreshCommand;
-			if (cmd != null && cmd.CanExecute(null))
-				cmd.Execute(null);
-			Refreshing?.Invoke(this, EventArgs.Empty);
-		}
 
 		// Host entry point: a tap on the row of an item (selects it, runs the cell's Tapped, raises ItemTapped).
 		public void NotifyItemTapped(object item)
