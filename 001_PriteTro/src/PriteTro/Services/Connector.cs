@@ -274,6 +274,7 @@ namespace PriteTro.Services
                 new KeyValuePair<string, string>("password", password)
             };
             var resDataFeed = await XHR(ConnectorTarget.Auth, body);
+            cachedAuthString = null; // answered: the next request uses the stored login and password again
             if (resDataFeed.Success) {
                 string? serverStamp = resDataFeed.Content?.Root?.Attribute("stamp")?.Value;
                 if (string.IsNullOrEmpty(serverStamp)) sMessage = $"[-30] Recieved empty server stamp";

@@ -518,7 +518,7 @@ namespace PriteTro.ViewModels
             if (SelectedTask != null)
                 levelPage++;
 
-            App.MainPageInstance.NavigateWithHomebrewPage(new TimeTrackerTasksPage(this, levelPage, null));
+            App.MainPageInstance.NavigateWithHomebrewPage(new TimeTrackerTasksPage(this, levelPage, null, SelectedTask, SelectedProject));
         }
 
         public void EditTask(TTTask task, TTTimeEntry timeEntry = null)

@@ -99,6 +99,7 @@ namespace PriteTro.Views
                     break;
                 case "default":
                     await show("default", homePage, push);
+                    if ((Detail as NavigationPage)?.RootPage is ItemsPage home) home.SetItem(await Storage.GetItemByID(Storage.Setting(SettingType.@default))); // the top level, as after a start
                     break;
                 case "favorites":
                     await show(id, favoritesPage, push);

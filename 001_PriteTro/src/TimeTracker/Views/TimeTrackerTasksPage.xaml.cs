@@ -23,10 +23,10 @@ namespace PriteTro.Views
 
         public TimeTrackerTasksPage(TimeTrackerViewModel parentViewModel, 
             int currentPage = 0,
-            TTTimeEntry timeEntryToEdit = null)
+            TTTimeEntry timeEntryToEdit = null, TTTask task = null, TTProject project = null)
         {
             Mode = timeEntryToEdit == null ? TTDetailMode.New : TTDetailMode.Edit;
-            viewModel = new TimeTrackerTasksVM(parentViewModel);
+            viewModel = new TimeTrackerTasksVM(parentViewModel) { SelectedTask = task, SelectedProject = project };
             viewModel.InitEditPage(false, timeEntryToEdit);
             BindingContext = viewModel;
             InitializeComponent();

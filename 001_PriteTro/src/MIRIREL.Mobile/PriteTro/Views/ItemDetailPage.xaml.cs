@@ -71,8 +71,8 @@ namespace PriteTro.Views
                         await App.MainPageInstance.DisplayAlert("zip","Zip Extracted! Start.html exist:" + (File.Exists(Path.Combine(td,@"1/start.html"))?"Yep":"Nope ("),"horosho");
                         ContentHtml.Source=new UrlWebViewSource() { Url = TinyWebServer.Host + "/1/start.html" };
                     }
+                    return;
                 }
-                return;
             }
             await Launcher.OpenAsync(new OpenFileRequest() { File = new ReadOnlyFile(src) });
         }

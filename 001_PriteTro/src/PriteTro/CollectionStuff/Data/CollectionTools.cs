@@ -641,6 +641,7 @@ namespace PriteTro.CollectionStuff.Data
                                     {
                                         // Collection
                                         pg.SetItem(collectionID, brandedVars, newCommand);
+                                        return; // the page runs the rest after its reload
                                     }
                                 }
                             }
@@ -1826,7 +1827,7 @@ namespace PriteTro.CollectionStuff.Data
                     {
                         if(curType.Type == typeof(Array))
                         {
-                            if (BAD_EXPERIMENTAL_DynamicJsonDesirealizer(dataElem.GetValue("list")) is List<object> dataElemList
+                            if (BAD_EXPERIMENTAL_DynamicJsonDesirealizer(dataElem.GetValue(kvp.Key)) is List<object> dataElemList
                                 && kvp.Value is List<List<object>> formStateList)
                             {
                                 for (int row = formStateList.Count - 1; row >= 0; row--)

@@ -112,6 +112,7 @@ namespace PriteTro.ViewModels {
 					var filters = item.Data.FirstOrDefault((s) => s.StartsWith("filters="));
 					if(!string.IsNullOrEmpty(filters)) {
 						var distr = filters.Substring(8);
+						DefaultFilters = null;  // the filters of this command replace the ones given before
 						if(!string.IsNullOrEmpty(distr)) {
 							distr.Split(';').ForEach((aFilter) => {
 								if(!string.IsNullOrEmpty(aFilter.Trim()) && aFilter.Contains('=')) {  //if - because filters=name= may just disable filtering
