@@ -171,9 +171,10 @@ namespace MirirelStandIn
             return Srv.Ok(new XElement("JSON", new XCData(new JsonObject { ["data"] = new JsonArray(o) }.ToJsonString(Json))));
         }
 
-        // basic-list.xml mode=action code=mobile_mt_about_server: base64 of {"name":...}.
+        // basic-list.xml mode=action code=mobile_mt_about_server, aux_p=data=<n>: base64 of {"name":...}.
         static IResult AboutServer(Ctx ctx)
         {
+            if (!int.TryParse(Srv.SplitPairs(ctx["aux_p"]).GetValueOrDefault("data"), out _)) return Srv.Error(12, $"bad aux_p '{ctx["aux_p"]}'");
             var o = new JsonObject {
                 ["name"] = (string)D["server"]?["name"] ?? "Mirirel",
                 ["version"] = (string)D["server"]?["version"],

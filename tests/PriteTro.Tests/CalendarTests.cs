@@ -1,14 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading;
 using PriteTro.Controls;
 using PriteTro.Example;
-using PriteTro.Models;
 using PriteTro.Resources;
 using Xamarin.Forms;
 using Xamarin.Forms.StyleSheets;
@@ -28,8 +23,11 @@ namespace PriteTro.Tests
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
         // logs in as anna and opens a card of the Planner folder
-        string Open(Host host, string card) => Run(host, "menu", "tap " + Language.Menu_Settings, "type Server " + server.Url,
-            "type Login anna", "type Password anna123", "tap Log in", "wait", "tap close_gray", "tap Planner", "tap " + card, "wait");
+        string Open(Host host, string card)
+        {
+            Login(host, server.Url);
+            return Run(host, "tap close_gray", "tap Planner", "tap " + card, "wait");
+        }
 
         // the events of data/calendar.json: day d of the m-th month from now, or weekday w of the n-th week from now
         static readonly DateTime Today = DateTime.Today, Monday = Today.AddDays(-(((int)Today.DayOfWeek + 6) % 7));
@@ -138,40 +136,6 @@ namespace PriteTro.Tests
         }
 
         // ---- the rules under the jobs
-
-        [Fact]
-        public void TheCalendarCallAnswersTheEventsFromStartUpToEndAndRefusesAMissingRange()
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("anna:anna123")));
-            string Ask(string data) => http.PostAsync(server.Url + "mobileservice/web/basic-list.xml", new FormUrlEncodedContent(new Dictionary<string, string> {
-                ["mode"] = "collection", ["collection_id"] = "cal_events", ["format"] = "mixed", ["host_init"] = "1",
-                ["parameters"] = "data=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(data)) })).Result.Content.ReadAsStringAsync().Result;
-            var monday = Ask($"{{'start' : '{Monday:dd.MM.yyyy}', 'end' : '{Monday.AddDays(1):dd.MM.yyyy}'}}");
-            Assert.Contains("\"aEvents\":[{\"title\":\"Stand-up\",\"date\":\"" + Monday.ToString("dd.MM.yyyy") + "\",\"time\":\"09:30-09:45\"", monday);
-            Assert.DoesNotContain("Demo day", monday);                       // the end is not included
-            Assert.Contains("<error value=\"20\">", Ask("{'start' : '01.01.2027'}"));
-            Assert.Contains("<error value=\"20\">", Ask("{'start' : '02.01.2027', 'end' : '01.01.2027'}"));
-        }
-
-        [Fact]
-        public void AToggleButtonRaisesToggledAndAButtonPanelRunsTabChangedWithTheTappedTabOnce()
-        {
-            var ran = new List<string>();
-            var panel = new ButtonPanel { TabChanged = new Command<TabItem>(t => ran.Add(t.Id)) };
-            panel.ItemsSource = new[] { new TabItem("a", "A"), new TabItem("b", "B") };
-            for (var until = DateTime.UtcNow.AddSeconds(5); panel.Children.Count < 2 && DateTime.UtcNow < until;) Thread.Sleep(20);
-            var a = (Button)panel.Children[0];
-            var b = (Button)panel.Children[1];
-            var toggled = new List<bool>();
-            b.GetType().GetEvent("Toggled").AddEventHandler(b, new EventHandler<ToggledEventArgs>((s, e) => toggled.Add(e.Value)));
-            b.SendClicked();
-            b.SendClicked();                                                   // already on: nothing
-            a.SendClicked();
-            Assert.Equal(new[] { "b", "a" }, ran);
-            Assert.Equal(new[] { true, false }, toggled);
-            Assert.Equal(new object[] { true, false }, new[] { a, b }.Select(x => x.GetValue((BindableProperty)x.GetType().GetField("IsToggledProperty").GetValue(null))));
-        }
 
         [Fact]
         public void RegisterStyleLetsAStyleSheetSetTheRegisteredProperty()

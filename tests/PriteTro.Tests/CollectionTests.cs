@@ -26,7 +26,7 @@ namespace PriteTro.Tests
         {
             this.server = server;
             host = new Host(dir);
-            var screen = Run("menu", "tap " + Language.Menu_Settings, "type Server " + server.Url, "type Login anna", "type Password anna123", "tap Log in", "wait");
+            var screen = UserSteps.Login(host, server.Url);
             for (int i = 0; i < 20 && !screen.StartsWith("== ItemsPage"); i++)   // the welcome pages come after the load: close them
                 screen = host.Run(screen.Contains("close_gray") ? "tap close_gray" : "wait");
             Run("tap Lists");
@@ -39,17 +39,7 @@ namespace PriteTro.Tests
             try { Directory.Delete(dir, true); } catch { }
         }
 
-        // runs the commands one by one; no command may fail; returns the last screen
-        string Run(params string[] commands)
-        {
-            string screen = null;
-            foreach (var c in commands)
-            {
-                screen = host.Run(c);
-                Assert.False(screen.Contains("\n! ") || screen.StartsWith("! "), $"> {c}\n{screen}");
-            }
-            return screen;
-        }
+        string Run(params string[] commands) => UserSteps.Run(host, commands);
 
         string Open(string name) => Run("tap " + name, "wait");
 

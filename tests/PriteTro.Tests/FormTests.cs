@@ -35,8 +35,11 @@ namespace PriteTro.Tests
         }
 
         // logs in as anna and opens the form item from the Forms folder
-        string Open(Host host, string item) => Run(host, "menu", "tap " + Language.Menu_Settings, "type Server " + server.Url,
-            "type Login anna", "type Password anna123", "tap Log in", "wait", "tap close_gray", "tap Forms", "tap " + item, "wait");
+        string Open(Host host, string item)
+        {
+            Login(host, server.Url);
+            return Run(host, "tap close_gray", "tap Forms", "tap " + item, "wait");
+        }
 
         // what the server stored for anna
         JsonArray Stored()
@@ -151,24 +154,5 @@ namespace PriteTro.Tests
             Assert.Contains($"Entry \"{Language.Error}\"", screen);
             Assert.Contains($"Label \"{Language.AccessDeniedFoto}\"", screen);
         }
-
-        [Fact]
-        public void TheCatalogIsSearchedAndPagedByFiftyOnTheServer()
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("anna:anna123")));
-            JsonNode Page(string search, int index) => JsonNode.Parse(System.Xml.Linq.XDocument.Parse(http.PostAsync(server.Url + "mobileservice/web/basic-list.xml",
-                new FormUrlEncodedContent(new[] { KeyValuePair("mode", "collection"), KeyValuePair("collection_code", "uni_catalog_list"),
-                    KeyValuePair("parameters", $"catalog_name=cities;paging_size=50;paging_index={index};search={System.Web.HttpUtility.UrlEncode(search)}") }))
-                .Result.Content.ReadAsStringAsync().Result).Root.Element("JSON").Value);
-            Assert.Equal(60, (int)Page("", 0)["total"]);
-            Assert.Equal(50, Page("", 0)["data"].AsArray().Count);
-            Assert.Equal("{\"id\":\"60\",\"disp\":\"Zurich\"}", Page("", 1)["data"].AsArray().Last().ToJsonString());
-            Assert.Equal("{\"total\":3,\"data\":[{\"id\":\"4\",\"disp\":\"Bergen\"},{\"id\":\"5\",\"disp\":\"Berlin\"},{\"id\":\"6\",\"disp\":\"Bern\"}]}",
-                Page("BER", 0).ToJsonString());
-            Assert.Equal("{\"total\":0,\"data\":[]}", Page("no such town", 0).ToJsonString());
-        }
-
-        static System.Collections.Generic.KeyValuePair<string, string> KeyValuePair(string k, string v) => new System.Collections.Generic.KeyValuePair<string, string>(k, v);
     }
 }

@@ -18,9 +18,6 @@ namespace PriteTro.Tests
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
-        string LogIn(Host host, string login, string password, string server = null) => Run(host, "menu", "tap " + Language.Menu_Settings,
-            "type Server " + (server ?? this.server.Url), "type Login " + login, "type Password " + password, "tap Log in", "wait");
-
         static void InOrder(string screen, params string[] texts)
         {
             var at = texts.Select(t => screen.IndexOf(t, StringComparison.Ordinal)).ToList();
@@ -32,7 +29,7 @@ namespace PriteTro.Tests
         {
             using (var host = new Host(dir))
             {
-                var welcome = LogIn(host, "anna", "anna123");
+                var welcome = Login(host, server.Url);
                 Assert.StartsWith("== WelcomePage", welcome);
                 Assert.Contains("1/2", welcome);
                 Assert.Contains("Welcome to PriteTro", welcome);
@@ -73,7 +70,7 @@ namespace PriteTro.Tests
             Assert.Contains("-- alert", Run(host, "tap OK", "type Server no address", "tap Log in"));
 
             Run(host, "tap OK");
-            var wrong = LogIn(host, "anna", "wrong");
+            var wrong = Login(host, server.Url, "anna", "wrong");
             Assert.StartsWith("== SettingsPage", wrong);
             Assert.Contains("[40] wrong login or password", wrong);
             // a load with the wrong password: error 40 leads back to the settings page, which shows it once
@@ -83,7 +80,7 @@ namespace PriteTro.Tests
             Assert.DoesNotContain("ErrorLabel", Run(host, "menu", "tap " + Language.Menu_Settings));
 
             // a user the server marks: the confirmation is asked; No stays here, Yes logs in
-            var ask = LogIn(host, "boris", "boris123");
+            var ask = Login(host, server.Url, "boris", "boris123");
             Assert.Contains("-- alert \"" + Language.Question + "\": This account is in use on another device", ask);
             Assert.StartsWith("== SettingsPage", Run(host, "tap " + Language.No));
             Assert.DoesNotContain("-- alert", host.Show());
@@ -102,7 +99,7 @@ namespace PriteTro.Tests
         public void BrowseFoldersOpenADocumentAndItsFilesAndToggleTheFavorite()
         {
             using var host = new Host(dir);
-            LogIn(host, "anna", "anna123");
+            Login(host, server.Url);
             Run(host, "tap close_gray");
             var company = Run(host, "tap Company");
             Assert.StartsWith("== ItemsPage \"Company\"", company);

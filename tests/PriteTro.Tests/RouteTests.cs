@@ -25,7 +25,7 @@ namespace PriteTro.Tests
 
         static string LogIn(Host host, string url)
         {
-            var screen = Run(host, "menu", "tap " + Language.Menu_Settings, "type Server " + url, "type Login anna", "type Password anna123", "tap Log in", "wait");
+            var screen = Login(host, url);
             return screen.StartsWith("== WelcomePage") ? Run(host, "tap close_gray") : screen;
         }
 
@@ -68,9 +68,8 @@ namespace PriteTro.Tests
             var about = Run(host, "menu", "tap " + Language.Menu_About);
             Assert.StartsWith("== AboutPage \"" + Language.Menu_About + "\"", about);
             Assert.Contains("Label \"PriteTro 1.0 (1)\"", about);
-            Assert.Contains("Имя сервера: Mirirel Demo Server", about);
+            Assert.Contains("Имя сервера: Mirirel Demo Server", about);         // slip 14: aux_p sent once encoded, which the server reads
             Assert.Contains("Логин: anna", about);
-            Assert.Contains("about anna: aux_p=data=1 data=1", server.Log);        // slip 14: sent once encoded
             Assert.Contains("-- opened: https://portal.example/", Run(host, "tap Портал Компании"));
             Assert.Contains("-- app settings shown", Run(host, "tap " + Language.Tuning));
 

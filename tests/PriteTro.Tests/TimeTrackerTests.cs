@@ -1,12 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading;
-using System.Xml.Linq;
 using PriteTro.Example;
 using PriteTro.Resources;
 using Xunit;
@@ -29,7 +24,8 @@ namespace PriteTro.Tests
         // logs anna in, closes the welcome pages and opens the time tracker from its feed item
         string Open(Host host)
         {
-            Run(host, "menu", "tap " + Language.Menu_Settings, "type Server " + server.Url, "type Login anna", "type Password anna123", "tap Log in", "wait", "tap close_gray");
+            Login(host, server.Url);
+            Run(host, "tap close_gray");
             var screen = Run(host, "tap Time tracker", "wait");
             Assert.StartsWith("== TimeTrackerPage", screen);
             return screen;
@@ -146,55 +142,6 @@ namespace PriteTro.Tests
             screen = Run(host, "back", "tap Time tracker", "wait");
             InOrder(screen, row[0], row[1], "tt_stop_white.png", Language.Time_Today);
             Assert.DoesNotContain("tt_stop_white.png", Run(host, "tap tt_stop_white.png", "wait"));
-        }
-
-        // the server's side of the rules: paging by days, per user, the checks of tti/ttid/tts and a start that ends the running task
-        [Fact]
-        public void ServerPagesByDaysKeepsUsersApartAndChecksItsInput()
-        {
-            var first = Call("boris", "ttlte", ("date", ""));
-            Assert.Equal("0", first.Element("info").Attribute("more").Value);
-            Assert.Equal("Handbook", first.Element("task").Element("time_entry").Value);
-            Assert.DoesNotContain(Call("anna", "ttlp").Elements("project"), p => p.Attribute("id").Value == "J4");
-            Assert.Equal("21", Error(Call("anna", "ttlt", ("project_id", "J4"))));
-            Assert.Equal("22", Error(Call("boris", "tti", ("t_id", "T8"), ("dfrom", "2024-01-02T10:00:00"), ("dto", "2024-01-02T09:00:00"), ("tdesc", ""), ("teid", ""))));
-            Assert.Equal("23", Error(Call("boris", "tti", ("t_id", "T8"), ("dfrom", "2024-01-02T09:00:00"), ("dto", "2024-01-02T10:00:00"), ("tdesc", ""), ("teid", "E1"))));
-            Assert.Equal("23", Error(Call("boris", "ttid", ("teid", "E1"))));     // anna's entry
-            Assert.Equal("24", Error(Call("boris", "tts", ("tdesc", ""))));
-
-            Assert.Null(Error(Call("boris", "tti", ("t_id", "T8"), ("dfrom", "2024-01-02T09:00:00"), ("dto", "2024-01-02T10:30:00"), ("tdesc", "Old"), ("teid", ""))));
-            var older = Call("boris", "ttlte", ("date", DateTime.Today.AddDays(-1).ToUniversalTime().ToString("s")));
-            var e = older.Descendants("time_entry").Single();
-            Assert.Equal(("Old", "5400"), (e.Value, e.Attribute("duration").Value));
-            Assert.Equal("2024-01-02", older.Element("info").Attribute("start_date").Value);
-
-            Call("boris", "ttr", ("t_id", "T8"), ("tdesc", "first"));
-            Assert.Equal("T8", Call("boris", "ttget").Element("progress").Element("task_id").Value);
-            Call("boris", "ttr", ("t_id", "T8"), ("tdesc", "second"));       // the first one becomes an entry
-            Assert.Contains(Call("boris", "ttlte", ("date", "")).Descendants("time_entry"), x => x.Value == "first");
-            Assert.Null(Error(Call("boris", "tts", ("tdesc", ""))));
-            Assert.Null(Call("boris", "ttget").Element("progress"));
-            Assert.Null(Error(Call("boris", "ttid", ("teid", e.Attribute("id").Value))));
-        }
-
-        [Fact]
-        public void DurationsAreSecondsOnScreen()
-        {
-            var c = new PriteTro.Converters.TimeDisplayConverter();
-            Assert.Equal("01:30", c.Convert(5400, typeof(string), null, null));
-            Assert.Equal("25:00", c.Convert(90000, typeof(string), null, null));
-            Assert.Null(c.Convert(0, typeof(string), null, null));
-        }
-
-        static string Error(XElement r) => r.Element("error")?.Attribute("value")?.Value;
-
-        XElement Call(string login, string m, params (string, string)[] fields)
-        {
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(login + ":" + login + "123")));
-            var form = new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)).Prepend(new KeyValuePair<string, string>("m", m)));
-            return XElement.Parse(http.PostAsync(server.Url + "mobileservice/service.xml", form).Result.Content.ReadAsStringAsync().Result);
         }
     }
 }

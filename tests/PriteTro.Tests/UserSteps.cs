@@ -1,4 +1,5 @@
 using PriteTro.Example;
+using PriteTro.Resources;
 using Xunit;
 
 namespace PriteTro.Tests
@@ -17,5 +18,9 @@ namespace PriteTro.Tests
             }
             return screen;
         }
+
+        // logs in on the settings page; returns the screen after the load
+        public static string Login(Host host, string url, string login = "anna", string password = "anna123") => Run(host, "menu", "tap " + Language.Menu_Settings,
+            "type Server " + url, "type Login " + login, "type Password " + password, "tap Log in", "wait");
     }
 }

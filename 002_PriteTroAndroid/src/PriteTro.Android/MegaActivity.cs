@@ -16,9 +16,6 @@ namespace PriteTro.Droid
     {
         public static MegaActivity Instance;
 
-        // The "travel" extra of the intent that started or re-used the activity (a tapped push notification).
-        public string Travel;
-
         public bool IsFullScreen { get; private set; }
 
         protected override void OnCreate(Bundle bundle)
@@ -48,8 +45,7 @@ namespace PriteTro.Droid
         // A push's "travel" names an item id (opened over the current page) or else a menu route.
         private void GoTravel(Intent intent)
         {
-            Travel = intent?.GetStringExtra("travel");
-            var travel = Travel;
+            var travel = intent?.GetStringExtra("travel");
             if (!string.IsNullOrEmpty(travel))
                 global::Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                 {
