@@ -9,7 +9,7 @@ using Storage            = PriteTro.Data.Storage;
 
 namespace PriteTro.Droid
 {
-    [Service(Name = "com.mirirel.pritetro.MirirelFirebaseService", Exported = false)]
+    [Service]
     [IntentFilter(new string[] { "com.google.firebase.MESSAGING_EVENT" })]
     public class MirirelFirebaseService : FirebaseMessagingService
     {

@@ -42,7 +42,7 @@ namespace PriteTro.Views
                 var url = viewModel.WTServerAddress?.Trim();
                 if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !uri.Scheme.StartsWith("http"))
                 {
-                    await DisplayAlert(Language.Error, "Enter the server address, e.g. https://server/", Language.OK);
+                    await DisplayAlert(Language.Error, Language.NoServer, Language.OK);
                     return;
                 }
                 viewModel.IsBusy = true;

@@ -1,5 +1,4 @@
 // Declared only because a `using` line names this namespace; nothing from it is used.
 namespace PriteTro.CollectionStuff.Physical
 {
-    internal static class PhysicalNamespace { }
 }

@@ -1,5 +1,4 @@
 // Declared only because a `using` line names this namespace; nothing from it is used.
 namespace PriteTro.Data.Models
 {
-    internal static class DataModelsNamespace { }
 }

@@ -35,4 +35,3 @@ namespace PriteTro.Util { }
 namespace PriteTro.Properties { }
 namespace PriteTro.DataObjects { }
 namespace PriteTro.DataSources { }
-namespace PriteTro.Helpers { }
