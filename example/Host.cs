@@ -179,9 +179,7 @@ namespace PriteTro.Example
             }
             else if (dialog != null)
             {
-                if (cmd == "type" && dialog.Kind == DialogKind.Prompt)
-                    dialog.Text = !string.IsNullOrEmpty(dialog.Placeholder) && rest.StartsWith(dialog.Placeholder + " ") ? rest.Substring(dialog.Placeholder.Length + 1) : rest;
-                else Note("! an alert is open; its buttons: " + string.Join(", ", dialog.Buttons));
+                Note("! an alert is open; its buttons: " + string.Join(", ", dialog.Buttons));
             }
             else
             {

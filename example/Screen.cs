@@ -144,7 +144,6 @@ namespace PriteTro.Example
                 sb.Append("-- alert");
                 if (!string.IsNullOrEmpty(d.Title)) sb.Append(" ").Append(Q(d.Title));
                 if (!string.IsNullOrEmpty(d.Message)) sb.Append(": ").Append(Flat(d.Message));
-                if (d.Kind == DialogKind.Prompt) sb.Append(" ").Append(Q(d.Text)).Append(Placeholder(d.Placeholder));
                 sb.AppendLine().AppendLine("   " + string.Join(" ", d.Buttons.Select(b => "[" + b + "]")));
             }
             lock (Android.Widget.Toast.Shown)

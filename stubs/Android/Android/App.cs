@@ -16,7 +16,6 @@ namespace Android.App
 
         public Intent Intent { get; set; }
         public bool IsResumed { get; private set; }
-        public bool IsFinishing { get; private set; }
         public string Title { get; set; }
 
         // Host entries: what the system does to start, pause, resume an activity and to deliver a new intent.
@@ -50,7 +49,6 @@ namespace Android.App
 
         public virtual void Finish()
         {
-            IsFinishing = true;
             IsResumed = false;
             if (Current == this) Current = null;
         }
@@ -97,11 +95,6 @@ namespace Android.App
     {
         private static readonly List<PendingIntent> live = new List<PendingIntent>();
 
-        public class CanceledException : Java.Lang.Exception
-        {
-            public CanceledException() : base("PendingIntent canceled") { }
-        }
-
         private PendingIntent(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
         {
             Context = context; RequestCode = requestCode; Intent = intent; Flags = flags;
@@ -111,7 +104,6 @@ namespace Android.App
         public int RequestCode { get; }
         public Intent Intent { get; private set; }
         public PendingIntentFlags Flags { get; }
-        public bool IsCanceled { get; private set; }
 
         // As the system does: a live PendingIntent with the same request code and an equal intent (extras not compared)
         // is handed back as it is, unless UpdateCurrent (extras replaced) or CancelCurrent (a new one) is given.
@@ -135,13 +127,11 @@ namespace Android.App
 
         public void Cancel()
         {
-            IsCanceled = true;
             lock (live) live.Remove(this);
         }
 
         public void Send()
         {
-            if (IsCanceled) throw new CanceledException();
             if (Flags.HasFlag(PendingIntentFlags.OneShot)) Cancel();
             Application.Context.StartActivity(new Intent(Intent));
         }
@@ -259,10 +249,8 @@ namespace Android.App
         private static long lastId = 1000;
         internal static readonly DownloadManager Instance = new DownloadManager();
 
-        // Host-facing: downloads under way; the files saved and the failures ("url: message"), in order.
+        // Host-facing: downloads under way.
         public static int Running => System.Threading.Volatile.Read(ref running);
-        public static readonly List<string> Saved = new List<string>();
-        public static readonly List<string> Failed = new List<string>();
 
         public class Request : Java.Lang.Object
         {
@@ -301,12 +289,10 @@ namespace Android.App
                     var path = request.Destination ?? System.IO.Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "Download", Android.Webkit.URLUtil.GuessFileName(request.Uri.ToString(), null, null));
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
                     System.IO.File.WriteAllBytes(path, await response.Content.ReadAsByteArrayAsync());
-                    lock (Saved) Saved.Add(path);
                     text = "Download complete";
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    lock (Failed) Failed.Add(request.Uri + ": " + e.Message);
                     text = "Download unsuccessful";
                 }
                 if (request.Visibility != DownloadVisibility.Hidden)
@@ -347,7 +333,5 @@ namespace Android.App
     {
         public IntentFilterAttribute(string[] actions) { Actions = actions; }
         public string[] Actions { get; }
-        public string[] Categories { get; set; }
-        public string DataScheme { get; set; }
     }
 }

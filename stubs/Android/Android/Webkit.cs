@@ -19,7 +19,6 @@ namespace Android.Webkit
         public bool DisplayZoomControls { get; set; } = true;
         public bool SupportZoom { get; private set; } = true;
         public bool AllowFileAccessFromFileURLs { get; set; }
-        public bool DomStorageEnabled { get; set; }
         public void SetSupportZoom(bool support) => SupportZoom = support;
         public void EnableSmoothTransition() { }
     }
@@ -39,7 +38,6 @@ namespace Android.Webkit
         string Method { get; }
         Android.Net.Uri Url { get; }
         bool IsForMainFrame { get; }
-        bool HasGesture { get; }
         IDictionary<string, string> RequestHeaders { get; }
     }
 
@@ -48,7 +46,6 @@ namespace Android.Webkit
         public string Method { get; set; }
         public Android.Net.Uri Url { get; set; }
         public bool IsForMainFrame { get; set; }
-        public bool HasGesture { get; set; }
         public IDictionary<string, string> RequestHeaders { get; set; } = new Dictionary<string, string>();
     }
 
@@ -97,7 +94,6 @@ namespace Android.Webkit
     public class PermissionRequest : Java.Lang.Object
     {
         public const string ResourceAudioCapture = "android.webkit.resource.AUDIO_CAPTURE";
-        public const string ResourceVideoCapture = "android.webkit.resource.VIDEO_CAPTURE";
         private readonly string[] resources;
 
         public PermissionRequest(Android.Net.Uri origin, string[] resources) { Origin = origin; this.resources = resources; }
@@ -190,20 +186,14 @@ namespace Android.Webkit
             else if (Url != null) LoadUrl(Url, LoadedHeaders);
         }
 
-        public void StopLoading() => generation++;
-
         // Host entry: the user follows a link of the page (relative to the page's address). The client may take it
         // over; otherwise the WebView loads it (without the headers of the first load, as a device does).
         public void FollowLink(string url, string method = "GET", bool mainFrame = true)
         {
             if (System.Uri.TryCreate(Url ?? "", UriKind.Absolute, out var page) && System.Uri.TryCreate(page, url, out var abs)) url = abs.AbsoluteUri;
-            var request = new WebResourceRequest { Method = method, Url = Android.Net.Uri.Parse(url), IsForMainFrame = mainFrame, HasGesture = true };
+            var request = new WebResourceRequest { Method = method, Url = Android.Net.Uri.Parse(url), IsForMainFrame = mainFrame };
             if (!WebViewClient.ShouldOverrideUrlLoading(this, request) && mainFrame) LoadUrl(url);
         }
-
-        // Host entry: the page asks for a download.
-        public void StartDownload(string url, string contentDisposition, string mimetype, long contentLength)
-            => DownloadListener?.OnDownloadStart(url, Settings.UserAgentString, contentDisposition, mimetype, contentLength);
 
         // Host entries: the page asks for the microphone/camera; a video of the page enters or leaves full screen.
         public PermissionRequest RequestPermission(params string[] resources)
@@ -332,7 +322,6 @@ namespace Android.Webkit
                     ? string.Join("; ", System.Linq.Enumerable.Select(jar, kv => kv.Key + "=" + kv.Value)) : null;
         }
 
-        public bool HasCookies() { lock (cookies) return cookies.Count > 0; }
         public void RemoveAllCookie() { lock (cookies) cookies.Clear(); }
         public void Flush() { }
     }

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Forms: ImageSource, FileImageSource, UriImageSource, StreamImageSource, FontImageSource.
+// Stand-in for Xamarin.Forms: ImageSource, FileImageSource, UriImageSource, StreamImageSource.
 using System;
 using System.IO;
 using System.Reflection;
@@ -72,20 +72,5 @@ namespace Xamarin.Forms
         public override bool IsEmpty => Stream == null;
         public virtual Func<CancellationToken, Task<Stream>> Stream { get => (Func<CancellationToken, Task<Stream>>)GetValue(StreamProperty); set => SetValue(StreamProperty, value); }
         public override string ToString() => "Stream";
-    }
-
-    public class FontImageSource : ImageSource
-    {
-        public static readonly BindableProperty ColorProperty = BindableProperty.Create(nameof(Color), typeof(Color), typeof(FontImageSource), Color.Default);
-        public static readonly BindableProperty FontFamilyProperty = BindableProperty.Create(nameof(FontFamily), typeof(string), typeof(FontImageSource), null);
-        public static readonly BindableProperty GlyphProperty = BindableProperty.Create(nameof(Glyph), typeof(string), typeof(FontImageSource), null);
-        public static readonly BindableProperty SizeProperty = BindableProperty.Create(nameof(Size), typeof(double), typeof(FontImageSource), 30d);
-        public override bool IsEmpty => string.IsNullOrEmpty(Glyph);
-        public Color Color { get => (Color)GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
-        public string FontFamily { get => (string)GetValue(FontFamilyProperty); set => SetValue(FontFamilyProperty, value); }
-        public string Glyph { get => (string)GetValue(GlyphProperty); set => SetValue(GlyphProperty, value); }
-        [TypeConverter(typeof(FontSizeConverter))]
-        public double Size { get => (double)GetValue(SizeProperty); set => SetValue(SizeProperty, value); }
-        public override string ToString() => "Font: " + Glyph;
     }
 }

@@ -63,34 +63,25 @@ namespace Xamarin.Forms
         public void RemovePage(Page page) => RequireNav("RemovePage").RemovePageInternal(page);
     }
 
-    public enum DialogKind { Alert, ActionSheet, Prompt }
-
-    // Host contract: a dialog waiting for the user's answer. Answer(buttonText) completes it; prompts answer with the
-    // accept button (result = Text), the cancel button or null (result = null), or any other string (the typed text).
+    // Host contract: a dialog waiting for the user's answer. Answer(buttonText) completes it.
     public sealed class DialogRequest
     {
         public static ObservableCollection<DialogRequest> Pending { get; } = new ObservableCollection<DialogRequest>();
 
         readonly TaskCompletionSource<string> tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        public DialogKind Kind { get; private set; }
         public Page Page { get; private set; }
         public string Title { get; private set; }
         public string Message { get; private set; }
         public string[] Buttons { get; private set; }
-        public string Accept { get; private set; }
-        public string Cancel { get; private set; }
-        public string Destruction { get; private set; }
-        public string Placeholder { get; private set; }
-        public string Text { get; set; }
         public Task<string> Task => tcs.Task;
 
-        internal static Task<string> Show(Page page, DialogKind kind, string title, string message, string accept, string cancel, string destruction, string[] buttons, string text = null, string placeholder = null)
+        internal static Task<string> Show(Page page, string title, string message, string[] buttons)
         {
             var r = new DialogRequest
             {
-                Kind = kind, Page = page, Title = title, Message = message, Accept = accept, Cancel = cancel, Destruction = destruction,
-                Buttons = buttons ?? new string[0], Text = text, Placeholder = placeholder
+                Page = page, Title = title, Message = message,
+                Buttons = buttons ?? new string[0]
             };
             if (Device.IsOnMainThread) Pending.Add(r); else Device.BeginInvokeOnMainThread(() => Pending.Add(r));
             return r.Task;
@@ -99,13 +90,10 @@ namespace Xamarin.Forms
         public void Answer(string buttonTextOrNull)
         {
             if (tcs.Task.IsCompleted) return;
-            string result = buttonTextOrNull;
-            if (Kind == DialogKind.Prompt)
-                result = buttonTextOrNull == null || buttonTextOrNull == Cancel ? null : buttonTextOrNull == Accept ? Text : buttonTextOrNull;
             Pending.Remove(this);
-            tcs.TrySetResult(result);
+            tcs.TrySetResult(buttonTextOrNull);
         }
 
-        public override string ToString() => $"{Kind}: {Title} {Message} [{string.Join(" | ", Buttons)}]";
+        public override string ToString() => $"Alert: {Title} {Message} [{string.Join(" | ", Buttons)}]";
     }
 }

@@ -63,30 +63,12 @@ namespace Xamarin.Forms
 
         // ---- dialogs (the host answers them through DialogRequest.Pending) ----
         public Task DisplayAlert(string title, string message, string cancel)
-            => DialogRequest.Show(this, DialogKind.Alert, title, message, null, cancel, null, new[] { cancel });
+            => DialogRequest.Show(this, title, message, new[] { cancel });
 
         public async Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
         {
-            var answer = await DialogRequest.Show(this, DialogKind.Alert, title, message, accept, cancel, null, new[] { accept, cancel }.Where(b => b != null).ToArray());
+            var answer = await DialogRequest.Show(this, title, message, new[] { accept, cancel }.Where(b => b != null).ToArray());
             return answer != null && answer == accept;
-        }
-
-        public Task<string> DisplayActionSheet(string title, string cancel, string destruction, params string[] buttons)
-        {
-            var all = new List<string>();
-            if (destruction != null) all.Add(destruction);
-            if (buttons != null) all.AddRange(buttons.Where(b => b != null));
-            if (cancel != null) all.Add(cancel);
-            return DialogRequest.Show(this, DialogKind.ActionSheet, title, null, null, cancel, destruction, all.ToArray());
-        }
-
-        public Task<string> DisplayActionSheet(string title, string cancel, string destruction, FlowDirection flowDirection, params string[] buttons)
-            => DisplayActionSheet(title, cancel, destruction, buttons);
-
-        public Task<string> DisplayPromptAsync(string title, string message, string accept = "OK", string cancel = "Cancel", string placeholder = null, int maxLength = -1, Keyboard keyboard = default(Keyboard), string initialValue = "")
-        {
-            var r = DialogRequest.Show(this, DialogKind.Prompt, title, message, accept, cancel, null, new[] { accept, cancel }, initialValue, placeholder);
-            return r;
         }
 
         // ---- lifecycle ----

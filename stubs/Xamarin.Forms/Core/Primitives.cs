@@ -170,9 +170,6 @@ namespace Xamarin.Forms
     public enum TextAlignment { Start, Center, End }
     public enum LineBreakMode { NoWrap, WordWrap, CharacterWrap, HeadTruncation, TailTruncation, MiddleTruncation }
     public enum TextTransform { None, Default, Lowercase, Uppercase }
-    [Flags]
-    [TypeConverter(typeof(TextDecorationConverter))]
-    public enum TextDecorations { None = 0, Underline = 1, Strikethrough = 2 }
     public enum FlowDirection { MatchParent = 0, LeftToRight = 1, RightToLeft = 2 }
     public enum Aspect { AspectFit, AspectFill, Fill }
     public enum StackOrientation { Vertical, Horizontal }

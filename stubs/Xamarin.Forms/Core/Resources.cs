@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using System.Reflection;
 using Xamarin.Forms.Internals;
 
 namespace Xamarin.Forms
@@ -270,22 +269,6 @@ namespace Xamarin.Forms
         protected virtual void OnDetachingFrom(T bindable) { }
     }
 
-    // ---- trigger actions ----
-    public abstract class TriggerAction
-    {
-        internal TriggerAction(Type associatedType) { AssociatedType = associatedType; }
-        protected Type AssociatedType { get; }
-        protected abstract void Invoke(object sender);
-        internal void DoInvoke(object sender) => Invoke(sender);
-    }
-
-    public abstract class TriggerAction<T> : TriggerAction where T : BindableObject
-    {
-        protected TriggerAction() : base(typeof(T)) { }
-        protected override void Invoke(object sender) => Invoke((T)sender);
-        protected abstract void Invoke(T sender);
-    }
-
     // ---- conditions ----
     public abstract class Condition
     {
@@ -319,24 +302,6 @@ namespace Xamarin.Forms
         internal override bool IsMet(BindableObject target) => ValueEquals(target.GetValue(boundProperty), Value);
     }
 
-    public sealed class PropertyCondition : Condition
-    {
-        readonly Dictionary<BindableObject, PropertyChangedEventHandler> handlers = new Dictionary<BindableObject, PropertyChangedEventHandler>();
-        public BindableProperty Property { get; set; }
-        public object Value { get; set; }
-        internal override void Attach(BindableObject target)
-        {
-            PropertyChangedEventHandler h = (s, e) => { if (Property != null && e.PropertyName == Property.PropertyName) Changed?.Invoke(target); };
-            handlers[target] = h;
-            target.PropertyChanged += h;
-        }
-        internal override void Detach(BindableObject target)
-        {
-            if (handlers.TryGetValue(target, out var h)) { target.PropertyChanged -= h; handlers.Remove(target); }
-        }
-        internal override bool IsMet(BindableObject target) => Property != null && ValueEquals(target.GetValue(Property), Value);
-    }
-
     // ---- triggers ----
     public abstract class TriggerBase : BindableObject, IAttachedObject
     {
@@ -345,8 +310,6 @@ namespace Xamarin.Forms
         internal TriggerBase(Type targetType) { TargetType = targetType; }
         internal TriggerBase(Condition condition, Type targetType) : this(targetType) { Conditions.Add(condition); }
 
-        public IList<TriggerAction> EnterActions { get; } = new List<TriggerAction>();
-        public IList<TriggerAction> ExitActions { get; } = new List<TriggerAction>();
         public bool IsSealed { get; private set; }
         public Type TargetType { get; }
         internal IList<Setter> SettersInternal { get; } = new List<Setter>();
@@ -358,7 +321,6 @@ namespace Xamarin.Forms
             if (states.ContainsKey(bindable)) return;
             states[bindable] = (false, new List<Action>());
             foreach (var c in Conditions) { c.Changed = Evaluate; c.Attach(bindable); }
-            OnAttached(bindable);
             Evaluate(bindable);
         }
 
@@ -366,13 +328,9 @@ namespace Xamarin.Forms
         {
             if (!states.TryGetValue(bindable, out var st)) return;
             foreach (var c in Conditions) c.Detach(bindable);
-            OnDetached(bindable);
             for (int i = st.undo.Count - 1; i >= 0; i--) st.undo[i]();
             states.Remove(bindable);
         }
-
-        internal virtual void OnAttached(BindableObject bindable) { }
-        internal virtual void OnDetached(BindableObject bindable) { }
 
         internal void Evaluate(BindableObject bindable)
         {
@@ -384,25 +342,13 @@ namespace Xamarin.Forms
                 var undo = new List<Action>();
                 foreach (var s in SettersInternal) undo.Add(s.Apply(bindable));
                 states[bindable] = (true, undo);
-                foreach (var a in EnterActions) a.DoInvoke(bindable);
             }
             else
             {
                 for (int i = st.undo.Count - 1; i >= 0; i--) st.undo[i]();
                 states[bindable] = (false, new List<Action>());
-                foreach (var a in ExitActions) a.DoInvoke(bindable);
             }
         }
-    }
-
-    [ContentProperty("Setters")]
-    public sealed class Trigger : TriggerBase
-    {
-        readonly PropertyCondition condition;
-        public Trigger(Type targetType) : base(new PropertyCondition(), targetType) { condition = (PropertyCondition)Conditions[0]; }
-        public BindableProperty Property { get => condition.Property; set => condition.Property = value; }
-        public object Value { get => condition.Value; set => condition.Value = value; }
-        public IList<Setter> Setters => SettersInternal;
     }
 
     [ContentProperty("Setters")]
@@ -413,41 +359,6 @@ namespace Xamarin.Forms
         public BindingBase Binding { get => condition.Binding; set => condition.Binding = value; }
         public object Value { get => condition.Value; set => condition.Value = value; }
         public IList<Setter> Setters => SettersInternal;
-    }
-
-    [ContentProperty("Setters")]
-    public sealed class MultiTrigger : TriggerBase
-    {
-        public MultiTrigger(Type targetType) : base(targetType) { }
-        public new IList<Condition> Conditions => base.Conditions;
-        public IList<Setter> Setters => SettersInternal;
-    }
-
-    [ContentProperty("Actions")]
-    public sealed class EventTrigger : TriggerBase
-    {
-        readonly Dictionary<BindableObject, Delegate> handlers = new Dictionary<BindableObject, Delegate>();
-        public EventTrigger() : base(typeof(BindableObject)) { }
-        public IList<TriggerAction> Actions { get; } = new List<TriggerAction>();
-        public string Event { get; set; }
-
-        internal override void OnAttached(BindableObject bindable)
-        {
-            var ev = Event == null ? null : bindable.GetType().GetEvent(Event, BindingFlags.Public | BindingFlags.Instance);
-            if (ev == null) return;
-            var invoke = ev.EventHandlerType.GetMethod("Invoke");
-            var ps = invoke.GetParameters().Select(p => System.Linq.Expressions.Expression.Parameter(p.ParameterType)).ToArray();
-            Action fire = () => { foreach (var a in Actions) a.DoInvoke(bindable); };
-            var body = System.Linq.Expressions.Expression.Invoke(System.Linq.Expressions.Expression.Constant(fire));
-            var d = System.Linq.Expressions.Expression.Lambda(ev.EventHandlerType, body, ps).Compile();
-            ev.AddEventHandler(bindable, d);
-            handlers[bindable] = d;
-        }
-
-        internal override void OnDetached(BindableObject bindable)
-        {
-            if (handlers.TryGetValue(bindable, out var d)) { bindable.GetType().GetEvent(Event)?.RemoveEventHandler(bindable, d); handlers.Remove(bindable); }
-        }
     }
 
     // ---- effects ----

@@ -185,17 +185,6 @@ namespace Xamarin.Forms
         }
     }
 
-    public class TextDecorationConverter : TypeConverter
-    {
-        public override object ConvertFromInvariantString(string value)
-        {
-            var result = TextDecorations.None;
-            foreach (var part in (value ?? "").Split(new[] { ',', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                result |= Enum.TryParse<TextDecorations>(part.Replace("TextDecorations.", ""), true, out var a) ? a : throw Fail(value, typeof(TextDecorations));
-            return result;
-        }
-    }
-
     public class TextAlignmentConverter : TypeConverter
     {
         public override object ConvertFromInvariantString(string value)

@@ -1,9 +1,8 @@
-// Stand-in for Xamarin.Essentials: FileSystem, FileBase/ReadOnlyFile/FileResult, Launcher, Browser, FilePicker, MediaPicker, Permissions, Preferences, SecureStorage.
+// Stand-in for Xamarin.Essentials: FileSystem, FileBase/ReadOnlyFile/FileResult, Launcher, Browser, FilePicker, MediaPicker, Permissions.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
@@ -200,85 +199,5 @@ namespace Xamarin.Essentials
         public class Phone : BasePermission { }
         public class Photos : BasePermission { }
         public class StorageRead : BasePermission { }
-    }
-
-    // Key/value stores kept as JSON files under AppDataDirectory so they survive a restart.
-    internal static class JsonStore
-    {
-        static readonly object locker = new object();
-
-        static string FileOf(string name) => Path.Combine(FileSystem.AppDataDirectory, name + ".json");
-
-        public static Dictionary<string, string> Load(string name)
-        {
-            lock (locker)
-            {
-                try
-                {
-                    var f = FileOf(name);
-                    if (File.Exists(f)) return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(f)) ?? new Dictionary<string, string>();
-                }
-                catch (Exception) { }
-                return new Dictionary<string, string>();
-            }
-        }
-
-        public static void Update(string name, Action<Dictionary<string, string>> change)
-        {
-            lock (locker)
-            {
-                var d = Load(name);
-                change(d);
-                Directory.CreateDirectory(FileSystem.AppDataDirectory);
-                File.WriteAllText(FileOf(name), JsonSerializer.Serialize(d));
-            }
-        }
-    }
-
-    public static class Preferences
-    {
-        static string Store(string sharedName) => "Preferences" + (string.IsNullOrEmpty(sharedName) ? "" : "." + sharedName);
-
-        public static bool ContainsKey(string key, string sharedName = null) => JsonStore.Load(Store(sharedName)).ContainsKey(key);
-        public static void Remove(string key, string sharedName = null) => JsonStore.Update(Store(sharedName), d => d.Remove(key));
-        public static void Clear(string sharedName = null) => JsonStore.Update(Store(sharedName), d => d.Clear());
-
-        static T Get<T>(string key, T defaultValue, string sharedName, Func<string, T> parse)
-            => JsonStore.Load(Store(sharedName)).TryGetValue(key, out var s) && s != null ? parse(s) : defaultValue;
-        static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
-
-        public static string Get(string key, string defaultValue) => Get(key, defaultValue, null);
-        public static string Get(string key, string defaultValue, string sharedName) => Get(key, defaultValue, sharedName, s => s);
-        public static bool Get(string key, bool defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, bool.Parse);
-        public static int Get(string key, int defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => int.Parse(s, Inv));
-        public static long Get(string key, long defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => long.Parse(s, Inv));
-        public static double Get(string key, double defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => double.Parse(s, Inv));
-        public static float Get(string key, float defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => float.Parse(s, Inv));
-        public static DateTime Get(string key, DateTime defaultValue, string sharedName = null) => Get(key, defaultValue, sharedName, s => DateTime.FromBinary(long.Parse(s, Inv)));
-
-        public static void Set(string key, string value) => Put(key, value, null);
-        public static void Set(string key, string value, string sharedName) => Put(key, value, sharedName);
-        public static void Set(string key, bool value, string sharedName = null) => Put(key, value, sharedName);
-        public static void Set(string key, int value, string sharedName = null) => Put(key, value, sharedName);
-        public static void Set(string key, long value, string sharedName = null) => Put(key, value, sharedName);
-        public static void Set(string key, double value, string sharedName = null) => Put(key, value.ToString("R", Inv), sharedName);
-        public static void Set(string key, float value, string sharedName = null) => Put(key, value.ToString("R", Inv), sharedName);
-        public static void Set(string key, DateTime value, string sharedName = null) => Put(key, value.ToBinary(), sharedName);
-
-        static void Put(string key, object value, string sharedName)
-            => JsonStore.Update(Store(sharedName), d => { if (value == null) d.Remove(key); else d[key] = Convert.ToString(value, Inv); });
-    }
-
-    public static class SecureStorage
-    {
-        const string Store = "SecureStorage";
-        public static Task<string> GetAsync(string key) => Task.FromResult(JsonStore.Load(Store).TryGetValue(key, out var v) ? v : null);
-        public static bool Remove(string key)
-        {
-            bool removed = false;
-            JsonStore.Update(Store, d => removed = d.Remove(key));
-            return removed;
-        }
-        public static void RemoveAll() => JsonStore.Update(Store, d => d.Clear());
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Forms: Cell, ViewCell, TextCell, ImageCell, SwitchCell and EntryCell.
+// Stand-in for Xamarin.Forms: Cell, ViewCell, TextCell and EntryCell.
 using System;
 using System.Collections.Generic;
 using System.Windows.Input;
@@ -71,26 +71,6 @@ namespace Xamarin.Forms
 			if (cmd != null && cmd.CanExecute(CommandParameter))
 				cmd.Execute(CommandParameter);
 		}
-	}
-
-	public class ImageCell : TextCell
-	{
-		public static readonly BindableProperty ImageSourceProperty = BindableProperty.Create(nameof(ImageSource), typeof(ImageSource), typeof(ImageCell), null);
-		public ImageSource ImageSource { get => (ImageSource)GetValue(ImageSourceProperty); set => SetValue(ImageSourceProperty, value); }
-	}
-
-	public class SwitchCell : Cell
-	{
-		public static readonly BindableProperty OnProperty = BindableProperty.Create(nameof(On), typeof(bool), typeof(SwitchCell), false, BindingMode.TwoWay,
-			propertyChanged: (b, o, n) => ((SwitchCell)b).OnChanged?.Invoke(b, new ToggledEventArgs((bool)n)));
-		public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(SwitchCell), null);
-		public static readonly BindableProperty OnColorProperty = BindableProperty.Create(nameof(OnColor), typeof(Color), typeof(SwitchCell), Color.Default);
-
-		public bool On { get => (bool)GetValue(OnProperty); set => SetValue(OnProperty, value); }
-		public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
-		public Color OnColor { get => (Color)GetValue(OnColorProperty); set => SetValue(OnColorProperty, value); }
-
-		public event EventHandler<ToggledEventArgs> OnChanged;
 	}
 
 	public class EntryCell : Cell

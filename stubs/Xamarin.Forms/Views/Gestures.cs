@@ -1,13 +1,10 @@
-// Stand-in for Xamarin.Forms: gesture recognizers (tap, pan, swipe) and their event args.
+// Stand-in for Xamarin.Forms: gesture recognizers (tap, pan) and their event args.
 using System;
 using System.Windows.Input;
 
 namespace Xamarin.Forms
 {
 	public enum GestureStatus { Started = 0, Running = 1, Completed = 2, Canceled = 3 }
-
-	[Flags]
-	public enum SwipeDirection { Right = 1, Left = 2, Up = 4, Down = 8 }
 
 	public class TappedEventArgs : EventArgs
 	{

@@ -1,9 +1,8 @@
-// Stand-in for Xamarin.Forms: ItemsView, StructuredItemsView, SelectableItemsView, GroupableItemsView, CollectionView,
-// CarouselView, IndicatorView, items layouts and their enums/event args.
+// Stand-in for Xamarin.Forms: ItemsView, StructuredItemsView, SelectableItemsView, CollectionView,
+// CarouselView, IndicatorView, items layouts and their enums.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
@@ -83,37 +82,6 @@ namespace Xamarin.Forms
 		}
 	}
 
-	public class SelectionChangedEventArgs : EventArgs
-	{
-		static readonly IReadOnlyList<object> Empty = new List<object>(0);
-		public SelectionChangedEventArgs(object previousSelection, object currentSelection)
-		{
-			PreviousSelection = previousSelection != null ? new List<object> { previousSelection } : Empty;
-			CurrentSelection = currentSelection != null ? new List<object> { currentSelection } : Empty;
-		}
-		public SelectionChangedEventArgs(IList<object> previousSelection, IList<object> currentSelection)
-		{
-			PreviousSelection = new List<object>(previousSelection ?? new List<object>());
-			CurrentSelection = new List<object>(currentSelection ?? new List<object>());
-		}
-		public IReadOnlyList<object> PreviousSelection { get; }
-		public IReadOnlyList<object> CurrentSelection { get; }
-	}
-
-	public class PositionChangedEventArgs : EventArgs
-	{
-		public PositionChangedEventArgs(int previousPosition, int currentPosition) { PreviousPosition = previousPosition; CurrentPosition = currentPosition; }
-		public int PreviousPosition { get; }
-		public int CurrentPosition { get; }
-	}
-
-	public class CurrentItemChangedEventArgs : EventArgs
-	{
-		public CurrentItemChangedEventArgs(object previousItem, object currentItem) { PreviousItem = previousItem; CurrentItem = currentItem; }
-		public object PreviousItem { get; }
-		public object CurrentItem { get; }
-	}
-
 	public abstract class ItemsView : View
 	{
 		public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(ItemsView), null, propertyChanged: Rerealize);
@@ -130,16 +98,14 @@ namespace Xamarin.Forms
 		internal static void Rerealize(BindableObject b, object o, object n) => ((ItemsView)b).Realize();
 
 		readonly ItemsSourceObserver _observer;
-		// Realized rows in order: (item, group, element); group headers/footers have IsGroupRow set.
+		// Realized rows in order: (item, element).
 		internal readonly List<Row> Rows = new List<Row>();
 		Element _emptyElement;
 
 		internal sealed class Row
 		{
 			public object Item;
-			public object Group;
 			public Element Element;
-			public bool IsGroupRow;
 		}
 
 		protected ItemsView()
@@ -172,8 +138,6 @@ namespace Xamarin.Forms
 		}
 
 
-		internal virtual bool IsGroupedSource => false;
-
 		internal Element CreateElement(DataTemplate template, object item)
 		{
 			if (template == null)
@@ -197,7 +161,7 @@ namespace Xamarin.Forms
 		{
 			if (_observer == null)
 				return;
-			_observer.Watch(ItemsSource, IsGroupedSource);
+			_observer.Watch(ItemsSource, false);
 			Rows.Clear();
 			if (ItemsSource != null)
 				BuildRows(ItemsSource);
@@ -207,14 +171,14 @@ namespace Xamarin.Forms
 
 		void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
 		{
-			if (!IsGroupedSource && e.Action == NotifyCollectionChangedAction.Add && e.NewStartingIndex >= 0 && e.NewStartingIndex <= Rows.Count)
+			if (e.Action == NotifyCollectionChangedAction.Add && e.NewStartingIndex >= 0 && e.NewStartingIndex <= Rows.Count)
 			{
 				int i = e.NewStartingIndex;
 				foreach (var item in e.NewItems)
 					Rows.Insert(i++, new Row { Item = item, Element = CreateElement(ItemTemplate, item) });
 				Sync();
 			}
-			else if (!IsGroupedSource && e.Action == NotifyCollectionChangedAction.Remove && e.OldStartingIndex >= 0 && e.OldStartingIndex + e.OldItems.Count <= Rows.Count)
+			else if (e.Action == NotifyCollectionChangedAction.Remove && e.OldStartingIndex >= 0 && e.OldStartingIndex + e.OldItems.Count <= Rows.Count)
 			{
 				Rows.RemoveRange(e.OldStartingIndex, e.OldItems.Count);
 				Sync();
@@ -342,7 +306,7 @@ namespace Xamarin.Forms
 			double spacing = layout is LinearItemsLayout ll ? ll.ItemSpacing : 0;
 			double x = 0, y = 0, rowHeight = 0;
 			int col = 0;
-			var items = new HashSet<Element>(Rows.Where(r => !r.IsGroupRow).Select(r => r.Element).Where(e => e != null));
+			var items = new HashSet<Element>(Rows.Select(r => r.Element).Where(e => e != null));
 			foreach (var v in LogicalChildren.OfType<View>())
 			{
 				if (!items.Contains(v) || (span == 1 && !horizontal))
@@ -372,108 +336,13 @@ namespace Xamarin.Forms
 	public class SelectableItemsView : StructuredItemsView
 	{
 		public static readonly BindableProperty SelectionModeProperty = BindableProperty.Create(nameof(SelectionMode), typeof(SelectionMode), typeof(SelectableItemsView), SelectionMode.None);
-		public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(SelectableItemsView), null, BindingMode.TwoWay,
-			propertyChanged: (b, o, n) => ((SelectableItemsView)b).SelectionPropertyChanged(new SelectionChangedEventArgs(o, n)));
-		public static readonly BindableProperty SelectedItemsProperty = BindableProperty.Create(nameof(SelectedItems), typeof(IList<object>), typeof(SelectableItemsView), null, BindingMode.OneWay,
-			propertyChanged: (b, o, n) => ((SelectableItemsView)b).SelectedItemsPropertyChanged((IList<object>)o, (IList<object>)n),
-			defaultValueCreator: b => ((SelectableItemsView)b).NewSelectedItems());
-		public static readonly BindableProperty SelectionChangedCommandProperty = BindableProperty.Create(nameof(SelectionChangedCommand), typeof(ICommand), typeof(SelectableItemsView), null);
-		public static readonly BindableProperty SelectionChangedCommandParameterProperty = BindableProperty.Create(nameof(SelectionChangedCommandParameter), typeof(object), typeof(SelectableItemsView), null);
-
-		List<object> _lastSelected = new List<object>();
-		bool _updating;
+		public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(SelectableItemsView), null, BindingMode.TwoWay);
 
 		public SelectionMode SelectionMode { get => (SelectionMode)GetValue(SelectionModeProperty); set => SetValue(SelectionModeProperty, value); }
 		public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
-		public IList<object> SelectedItems { get => (IList<object>)GetValue(SelectedItemsProperty); set => SetValue(SelectedItemsProperty, value); }
-		public ICommand SelectionChangedCommand { get => (ICommand)GetValue(SelectionChangedCommandProperty); set => SetValue(SelectionChangedCommandProperty, value); }
-		public object SelectionChangedCommandParameter { get => GetValue(SelectionChangedCommandParameterProperty); set => SetValue(SelectionChangedCommandParameterProperty, value); }
-
-		public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
-
-		IList<object> NewSelectedItems()
-		{
-			var list = new ObservableCollection<object>();
-			list.CollectionChanged += OnSelectedItemsCollectionChanged;
-			return list;
-		}
-
-		void SelectedItemsPropertyChanged(IList<object> oldValue, IList<object> newValue)
-		{
-			if (oldValue is INotifyCollectionChanged o)
-				o.CollectionChanged -= OnSelectedItemsCollectionChanged;
-			if (newValue is INotifyCollectionChanged n && !ReferenceEquals(oldValue, newValue))
-			{
-				n.CollectionChanged -= OnSelectedItemsCollectionChanged;
-				n.CollectionChanged += OnSelectedItemsCollectionChanged;
-			}
-			RaiseMultiple();
-		}
-
-		void OnSelectedItemsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-		{
-			if (!_updating)
-				RaiseMultiple();
-		}
-
-		void RaiseMultiple()
-		{
-			var current = SelectedItems?.ToList() ?? new List<object>();
-			var args = new SelectionChangedEventArgs(_lastSelected, current);
-			_lastSelected = current;
-			SelectionPropertyChanged(args);
-		}
-
-		void SelectionPropertyChanged(SelectionChangedEventArgs args)
-		{
-			var cmd = SelectionChangedCommand;
-			if (cmd != null && cmd.CanExecute(SelectionChangedCommandParameter))
-				cmd.Execute(SelectionChangedCommandParameter);
-			SelectionChanged?.Invoke(this, args);
-			OnSelectionChanged(args);
-		}
-
-		protected virtual void OnSelectionChanged(SelectionChangedEventArgs args) { }
 	}
 
-	public class GroupableItemsView : SelectableItemsView
-	{
-		public static readonly BindableProperty IsGroupedProperty = BindableProperty.Create(nameof(IsGrouped), typeof(bool), typeof(GroupableItemsView), false, propertyChanged: Rerealize);
-		public static readonly BindableProperty GroupHeaderTemplateProperty = BindableProperty.Create(nameof(GroupHeaderTemplate), typeof(DataTemplate), typeof(GroupableItemsView), null, propertyChanged: Rerealize);
-		public static readonly BindableProperty GroupFooterTemplateProperty = BindableProperty.Create(nameof(GroupFooterTemplate), typeof(DataTemplate), typeof(GroupableItemsView), null, propertyChanged: Rerealize);
-
-		public bool IsGrouped { get => (bool)GetValue(IsGroupedProperty); set => SetValue(IsGroupedProperty, value); }
-		public DataTemplate GroupHeaderTemplate { get => (DataTemplate)GetValue(GroupHeaderTemplateProperty); set => SetValue(GroupHeaderTemplateProperty, value); }
-		public DataTemplate GroupFooterTemplate { get => (DataTemplate)GetValue(GroupFooterTemplateProperty); set => SetValue(GroupFooterTemplateProperty, value); }
-
-		internal override bool IsGroupedSource => IsGrouped;
-
-		internal override void BuildRows(IEnumerable source)
-		{
-			if (!IsGrouped)
-			{
-				base.BuildRows(source);
-				return;
-			}
-			foreach (var group in source)
-			{
-				if (GroupHeaderTemplate != null)
-					Rows.Add(new Row { Item = group, Group = group, IsGroupRow = true, Element = CreateElement(GroupHeaderTemplate, group) });
-				if (group is IEnumerable items && !(group is string))
-					foreach (var item in items)
-						Rows.Add(new Row { Item = item, Group = group, Element = CreateElement(ItemTemplate, item) });
-				if (GroupFooterTemplate != null)
-					Rows.Add(new Row { Item = group, Group = group, IsGroupRow = true, Element = CreateElement(GroupFooterTemplate, group) });
-			}
-		}
-	}
-
-	public class ReorderableItemsView : GroupableItemsView
-	{
-
-	}
-
-	public class CollectionView : ReorderableItemsView
+	public class CollectionView : SelectableItemsView
 	{
 	}
 
@@ -485,12 +354,7 @@ namespace Xamarin.Forms
 			defaultValueCreator: b => new LinearItemsLayout(ItemsLayoutOrientation.Horizontal) { SnapPointsType = SnapPointsType.MandatorySingle, SnapPointsAlignment = SnapPointsAlignment.Center });
 		public static readonly BindableProperty IndicatorViewProperty = BindableProperty.Create(nameof(IndicatorView), typeof(IndicatorView), typeof(CarouselView), null,
 			propertyChanged: (b, o, n) => ((CarouselView)b).LinkIndicator((IndicatorView)o, (IndicatorView)n));
-		public static readonly BindableProperty PositionProperty = BindableProperty.Create(nameof(Position), typeof(int), typeof(CarouselView), 0, BindingMode.TwoWay,
-			propertyChanged: (b, o, n) => ((CarouselView)b).OnPositionChanged((int)o, (int)n));
-		public static readonly BindableProperty CurrentItemProperty = BindableProperty.Create(nameof(CurrentItem), typeof(object), typeof(CarouselView), null, BindingMode.TwoWay,
-			propertyChanged: (b, o, n) => ((CarouselView)b).OnCurrentItemChanged(o, n));
-
-		bool _syncing;
+		public static readonly BindableProperty PositionProperty = BindableProperty.Create(nameof(Position), typeof(int), typeof(CarouselView), 0, BindingMode.TwoWay);
 
 		public bool Loop { get => (bool)GetValue(LoopProperty); set => SetValue(LoopProperty, value); }
 		public Thickness PeekAreaInsets { get => (Thickness)GetValue(PeekAreaInsetsProperty); set => SetValue(PeekAreaInsetsProperty, value); }
@@ -499,13 +363,6 @@ namespace Xamarin.Forms
 		[TypeConverter(typeof(ReferenceTypeConverter))]
 		public IndicatorView IndicatorView { get => (IndicatorView)GetValue(IndicatorViewProperty); set => SetValue(IndicatorViewProperty, value); }
 		public int Position { get => (int)GetValue(PositionProperty); set => SetValue(PositionProperty, value); }
-		public object CurrentItem { get => GetValue(CurrentItemProperty); set => SetValue(CurrentItemProperty, value); }
-
-		public event EventHandler<CurrentItemChangedEventArgs> CurrentItemChanged;
-		public event EventHandler<PositionChangedEventArgs> PositionChanged;
-
-		protected virtual void OnPositionChanged(PositionChangedEventArgs args) { }
-		protected virtual void OnCurrentItemChanged(EventArgs args) { }
 
 		int Count => Rows.Count;
 
@@ -529,56 +386,14 @@ namespace Xamarin.Forms
 			}
 		}
 
-		void OnPositionChanged(int oldValue, int newValue)
-		{
-			if (!_syncing)
-			{
-				_syncing = true;
-				CurrentItem = newValue >= 0 && newValue < Count ? Rows[newValue].Item : null;
-				_syncing = false;
-			}
-			var args = new PositionChangedEventArgs(oldValue, newValue);
-			PositionChanged?.Invoke(this, args);
-			OnPositionChanged(args);
-		}
-
-		void OnCurrentItemChanged(object oldValue, object newValue)
-		{
-			if (!_syncing)
-			{
-				int index = Rows.FindIndex(r => Equals(r.Item, newValue));
-				if (index >= 0)
-				{
-					_syncing = true;
-					Position = index;
-					_syncing = false;
-				}
-			}
-			var args = new CurrentItemChangedEventArgs(oldValue, newValue);
-			CurrentItemChanged?.Invoke(this, args);
-			OnCurrentItemChanged(args);
-		}
-
 		internal override void OnRowsChanged()
 		{
 			if (Count == 0)
-			{
-				_syncing = true;
-				CurrentItem = null;
-				_syncing = false;
 				return;
-			}
 			if (Position >= Count)
 				Position = Count - 1;
 			else if (Position < 0)
 				Position = 0;
-			var item = Rows[Position].Item;
-			if (!Equals(CurrentItem, item))
-			{
-				_syncing = true;
-				CurrentItem = item;
-				_syncing = false;
-			}
 		}
 
 		// Every realized item gets the carousel's whole area; the host shows the one at Position.

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Forms: CheckBox, Switch, Slider, Stepper, ProgressBar, ActivityIndicator and their event args.
+// Stand-in for Xamarin.Forms: CheckBox, Switch, ProgressBar, ActivityIndicator and their event args.
 using System;
 using System.Threading.Tasks;
 
@@ -14,13 +14,6 @@ namespace Xamarin.Forms
 	{
 		public ToggledEventArgs(bool value) { Value = value; }
 		public bool Value { get; }
-	}
-
-	public class ValueChangedEventArgs : EventArgs
-	{
-		public ValueChangedEventArgs(double oldValue, double newValue) { OldValue = oldValue; NewValue = newValue; }
-		public double OldValue { get; }
-		public double NewValue { get; }
 	}
 
 	public class CheckBox : View
@@ -47,47 +40,6 @@ namespace Xamarin.Forms
 		public Color ThumbColor { get => (Color)GetValue(ThumbColorProperty); set => SetValue(ThumbColorProperty, value); }
 
 		public event EventHandler<ToggledEventArgs> Toggled;
-	}
-
-	public class Slider : View
-	{
-		public static readonly BindableProperty MinimumProperty = BindableProperty.Create(nameof(Minimum), typeof(double), typeof(Slider), 0d);
-		public static readonly BindableProperty MaximumProperty = BindableProperty.Create(nameof(Maximum), typeof(double), typeof(Slider), 1d);
-		public static readonly BindableProperty ValueProperty = BindableProperty.Create(nameof(Value), typeof(double), typeof(Slider), 0d, BindingMode.TwoWay,
-			coerceValue: (b, v) => { var s = (Slider)b; return Math.Min(s.Maximum, Math.Max(s.Minimum, (double)v)); },
-			propertyChanged: (b, o, n) => ((Slider)b).ValueChanged?.Invoke(b, new ValueChangedEventArgs((double)o, (double)n)));
-		public static readonly BindableProperty MinimumTrackColorProperty = BindableProperty.Create(nameof(MinimumTrackColor), typeof(Color), typeof(Slider), Color.Default);
-		public static readonly BindableProperty MaximumTrackColorProperty = BindableProperty.Create(nameof(MaximumTrackColor), typeof(Color), typeof(Slider), Color.Default);
-		public static readonly BindableProperty ThumbColorProperty = BindableProperty.Create(nameof(ThumbColor), typeof(Color), typeof(Slider), Color.Default);
-
-		public Slider() { }
-		public Slider(double min, double max, double val) { Maximum = max; Minimum = min; Value = val; }
-
-		public double Minimum { get => (double)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
-		public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
-		public double Value { get => (double)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
-		public Color MinimumTrackColor { get => (Color)GetValue(MinimumTrackColorProperty); set => SetValue(MinimumTrackColorProperty, value); }
-		public Color MaximumTrackColor { get => (Color)GetValue(MaximumTrackColorProperty); set => SetValue(MaximumTrackColorProperty, value); }
-		public Color ThumbColor { get => (Color)GetValue(ThumbColorProperty); set => SetValue(ThumbColorProperty, value); }
-
-		public event EventHandler<ValueChangedEventArgs> ValueChanged;
-	}
-
-	public class Stepper : View
-	{
-		public static readonly BindableProperty MinimumProperty = BindableProperty.Create(nameof(Minimum), typeof(double), typeof(Stepper), 0d);
-		public static readonly BindableProperty MaximumProperty = BindableProperty.Create(nameof(Maximum), typeof(double), typeof(Stepper), 100d);
-		public static readonly BindableProperty ValueProperty = BindableProperty.Create(nameof(Value), typeof(double), typeof(Stepper), 0d, BindingMode.TwoWay,
-			coerceValue: (b, v) => { var s = (Stepper)b; return Math.Min(s.Maximum, Math.Max(s.Minimum, (double)v)); },
-			propertyChanged: (b, o, n) => ((Stepper)b).ValueChanged?.Invoke(b, new ValueChangedEventArgs((double)o, (double)n)));
-		public static readonly BindableProperty IncrementProperty = BindableProperty.Create(nameof(Increment), typeof(double), typeof(Stepper), 1d);
-
-		public double Minimum { get => (double)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
-		public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
-		public double Value { get => (double)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
-		public double Increment { get => (double)GetValue(IncrementProperty); set => SetValue(IncrementProperty, value); }
-
-		public event EventHandler<ValueChangedEventArgs> ValueChanged;
 	}
 
 	public class ProgressBar : View

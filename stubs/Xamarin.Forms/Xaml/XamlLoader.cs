@@ -356,8 +356,8 @@ namespace Xamarin.Forms.Xaml
 
         static readonly Dictionary<string, string> KnownContent = new Dictionary<string, string>
         {
-            ["Setter"] = "Value", ["Style"] = "Setters", ["Trigger"] = "Setters", ["DataTrigger"] = "Setters", ["MultiTrigger"] = "Setters",
-            ["EventTrigger"] = "Actions", ["VisualState"] = "Setters", ["VisualStateGroup"] = "States", ["ContentPage"] = "Content",
+            ["Setter"] = "Value", ["Style"] = "Setters", ["DataTrigger"] = "Setters",
+            ["VisualState"] = "Setters", ["VisualStateGroup"] = "States", ["ContentPage"] = "Content",
             ["ContentView"] = "Content", ["ScrollView"] = "Content", ["Frame"] = "Content", ["Layout`1"] = "Children", ["Label"] = "Text",
             ["Span"] = "Text", ["FormattedString"] = "Spans", ["ViewCell"] = "View", ["TableView"] = "Root", ["On"] = "Value",
             ["RefreshView"] = "Content", ["SwipeView"] = "Content", ["TemplatedView"] = "Content", ["FlyoutPage"] = "Detail",
@@ -467,7 +467,7 @@ namespace Xamarin.Forms.Xaml
             SetMember(o, m, v, e, ctx);
         }
 
-        // The string converted for a member; Setter.Value / Trigger.Value follow the type of their Property.
+        // The string converted for a member; Setter.Value follows the type of its Property.
         object ConvertFor(object o, Member m, string s, XElement e, Ctx ctx)
         {
             if (m.Name == "Value" && m.Type == typeof(object) && o.GetType().GetProperty("Property")?.GetValue(o) is BindableProperty bp)
