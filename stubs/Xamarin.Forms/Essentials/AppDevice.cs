@@ -10,7 +10,7 @@ namespace Xamarin.Essentials
     public static class AppInfo
     {
         // Settable by the host (the real values come from the app package).
-        public static string PackageName { get; set; } = "ru.mirirel.pritetro";
+        public static string PackageName { get; set; } = "com.mirirel.pritetro";
         public static string Name { get; set; } = "PriteTro";
         public static string VersionString { get; set; } = "1.0";
         public static Version Version => Version.TryParse(VersionString, out var v) ? v : new Version(1, 0);
