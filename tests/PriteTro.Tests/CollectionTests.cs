@@ -44,6 +44,7 @@ namespace PriteTro.Tests
         string Open(string name) => Run("tap " + name, "wait");
 
         static string List(string screen) => screen.Substring(screen.IndexOf("ListView#CollectionList"));
+        DataElement FirstRow() => host.Invoke(() => ((ViewModels.CollectionViewModel)Screen.TopPage(out _).BindingContext).Data[0]);
         int Requests() { Thread.Sleep(300); return Regex.Matches(server.Log, "POST /mobileservice/web/basic-list.xml").Count; }
 
         // ---- issue 5 ----
@@ -180,7 +181,10 @@ namespace PriteTro.Tests
             Assert.Contains("-- alert \"" + Language.Question + "\": Mark the task done?", Run("tap Button[5]"));   // the second row's Finish
             Assert.Matches("Fix the printer\"\\s+Label \"Late\"", Run("tap " + Language.No, "wait"));
             Run("tap Button[5]", "tap " + Language.Yes, "wait");
-            Assert.Matches("Fix the printer\"\\s+Label \"Done\"", Run("wait"));
+            var done = Run("wait");
+            Assert.Matches("Fix the printer\"\\s+Label \"Done\"", done);
+            Assert.Contains("-- alert \"" + Language.Info + "\": Task finished", done);   // RELOAD;ALERT=...: the rest runs once
+            Assert.DoesNotContain("-- alert", Run("tap " + Language.OK));
             var refused = Run("tap Button[7]", "tap " + Language.Yes, "wait");
             Assert.Contains("[21] The task is locked", refused);
             Assert.Matches("Archive 2023\"\\s+Label \"Open\"", refused);
@@ -197,6 +201,10 @@ namespace PriteTro.Tests
             var saved = List(Run("tap Save", "wait"));   // SYNCFORM;ACTION=task_save;RELOAD
             Assert.Matches("Label \"Buy milk and bread\"\\s+Label \"Done\"\\s+Label \"\\+\"", saved);
             Assert.Contains("action task_save on c_tasks/t3: title,status,urgent,due", server.Log);
+            var first = FirstRow();
+            Run("tap ImageButton[2]", "tap CheckBox[3]", "tap Save", "wait");   // the card's list: Tables checked
+            Assert.Contains("\"value\":true", first.GetValue("parts"));      // SYNCFORM puts the edited list in data_json
+            Run("tap ImageButton[2]", "tap CheckBox[3]", "tap Save", "wait");   // as it was, for the other tests
             var doc = Run("tap ImageButton[2]", "tap Manual", "wait");   // OPENDOC=d_manual;ALERT=...
             Assert.StartsWith("== ItemDetailPage \"Quick start\"", doc);
             Assert.Contains("-- alert \"" + Language.Info + "\": Back from the manual", Run("back"));
@@ -229,6 +237,17 @@ namespace PriteTro.Tests
             Assert.Contains("Hello, Anna Petrova", Run("tap Help page", "wait"));     // a row field as a web page
             Assert.Contains("Back from help", Run("back"));
             Assert.StartsWith("== CollectionCardPage \"Team\"", Run("tap OK", "back", "tap ImageButton[4]", "tap Team card", "wait"));   // OPENDETAIL
+        }
+
+        [Fact]
+        public void FiltersGivenByACommandReplaceTheOnesGivenBefore()
+        {
+            Open("Tasks");
+            var first = FirstRow();
+            host.Invoke(() => CollectionTools.ProcessCommand("OPENDOC=c_tasks,filters%3Dstatus%3Dopen;RELOAD=filters%3Dstatus%3Dopen", first));   // a row's command
+            var open = List(Run("wait"));
+            Assert.Contains("(2 items)", open);
+            Assert.DoesNotContain("Fix the printer", open);
         }
 
         [Fact]

@@ -125,6 +125,23 @@ namespace PriteTro.Tests
             Assert.Contains("toolbar: [star.png]", Run(host, "tap About the company"));
             Assert.Contains("toolbar: [star_empty.png]", Run(host, "tap star.png"));
             Assert.Contains("(0 items)", Run(host, "back"));
+            var home = Run(host, "menu", "tap " + Language.Home);                   // left inside Company: Home shows the top level
+            Assert.StartsWith("== ItemsPage\n", home);
+            Assert.Contains("\"Documents\"", home);
+        }
+
+        [Fact]
+        public void ADeclinedOrRefusedLoginLeavesTheStoredUserInUse()
+        {
+            using var host = new Host(dir);
+            Login(host, server.Url);
+            Run(host, "tap close_gray");
+            Login(host, server.Url, "boris", "boris123");
+            Assert.Contains("\"News\"", Run(host, "tap " + Language.No, "menu", "tap " + Language.Refresh, "wait"));   // anna's feed, not boris's
+            Login(host, server.Url, "anna", "wrong");
+            var home = Run(host, "tap OK", "menu", "tap " + Language.Refresh, "wait");
+            Assert.StartsWith("== ItemsPage", home);
+            Assert.Contains("\"News\"", home);
         }
     }
 }

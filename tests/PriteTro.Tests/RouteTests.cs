@@ -54,6 +54,7 @@ namespace PriteTro.Tests
             using var http = new HttpClient();
             Assert.Contains("Lesson 1", http.GetStringAsync(url + "/1/start.html").Result);
             Assert.Equal(HttpStatusCode.NotFound, http.GetAsync(url + "/../pritetro.log").Result.StatusCode);
+            Assert.Contains("-- opened: ", Run(host, "menu", "tap " + Language.Home, "tap Company", "tap About the company", "wait", "tap notes.txt"));   // not a zip: opened as without debug mode
         }
 
         [Fact]
@@ -132,7 +133,7 @@ namespace PriteTro.Tests
             Assert.Contains("(1 items)", Run(host, "back"));
 
             var review = Run(host, "menu", "tap " + Language.Review);
-            Assert.Contains("-- opened: market://details?id=ru.mirirel.pritetro", review);
+            Assert.Contains("-- opened: market://details?id=com.mirirel.pritetro", review);
             Assert.StartsWith("== ContentPage \"" + Language.Menu_Favorites + "\"", review);   // the store opens over the app
         }
 

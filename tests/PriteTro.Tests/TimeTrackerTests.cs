@@ -58,16 +58,28 @@ namespace PriteTro.Tests
             using var host = new Host(dir);
             var screen = Open(host);
             InOrder(screen, Language.Time_Today, "Header grid", Language.Time_Yesterday, "02:30", "Website redesign", "Layout", "00:30", "13:00 - 13:30", "Footer",
-                "Mobile app", "Login screen", "02:00", "09:00 - 11:00", "Password field", "02:15", "10:00 - 12:15", "Sales figures", Language.Time_LoadMore);
+                "Mobile app", "Login screen", "02:00", "09:00 - 11:00", "Password field", "02:15", "10:00 - 12:15", "Sales figures",
+                "Button \"" + string.Format(Language.Time_LoadMore, DateTime.Today.AddDays(-2).ToString("D")) + "\"");   // the oldest day shown
             var yesterday = Block(screen, Language.Time_Yesterday, DateTime.Today.AddDays(-2).ToString("dddd"));
             Assert.Equal(2, Count(yesterday, Green));                      // 09:00-11:00 and 13:00-13:30 in the working hours
             Assert.Contains(Gold, Block(screen, Language.Time_Today, Language.Time_Yesterday));   // 08:00-08:45 before them
             Assert.DoesNotContain("Smoke tests", screen);
 
-            screen = Run(host, "tap " + Language.Time_LoadMore, "wait");
+            screen = Run(host, "tap Button", "wait");
             InOrder(screen, "Sales figures", "Testing", "01:00", "14:00 - 15:00", "Smoke tests", "Writing", "00:30", "09:30 - 10:00", "Outline");
             Assert.Contains("Header grid", screen);
-            Assert.Equal(screen, Run(host, "tap " + Language.Time_LoadMore, "wait"));   // nothing earlier: nothing added
+            Assert.Equal(screen, Run(host, "tap Button", "wait"));   // nothing earlier: nothing added
+        }
+
+        [Fact]
+        public void AProjectOrTaskTitleInTheHistoryOpensThePickerAtIt()
+        {
+            using var host = new Host(dir);
+            Open(host);
+            InOrder(Run(host, "tap Mobile app", "wait"), Language.Time_SelectTask, "Build", "Login screen", "QA", "Testing");
+            var entry = Run(host, "back", "tap Login screen", "wait");
+            Assert.Contains("== TimeTrackerTasksPage \"" + Language.Time_AddEntry, entry);
+            Assert.Contains("Label \"Login screen\"", entry);
         }
 
         [Fact]

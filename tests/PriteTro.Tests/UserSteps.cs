@@ -21,6 +21,6 @@ namespace PriteTro.Tests
 
         // logs in on the settings page; returns the screen after the load
         public static string Login(Host host, string url, string login = "anna", string password = "anna123") => Run(host, "menu", "tap " + Language.Menu_Settings,
-            "type Server " + url, "type Login " + login, "type Password " + password, "tap Log in", "wait");
+            "type " + Language.Server + " " + url, "type " + Language.Login + " " + login, "type " + Language.Password + " " + password, "tap " + Language.LoginButton, "wait");
     }
 }

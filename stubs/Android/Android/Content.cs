@@ -112,9 +112,6 @@ namespace Android.Content.PM
         UiMode = 512, ScreenSize = 1024, SmallestScreenSize = 2048, Density = 4096, LayoutDirection = 8192
     }
 
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
-
     public class PackageInfo : Java.Lang.Object
     {
         public string PackageName { get; set; }
