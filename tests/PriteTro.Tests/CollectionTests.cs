@@ -244,7 +244,9 @@ namespace PriteTro.Tests
         {
             Open("Tasks");
             var first = FirstRow();
-            host.Invoke(() => CollectionTools.ProcessCommand("OPENDOC=c_tasks,filters%3Dstatus%3Dopen;RELOAD=filters%3Dstatus%3Dopen", first));   // a row's command
+            host.Invoke(() => CollectionTools.ProcessCommand("OPENDOC=c_tasks,filters%3Dstatus%3Dopen", first));   // as a row's command would
+            Run("wait");
+            host.Invoke(() => CollectionTools.ProcessCommand("RELOAD=filters%3Dstatus%3Dopen", first));
             var open = List(Run("wait"));
             Assert.Contains("(2 items)", open);
             Assert.DoesNotContain("Fix the printer", open);

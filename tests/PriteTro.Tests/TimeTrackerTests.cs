@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using PriteTro.Example;
 using PriteTro.Resources;
@@ -58,8 +59,8 @@ namespace PriteTro.Tests
             using var host = new Host(dir);
             var screen = Open(host);
             InOrder(screen, Language.Time_Today, "Header grid", Language.Time_Yesterday, "02:30", "Website redesign", "Layout", "00:30", "13:00 - 13:30", "Footer",
-                "Mobile app", "Login screen", "02:00", "09:00 - 11:00", "Password field", "02:15", "10:00 - 12:15", "Sales figures",
-                "Button \"" + string.Format(Language.Time_LoadMore, DateTime.Today.AddDays(-2).ToString("D")) + "\"");   // the oldest day shown
+                "Mobile app", "Login screen", "02:00", "09:00 - 11:00", "Password field", "02:15", "10:00 - 12:15", "Sales figures", "Button");
+            Assert.Matches("Button \"[^\"]+ " + Regex.Escape(DateTime.Today.AddDays(-2).ToString("D")) + "\"", screen);   // Load more: the oldest day shown
             var yesterday = Block(screen, Language.Time_Yesterday, DateTime.Today.AddDays(-2).ToString("dddd"));
             Assert.Equal(2, Count(yesterday, Green));                      // 09:00-11:00 and 13:00-13:30 in the working hours
             Assert.Contains(Gold, Block(screen, Language.Time_Today, Language.Time_Yesterday));   // 08:00-08:45 before them

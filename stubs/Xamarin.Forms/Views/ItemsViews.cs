@@ -126,8 +126,6 @@ namespace Xamarin.Forms
 
 		public event EventHandler RemainingItemsThresholdReached;
 
-		internal virtual void OnScrollToIndex(int index) { }
-
 		// Host entry points: the user scrolled near the end / scrolled.
 		public void SendRemainingItemsThresholdReached()
 		{
@@ -365,12 +363,6 @@ namespace Xamarin.Forms
 		public int Position { get => (int)GetValue(PositionProperty); set => SetValue(PositionProperty, value); }
 
 		int Count => Rows.Count;
-
-		internal override void OnScrollToIndex(int index)
-		{
-			if (index >= 0)
-				Position = index;
-		}
 
 		void LinkIndicator(IndicatorView oldValue, IndicatorView newValue)
 		{

@@ -29,13 +29,6 @@ namespace Xamarin.Forms
 		public int SelectedItemIndex { get; }
 	}
 
-	public sealed class ItemVisibilityEventArgs : EventArgs
-	{
-		public ItemVisibilityEventArgs(object item, int itemIndex) { Item = item; ItemIndex = itemIndex; }
-		public object Item { get; }
-		public int ItemIndex { get; }
-	}
-
 	public abstract class ItemsView<TVisual> : View where TVisual : BindableObject
 	{
 		public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(ItemsView<TVisual>), null,
