@@ -23,7 +23,8 @@ namespace PriteTro.Views
 
         public TimeTrackerTasksPage(TimeTrackerViewModel parentViewModel, 
             int currentPage = 0,
-            TTTimeEntry timeEntryToEdit = null, TTTask task = null, TTProject project = null)
+            TTTimeEntry timeEntryToEdit = null,
+            TTTask task = null, TTProject project = null)
         {
             Mode = timeEntryToEdit == null ? TTDetailMode.New : TTDetailMode.Edit;
             viewModel = new TimeTrackerTasksVM(parentViewModel) { SelectedTask = task, SelectedProject = project };
