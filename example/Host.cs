@@ -235,7 +235,7 @@ namespace PriteTro.Example
                     if (i < 0) throw new FormatException($"no item '{value}' in {string.Join(", ", items)}");
                     p.SelectedIndex = i;
                 };
-                case DatePicker d: return () => { d.Date = DateTime.ParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture); if (!d.IsVisible) d.Unfocus(); };   // a hidden picker's dialog closes
+                case DatePicker d: return () => { d.Focus(); d.Date = DateTime.ParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture); d.Unfocus(); };   // its dialog opens, is set and closes
                 case TimePicker t: return () => t.Time = TimeSpan.Parse(value, CultureInfo.InvariantCulture);
                 case CheckBox c: return () => c.IsChecked = Bool(value);
                 case Switch s: return () => s.IsToggled = Bool(value);

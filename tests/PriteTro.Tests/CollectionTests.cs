@@ -158,7 +158,9 @@ namespace PriteTro.Tests
         public void FiltersDrawerSendsSelectMultiAndDateAndShowsTheServersRowsAndCountThenResets()
         {
             Open("Tasks");
-            var drawer = Run("tap filter.png", "tap Still open", "tap Work", "tap Home");
+            var today = Run("tap filter.png", "tap Label[19]", "pick DatePicker " + DateTime.Today.ToString("yyyy-MM-dd"));
+            Assert.Contains("Label \"" + DateTime.Today.ToString("dd.MM.yyyy") + "\"", today);   // the picker's own date can be chosen
+            var drawer = Run("tap filter.png", "tap Still open", "tap Work", "tap Home");   // opened again: nothing chosen
             Assert.Equal(2, Regex.Matches(drawer, "check_mark.png").Count);
             Assert.Contains("Label \"15.06.2024\"", Run("tap Label[19]", "pick DatePicker 2024-06-15"));   // the date field under "Due from"
             var filtered = Run("tap Показать", "wait");
@@ -244,12 +246,15 @@ namespace PriteTro.Tests
         {
             Open("Tasks");
             var first = FirstRow();
-            host.Invoke(() => CollectionTools.ProcessCommand("OPENDOC=c_tasks,filters%3Dstatus%3Dopen", first));   // as a row's command would
+            host.Invoke(() => CollectionTools.ProcessCommand("OPENDOC=c_tasks,filters%3Dwho%3DAnna", first));   // as a row's command would
             Run("wait");
-            host.Invoke(() => CollectionTools.ProcessCommand("RELOAD=filters%3Dstatus%3Dopen", first));
+            Assert.Contains("Entry \"Anna\"", Run("tap filter.png", "tap Backdrop", "tap filter.png"));   // the preset stays until the user applies his own
+            Assert.Contains("Fix the printer", List(Run("tap Home", "type Entry", "tap Показать", "wait")));
+            host.Invoke(() => CollectionTools.ProcessCommand("RELOAD=filters%3Dstatus%3Dopen", first));   // the user's filters go with the reload
             var open = List(Run("wait"));
             Assert.Contains("(2 items)", open);
             Assert.DoesNotContain("Fix the printer", open);
+            Assert.DoesNotContain("check_mark.png", Run("tap filter.png"));   // nor does the drawer keep them
         }
 
         [Fact]
@@ -271,8 +276,10 @@ namespace PriteTro.Tests
             var multi = Run("type Entry[1] x");
             Assert.Contains("(modal)", multi);
             Assert.Contains("Label \"" + Language.Select + " Tags\"", multi);
-            Run("tap Work", "tap Shop", "tap " + Language.Yes);
+            Run("tap Work", "tap Shop");
+            UserSteps.TapThenBack(host, Language.Yes);
             Assert.Contains("Entry \"Work\"", Run("wait"));
+            Assert.Contains("Entry \"" + DateTime.Today.ToString("dd.MM.yyyy") + "\"", Run("type Entry[2] x", "pick DatePicker " + DateTime.Today.ToString("yyyy-MM-dd")));
             Run("type Entry[2] x", "pick DatePicker 2024-06-15", "tap " + Language.Yes);
             Assert.Equal("done", result["status"]);
             Assert.Equal("work=Work", result["tags"]);

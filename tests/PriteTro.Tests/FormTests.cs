@@ -73,11 +73,22 @@ namespace PriteTro.Tests
             Assert.StartsWith("== ActionFormDbSelectDialog", dialog);
             Assert.Contains("(50 items)", dialog);
             Assert.DoesNotContain("Zurich", dialog);
+            int ui = 0, offThread = 0;   // the bound list and its threshold change on the UI thread only
+            host.Invoke(() =>
+            {
+                ui = Environment.CurrentManagedThreadId;
+                var catalog = (ActionForm.Views.ActionFormDbSelectDialog)Screen.TopPage(out _);
+                catalog.PropertyChanged += (s, e) => offThread += Environment.CurrentManagedThreadId == ui ? 0 : 1;
+                catalog.Source.CollectionChanged += (s, e) => offThread += Environment.CurrentManagedThreadId == ui ? 0 : 1;
+            });
             Assert.Contains("Label \"Zurich\"", Run(host, "scroll ActionFormCollection", "wait"));   // the next page
             var found = Run(host, "type SearchBar ber", "wait");
             Assert.Contains("(3 items)", found);
             Assert.DoesNotContain("Zurich", found);
-            var form = Run(host, "tap Berlin", "tap " + Language.Yes);
+            Assert.Equal(0, offThread);
+            Run(host, "tap Berlin");
+            TapThenBack(host, Language.Yes);
+            var form = Run(host, "wait");
             Assert.Contains("Entry \"Berlin\"", form);
             Assert.Contains("Entry \"notes.txt\"", form);
             Assert.Contains("Entry \"dot.png\"", form);

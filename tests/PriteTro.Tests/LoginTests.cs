@@ -57,6 +57,8 @@ namespace PriteTro.Tests
                 InOrder(home, "\"Company\"", "\"Documents\"", "\"News\"");
                 Assert.Contains("\"News\"", Run(host, "menu"));
                 Assert.Contains("Vacation rules", Run(host, "back", "tap Company", "tap HR"));
+                Assert.DoesNotContain("anna123", File.ReadAllText(Path.Combine(dir, AppConstants.DatabaseFilename)));   // the password is kept in SecureStorage
+                Assert.DoesNotContain("-- alert", Run(host, "menu", "tap " + Language.Refresh, "wait"));                 // and read from there
             }
         }
 

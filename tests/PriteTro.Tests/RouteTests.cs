@@ -156,6 +156,8 @@ namespace PriteTro.Tests
             Assert.Contains("2/2", last);
             Assert.DoesNotContain("Button \"" + Language.Next + "\"", last);
             Assert.Contains("-- opened: https://play.example/store/apps/details?id=pritetro", Run(again, "tap " + Language.Refresh));
+            again.Invoke(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(new Views.UpdateAppPage(new() { new Models.UpdateAppItem { Text = "Offline maps" } })));
+            Assert.Contains("Offline maps", Run(again, "wait"));   // pages handed to the page are shown
         }
 
         [Fact]

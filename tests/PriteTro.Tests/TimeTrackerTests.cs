@@ -65,11 +65,14 @@ namespace PriteTro.Tests
             Assert.Equal(2, Count(yesterday, Green));                      // 09:00-11:00 and 13:00-13:30 in the working hours
             Assert.Contains(Gold, Block(screen, Language.Time_Today, Language.Time_Yesterday));   // 08:00-08:45 before them
             Assert.DoesNotContain("Smoke tests", screen);
+            bool LoadMore() => host.Invoke(() => ((ViewModels.TimeTrackerViewModel)Screen.TopPage(out _).BindingContext).LoadMore);
+            Assert.True(LoadMore());   // the server has earlier days
 
             screen = Run(host, "tap Button", "wait");
             InOrder(screen, "Sales figures", "Testing", "01:00", "14:00 - 15:00", "Smoke tests", "Writing", "00:30", "09:30 - 10:00", "Outline");
             Assert.Contains("Header grid", screen);
             Assert.Equal(screen, Run(host, "tap Button", "wait"));   // nothing earlier: nothing added
+            Assert.False(LoadMore());
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Linq;
 using PriteTro.Example;
 using PriteTro.Resources;
 using Xunit;
@@ -18,6 +19,14 @@ namespace PriteTro.Tests
             }
             return screen;
         }
+
+        // taps the button with that text, then the back key while its page closes (a quick second press)
+        public static void TapThenBack(Host host, string text) => host.Invoke(() =>
+        {
+            var page = Screen.TopPage(out _);
+            Screen.TapAction(Screen.Find(text, Screen.TapAction).First())();
+            page.SendBackButtonPressed();
+        });
 
         // logs in on the settings page; returns the screen after the load
         public static string Login(Host host, string url, string login = "anna", string password = "anna123") => Run(host, "menu", "tap " + Language.Menu_Settings,

@@ -50,6 +50,7 @@ namespace PriteTro.Droid
             {
                 global::Android.Net.Uri navUri = global::Android.Net.Uri.Parse($"{url}");
                 Intent intent = new Intent(Intent.ActionView, navUri);
+                intent.AddFlags(ActivityFlags.NewTask);  // started from the application context, not from an activity
                 Application.Context.StartActivity(intent);
                 reply = true;
             }

@@ -272,28 +272,35 @@ namespace PriteTro.Controls
                                     ", 'end' : '" + _end.ToString("dd.MM.yyyy") + "'" +
                                     "}"));
                                 MainPage.DoThrobber(true);
-                                var body = await CollectionTools.ExecuteCollection(_idCollection.ToString(), _text).ConfigureAwait(false);
-                                if (JsonDocument.Parse(String.IsNullOrEmpty(body) ? "{\"data\":[]}" : body).RootElement.TryGetProperty("data", out JsonElement _data))
+                                try
                                 {
-                                    if (_data.ValueKind == JsonValueKind.Array)
+                                    var body = await CollectionTools.ExecuteCollection(_idCollection.ToString(), _text).ConfigureAwait(false);
+                                    if (JsonDocument.Parse(String.IsNullOrEmpty(body) ? "{\"data\":[]}" : body).RootElement.TryGetProperty("data", out JsonElement _data))
                                     {
-                                        foreach (JsonElement lvl1 in _data.EnumerateArray())
+                                        if (_data.ValueKind == JsonValueKind.Array)
                                         {
-                                            if (lvl1.TryGetProperty("aEvents", out JsonElement _Date))
+                                            foreach (JsonElement lvl1 in _data.EnumerateArray())
                                             {
-                                                if (_Date.ValueKind == JsonValueKind.Array)
+                                                if (lvl1.TryGetProperty("aEvents", out JsonElement _Date))
                                                 {
-                                                    Device.BeginInvokeOnMainThread(() =>
+                                                    if (_Date.ValueKind == JsonValueKind.Array)
                                                     {
-                                                        CellDynamicBinding _elem = CollectionTools.UpdateContext("aEvents", _Date.ToString(), (RefreshObject.BindingContext as CellDynamicBinding));
-                                                        RefreshObject.BindingContext = _elem;
+                                                        Device.BeginInvokeOnMainThread(() =>
+                                                        {
+                                                            CellDynamicBinding _elem = CollectionTools.UpdateContext("aEvents", _Date.ToString(), (RefreshObject.BindingContext as CellDynamicBinding));
+                                                            RefreshObject.BindingContext = _elem;
 
-                                                    });
-                                                    break;
+                                                        });
+                                                        break;
+                                                    }
                                                 }
                                             }
                                         }
                                     }
+                                }
+                                catch (Exception ex)  // a failed call or a reply that is not JSON
+                                {
+                                    Services.Tools.DisplayError(ex.Message);
                                 }
                                 MainPage.DoThrobber(false);
                             }

@@ -11,7 +11,7 @@ using PriteTro.Models;
 namespace PriteTro.Data
 {
     // The local store: items, resources, blobs, menus, favorites and settings in the SQLite file
-    // AppConstants.DatabaseFilename of the app data folder; downloaded files under BaseFolder/WTXBlobz.
+    // AppConstants.DatabaseFilename of the app data folder; downloaded files under BaseFolder/WTXBlobz; the password in SecureStorage.
     public static class Storage
     {
         class SettingRow { [PrimaryKey] public string Key { get; set; } public string Value { get; set; } }
@@ -76,8 +76,8 @@ namespace PriteTro.Data
 
         public static void Setting(SettingType t, string value, bool notify = false) => Raw(Key(t), value);
 
-        public static Task<string> GetPassword() => Task.FromResult(Raw(AppConstants.PasswordField));
-        public static Task SetPassword(string password) => Task.Run(() => Raw(AppConstants.PasswordField, password));
+        public static Task<string> GetPassword() => SecureStorage.GetAsync(AppConstants.PasswordField);
+        public static Task SetPassword(string password) => SecureStorage.SetAsync(AppConstants.PasswordField, password);
         public static Task<string> RetrievePushToken() => Task.FromResult(Raw(AppConstants.PushTokenField));
         public static Task SavePushToken(string token) => Task.Run(() => Raw(AppConstants.PushTokenField, token));
 

@@ -38,6 +38,8 @@ namespace PriteTro.Views
 
 		public void SetItem(Item item, string sRestOfCommands = null)
 		{
+			if (item == null)
+				return;
 			if (!item.ForFlexCollectionPage)
 			{
 				PriteTro.App.MainPageInstance.NavigateToItem(item);

@@ -305,6 +305,7 @@ namespace PriteTro.ViewModels
             IEnumerable<XElement> taskelements = XRes.Content.Root.Elements("task");
             var info = XRes.Content.Root.Element("info");
             bool hasmore = ConvertOr.XmlBool(info?.Attribute("more")?.Value);
+            HasMore = hasmore;
             dDateBreaker = DateTime.TryParse(info?.Attribute("start_date")?.Value, out DateTime x_tt) ? x_tt : (DateTime?)null;
             OnPropertyChanged("LoadMoreTitle");
             IEnumerable<TTTimeEntry> enTimeEntries = new List<TTTimeEntry>();
@@ -370,7 +371,7 @@ namespace PriteTro.ViewModels
                         chars[0] = Char.ToUpper(chars[0]);
                         retVal.Title = new string(chars);
                     }
-                    retVal.Duration = groupByTasks.Sum(tg => tg.Key.Duration);
+                    retVal.Duration = groupByTasks.Sum(tg => tg.Sum(e => e.Duration));  // this day's entries only
                     return new GroupList<TTHistoryBlock, IGrouping<TTTask, TTTimeEntry>>(retVal, groupByTasks);
                     });
 

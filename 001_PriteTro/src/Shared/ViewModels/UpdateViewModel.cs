@@ -122,6 +122,8 @@ namespace PriteTro.ViewModels
 
                 }
             }
+            else
+                lUpdate = UpdatePagesKeep;
 
             UpdatePagesKeep = null;
 

@@ -341,8 +341,13 @@ namespace PriteTro.Views
 												SetFormData (elemName, arg.NewDate.ToString("s"));
 											};
 											dt.DateSelected += ev;
+											EventHandler <FocusEventArgs> uev = (sender, arg) => {  // the picker closed on its date unchanged (today)
+												SetFormData (elemName, dt.Date.ToString("s"));
+											};
+											dt.Unfocused += uev;
 											Action maid = () => {
 												dt.DateSelected -= ev;
+												dt.Unfocused -= uev;
 											};
 											maids.Add (maid);
 											ActionForm.Children.Add (dt);
@@ -625,7 +630,7 @@ namespace PriteTro.Views
 				Navigation.PopModalAsync();
 			else
 				Navigation.PopAsync ();
-			tcs.SetResult (formData.Values);
+			tcs.TrySetResult (formData.Values);
 		}
 
 		void CancelButton_Clicked (object sender, EventArgs e) {
@@ -634,12 +639,12 @@ namespace PriteTro.Views
 				Navigation.PopModalAsync ();
 			else
 				Navigation.PopAsync();
-			tcs.SetResult (null);
+			tcs.TrySetResult (null);
 		}
 
 		protected override bool OnBackButtonPressed () {
 			Cleanse ();
-			tcs?.SetResult (null);
+			tcs?.TrySetResult (null);
 			return base.OnBackButtonPressed ();
 		}
 	}

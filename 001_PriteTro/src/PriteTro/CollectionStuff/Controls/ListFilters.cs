@@ -54,6 +54,8 @@ namespace PriteTro.CollectionStuff.Controls
             var current = bindable as ListFiltersMKII;
             if (current != null && newValue != null)
             {
+                current.currentValues = null;  // a new collection: its own presets, not the filters applied before
+                current.InitFilter = false;
                 var count = (newValue as IEnumerable<CollectionColumn>).Where(s => s.CurrentValue != null).Count();
                 if (count > 0)
                 {
@@ -394,6 +396,7 @@ namespace PriteTro.CollectionStuff.Controls
 
             });
 
+            InitFilter = true;  // the presets are used until the user applies his own
             d = 0;
             await CloseDrawer();
             await Task.Delay((int)duration);
@@ -449,6 +452,7 @@ namespace PriteTro.CollectionStuff.Controls
             }
             if (e.StatusType == GestureStatus.Completed)
             {
+                lastTotalY = 0;
                 var yT = ContentPageFilter.TranslationY;
                 var height = AppHeight;
                 var width = Application.Current.MainPage.Width;
@@ -625,7 +629,6 @@ namespace PriteTro.CollectionStuff.Controls
             if ((value == null) && (filterItem.CurrentValue != null) && !InitFilter)
             {
                 value = filterItem.CurrentValue;
-                InitFilter = true;
             }
             switch (filterItem.Type)
             {
@@ -908,7 +911,7 @@ namespace PriteTro.CollectionStuff.Controls
                     _entDate.elem = clearButton;
 
 
-                    dt.DateSelected += (s, e) => {
+                    EventHandler<EventArgs> dateSelected = (s, e) => {
                         labelDate.Text = (s as DatePicker).Date.ToString("dd.MM.yyyy");
                         clearButton.IsVisible = true;
                         _entDate.Value = (s as DatePicker).Date.ToString("dd.MM.yyyy");
@@ -916,6 +919,8 @@ namespace PriteTro.CollectionStuff.Controls
                         dataFilter.ListValue.Add(_entDate);
                         OnVisibleCloseButton();
                     };
+                    dt.DateSelected += (s, e) => dateSelected(s, e);
+                    dt.Unfocused += (s, e) => dateSelected(s, e);  // the picker's dialog closed: its date too when it is unchanged (today, or the one cleared)
                     DateTime temp;
                     if (!string.IsNullOrEmpty(value) && DateTime.TryParseExact(value, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out temp))
                     {

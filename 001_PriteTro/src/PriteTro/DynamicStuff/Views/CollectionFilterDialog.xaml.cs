@@ -235,12 +235,14 @@ namespace PriteTro.CollectionStuff.Views
                                 entryDate.Text = "";
                                 lClear.IsVisible = false;
                             };
-                            dt.DateSelected += (s, e) => {
+                            EventHandler<EventArgs> dateSelected = (s, e) => {
                                 var d = s as DatePicker;
                                 valueChanged(filterId, d.Date.ToString("dd.MM.yyyy"));
                                 entryDate.Text = d.Date.ToString("dd.MM.yyyy");
                                 lClear.IsVisible = true;
                             };
+                            dt.DateSelected += (s, e) => dateSelected(s, e);
+                            dt.Unfocused += (s, e) => dateSelected(s, e);  // the picker's dialog closed: its date too when it is unchanged (today, or the one cleared)
                             break;
                         case Data.Collection.CollectionType.Multi:
                             var entr = new Entry

@@ -101,12 +101,12 @@ namespace PriteTro.ActionForm.Views
                 );
 
                 Navigation.PopModalAsync();
-                tcs.SetResult(new Tuple<bool, List<string>>(true, _value));
+                tcs.TrySetResult(new Tuple<bool, List<string>>(true, _value));
             }
             else
             {
                 Navigation.PopModalAsync();
-                tcs.SetResult(new Tuple<bool, List<string>>(true, new List<string>() { "" }));
+                tcs.TrySetResult(new Tuple<bool, List<string>>(true, new List<string>() { "" }));
             }
         }
 
@@ -117,7 +117,7 @@ namespace PriteTro.ActionForm.Views
         }
         protected override bool OnBackButtonPressed()
         {
-            tcs.SetResult(new Tuple<bool, List<string>>(false, null));
+            tcs.TrySetResult(new Tuple<bool, List<string>>(false, null));
             return base.OnBackButtonPressed();
         }
 

@@ -63,19 +63,19 @@ namespace PriteTro.ActionForm.Views
             {
                 KeyValuePair<string, string> kvp = (KeyValuePair<string, string>)ActionFormCollection.SelectedItem;
                 Navigation.PopModalAsync();
-                tcs.SetResult(new Tuple<bool, string, string>(true, kvp.Key, kvp.Value));
+                tcs.TrySetResult(new Tuple<bool, string, string>(true, kvp.Key, kvp.Value));
             }
         }
 
         private void CancelButton_Clicked(object sender, EventArgs e)
         {
             Navigation.PopModalAsync();
-            tcs.SetResult(new Tuple<bool, string, string>(false, null, null));
+            tcs.TrySetResult(new Tuple<bool, string, string>(false, null, null));
         }
 
         protected override bool OnBackButtonPressed()
         {
-            tcs.SetResult(new Tuple<bool, string, string>(false, null, null));
+            tcs.TrySetResult(new Tuple<bool, string, string>(false, null, null));
             return base.OnBackButtonPressed();
         }
 
@@ -95,7 +95,7 @@ namespace PriteTro.ActionForm.Views
             string postData = $"catalog_name={catalog};paging_size={pageSize};paging_index={page};disp_paging=1;is_data_grid=1;disp_icon=0;search={System.Web.HttpUtility.UrlEncode(search, Encoding.UTF8)}";
             List<KeyValuePair<string, string>> HttpParams = new List<KeyValuePair<string, string>>() { new KeyValuePair<string, string>("collection_code", "uni_catalog_list") };
 
-            string json = await CollectionTools.ExecuteCollection(null, postData, HttpParams).ConfigureAwait(false);
+            string json = await CollectionTools.ExecuteCollection(null, postData, HttpParams);  // back on the UI thread: the bound list changes there
 
             if (json != null)
             {
@@ -143,7 +143,7 @@ namespace PriteTro.ActionForm.Views
                             {
                                 Source = new ObservableList<KeyValuePair<string, string>>(ItemSource);
                             }
-                            await Task.Delay(200).ConfigureAwait(false); //queleaser
+                            await Task.Delay(200); //queleaser
                             if ((page + 1) * pageSize >= total) ItemTreshold = -1; // turn off treshold
                         }
                         else ItemTreshold = -1; // turn off treshold

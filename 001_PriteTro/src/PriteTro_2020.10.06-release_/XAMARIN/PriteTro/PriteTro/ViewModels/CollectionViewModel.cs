@@ -93,6 +93,7 @@ namespace PriteTro.ViewModels {
 			tabID = null;
 			TabPos = 0;
 			SearchString = null;
+			filters = null;
 			OnPropertyChanged("CollectionTabs");  //can be null
 			OnPropertyChanged("ListFilters");
 			OnPropertyChanged("Data");
