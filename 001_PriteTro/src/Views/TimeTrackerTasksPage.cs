@@ -11,7 +11,7 @@ using System.ComponentModel;
 
 namespace PriteTro.Views
 {
-    [XamlFilePath("TimeTracker\\Views\\TimeTrackerTasksPage.xaml")]
+    [XamlFilePath("Views\\TimeTrackerTasksPage.xaml")]
     public partial class TimeTrackerTasksPage : Controls.PumpedCarouselPage
     {
         private TimeTrackerTasksVM viewModel;
