@@ -8,7 +8,6 @@ using System;
 using System.Threading.Tasks;
 using PriteTro.Droid;
 using Application           = Android.App.Application;
-using Fork                  = PriteTro.Droid.Fork;
 
 [assembly: Xamarin.Forms.Dependency(typeof(Fork))]
 namespace PriteTro.Droid
@@ -27,7 +26,7 @@ namespace PriteTro.Droid
             return new string[]
             {
                 packageInfo.VersionName,
-                ((int)Build.VERSION.SdkInt >= 28 ? packageInfo.LongVersionCode.ToString() : packageInfo.VersionCode.ToString())
+                (Build.VERSION.SdkInt >= BuildVersionCodes.P ? packageInfo.LongVersionCode.ToString() : packageInfo.VersionCode.ToString())
             };
         }
 
@@ -48,7 +47,7 @@ namespace PriteTro.Droid
             bool reply;
             try
             {
-                global::Android.Net.Uri navUri = global::Android.Net.Uri.Parse($"{url}");
+                global::Android.Net.Uri navUri = global::Android.Net.Uri.Parse(url);
                 Intent intent = new Intent(Intent.ActionView, navUri);
                 intent.AddFlags(ActivityFlags.NewTask);  // started from the application context, not from an activity
                 Application.Context.StartActivity(intent);

@@ -25,7 +25,7 @@ namespace PriteTro.Droid
             global::Xamarin.Essentials.Platform.Init(this, bundle);
             global::Xamarin.Forms.Forms.Init(this, bundle);
 
-            if ((int)Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 var channel = new NotificationChannel("PriteTroChannel", "PriteTro", NotificationImportance.Default);
                 NotificationManager.FromContext(this).CreateNotificationChannel(channel);

@@ -4,7 +4,6 @@ using Android.OS;
 using AndroidX.Core.App;
 using Firebase.Messaging;
 using PriteTro.Services;
-using Tools              = PriteTro.Services.Tools;
 using Storage            = PriteTro.Data.Storage;
 
 namespace PriteTro.Droid
@@ -42,9 +41,9 @@ namespace PriteTro.Droid
                 message.Data.TryGetValue("travel", out travel);
 
                 int badge = 0;
-                if (message.Data.TryGetValue("badge", out var bage))
+                if (message.Data.TryGetValue("badge", out var badgeText))
                 {
-                    int.TryParse(bage, out badge);
+                    int.TryParse(badgeText, out badge);
                 }
 
                 SendLocalNotification(msgBody, msgTitle, travel, badge);
@@ -81,7 +80,7 @@ namespace PriteTro.Droid
                 new Fork().SetBadge(badge);
             }
 
-            if ((int)Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 notificationBuilder.SetChannelId("PriteTroChannel");
             }

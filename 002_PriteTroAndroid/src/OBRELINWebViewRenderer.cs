@@ -5,9 +5,8 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using PriteTro.Controls;
-using GWebViewRenderer     = PriteTro.Droid.OBRELINWebViewRenderer;
 
-[assembly: ExportRenderer(typeof(OBRELINWebView), typeof(GWebViewRenderer))]
+[assembly: ExportRenderer(typeof(OBRELINWebView), typeof(PriteTro.Droid.OBRELINWebViewRenderer))]
 namespace PriteTro.Droid
 {
     public class OBRELINWebViewRenderer : WebViewRenderer
@@ -31,7 +30,7 @@ namespace PriteTro.Droid
                             Control.SetWebViewClient(new ExtendedWebViewClient(ctrl));
 
                         if (ctrl.DownloadFiles)
-                            Control?.SetDownloadListener(new PumpedWebViewDwnlddListerner(Control));
+                            Control?.SetDownloadListener(new PumpedWebViewDownloadListener(Control));
                     }
                 }
             }

@@ -2,9 +2,8 @@ using Android.Content;
 using Android.Graphics;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
-using WEditorRenderer      = PriteTro.Droid.PumpedEditorRenderer;
 
-[assembly: ExportRenderer(typeof(Editor), typeof(WEditorRenderer))]
+[assembly: ExportRenderer(typeof(Editor), typeof(PriteTro.Droid.PumpedEditorRenderer))]
 namespace PriteTro.Droid
 {
     internal class PumpedEditorRenderer : EditorRenderer

@@ -8,12 +8,11 @@ using Android.Widget;
 using PriteTro.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
-using EntryRenderer      = PriteTro.Droid.PumpedEntryRenderer;
 
-[assembly: ExportRenderer(typeof(PumpedEntry), typeof(EntryRenderer))]
+[assembly: ExportRenderer(typeof(PumpedEntry), typeof(PriteTro.Droid.PumpedEntryRenderer))]
 namespace PriteTro.Droid
 {
-    internal class PumpedEntryRenderer : Xamarin.Forms.Platform.Android.EntryRenderer
+    internal class PumpedEntryRenderer : EntryRenderer
     {
         public PumpedEntryRenderer(Context context) : base(context)
         {
@@ -24,7 +23,7 @@ namespace PriteTro.Droid
             base.OnElementChanged(e);
             if (Control != null)
             {
-                if ((int) Build.VERSION.SdkInt >= 21)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                     Control.BackgroundTintList = ColorStateList.ValueOf(e.NewElement.TextColor.ToAndroid());
 
                 Control?.SetBackgroundColor(global::Android.Graphics.Color.Transparent);

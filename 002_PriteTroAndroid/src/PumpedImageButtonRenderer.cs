@@ -18,8 +18,7 @@ namespace PriteTro.Droid
         protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.ImageButton> e)
         {
             base.OnElementChanged(e);
-            var image = this;
-            SetTint(image);
+            SetTint(this);
         }
 
         protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

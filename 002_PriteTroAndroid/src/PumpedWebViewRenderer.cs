@@ -9,17 +9,14 @@ using Xamarin.Forms.Platform.Android;
 using PriteTro.Controls;
 using Tools = PriteTro.Services.Tools;
 using Storage = PriteTro.Data.Storage;
-using WebViewRenderer        = PriteTro.Droid.PumpedWebViewRenderer;
-using WebClient              = PriteTro.Droid.PumpedWebClient;
-using WebViewDwnlddListerner = PriteTro.Droid.PumpedWebViewDwnlddListerner;
 
-[assembly: ExportRenderer(typeof(PriteTro.Controls.PumpedWebView), typeof(WebViewRenderer))]
+[assembly: ExportRenderer(typeof(PumpedWebView), typeof(PriteTro.Droid.PumpedWebViewRenderer))]
 namespace PriteTro.Droid
 {
     internal class PumpedWebClient : WebViewClient
     {
-        private readonly WebViewRenderer _renderer;
-        public PumpedWebClient(WebViewRenderer renderer)
+        private readonly PumpedWebViewRenderer _renderer;
+        public PumpedWebClient(PumpedWebViewRenderer renderer)
         {
             _renderer = renderer ?? throw new ArgumentNullException(nameof(renderer));
         }
@@ -78,7 +75,7 @@ namespace PriteTro.Droid
     }
 
 
-    public class PumpedWebViewRenderer : Xamarin.Forms.Platform.Android.WebViewRenderer
+    public class PumpedWebViewRenderer : WebViewRenderer
     {
         private readonly Context _localContext;
         private PumpedWebView _webView;
@@ -111,11 +108,11 @@ namespace PriteTro.Droid
                     webView.Settings.EnableSmoothTransition();
                     webView.Settings.AllowFileAccessFromFileURLs = true;
 
-                    webView.SetDownloadListener(new WebViewDwnlddListerner(webView));
+                    webView.SetDownloadListener(new PumpedWebViewDownloadListener(webView));
                     webView.ScrollBarStyle = Android.Views.ScrollbarStyles.OutsideOverlay;
                     webView.ScrollbarFadingEnabled = true;
 
-                    var WebViewClient = new WebClient(this);
+                    var webViewClient = new PumpedWebClient(this);
 
                     var session = Storage.Setting(PriteTro.Data.SettingType.Session);
                     if (!string.IsNullOrEmpty(session))
@@ -129,7 +126,7 @@ namespace PriteTro.Droid
                         cookieManager.SetCookie(url, $"WtSessionID =" + session + "; path =/; domain = ixsario.example; HttpOnly; secure");
                         cookieManager.SetCookie(url, $"WtHostName=mobile.ixsario.example; path =/; domain = ixsario.example; HttpOnly; secure");
                     }
-                    webView.SetWebViewClient(WebViewClient);
+                    webView.SetWebViewClient(webViewClient);
                     SetNativeControl(webView);
 
                     CustomChromeClient chromeClient = new CustomChromeClient(MegaActivity.Instance);
@@ -201,11 +198,11 @@ namespace PriteTro.Droid
         }
     }
 
-    internal class PumpedWebViewDwnlddListerner : Java.Lang.Object, IDownloadListener
+    internal class PumpedWebViewDownloadListener : Java.Lang.Object, IDownloadListener
     {
         private WeakReference<global::Android.Webkit.WebView> curWebView;
 
-        public PumpedWebViewDwnlddListerner(global::Android.Webkit.WebView wv)
+        public PumpedWebViewDownloadListener(global::Android.Webkit.WebView wv)
         {
             curWebView = new WeakReference<global::Android.Webkit.WebView>(wv);
         }

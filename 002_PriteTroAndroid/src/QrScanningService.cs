@@ -3,10 +3,8 @@ using System.Threading.Tasks;
 using PriteTro.Services;
 using Xamarin.Essentials;
 using ZXing.Mobile;
-using IQrScanningService   = PriteTro.Droid.IQrScanningService;
-using QrScanningService    = PriteTro.Droid.QrScanningService;
 
-[assembly: Xamarin.Forms.Dependency(typeof(QrScanningService))]
+[assembly: Xamarin.Forms.Dependency(typeof(PriteTro.Droid.QrScanningService))]
 namespace PriteTro.Droid
 {
     internal class QrScanningService : IQrScanningService
