@@ -18,8 +18,8 @@ namespace PriteTro
         public const bool UseFlexCollection = true;
         public const bool FCP_Castomization_HeightEqualWidth = true;
 
-        public const int ImageBodyMassIndex = 1048576;
-        public const int BigImageBodyMassIndex = 10485760;
+        public const int ImageMaxSize = 1048576;
+        public const int BigImageMaxSize = 10485760;
 
         // Notification
         public const string NotificationChannelName = "PriteTroChannel";

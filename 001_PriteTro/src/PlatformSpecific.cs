@@ -30,7 +30,7 @@ namespace PriteTro
 
         public static void HeaderMode(MainPage mainpage, Page page)
         {
-            if (!RuntimeInfo.HeaderMode && Device.RuntimePlatform != "UWP")
+            if (!RuntimeInfo.HeaderMode && Device.RuntimePlatform != Device.UWP)
             {
                 NavigationPage.SetHasNavigationBar(page, RuntimeInfo.HeaderMode);
             }
@@ -39,7 +39,7 @@ namespace PriteTro
 
         public static async Task FileSystemResource(FSResource resource)
         {
-            if (Device.RuntimePlatform == "UWP")
+            if (Device.RuntimePlatform == Device.UWP)
             {
                 try
                 {
@@ -64,7 +64,7 @@ namespace PriteTro
 
         public static void LayoutMonitor(MainPage page)
         {
-            if (Device.RuntimePlatform == "UWP")
+            if (Device.RuntimePlatform == Device.UWP)
             {
                 page.SizeChanged += UWP_sizeChangedHndl;
             }
@@ -73,7 +73,7 @@ namespace PriteTro
         public static ToolbarItem DummyToolbarItem()
         {
             var dummy = new ToolbarItem() { IsEnabled = false, Order = ToolbarItemOrder.Secondary, StyleId = "DummyToolbarItem" };
-            if (Device.RuntimePlatform == "iOS") dummy.IconImageSource = "dummy";
+            if (Device.RuntimePlatform == Device.iOS) dummy.IconImageSource = "dummy";
             return dummy;
         }
 

@@ -12,7 +12,7 @@ namespace PriteTro
     {
         public static Page NavigationSpecifics(this Page page)
         {
-            if (Device.RuntimePlatform == "iOS") { Xamarin.Forms.NavigationPage.SetBackButtonTitle(page, Language.Back); }
+            if (Device.RuntimePlatform == Device.iOS) { Xamarin.Forms.NavigationPage.SetBackButtonTitle(page, Language.Back); }
             return page;
         }
 

@@ -27,7 +27,7 @@ namespace PriteTro.Droid
 
             if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
-                var channel = new NotificationChannel("PriteTroChannel", "PriteTro", NotificationImportance.Default);
+                var channel = new NotificationChannel(AppConstants.NotificationChannelName, "PriteTro", NotificationImportance.Default);
                 NotificationManager.FromContext(this).CreateNotificationChannel(channel);
             }
 

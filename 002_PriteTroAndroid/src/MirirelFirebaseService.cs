@@ -66,7 +66,7 @@ namespace PriteTro.Droid
 
             PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
 
-            var notificationBuilder = new NotificationCompat.Builder(this, "PriteTroChannel")
+            var notificationBuilder = new NotificationCompat.Builder(this, AppConstants.NotificationChannelName)
                 .SetContentTitle(title)
                 .SetSmallIcon(Resource.Drawable.icons8_camel_48)
                 .SetContentText(body)
@@ -82,7 +82,7 @@ namespace PriteTro.Droid
 
             if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
-                notificationBuilder.SetChannelId("PriteTroChannel");
+                notificationBuilder.SetChannelId(AppConstants.NotificationChannelName);
             }
 
             NotificationManager notificationManager = NotificationManager.FromContext(this);

@@ -111,9 +111,9 @@ namespace PriteTro.Controls
             lineDay.IsVisible = !(_curentTab == 3 ? true : false);
             lineWeek.IsVisible = !(_curentTab == 2 ? true : false);
             lineMonth.IsVisible = !(_curentTab == 1 ? true : false);
-            Tab1.BackgroundColor = (_curentTab == 1 ? Color.White : Color.FromHex("D0D0D0"));
-            Tab2.BackgroundColor = (_curentTab == 2 ? Color.White : Color.FromHex("D0D0D0"));
-            Tab3.BackgroundColor = (_curentTab == 3 ? Color.White : Color.FromHex("D0D0D0"));
+            Tab1.BackgroundColor = (_curentTab == 1 ? Color.White : TabGray);
+            Tab2.BackgroundColor = (_curentTab == 2 ? Color.White : TabGray);
+            Tab3.BackgroundColor = (_curentTab == 3 ? Color.White : TabGray);
         }
         private void PrevDay(object sender, EventArgs e)
         {

@@ -327,7 +327,7 @@ namespace PriteTro.Controls
             // Чистим окно            
             GridRootClear();
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 App.MainPageInstance.IsGestureEnabled = false;
             }
@@ -642,7 +642,7 @@ namespace PriteTro.Controls
 
         private void GridRootClear(bool flag = false)
         {
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 App.MainPageInstance.IsGestureEnabled = true;
             }

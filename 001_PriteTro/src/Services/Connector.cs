@@ -105,7 +105,7 @@ namespace PriteTro.Services
                 case ConnectorTarget.Connect:
                         hClient = Client = _getClient;
                         hRequest.Method = HttpMethod.Get;
-                        uriXmlData = BuildUri("/mobileservice/datafeed.xml");
+                        uriXmlData = BuildUri(AppConstants.DatafeedUrl);
                         lQueryParams.Add("m=server-info");
                         break;
                 case ConnectorTarget.Auth:
@@ -115,7 +115,7 @@ namespace PriteTro.Services
                         hClient = Client;
                         lQueryParams.Add("auth=1");
                         hRequest.Method = HttpMethod.Post;
-                        uriXmlData = BuildUri("/mobileservice/datafeed.xml");
+                        uriXmlData = BuildUri(AppConstants.DatafeedUrl);
                         var sPushToken = await Data.Storage.RetrievePushToken();
                         var sDeviceInfo = "A:PriteTro"
                             + ";MDL:" + Xamarin.Essentials.DeviceInfo.Model
@@ -134,11 +134,11 @@ namespace PriteTro.Services
                         break;
                 case ConnectorTarget.Data:
                         hClient = Client;
-                        uriXmlData = BuildUri("/mobileservice/datafeed.xml");
+                        uriXmlData = BuildUri(AppConstants.DatafeedUrl);
                         break;
                 case ConnectorTarget.Service:
                         hClient = Client;
-                        uriXmlData = BuildUri("/mobileservice/service.xml");
+                        uriXmlData = BuildUri(AppConstants.ServiceUrl);
                         hRequest.Method = HttpMethod.Post;
                         hRequest.Content = new FormUrlEncodedContent(Parameters);
                         break;

@@ -142,7 +142,7 @@ namespace PriteTro.ViewModels
         void SetLinkForApp()
         {
             string manufacturer = DeviceInfo.Manufacturer.ToLower();
-            if (Xamarin.Forms.Device.RuntimePlatform == "Android")
+            if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
             {
                 LinkApp = GooglePlayLink;
                 foreach (UpdateLinkItem link in UpdateLinks)

@@ -85,7 +85,7 @@ namespace PriteTro.ViewModels
         });
             await Task.WhenAll(tasks).ConfigureAwait(false);
 
-            if (Device.RuntimePlatform == "Android")// iOS OK, Android need
+            if (Device.RuntimePlatform == Device.Android)// iOS OK, Android need
                 await Task.Delay(100);
             if (lWelcome.Count != 0)
             {

@@ -989,7 +989,7 @@ namespace PriteTro.Views
             }
             var newImageSource = ImageSource.FromStream(() =>
             {
-                return CollectionTools.GetImageStream(sVal, 10485760).ConfigureAwait(false).GetAwaiter().GetResult();
+                return CollectionTools.GetImageStream(sVal, AppConstants.BigImageMaxSize).ConfigureAwait(false).GetAwaiter().GetResult();
             });
             imgCacher.Add(new KeyValuePair<string, ImageSource>(sVal, newImageSource));
             return newImageSource;

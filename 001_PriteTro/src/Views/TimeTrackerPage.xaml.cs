@@ -155,7 +155,7 @@ namespace PriteTro.Views
 
         void HistoryLayout_SizeChanged(object sender, EventArgs e)
         {
-            if (Device.RuntimePlatform == "UWP")
+            if (Device.RuntimePlatform == Device.UWP)
             {
                 OnPropertyChanged("UWP_DescWidth");
             }

@@ -414,7 +414,7 @@ namespace PriteTro.CollectionStuff.Controls
                 double originPan = 0;
                 if (ContentPageFilter != null)
                 {
-                    if (Device.RuntimePlatform == "Android")
+                    if (Device.RuntimePlatform == Device.Android)
                     {
                         originPan = (ContentPageFilter.TranslationY + e.TotalY);
                     }

@@ -913,7 +913,7 @@ namespace PriteTro.CollectionStuff.Data
             if (imagesCache == null || imageSubscribers == null)
             {
                 img.Source = ImageSource.FromStream(() => {
-                    return GetImageStream(url, 1048576).ConfigureAwait(false).GetAwaiter().GetResult();
+                    return GetImageStream(url, AppConstants.ImageMaxSize).ConfigureAwait(false).GetAwaiter().GetResult();
                 });
                 return;
             }
@@ -971,12 +971,12 @@ namespace PriteTro.CollectionStuff.Data
                     using (var stream = res?.Item2)
                     {
                         CacherData c = new CacherData();
-                        if(stream == null || contentLength > 10485760)
+                        if(stream == null || contentLength > AppConstants.BigImageMaxSize)
                         {
                             c.Failed = true;
                             imageSubscribers.TryRemove(url, out _);
                         }
-                        else if(contentLength > 1048576)
+                        else if(contentLength > AppConstants.ImageMaxSize)
                         {
                             c.Applicable = false;
                             if(imageSubscribers.TryRemove(url, out var bag))
@@ -1386,7 +1386,7 @@ namespace PriteTro.CollectionStuff.Data
                     view = new Image()
                     {
                         Source = ImageSource.FromStream(() => {
-                            return GetImageStream(value, 10485760).ConfigureAwait(false).GetAwaiter().GetResult();
+                            return GetImageStream(value, AppConstants.BigImageMaxSize).ConfigureAwait(false).GetAwaiter().GetResult();
                         })
                     };
                     (view as NavigableElement).StyleClass = classes; 
