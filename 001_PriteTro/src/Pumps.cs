@@ -38,7 +38,6 @@ namespace PriteTro
                     {
                         MethodInfo scheduleinfo = schedulemodule.GetMethod("OpenSchedule",
                         BindingFlags.Public | BindingFlags.Static);
-                        var methodInfos = schedulemodule.GetMethods();
                         page = await (scheduleinfo.Invoke(null, null) as Task<Page>);
                     }
                     break;

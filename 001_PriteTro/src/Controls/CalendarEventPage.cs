@@ -287,8 +287,7 @@ namespace PriteTro.Controls
                                                     {
                                                         Device.BeginInvokeOnMainThread(() =>
                                                         {
-                                                            CellDynamicBinding _elem = CollectionTools.UpdateContext("aEvents", _Date.ToString(), (RefreshObject.BindingContext as CellDynamicBinding));
-                                                            RefreshObject.BindingContext = _elem;
+                                                            RefreshObject.BindingContext = CollectionTools.UpdateContext("aEvents", _Date.ToString(), (RefreshObject.BindingContext as CellDynamicBinding));
 
                                                         });
                                                         break;

@@ -20,7 +20,7 @@ namespace PriteTro.Controls
         {
             get
             {
-                var item = (VisualElement)Application.Current.MainPage;
+                var item = Application.Current.MainPage;
                 if (item.Height > item.Width)
                 {
                     return item.Height;
@@ -33,7 +33,7 @@ namespace PriteTro.Controls
         {
             get
             {
-                var item = (VisualElement)Application.Current.MainPage;
+                var item = Application.Current.MainPage;
                 if (item.Height < item.Width)
                 {
                     return item.Height;
@@ -659,7 +659,7 @@ namespace PriteTro.Controls
 
         private double HeightCropper(double h)
         {
-            var MainWindowHeight = ((VisualElement)Application.Current.MainPage).Height;
+            var MainWindowHeight = Application.Current.MainPage.Height;
             
 
             if (h > MainWindowHeight * 0.7)

@@ -158,24 +158,24 @@ namespace PriteTro.Converters
                     }
                     else if (field[0] == "width")
                     {
-                        return getPersentWidth(ConvertDoubel(field[1].ToString(), 1));
+                        return getPersentWidth(ConvertDoubel(field[1], 1));
                     }
                     else if (field[0] == "padding" || field[0] == "margin")
                     {
                         if (field.Length == 5)
                         {
                             return new Thickness(
-                                getPersentWidth(ConvertDoubel(field[1].ToString(), 0)),
-                                getPersentWidth(ConvertDoubel(field[2].ToString(), 0)),
-                                getPersentWidth(ConvertDoubel(field[3].ToString(), 0)),
-                                getPersentWidth(ConvertDoubel(field[4].ToString(), 0))
+                                getPersentWidth(ConvertDoubel(field[1], 0)),
+                                getPersentWidth(ConvertDoubel(field[2], 0)),
+                                getPersentWidth(ConvertDoubel(field[3], 0)),
+                                getPersentWidth(ConvertDoubel(field[4], 0))
                             );
                         }
                         else if (field.Length == 3 || field.Length == 4)
                         {
                             return new Thickness(
-                                getPersentWidth(ConvertDoubel(field[1].ToString(), 0)),
-                                getPersentWidth(ConvertDoubel(field[2].ToString(), 0))
+                                getPersentWidth(ConvertDoubel(field[1], 0)),
+                                getPersentWidth(ConvertDoubel(field[2], 0))
                             );
                         }
 
@@ -194,7 +194,7 @@ namespace PriteTro.Converters
             var v = value.Replace(':', ',');
             double y = 0;
             if (!double.TryParse(v, out y)) y = 0;
-            if (y != 0 && ((string)v).ToString().Length != y.ToString().Length)
+            if (y != 0 && v.Length != y.ToString().Length)
             {
                 v = value.Replace(':', '.');
                 if (!double.TryParse(v, out y)) y = 0;

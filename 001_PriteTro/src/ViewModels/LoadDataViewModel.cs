@@ -33,7 +33,6 @@ namespace PriteTro.ViewModels
             Progress = 0;
             var result = await Connector.LoadWTData(new Progress<float>(ReportProgress)).ConfigureAwait(false);
 
-            var tMessage = result;
             IsBusy = false;
             #region on main thread
             Device.BeginInvokeOnMainThread(async () =>
@@ -42,27 +41,27 @@ namespace PriteTro.ViewModels
 
                  await mainPage.Navigation.PopModalAsync();
 
-                 if (tMessage.Item1 != null)
+                 if (result.Item1 != null)
                  {
-                     if (tMessage.Item1.IndexOf("[40]") != -1) // wrong login/password - redirects to authentication
+                     if (result.Item1.IndexOf("[40]") != -1) // wrong login/password - redirects to authentication
                      {
-                         Storage.Setting(SettingType.settings_error, tMessage.Item1, false);
+                         Storage.Setting(SettingType.settings_error, result.Item1, false);
                          App.MainPageInstance.NavigateFromMenuBlind("settings");
                      }
                      else
-                         mainPage.DisplayAlert(Language.Error, Language.Main_LoadData_Error + ": " + (tMessage.Item1), Language.OK); // wrong response
+                         mainPage.DisplayAlert(Language.Error, Language.Main_LoadData_Error + ": " + (result.Item1), Language.OK); // wrong response
                  }
                  else //correct answer with data from server
                  {
                      await mainPage.DropPagesCache(true); // if user hit menu-refresh during display page
 
-                     if (tMessage.Item3?.Contains("CStyle") ?? false)
+                     if (result.Item3?.Contains("CStyle") ?? false)
                          MainPage.TuckCss(App.Current.Resources, Pages.Global, true); // reapply CSS and fonts because of Storage.DropCaches();
 
                      List<Item> lWelcome = null;
-                     if (tMessage.Item2 != null && tMessage.Item2.Count > 0)
+                     if (result.Item2 != null && result.Item2.Count > 0)
                      {
-                         lWelcome = WelcomeViewModel.CullWelcomes(tMessage.Item2);
+                         lWelcome = WelcomeViewModel.CullWelcomes(result.Item2);
                          if (lWelcome.Count() == 0)
                              lWelcome = null;
                      }

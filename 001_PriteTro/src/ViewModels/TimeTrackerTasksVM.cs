@@ -124,11 +124,9 @@ namespace PriteTro.ViewModels
                         p.PhaseName?.IndexOf(TaskSearchString, StringComparison.CurrentCultureIgnoreCase) >= 0);
                 }
 
-                var task = new ObservableCollection<GroupList<string, TimeTrackerViewModel.TTTask>>
+                return new ObservableCollection<GroupList<string, TimeTrackerViewModel.TTTask>>
                     (from p in tasks.OrderBy((TimeTrackerViewModel.TTTask p) => p.Name) group p by p.PhaseName into g select
                     new GroupList<string, TimeTrackerViewModel.TTTask>(g.Key, g));
-
-                return task;
             }
         }
 

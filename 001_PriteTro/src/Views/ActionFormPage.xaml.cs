@@ -412,7 +412,7 @@ namespace PriteTro.Views
 															}
 														} catch (Exception ex) {
 															Device.BeginInvokeOnMainThread (() => {
-																labelError.Text = ex.Message.ToString ();
+																labelError.Text = ex.Message;
 																labelError.StyleClass = new [] { "ActionFormLabel", "Text", "LabelError" };
 																labelError.HorizontalOptions = LayoutOptions.StartAndExpand;
 																labelError.IsVisible = true;

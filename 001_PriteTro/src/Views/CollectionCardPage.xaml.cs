@@ -117,8 +117,7 @@ namespace PriteTro.Views
                             SXaml +
                             "</ContentView>";
 
-                        var ddd = new Collection.CellDynamicBinding(CurrentCollection.Data[0]);
-                        DetailView.BindingContext = ddd;
+                        DetailView.BindingContext = new Collection.CellDynamicBinding(CurrentCollection.Data[0]);
 
                         DetailView.LoadFromXaml(SXaml);
                     }

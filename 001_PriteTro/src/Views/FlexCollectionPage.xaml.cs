@@ -24,7 +24,7 @@ namespace PriteTro.Views
 		private bool isPopulated;
 		private bool isFirstLoad;
 
-		public double AppWidth => ((VisualElement)Application.Current.MainPage).Width;
+		public double AppWidth => Application.Current.MainPage.Width;
 
 		public async void SetItem(string itemid, System.Collections.Generic.List<string> data=null, string sRestOfCommands=null)
 		{
@@ -283,7 +283,7 @@ namespace PriteTro.Views
 		}
 		private void SearchBar_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			string text = ((TextChangedEventArgs)e).NewTextValue;
+			string text = e.NewTextValue;
 
 			viewModel.SearchString = text;
 

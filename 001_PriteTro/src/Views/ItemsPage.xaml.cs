@@ -11,8 +11,8 @@ namespace PriteTro.Views
 {
     public partial class ItemsPage : ContentPage
     {
-        public int TileHeight { get => (int)(((VisualElement)Application.Current.MainPage).Width / layoutSpan - 20); }
-        public int WidthStack { get => (int)(((VisualElement)Application.Current.MainPage).Width * 0.29); }
+        public int TileHeight { get => (int)(Application.Current.MainPage.Width / layoutSpan - 20); }
+        public int WidthStack { get => (int)(Application.Current.MainPage.Width * 0.29); }
         private ItemsViewModel viewModel;
         private int layoutSpan = 2;
         bool appeared = false;
@@ -32,9 +32,8 @@ namespace PriteTro.Views
             if (layoutSpan != this.layoutSpan)
             {
                 this.layoutSpan = layoutSpan;
-                ItemsCollectionView.SetValue(StructuredItemsView.ItemsLayoutProperty, (Device.RuntimePlatform == Device.UWP | isTile) ? new GridItemsLayout(Convert.ToInt32(layoutSpan), ItemsLayoutOrientation.Vertical) : null);
-                GridItemsLayout igg;  
-                ItemsCollectionView.SetValue(StructuredItemsView.ItemsLayoutProperty, igg = new GridItemsLayout(Convert.ToInt32(layoutSpan), ItemsLayoutOrientation.Vertical) { VerticalItemSpacing = 0, HorizontalItemSpacing = 0 });
+                ItemsCollectionView.SetValue(StructuredItemsView.ItemsLayoutProperty, (Device.RuntimePlatform == Device.UWP | isTile) ? new GridItemsLayout(layoutSpan, ItemsLayoutOrientation.Vertical) : null);
+                ItemsCollectionView.SetValue(StructuredItemsView.ItemsLayoutProperty, new GridItemsLayout(layoutSpan, ItemsLayoutOrientation.Vertical) { VerticalItemSpacing = 0, HorizontalItemSpacing = 0 });
             }
         }
         async void OnItemSelected(object sender, EventArgs args)

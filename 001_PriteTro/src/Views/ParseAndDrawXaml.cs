@@ -162,7 +162,7 @@ namespace PriteTro.Views
                         if (el.Childs.Count > 1)
                         {
                             var newViews = FlexToXaml(el.Childs, page, data, fEBindingList);
-                            newFrame.Content = (View)newViews[0];
+                            newFrame.Content = newViews[0];
                             foreach (FlexElement child in el.Childs)
                             {
                                 if (child.Type == "TapGestureRecognizer")
@@ -177,7 +177,7 @@ namespace PriteTro.Views
                         if (el.Childs.Count == 1)
                         {
                             var newViews = FlexToXaml(el.Childs, page, data, fEBindingList);
-                            newFrame.Content = (View)newViews[0];
+                            newFrame.Content = newViews[0];
                         }
                         if (el.padding != null && el.padding.Trim() != "")
                         {
@@ -428,7 +428,6 @@ namespace PriteTro.Views
                     foreach (Match matchOpenTag in allPairOpenTags)
                     {
                         var notNestedIterCount = 0;
-                        var closeTag = GetTagType(matchOpenTag.Value);
                         if (notNestedCloseTag == null && matchOpenTag.Index > from && GetTagType(matchOpenTag.Value) == runningMatchType)
                         {
                             foreach (Match matchSingleIterTag in allSingleTags)
@@ -486,7 +485,6 @@ namespace PriteTro.Views
             {
                 if (el.Content != null && el.Content.Trim() != "")
                 {
-                    var isGrid = el.Type == "Grid";
                     el.Childs = ParseOneLvlXaml(el.Content);
                     el.Content = null;
                 }
@@ -497,7 +495,6 @@ namespace PriteTro.Views
 
         public static FlexElement ParseTagParams(FlexElement flexElement)
         {
-            var isSpan = flexElement.Type == "Span";
             var regexImageSourse = @"ConverterParameter(\s*)=[\w,_,\s]*(})";
             var regexSource = @"Source(\s*)=(("")|(\""))[\w,{,},\s]*(("")|(\""))";
             var regexBindingContext = @"BindingContext(\s*)=(("")|(\""))([\w,{,},=,\s]|(,))*(("")|(\""))";
@@ -557,7 +554,6 @@ namespace PriteTro.Views
                     break;
             }
             flexElement.TextProperties = flexElement.TextProperties.Replace("{Binding Field, Converter={StaticResource DynamicField}, ConverterParameter=", "Bind#").Replace("}", "");
-            var isGrid = flexElement.Type == "Grid";
             var localMatches = GetAllMatches(flexElement.TextProperties, regexMargin);
             if (localMatches != null && localMatches.Count > 0)
             {
@@ -787,12 +783,11 @@ namespace PriteTro.Views
         public static string GetValueFromData(string key, DataElement data)
         {
             key = key.Replace("Bind#", "");
-            var returnString = key;
             foreach (var keyval in data)
             {
                 if (keyval.Key == key) return (string)keyval.Value;
             }
-            return returnString;
+            return key;
         }
         public static bool ParseStringToSize(string sVal, out double result)
         {
@@ -911,7 +906,6 @@ namespace PriteTro.Views
         {
             var regex = new Regex(pattern);
             var allMatches = regex.Matches(xamlStr);
-            var ss = allMatches.ToString();
             if (allMatches.Count > 0) return allMatches[0];
             return null;
         }

@@ -358,7 +358,7 @@ namespace PriteTro.Views
 
         private static string Word(string key)
         {
-            return (string)((IMarkupExtension)new WordExtension { Text = key }).ProvideValue(null);
+            return (string)new WordExtension { Text = key }.ProvideValue(null);
         }
 
         private async void DateEntry_Unfocused(object sender, FocusEventArgs e)

@@ -241,9 +241,8 @@ namespace PriteTro.Views
 
         private void HiddenDateSelector_Clicked(object sender, EventArgs e)
         {
-            ((((sender as View).Parent) as StackLayout)
-                .Children.First(child => child is DatePicker) 
-                as DatePicker)
+            (((sender as View).Parent) as StackLayout)
+                .Children.First(child => child is DatePicker)
                 .Focus();
         }
 
@@ -254,9 +253,8 @@ namespace PriteTro.Views
 
         private void HiddenTimeSelector_Clicked(object sender, EventArgs e)
         {
-            ((((sender as View).Parent) as StackLayout)
+            (((sender as View).Parent) as StackLayout)
                 .Children.First(child => child is TimePicker)
-                as TimePicker)
                 .Focus();
         }
     }

@@ -118,28 +118,25 @@ namespace PriteTro.CollectionStuff.Controls
                
                     break;
                   case CollectionType.Boolean:
-                    var lbl3 = new Label
+                    ctrl = new Label
                     {
                       Text = val == "True" ? "+" : "-"
                     };
-                    ctrl = lbl3;
                    
                     break;
 
                   case CollectionType.Select:
-                    var lbl2 = new Label
+                    ctrl = new Label
                     {
                       Text = item.Entries?.Find(e => e.Key == val).Value
                     };
-                    ctrl = lbl2;
                     break;
                   default:
-                    var lbl = new Label
+                    ctrl = new Label
                     {
                       Text = val,
                       LineBreakMode = LineBreakMode.WordWrap,
                     };
-                    ctrl = lbl;
                     break;
                 }
 
@@ -165,8 +162,7 @@ namespace PriteTro.CollectionStuff.Controls
         comParam = imgBtn.CommandParameter?.ToString();
       else
         return;
-      var col = this.ColumnsSource;
-      CollectionTools.ProcessCommand(comParam, col);
+      CollectionTools.ProcessCommand(comParam, this.ColumnsSource);
     }
   }
 }

@@ -125,7 +125,7 @@ namespace PriteTro.CollectionStuff.Controls
 						if (column.Type == CollectionType.Select)
 							{
 							var picker = new Picker();
-							picker.ItemsSource = (System.Collections.IList)column.Entries;
+							picker.ItemsSource = column.Entries;
 							picker.ItemDisplayBinding = new Binding("Value");
 							picker.Title = column.Title;
 

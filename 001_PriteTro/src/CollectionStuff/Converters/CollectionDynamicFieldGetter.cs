@@ -33,8 +33,7 @@ namespace PriteTro.CollectionStuff.Converters
                   (App.MainPageInstance.Detail as NavigationPage).CurrentPage.Title = sVal;
                   return false;
                 };
-                var hasValue = bool.TryParse(sVal, out bool val);
-                if (hasValue)
+                if (bool.TryParse(sVal, out bool val))
                   return val;
                 else
                   return false;
@@ -123,8 +122,7 @@ namespace PriteTro.CollectionStuff.Converters
                         {
                           foreach (var citem in item.EnumerateObject())
                           {
-                            var brVal = new KeyValuePair<string, BrandedValue>(citem.Name, CollectionTools.JsonPropertyToBrandedValue(citem.Value));
-                            val.Add(brVal);
+                            val.Add(new KeyValuePair<string, BrandedValue>(citem.Name, CollectionTools.JsonPropertyToBrandedValue(citem.Value)));
                           }
                         }
                         Multiname.Data.Add(val);
@@ -150,10 +148,7 @@ namespace PriteTro.CollectionStuff.Converters
                       double heightPage = Application.Current.MainPage.Height;
                       double widthPage = Application.Current.MainPage.Width;
 
-                      double result = 0;
-                      result = (fNL[0].ToString().ToLower() == "height") ? getValueForDouble(fNL[1], heightPage) : getValueForDouble(fNL[1], widthPage);
-
-                      return result;
+                      return (fNL[0].ToString().ToLower() == "height") ? getValueForDouble(fNL[1], heightPage) : getValueForDouble(fNL[1], widthPage);
                     }
                     else
                     {

@@ -46,7 +46,7 @@ namespace PriteTro.CollectionStuff.Data
                 Type type,
                 JsonSerializerOptions options)
             {
-                return (BrandedValue)reader.GetString();
+                return reader.GetString();
             }
 
             public override void Write(
@@ -162,8 +162,7 @@ namespace PriteTro.CollectionStuff.Data
 
         private static JsonElement GetJsonObject(string json)
         {
-            JsonElement ret = JsonDocument.Parse(json).RootElement;
-            return ret;
+            return JsonDocument.Parse(json).RootElement;
         }
 
         public static CellDynamicBinding UpdateContext(String field, string value, CellDynamicBinding context)
@@ -352,8 +351,7 @@ namespace PriteTro.CollectionStuff.Data
                                         }
                                     }
 
-                                    var newContext = UpdateContext(field, parObj.EnumerateArray().ToArray()[nextImage].ToString(), targetRefreshElement.BindingContext as CellDynamicBinding);
-                                    targetRefreshElement.BindingContext = newContext;
+                                    targetRefreshElement.BindingContext = UpdateContext(field, parObj.EnumerateArray().ToArray()[nextImage].ToString(), targetRefreshElement.BindingContext as CellDynamicBinding);
                                 }
                             }
                         }
@@ -396,8 +394,7 @@ namespace PriteTro.CollectionStuff.Data
                             {
                                 trgfield = fld.GetString();
                             }
-                            var newContext = UpdateContext(trgfield, parObj.GetString(), targetRefreshElement.BindingContext as CellDynamicBinding);
-                            targetRefreshElement.BindingContext = newContext;
+                            targetRefreshElement.BindingContext = UpdateContext(trgfield, parObj.GetString(), targetRefreshElement.BindingContext as CellDynamicBinding);
                         }
                         break;
                     case "toggleVisible":
@@ -531,12 +528,12 @@ namespace PriteTro.CollectionStuff.Data
                         break;
                         
                     case "ALERT":
-                        await (App.MainPageInstance as MainPage).DisplayAlert(Language.Info, sCommandParam, Language.OK);
+                        await App.MainPageInstance.DisplayAlert(Language.Info, sCommandParam, Language.OK);
                         lastOneDone = true;
                         break;
 
                     case "CONFIRM":
-                        lastOneDone = await (App.MainPageInstance as MainPage).DisplayAlert(Language.Question, sCommandParam, Language.Yes, Language.No);
+                        lastOneDone = await App.MainPageInstance.DisplayAlert(Language.Question, sCommandParam, Language.Yes, Language.No);
                         break;
 
                     case "ACTION":
@@ -839,7 +836,7 @@ namespace PriteTro.CollectionStuff.Data
                 {
                     Device.BeginInvokeOnMainThread(() =>{
                         Storage.Setting(SettingType.settings_error, "Ошибка авторизации. Неверный пароль");
-                        (App.MainPageInstance as MainPage).NavigateFromMenuBlind("settings");
+                        App.MainPageInstance.NavigateFromMenuBlind("settings");
                     });
                 }
                 else
@@ -1142,8 +1139,7 @@ namespace PriteTro.CollectionStuff.Data
                         foreach (JsonProperty item in jsonRow.EnumerateObject())
                         {
                             step2 = " property '" + item.Name + "'";
-                            KeyValuePair<String, BrandedValue> p = new KeyValuePair<String, BrandedValue>(item.Name, JsonPropertyToBrandedValue(item.Value));
-                            recCollection.Add(p);
+                            recCollection.Add(new KeyValuePair<String, BrandedValue>(item.Name, JsonPropertyToBrandedValue(item.Value)));
                             k++;
                         }
 
@@ -1379,7 +1375,7 @@ namespace PriteTro.CollectionStuff.Data
                         });
                     }
                     view = button;
-                    (view as NavigableElement).StyleClass = classes; 
+                    view.StyleClass = classes; 
                     break;
 
                 case Collection.CollectionType.Image:
@@ -1389,7 +1385,7 @@ namespace PriteTro.CollectionStuff.Data
                             return GetImageStream(value, AppConstants.BigImageMaxSize).ConfigureAwait(false).GetAwaiter().GetResult();
                         })
                     };
-                    (view as NavigableElement).StyleClass = classes; 
+                    view.StyleClass = classes; 
                     break;
 
                 case Collection.CollectionType.Boolean:
@@ -1405,7 +1401,7 @@ namespace PriteTro.CollectionStuff.Data
                         view = new Label() { Text = value == "True" ? "+" : "-" };
                     }
                     classes.Add("Text");
-                    (view as NavigableElement).StyleClass = classes; 
+                    view.StyleClass = classes; 
                     break;
 
                 case Collection.CollectionType.Date:
@@ -1418,13 +1414,13 @@ namespace PriteTro.CollectionStuff.Data
                         editorsCache.Add(new KeyValuePair<string, WeakReference<View>>(column.Id, new WeakReference<View>(dp)));  // Element to update column value before send to server
                         classes.Add("Text");
                         classes.Add("PrimaryColor");
-                        (view as NavigableElement).StyleClass = classes;
+                        view.StyleClass = classes;
                     }
                     else
                     {
                         view = new Label() { Text = value };
                         classes.Add("Text");
-                        (view as NavigableElement).StyleClass = classes;
+                        view.StyleClass = classes;
                     }
                     break;
                 
@@ -1443,14 +1439,14 @@ namespace PriteTro.CollectionStuff.Data
                             view = p;
                             classes.Add("Text");
                             classes.Add("PrimaryColor");
-                            (view as NavigableElement).StyleClass = classes;
+                            view.StyleClass = classes;
                         }
                         else
                         {
                             var label = column.Entries?.Find(e => e.Key == value).Value;
                             view = new Label() { Text = label };
                             classes.Add("Text");
-                            (view as NavigableElement).StyleClass = classes;
+                            view.StyleClass = classes;
                         }
                     }
                     break;
@@ -1503,19 +1499,18 @@ namespace PriteTro.CollectionStuff.Data
                             }
                         }
 
-                        (grid as NavigableElement).StyleClass = classes;
+                        grid.StyleClass = classes;
                         return grid;
 
                     }
                     goto default;
                 case Collection.CollectionType.HTML:
                     {
-                        var hwv = new PriteTro.Controls.OBRELINWebView
+                        view = new PriteTro.Controls.OBRELINWebView
                         {
                             Source = new HtmlWebViewSource { Html = value },
                             Autoheight = true
                         };
-                        view = hwv;
                     }
                     break;
                 default:
@@ -1528,13 +1523,13 @@ namespace PriteTro.CollectionStuff.Data
                         view = entry;
                         classes.Add("Text");
                         classes.Add("PrimaryColor");
-                        (view as NavigableElement).StyleClass = classes;
+                        view.StyleClass = classes;
                     }
                     else
                     {
                         view = new Label() { Text = value };
                         classes.Add("Text");
-                        (view as NavigableElement).StyleClass = classes;
+                        view.StyleClass = classes;
                     }
                     break;
             }
@@ -1757,7 +1752,7 @@ namespace PriteTro.CollectionStuff.Data
 
         private static string grabCurrentPageFormData()
         {
-            if(((App.MainPageInstance as MainPage).Detail as NavigationPage).CurrentPage is CollectionDetailPage cdp)
+            if((App.MainPageInstance.Detail as NavigationPage).CurrentPage is CollectionDetailPage cdp)
             {
                 return JsonSerializer.Serialize<Dictionary<string, object>>(cdp.ShowWhatYouGot(), 
                     options: new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
@@ -1801,12 +1796,12 @@ namespace PriteTro.CollectionStuff.Data
 
         private static async Task<bool> navigateItem(Item item, bool popup = false, List<string> wvars = null, bool detail = false)
         {
-            return await Device.InvokeOnMainThreadAsync<bool>(async () => await (App.MainPageInstance as MainPage).NavigateToItem(item, popup, wvars, detail));
+            return await Device.InvokeOnMainThreadAsync<bool>(async () => await App.MainPageInstance.NavigateToItem(item, popup, wvars, detail));
         }
 
         private static async Task<bool> navigateItem(string item, bool popup = false, List<string> wvars = null, bool detail = false)
         {
-            return await Device.InvokeOnMainThreadAsync<bool>(async () => await (App.MainPageInstance as MainPage).NavigateToItem(item, popup, wvars, detail));
+            return await Device.InvokeOnMainThreadAsync<bool>(async () => await App.MainPageInstance.NavigateToItem(item, popup, wvars, detail));
         }
 
         private static void syncForm(DataElement dataElem)

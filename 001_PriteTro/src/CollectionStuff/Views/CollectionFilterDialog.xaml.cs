@@ -267,7 +267,7 @@ namespace PriteTro.CollectionStuff.Views
                             {
                                 var curEntry = s as Entry;
                                 curEntry.Unfocus();
-                                val = CurrentValues != null && CurrentValues.ContainsKey(filterId) ? CurrentValues[filterId] : (string)null;
+                                val = CurrentValues != null && CurrentValues.ContainsKey(filterId) ? CurrentValues[filterId] : null;
                                 var dialog = new FilterFormMultiSelectDialog(filterItem.Entries, val, filterItem.Title);
                                 await Navigation.PushModalAsync(dialog).ConfigureAwait(false);
                                 var res = await dialog.DialogTask.ConfigureAwait(false);
