@@ -27,12 +27,12 @@ namespace PriteTro.Controls
             set { SetValue(DataObjectProperty, value); }
         }
 
-        private int CurentTab
+        private int CurrentTab
         {
-            get { return _curentTab; }
+            get { return _currentTab; }
             set
             {
-                _curentTab = value;
+                _currentTab = value;
                 ChangeTab();
             }
         }
@@ -46,12 +46,12 @@ namespace PriteTro.Controls
         public DateTime timeRequest = DateTime.UtcNow;
 
         TextInfo ti = CultureInfo.CurrentCulture.TextInfo;
-        int _curentTab = 2;
+        int _currentTab = 2;
 
         public CalendarEventPage()
         {
             InitializeComponent();
-            CurentTab = 2;
+            CurrentTab = 2;
             WorkTabs();
             BuildWeek(0);
             setStyle();
@@ -65,12 +65,12 @@ namespace PriteTro.Controls
                 _tabs.Add(3, Tab3);
                 foreach (var elem in _tabs)
                 {
-                    elem.Value.GestureRecognizers.Add(s1(elem));
+                    elem.Value.GestureRecognizers.Add(CreateTabTap(elem));
                 }
             }
         }
         
-        public TapGestureRecognizer s1(KeyValuePair<int, View> elem)
+        public TapGestureRecognizer CreateTabTap(KeyValuePair<int, View> elem)
         {
             var _tap = new TapGestureRecognizer();
             _tap.CommandParameter = elem;
@@ -86,7 +86,7 @@ namespace PriteTro.Controls
                 if (command != null && command is KeyValuePair<int, View>)
                 {
                     KeyValuePair<int, View> _key = (KeyValuePair<int, View>)command;
-                    CurentTab = _key.Key;
+                    CurrentTab = _key.Key;
                     switch (_key.Key)
                     {
                         case 1:
@@ -105,15 +105,15 @@ namespace PriteTro.Controls
 
         private void ChangeTab()
         {
-            StackMonth.IsVisible = (_curentTab == 1 ? true : false);
-            StackWeek.IsVisible = (_curentTab == 2 ? true : false);
-            StackDay.IsVisible = (_curentTab == 3 ? true : false);
-            lineDay.IsVisible = !(_curentTab == 3 ? true : false);
-            lineWeek.IsVisible = !(_curentTab == 2 ? true : false);
-            lineMonth.IsVisible = !(_curentTab == 1 ? true : false);
-            Tab1.BackgroundColor = (_curentTab == 1 ? Color.White : TabGray);
-            Tab2.BackgroundColor = (_curentTab == 2 ? Color.White : TabGray);
-            Tab3.BackgroundColor = (_curentTab == 3 ? Color.White : TabGray);
+            StackMonth.IsVisible = (_currentTab == 1 ? true : false);
+            StackWeek.IsVisible = (_currentTab == 2 ? true : false);
+            StackDay.IsVisible = (_currentTab == 3 ? true : false);
+            lineDay.IsVisible = !(_currentTab == 3 ? true : false);
+            lineWeek.IsVisible = !(_currentTab == 2 ? true : false);
+            lineMonth.IsVisible = !(_currentTab == 1 ? true : false);
+            Tab1.BackgroundColor = (_currentTab == 1 ? Color.White : TabGray);
+            Tab2.BackgroundColor = (_currentTab == 2 ? Color.White : TabGray);
+            Tab3.BackgroundColor = (_currentTab == 3 ? Color.White : TabGray);
         }
         private void PrevDay(object sender, EventArgs e)
         {
@@ -126,27 +126,27 @@ namespace PriteTro.Controls
         }
         private void BuildDay(int i)
         {
-            var _curDayGlobal = curDay;
+            var day = curDay;
             if (i == 1)
             {
-                _curDayGlobal = _curDayGlobal.AddDays(1);
+                day = day.AddDays(1);
             }
             else if (i == -1)
             {
-                _curDayGlobal = _curDayGlobal.AddDays(-1);
+                day = day.AddDays(-1);
             }
 
-            day1.Text = _curDayGlobal.AddDays(-3).ToString("dd");
-            day2.Text = _curDayGlobal.AddDays(-2).ToString("dd");
-            day3.Text = _curDayGlobal.AddDays(-1).ToString("dd");
-            day4.Text = _curDayGlobal.ToString("dd");
-            day5.Text = _curDayGlobal.AddDays(1).ToString("dd");
-            day6.Text = _curDayGlobal.AddDays(2).ToString("dd");
-            day7.Text = _curDayGlobal.AddDays(3).ToString("dd");
-            curMonthName.Text = ti.ToTitleCase(_curDayGlobal.ToString("Y"));
-            curDay = _curDayGlobal;
-            curMonth = _curDayGlobal;
-            curWeek = _curDayGlobal;
+            day1.Text = day.AddDays(-3).ToString("dd");
+            day2.Text = day.AddDays(-2).ToString("dd");
+            day3.Text = day.AddDays(-1).ToString("dd");
+            day4.Text = day.ToString("dd");
+            day5.Text = day.AddDays(1).ToString("dd");
+            day6.Text = day.AddDays(2).ToString("dd");
+            day7.Text = day.AddDays(3).ToString("dd");
+            curMonthName.Text = ti.ToTitleCase(day.ToString("Y"));
+            curDay = day;
+            curMonth = day;
+            curWeek = day;
 
             timeRequest = DateTime.UtcNow;
             SendData(3);
@@ -165,21 +165,21 @@ namespace PriteTro.Controls
 
         private void BuildMonth(int i)
         {
-            var _curDayGlobal = curMonth.AddMonths(-1);
+            var day = curMonth.AddMonths(-1);
             if (i == 1)
             {
-                _curDayGlobal = _curDayGlobal.AddMonths(1);
+                day = day.AddMonths(1);
             }
             else if (i == -1)
             {
-                _curDayGlobal = _curDayGlobal.AddMonths(-1);
+                day = day.AddMonths(-1);
             }
 
-            month1.Text = ti.ToTitleCase(_curDayGlobal.ToString("Y"));
-            month2.Text = ti.ToTitleCase(_curDayGlobal.AddMonths(1).ToString("Y"));
-            month3.Text = ti.ToTitleCase(_curDayGlobal.AddMonths(2).ToString("Y"));
+            month1.Text = ti.ToTitleCase(day.ToString("Y"));
+            month2.Text = ti.ToTitleCase(day.AddMonths(1).ToString("Y"));
+            month3.Text = ti.ToTitleCase(day.AddMonths(2).ToString("Y"));
 
-            curMonth = _curDayGlobal.AddMonths(1);
+            curMonth = day.AddMonths(1);
             curDay = new DateTime(curMonth.Year, curMonth.Month, 1);
             curWeek = curDay;
             timeRequest = DateTime.UtcNow;
@@ -188,37 +188,37 @@ namespace PriteTro.Controls
 
         private void BuildWeek(int i)
         {
-            var _curDayGlobal = curWeek;
+            var day = curWeek;
             if (i == 1)
             {
-                _curDayGlobal = curWeek.AddDays(7);
+                day = curWeek.AddDays(7);
             }
             else if (i == -1)
             {
-                _curDayGlobal = curWeek.AddDays(-7);
+                day = curWeek.AddDays(-7);
             }
-            if (_curDayGlobal.DayOfWeek != DayOfWeek.Monday)
+            if (day.DayOfWeek != DayOfWeek.Monday)
             {
-                while (_curDayGlobal.DayOfWeek != DayOfWeek.Monday)
+                while (day.DayOfWeek != DayOfWeek.Monday)
                 {
-                    _curDayGlobal = _curDayGlobal.AddDays(-1);
+                    day = day.AddDays(-1);
                 }
             }
 
 
-            WeekDay1.Text = _curDayGlobal.AddDays(0).ToString("dd.MM");
-            WeekDay2.Text = _curDayGlobal.AddDays(1).ToString("dd.MM");
-            WeekDay3.Text = _curDayGlobal.AddDays(2).ToString("dd.MM");
-            WeekDay4.Text = _curDayGlobal.AddDays(3).ToString("dd.MM");
-            WeekDay5.Text = _curDayGlobal.AddDays(4).ToString("dd.MM");
-            WeekDay6.Text = _curDayGlobal.AddDays(5).ToString("dd.MM");
-            WeekDay7.Text = _curDayGlobal.AddDays(6).ToString("dd.MM");
+            WeekDay1.Text = day.AddDays(0).ToString("dd.MM");
+            WeekDay2.Text = day.AddDays(1).ToString("dd.MM");
+            WeekDay3.Text = day.AddDays(2).ToString("dd.MM");
+            WeekDay4.Text = day.AddDays(3).ToString("dd.MM");
+            WeekDay5.Text = day.AddDays(4).ToString("dd.MM");
+            WeekDay6.Text = day.AddDays(5).ToString("dd.MM");
+            WeekDay7.Text = day.AddDays(6).ToString("dd.MM");
 
-            difDay.Text = _curDayGlobal.ToString("dd.MM") + " - " + _curDayGlobal.AddDays(6).ToString("dd.MM");
+            difDay.Text = day.ToString("dd.MM") + " - " + day.AddDays(6).ToString("dd.MM");
 
-            curWeek = _curDayGlobal;
-            curDay = _curDayGlobal;
-            curMonth = _curDayGlobal;
+            curWeek = day;
+            curDay = day;
+            curMonth = day;
 
             timeRequest = DateTime.UtcNow;
             SendData(2);
@@ -281,13 +281,13 @@ namespace PriteTro.Controls
                                         {
                                             foreach (JsonElement lvl1 in _data.EnumerateArray())
                                             {
-                                                if (lvl1.TryGetProperty("aEvents", out JsonElement _Date))
+                                                if (lvl1.TryGetProperty("aEvents", out JsonElement events))
                                                 {
-                                                    if (_Date.ValueKind == JsonValueKind.Array)
+                                                    if (events.ValueKind == JsonValueKind.Array)
                                                     {
                                                         Device.BeginInvokeOnMainThread(() =>
                                                         {
-                                                            RefreshObject.BindingContext = CollectionTools.UpdateContext("aEvents", _Date.ToString(), (RefreshObject.BindingContext as CellDynamicBinding));
+                                                            RefreshObject.BindingContext = CollectionTools.UpdateContext("aEvents", events.ToString(), (RefreshObject.BindingContext as CellDynamicBinding));
 
                                                         });
                                                         break;

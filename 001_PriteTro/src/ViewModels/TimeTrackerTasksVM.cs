@@ -63,7 +63,7 @@ namespace PriteTro.ViewModels
             new TabItem("interval", Resources.Language.ResourceManager.GetString("Time_Interval"))
         };
 
-        public int TaskEditPostition { get; set; } = 0;
+        public int TaskEditPosition { get; set; } = 0;
         public bool StopWatchControls { get; set; } = true;
         public string TaskEditDescription { get; set; }
         private TimeTrackerViewModel.TTTimeEntry SelectedEntry;
@@ -71,7 +71,7 @@ namespace PriteTro.ViewModels
         private TimeTrackerViewModel ParentVM;
 
 
-        public System.Windows.Input.ICommand TaskEdtiTabChanged { get; set; }
+        public System.Windows.Input.ICommand TaskEditTabChanged { get; set; }
 
         public ObservableCollection<GroupList<string, TimeTrackerViewModel.TTProject>> Projects
         {
@@ -182,13 +182,13 @@ namespace PriteTro.ViewModels
             });
 
 
-            TaskEdtiTabChanged = new Command<TabItem>(
+            TaskEditTabChanged = new Command<TabItem>(
                 i =>
                 {
-                    var iv = i.Id == "interval";
-                    IntervalControls = iv;
+                    var isInterval = i.Id == "interval";
+                    IntervalControls = isInterval;
                     OnPropertyChanged("IntervalControls");
-                    StopWatchControls = !iv;
+                    StopWatchControls = !isInterval;
                     OnPropertyChanged("StopWatchControls");
 
                     MessagingCenter.Send(this, "TaskEditTabChange", i.Id);
@@ -201,13 +201,13 @@ namespace PriteTro.ViewModels
 
             if (EditMode)
             {
-                TaskEditPostition = 1;
+                TaskEditPosition = 1;
 
                 IntervalControls = true;
                 StopWatchControls = false;
 
                 if (notify)
-                    OnPropertyChanged("TaskEditPostition");
+                    OnPropertyChanged("TaskEditPosition");
             }
             else
             {
@@ -244,14 +244,14 @@ namespace PriteTro.ViewModels
 
                     TaskEditDescription = timeEntry.Desc;
 
-                    TaskEditPostition = 1;
+                    TaskEditPosition = 1;
 
                     IntervalControls = true;
                     StopWatchControls = false;
                 }
                 else
                 {
-                    TaskEditPostition = 0;
+                    TaskEditPosition = 0;
 
                     IntervalControls = false;
                     StopWatchControls = true;
@@ -270,7 +270,7 @@ namespace PriteTro.ViewModels
                     OnPropertyChanged("IntervalDateFrom");
                     OnPropertyChanged("IntervalTimeFrom");
                     OnPropertyChanged("IntervalTimeTo");
-                    OnPropertyChanged("TaskEditPostition");
+                    OnPropertyChanged("TaskEditPosition");
                     OnPropertyChanged("TaskEditDescription");
                 }
             }
@@ -351,14 +351,14 @@ namespace PriteTro.ViewModels
             else
             {
                 var elements = feed.Content.Root.Elements("project");
-                var currentTasks = new List<TimeTrackerViewModel.TTProject>();
+                var currentProjects = new List<TimeTrackerViewModel.TTProject>();
 
                 foreach (var element in elements)
                 {
                     var sId = element.Attribute("id")?.Value;
                     if (!string.IsNullOrEmpty(sId))
                     {
-                        currentTasks.Add(new TimeTrackerViewModel.TTProject
+                        currentProjects.Add(new TimeTrackerViewModel.TTProject
                         {
                             Id = sId,
                             Name = element.Attribute("name")?.Value,
@@ -367,7 +367,7 @@ namespace PriteTro.ViewModels
                     }
                 }
 
-                _projects = currentTasks;
+                _projects = currentProjects;
                 OnPropertyChanged("Projects");
 
                 sMessage = null;

@@ -79,10 +79,10 @@ namespace PriteTro.ViewModels
                 return (dtTime.Hour + ((double)dtTime.Minute / 60)) / 24 * 100;
             }
 
-            public void CookColorGauge(IEnumerable<TTTimeEntry> tTTimeEntries)
+            public void CookColorGauge(IEnumerable<TTTimeEntry> timeEntries)
             {
-                var xx = new List<ColorLine>();
-                foreach(var te in tTTimeEntries.OrderBy(t => t.Start))
+                var lines = new List<ColorLine>();
+                foreach(var te in timeEntries.OrderBy(t => t.Start))
                 {
                     var x1 = timeToCoordinate(te.Start);                    
                     var x2 = timeToCoordinate(te.Finish);
@@ -90,7 +90,7 @@ namespace PriteTro.ViewModels
                     if (x1 < x2)
                     {
                         bool Insert = true;
-                        foreach (var cl in xx)
+                        foreach (var cl in lines)
                         {
                             if (x1 >= cl.X1 && x1 <= cl.X2)
                             {
@@ -102,13 +102,13 @@ namespace PriteTro.ViewModels
                         }
                         if (Insert)
                         {
-                            xx.Add(new ColorLine(x1, x2));
+                            lines.Add(new ColorLine(x1, x2));
                         }
 
                     }
                 }
 
-                ColorGauge = xx;
+                ColorGauge = lines;
             }
 
         }
@@ -265,8 +265,8 @@ namespace PriteTro.ViewModels
                             Project = ttProject
                         };
 
-                        var x = progress.Element("start_date")?.Value;           //start_date
-                        if (!string.IsNullOrEmpty(x) && DateTime.TryParse(x, out var startDate))
+                        var startText = progress.Element("start_date")?.Value;           //start_date
+                        if (!string.IsNullOrEmpty(startText) && DateTime.TryParse(startText, out var startDate))
                         {
                             var endDate = DateTime.Now;
                             if (endDate > startDate)
@@ -306,7 +306,7 @@ namespace PriteTro.ViewModels
             var info = XRes.Content.Root.Element("info");
             bool hasmore = ConvertOr.XmlBool(info?.Attribute("more")?.Value);
             HasMore = hasmore;
-            dDateBreaker = DateTime.TryParse(info?.Attribute("start_date")?.Value, out DateTime x_tt) ? x_tt : (DateTime?)null;
+            dDateBreaker = DateTime.TryParse(info?.Attribute("start_date")?.Value, out DateTime startDate) ? startDate : (DateTime?)null;
             OnPropertyChanged("LoadMoreTitle");
             IEnumerable<TTTimeEntry> enTimeEntries = new List<TTTimeEntry>();
             TTTimeEntry lastTimeEntry = null;
@@ -353,19 +353,19 @@ namespace PriteTro.ViewModels
 
             //complexHistory
             var reallyComplexHistory = enTimeEntries.GroupBy(e => e.Start.HasValue ? e.Start.Value.Date : (DateTime?)null,
-                (key, enTimeEntries) => {
+                (key, dayEntries) => {
                     DateTime blockDate = key.HasValue ? key.Value : DateTime.MinValue;
-                    var groupByTasks = enTimeEntries.GroupBy(g => g.Task);
+                    var groupByTasks = dayEntries.GroupBy(g => g.Task);
                     var retVal = new TTHistoryBlock() { BlockDate = blockDate };
-                    retVal.CookColorGauge(enTimeEntries);
-                    string vv;
+                    retVal.CookColorGauge(dayEntries);
+                    string dayName;
                     if (blockDate.Date == DateTime.Today)
-                        vv = Language.ResourceManager.GetString("Time_Today");
+                        dayName = Language.ResourceManager.GetString("Time_Today");
                     else if (blockDate.Date == DateTime.Today.AddDays(-1))
-                        vv = Language.ResourceManager.GetString("Time_Yesterday");
+                        dayName = Language.ResourceManager.GetString("Time_Yesterday");
                     else
-                        vv = blockDate.Date.ToString("dddd");
-                    char[] chars = vv.ToCharArray();
+                        dayName = blockDate.Date.ToString("dddd");
+                    char[] chars = dayName.ToCharArray();
                     if (chars.Length > 0)
                     {
                         chars[0] = Char.ToUpper(chars[0]);

@@ -251,8 +251,8 @@ namespace PriteTro.Views
 											var entries = new List <KeyValuePair<string, string>> ();
 											if (jsonFieldDescription.TryGetProperty ("entries", out jsonValue) && jsonValue.ValueKind == JsonValueKind.Array) {
 												foreach (var arg in jsonValue.EnumerateArray()) {
-													if (arg.ValueKind == JsonValueKind.Object && arg.TryGetProperty ("value", out JsonElement bag) && bag.ValueKind == JsonValueKind.String) {
-														var key = bag.GetString();
+													if (arg.ValueKind == JsonValueKind.Object && arg.TryGetProperty ("value", out JsonElement jvalue) && jvalue.ValueKind == JsonValueKind.String) {
+														var key = jvalue.GetString();
 														if (!string.IsNullOrEmpty (key)) {
 															var text = arg.TryGetProperty ("name", out JsonElement jname) && jname.ValueKind == JsonValueKind.String ? jname.GetString() : null;
 															entries.Add (new KeyValuePair<string, string> (key, text));
@@ -553,7 +553,7 @@ namespace PriteTro.Views
 			});
 		}
 
-		void SubmitHndl (object sencer, EventArgs args) {
+		void SubmitHndl (object sender, EventArgs args) {
 			if (viewModel != null) {
 				var received = formData.Count > 0 ? formData.Values.ToArray() : null;
 				if (received != null) {

@@ -267,8 +267,8 @@ namespace PriteTro.Views
 
             var tabPanel = new TabPanel { VerticalOptions = LayoutOptions.End };
             tabPanel.SetBinding(TabPanel.ItemsSourceProperty, "TaskSetTabs");
-            tabPanel.SetBinding(TabPanel.TabChangedProperty, "TaskEdtiTabChanged");
-            tabPanel.SetBinding(TabPanel.PositionProperty, "TaskEditPostition");
+            tabPanel.SetBinding(TabPanel.TabChangedProperty, "TaskEditTabChanged");
+            tabPanel.SetBinding(TabPanel.PositionProperty, "TaskEditPosition");
             tabPanel.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsHardEditMode", converter: notBool, source: this));
 
             var entryPage = new ContentPage

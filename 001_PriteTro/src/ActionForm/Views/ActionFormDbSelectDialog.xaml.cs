@@ -22,7 +22,7 @@ namespace PriteTro.ActionForm.Views
         public Task<Tuple<bool, string, string>> DialogTask { get { return tcs.Task; } }
         TaskCompletionSource<Tuple<bool, string, string>> tcs = new TaskCompletionSource<Tuple<bool, string, string>>();
         ObservableList<KeyValuePair<string, string>> _src;
-        int _itemTreshold;
+        int _itemThreshold;
         readonly int pageSize = 50;
         int page;
 
@@ -51,10 +51,10 @@ namespace PriteTro.ActionForm.Views
         }
 
         public ICommand RefreshCollection { get; set; }
-        public int ItemTreshold
+        public int ItemThreshold
         {
-            get { return _itemTreshold; }
-            set { _itemTreshold = value; OnPropertyChanged(); }
+            get { return _itemThreshold; }
+            set { _itemThreshold = value; OnPropertyChanged(); }
         }
 
         private void OkButton_Clicked(object sender, EventArgs e)
@@ -88,7 +88,7 @@ namespace PriteTro.ActionForm.Views
             if (nextPage) page++;
             else
             {
-                ItemTreshold = 0;
+                ItemThreshold = 0;
                 page = 0;
             }
 
@@ -144,11 +144,11 @@ namespace PriteTro.ActionForm.Views
                                 Source = new ObservableList<KeyValuePair<string, string>>(ItemSource);
                             }
                             await Task.Delay(200); //queleaser
-                            if ((page + 1) * pageSize >= total) ItemTreshold = -1; // turn off treshold
+                            if ((page + 1) * pageSize >= total) ItemThreshold = -1; // turn off treshold
                         }
-                        else ItemTreshold = -1; // turn off treshold
+                        else ItemThreshold = -1; // turn off treshold
                     }
-                    else ItemTreshold = -1; // turn off treshold
+                    else ItemThreshold = -1; // turn off treshold
                 }
                 catch (Exception ex)
                 {

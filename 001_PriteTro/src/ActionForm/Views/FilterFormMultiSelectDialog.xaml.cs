@@ -76,9 +76,9 @@ namespace PriteTro.ActionForm.Views
             if (!string.IsNullOrEmpty(val))
             {
                 List<string> valuesSelections = val.Split('~').ToList();
-                foreach (string val2 in valuesSelections)
+                foreach (string selection in valuesSelections)
                 {
-                    string key = val2.Split('=')[0];
+                    string key = selection.Split('=')[0];
                     entries.ForEach((item) =>
                     {
                         if (item.Key == key)

@@ -28,8 +28,8 @@ namespace PriteTro.TimeTracker.Controls
         };
         private volatile bool drying_paint = false;
         private volatile bool drawing = false;
-        private double sumberge;
-        private double squeeze;
+        private double drawHeight;
+        private double drawWidth;
         private int thickness;
 
         private List<KeyValuePair<double, SolidColorBrush>> zoneskipping;
@@ -58,8 +58,8 @@ namespace PriteTro.TimeTracker.Controls
                 int taken = 0;
                 zoneskipping = Zones.ToList();
                 zoneColor = Brush.LightGray;
-                sumberge = Height - VerticalOffset * 2;
-                squeeze = Width - HorizontalOffset * 2;
+                drawHeight = Height - VerticalOffset * 2;
+                drawWidth = Width - HorizontalOffset * 2;
                 thickness = Thickness;
 
 
@@ -80,8 +80,8 @@ namespace PriteTro.TimeTracker.Controls
                         Stroke = Brush.Black,
                         StrokeLineCap = PenLineCap.Flat,
                         StrokeThickness = 1,
-                        X1 = item.Key / 100 * squeeze + HorizontalOffset,
-                        X2 = item.Key / 100 * squeeze + HorizontalOffset,
+                        X1 = item.Key / 100 * drawWidth + HorizontalOffset,
+                        X2 = item.Key / 100 * drawWidth + HorizontalOffset,
                         Y1 = 0,
                         Y2 = Height
                     });
@@ -117,10 +117,10 @@ namespace PriteTro.TimeTracker.Controls
             }
             var cap = PenLineCap.Flat;
 
-            var x1 = line.X1 * squeeze / 100 + HorizontalOffset;
-            var x2 = line.X2 * squeeze / 100 + HorizontalOffset;
-            var y1 = line.Y1 * sumberge / 100 + VerticalOffset;
-            var y2 = line.Y2 * sumberge / 100 + VerticalOffset;
+            var x1 = line.X1 * drawWidth / 100 + HorizontalOffset;
+            var x2 = line.X2 * drawWidth / 100 + HorizontalOffset;
+            var y1 = line.Y1 * drawHeight / 100 + VerticalOffset;
+            var y2 = line.Y2 * drawHeight / 100 + VerticalOffset;
 
             var pLine = new Line
             {
