@@ -88,7 +88,7 @@ namespace PriteTro.Tests
         {
             using var host = new Host(dir);
             var card = Open(host, "Checklist");
-            Assert.Contains("Label#AccrordionTitleText \"Today\"", card);
+            Assert.Contains("Label#AccordionTitleText \"Today\"", card);
             Assert.Contains("Call the movers", card);
             Assert.DoesNotContain("Hang the pictures", card);                 // "Later" starts collapsed
             Assert.Contains("PumpedLabel \"Call the movers\"", card);         // the RigidCollectionView of all tasks

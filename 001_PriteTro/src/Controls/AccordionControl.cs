@@ -41,10 +41,10 @@ namespace PriteTro.Controls
 			ctl.AccordionPanel.HeightRequest = -1;
 		}
 
-	  private bool IsFlag;
+	  private bool itemsLoaded;
 
 		static void OnTitleTextLabelChanged(BindableObject bindable, object oldValue, object newValue) =>
-    ((AccordionControl)bindable).AccrordionTitleText.Text = newValue?.ToString();
+    ((AccordionControl)bindable).AccordionTitleText.Text = newValue?.ToString();
 
 		public bool IsVisiblePanel
 		{
@@ -87,18 +87,18 @@ namespace PriteTro.Controls
         }
         else
         {
-					if (!IsVisiblePanel && !IsFlag)
+					if (!IsVisiblePanel && !itemsLoaded)
 					{
 						BindableLayout.SetItemsSource(AccordionPanel, null);
 						BindableLayout.SetItemTemplate(AccordionPanel, null);
 					}
 					AccordionPanel.HeightRequest = -1;
           AccordionPanel.IsVisible = true;
-					if (!IsVisiblePanel && !IsFlag)
+					if (!IsVisiblePanel && !itemsLoaded)
 					{
 						BindableLayout.SetItemsSource(AccordionPanel, SourceStackLayout);
 						BindableLayout.SetItemTemplate(AccordionPanel, TemplateStackLayout);
-						IsFlag = true;
+						itemsLoaded = true;
 					}
           Task.WhenAll(
                AccordionPanel.FadeTo(1, 200,Xamarin.Forms.Easing.SinIn),

@@ -73,7 +73,7 @@ namespace PriteTro.Controls
         private Grid RootGrid;
         private Frame MenuFrame;
         private FileResult FileResult;
-        private int CurAngele = 90;
+        private int CurAngle = 90;
 
         public EditFoto(Element startElement, string param)
         {
@@ -510,7 +510,7 @@ namespace PriteTro.Controls
             {
                 RootFrame.HeightRequest = Height * RatioMainWindow["height"];
 
-                var items = cropperCanvas.CroppedBitmap;
+                var bitmap = cropperCanvas.CroppedBitmap;
                 GridRootClear();
                 var canvasView = new SKCanvasView();
                 canvasView.PaintSurface += (s, args) =>
@@ -522,7 +522,7 @@ namespace PriteTro.Controls
 
                     
 
-                    canvas.DrawBitmap(items, info.Rect, BitmapStretch.Uniform, BitmapAlignment.Center, BitmapAlignment.Center, null);
+                    canvas.DrawBitmap(bitmap, info.Rect, BitmapStretch.Uniform, BitmapAlignment.Center, BitmapAlignment.Center, null);
                 };
 
 
@@ -574,7 +574,7 @@ namespace PriteTro.Controls
                     }
                 });
 
-                var stream = SKImage.FromPixels(items.PeekPixels()).Encode().AsStream();
+                var stream = SKImage.FromPixels(bitmap.PeekPixels()).Encode().AsStream();
                 
                 var newFile = System.IO.Path.Combine(FileSystem.AppDataDirectory, Path.ChangeExtension(file.FileName ?? "", "png"));
 
@@ -607,14 +607,14 @@ namespace PriteTro.Controls
 
             PhotoEdit photo = new PhotoEdit();
 
-            if(CurAngele > 270)
+            if(CurAngle > 270)
             {
-                CurAngele = 0;
+                CurAngle = 0;
             }
 
-            await photo.RotateFoto(file, CurAngele);
+            await photo.RotateFoto(file, CurAngle);
 
-            CurAngele += 90;
+            CurAngle += 90;
 
             if (photo.photo != null)
             {
@@ -640,7 +640,7 @@ namespace PriteTro.Controls
             }
         }
 
-        private void GridRootClear(bool flag = false)
+        private void GridRootClear(bool closeWindow = false)
         {
             if (Device.RuntimePlatform == Device.iOS)
             {
@@ -650,7 +650,7 @@ namespace PriteTro.Controls
             // Очищаем колонку на основом окне
             RootGrid.Children.Clear();
 
-            if (flag) // Закрываем основное окно
+            if (closeWindow) // Закрываем основное окно
             {
                 // Закрываем основное окно
                 CloseMainWindow();

@@ -144,7 +144,7 @@ namespace PriteTro.Converters
     // не берутся уравнения - used in V3 resources lack of features
     public class MathField : IValueConverter
     {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo cultur)
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
 
             if (parameter != null && parameter.ToString().IndexOf('_') != -1)
@@ -158,24 +158,24 @@ namespace PriteTro.Converters
                     }
                     else if (field[0] == "width")
                     {
-                        return getPersentWidth(ConvertDoubel(field[1], 1));
+                        return getPercentWidth(ConvertDouble(field[1], 1));
                     }
                     else if (field[0] == "padding" || field[0] == "margin")
                     {
                         if (field.Length == 5)
                         {
                             return new Thickness(
-                                getPersentWidth(ConvertDoubel(field[1], 0)),
-                                getPersentWidth(ConvertDoubel(field[2], 0)),
-                                getPersentWidth(ConvertDoubel(field[3], 0)),
-                                getPersentWidth(ConvertDoubel(field[4], 0))
+                                getPercentWidth(ConvertDouble(field[1], 0)),
+                                getPercentWidth(ConvertDouble(field[2], 0)),
+                                getPercentWidth(ConvertDouble(field[3], 0)),
+                                getPercentWidth(ConvertDouble(field[4], 0))
                             );
                         }
                         else if (field.Length == 3 || field.Length == 4)
                         {
                             return new Thickness(
-                                getPersentWidth(ConvertDoubel(field[1], 0)),
-                                getPersentWidth(ConvertDoubel(field[2], 0))
+                                getPercentWidth(ConvertDouble(field[1], 0)),
+                                getPercentWidth(ConvertDouble(field[2], 0))
                             );
                         }
 
@@ -189,7 +189,7 @@ namespace PriteTro.Converters
             return null;
         }
 
-        private double ConvertDoubel(string value, double valueDefault)
+        private double ConvertDouble(string value, double valueDefault)
         {
             var v = value.Replace(':', ',');
             double y = 0;
@@ -204,7 +204,7 @@ namespace PriteTro.Converters
             else return valueDefault;
         }
 
-        private double getPersentWidth(double value)
+        private double getPercentWidth(double value)
         {
             var h = Application.Current.MainPage.Height;
             var w = Application.Current.MainPage.Width;

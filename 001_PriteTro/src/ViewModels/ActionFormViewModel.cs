@@ -238,7 +238,7 @@ namespace PriteTro.ViewModels
 		// The first form waits until its page has appeared.
 		void drawWhenShown(JsonElement form)
 		{
-			if (PageApperared)
+			if (PageAppeared)
 			{
 				drawForm(form);
 				return;

@@ -23,13 +23,13 @@ namespace PriteTro.ViewModels
         }
 
         // Set by the page on appearing/disappearing; PageAppearedDlgEvent fires when it turns true.
-        public bool PageApperared { get; private set; }
+        public bool PageAppeared { get; private set; }
         public event Action PageAppearedDlgEvent;
 
         public void TriggerPageAppeared(bool appeared)
         {
-            var was = PageApperared;
-            PageApperared = appeared;
+            var was = PageAppeared;
+            PageAppeared = appeared;
             if (appeared && !was) PageAppearedDlgEvent?.Invoke();
         }
 

@@ -135,7 +135,7 @@ namespace PriteTro.ViewModels {
 			cleanUp = false;
 		}
 		void updateVisualData() {
-			if(PageApperared) {
+			if(PageAppeared) {
 				PageAppearedDlgEvent -= updateVisualData;
 				OnPropertyChanged("Data");
 				OnPropertyChanged("NoDataSign");
@@ -160,7 +160,7 @@ namespace PriteTro.ViewModels {
 					pendingUpdateCommandChain = null;
 					Task.Run(async () => { //wait foR PageApeared will be set true... 1000 ms deley
 						for(var i = 0; i < 10; i++) {//allow for 1000 ms
-							if(PageApperared) {
+							if(PageAppeared) {
 								ProcessCommand(restOfComands, de);
 								break;
 							}

@@ -35,8 +35,8 @@ namespace PriteTro.ViewModels
 
         public Item CurrentParentItem { private set; get; } = null;
         #region Events
-        public delegate void LayoutChanged(bool bTrue, int layoutSpan);
-        public event LayoutChanged LayourChangedEvent;
+        public delegate void LayoutChanged(bool isTile, int layoutSpan);
+        public event LayoutChanged LayoutChangedEvent;
 
         public delegate void DataUpdated();
         public event DataUpdated DataUpdatedEvent;
@@ -45,7 +45,7 @@ namespace PriteTro.ViewModels
         public ItemsViewModel(Item Parent = null, LayoutChanged layoutChangedEvt = null)
         {
             if (layoutChangedEvt != null)
-                LayourChangedEvent += layoutChangedEvt;
+                LayoutChangedEvent += layoutChangedEvt;
             SetParent(Parent, true);
             LoadItemsCommand = new Command(async () => await ExecuteLoadItemsCommand());
             LoadItemsCommand.Execute(null);
@@ -53,9 +53,9 @@ namespace PriteTro.ViewModels
 
         public void SetParent(Item item, bool force = false)
         {
-            var isCurrent = item != null;
-            if (((CurrentParentItem == null) & isCurrent) || (!isCurrent && (CurrentParentItem != null)))
-                Xamarin.Forms.MessagingCenter.Send<ItemsViewModel, Boolean>(this, "TopLevelReached", isCurrent);
+            var hasParent = item != null;
+            if (((CurrentParentItem == null) & hasParent) || (!hasParent && (CurrentParentItem != null)))
+                Xamarin.Forms.MessagingCenter.Send<ItemsViewModel, Boolean>(this, "TopLevelReached", hasParent);
             CurrentParentItem = item;
             UpdateApparel(force);
         }
@@ -88,7 +88,7 @@ namespace PriteTro.ViewModels
             {
                 IsTileView = bIsTileView;
                 int clayoutSpan = bIsTileView ? getTileColumns() : 1;
-                LayourChangedEvent?.Invoke(bIsTileView, clayoutSpan);
+                LayoutChangedEvent?.Invoke(bIsTileView, clayoutSpan);
             }
         }
     }

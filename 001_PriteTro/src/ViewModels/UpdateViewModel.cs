@@ -97,13 +97,13 @@ namespace PriteTro.ViewModels
                         foreach (var jLink in jo_links.EnumerateArray())
                         {
                             UpdateLinkItem linkItem = new UpdateLinkItem();
-                            if (jLink.TryGetProperty("device", out var jlink_id))
+                            if (jLink.TryGetProperty("device", out var jlink_device))
                             {
-                                linkItem.Platform = jlink_id.ToString().ToLower();
+                                linkItem.Platform = jlink_device.ToString().ToLower();
                             }
-                            if (jLink.TryGetProperty("link", out var jlink_desc))
+                            if (jLink.TryGetProperty("link", out var jlink_link))
                             {
-                                linkItem.Link = jlink_desc.ToString();
+                                linkItem.Link = jlink_link.ToString();
                                 if (linkItem.Platform == "googleplay")
                                 {
                                     GooglePlayLink = linkItem.Link;

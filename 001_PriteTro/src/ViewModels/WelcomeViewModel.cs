@@ -49,12 +49,12 @@ namespace PriteTro.ViewModels
 
         public bool IsNotLastPage { get => isNotLast; set => SetProperty(ref isNotLast, value); }
 
-        List<Item> WelcomPagesKeep;
+        List<Item> WelcomePagesKeep;
         readonly bool Cull;
 
         public WelcomeViewModel(List<Item> welcomepages = null, bool cull = true)
         {
-            WelcomPagesKeep = welcomepages;
+            WelcomePagesKeep = welcomepages;
             Cull = cull;
         }
 
@@ -62,13 +62,13 @@ namespace PriteTro.ViewModels
         {
             IsBusy = true;
             List<Item> lWelcome;
-            if (WelcomPagesKeep is null)
+            if (WelcomePagesKeep is null)
                 lWelcome = await Storage.GetWelcome(Cull);
             else if (Cull)
-                lWelcome = CullWelcomes(WelcomPagesKeep);
+                lWelcome = CullWelcomes(WelcomePagesKeep);
             else
-                lWelcome = WelcomPagesKeep;
-            WelcomPagesKeep = null;
+                lWelcome = WelcomePagesKeep;
+            WelcomePagesKeep = null;
 
             List<Task> tasks = new List<Task>();
             lWelcome?.ForEach((i) =>

@@ -40,15 +40,15 @@ namespace PriteTro.Views
             getData();
         }
 
-        private short debugmode = 0;
+        private short logoTaps = 0;
         async void AboutLogo_TappedALot(object sender, System.EventArgs e)
         {
-            if (debugmode>5)
+            if (logoTaps>5)
             {
-                debugmode=0;
+                logoTaps=0;
                 await App.MainPageInstance.NavigateFromMenu("debug", false).ConfigureAwait(false);
             }
-            else debugmode++;
+            else logoTaps++;
             return;            
         }
 
@@ -91,14 +91,14 @@ namespace PriteTro.Views
                 else
                 {
                     byte[] responseAsBytes = System.Convert.FromBase64String(System.Xml.Linq.XDocument.Parse(sBody).Root.Element("result").Value);
-                    System.Text.Json.JsonElement serverannotation = System.Text.Json.JsonDocument.Parse(responseAsBytes).RootElement;
-                    System.Text.Json.JsonElement score;
+                    System.Text.Json.JsonElement serverInfo = System.Text.Json.JsonDocument.Parse(responseAsBytes).RootElement;
+                    System.Text.Json.JsonElement serverName;
 
-                    if (serverannotation.TryGetProperty("name", out score))
+                    if (serverInfo.TryGetProperty("name", out serverName))
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            sNameServer = score.ToString();
+                            sNameServer = serverName.ToString();
                         });
                     }
 

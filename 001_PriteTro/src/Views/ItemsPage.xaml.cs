@@ -38,8 +38,8 @@ namespace PriteTro.Views
         }
         async void OnItemSelected(object sender, EventArgs args)
         {
-            var image = (Item)((BindableObject)sender).BindingContext;
-            await ItemTapped(image);
+            var item = (Item)((BindableObject)sender).BindingContext;
+            await ItemTapped(item);
         }
         void DataUpdatedEvent()
         {

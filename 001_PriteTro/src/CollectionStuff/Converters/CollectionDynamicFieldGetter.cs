@@ -169,7 +169,7 @@ namespace PriteTro.CollectionStuff.Converters
     {
       return null;
     }
-    private double ConvertDoubel(string value, double valueDefault)
+    private double ConvertDouble(string value, double valueDefault)
     {
       var sDoubleStr = value.Replace(':', ',');
       double result = 0;
@@ -193,7 +193,7 @@ namespace PriteTro.CollectionStuff.Converters
 
     }
 
-    private double getPersentWidth(double value)
+    private double getPercentWidth(double value)
     {
       double heightPage = Application.Current.MainPage.Height;
       double widthPage = Application.Current.MainPage.Width;
@@ -214,7 +214,7 @@ namespace PriteTro.CollectionStuff.Converters
         prcnt = true;
         val = val.Replace("%", "");
       }
-      result = ConvertDoubel(val, 0);
+      result = ConvertDouble(val, 0);
       if (prcnt)
       {
         result = Math.Round(i * (result / 100), 1);

@@ -6,7 +6,7 @@ namespace PriteTro.CollectionStuff.Converters
 {
   public class MathField : IValueConverter
   {
-    public object Convert(object value, Type targetType, object parameter, CultureInfo cultur)
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
       if (parameter != null && parameter.ToString().IndexOf('_') != -1)
       {
@@ -21,18 +21,18 @@ namespace PriteTro.CollectionStuff.Converters
           else
           if (smth[0] == "width")
           {
-            return getPersentWidth(ConvertDoubel(smth[1].ToString(), 1));
+            return getPercentWidth(ConvertDouble(smth[1].ToString(), 1));
           }
           else
           if (smth[0] == "padding" || smth[0] == "margin")
           {
             if (smth.Length == 5)
-              return new Thickness(getPersentWidth(ConvertDoubel(smth[1].ToString(), 0)), getPersentWidth(ConvertDoubel(smth[2].ToString(), 0)), getPersentWidth(ConvertDoubel(smth[3].ToString(), 0)), getPersentWidth(ConvertDoubel(smth[4].ToString(), 0)));
+              return new Thickness(getPercentWidth(ConvertDouble(smth[1].ToString(), 0)), getPercentWidth(ConvertDouble(smth[2].ToString(), 0)), getPercentWidth(ConvertDouble(smth[3].ToString(), 0)), getPercentWidth(ConvertDouble(smth[4].ToString(), 0)));
             else
             {
               if (smth.Length == 3 || smth.Length == 4)
               {
-                return new Thickness(getPersentWidth(ConvertDoubel(smth[1].ToString(), 0)), getPersentWidth(ConvertDoubel(smth[2].ToString(), 0)));
+                return new Thickness(getPercentWidth(ConvertDouble(smth[1].ToString(), 0)), getPercentWidth(ConvertDouble(smth[2].ToString(), 0)));
               }
             }
           }
@@ -47,7 +47,7 @@ namespace PriteTro.CollectionStuff.Converters
       return null;
     }
 
-    private double ConvertDoubel(string value, double valueDefault)
+    private double ConvertDouble(string value, double valueDefault)
     {
       var sDoubleStr = value.Replace(':', ',');
       double result = 0;
@@ -67,7 +67,7 @@ namespace PriteTro.CollectionStuff.Converters
         return valueDefault;
     }
 
-    private double getPersentWidth(double value)
+    private double getPercentWidth(double value)
     {
       double heightPage = Application.Current.MainPage.Height;
       double widthPage = Application.Current.MainPage.Width;
