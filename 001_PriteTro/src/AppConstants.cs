@@ -16,7 +16,7 @@ namespace PriteTro
         public const string LogoFile = "wtlogo.png";
         // Page Settings
         public const bool UseFlexCollection = true;
-        public const bool FCP_Castomization_HeightEqualWidth = true;
+        public const bool FCP_Customization_HeightEqualWidth = true;
 
         public const int ImageMaxSize = 1048576;
         public const int BigImageMaxSize = 10485760;

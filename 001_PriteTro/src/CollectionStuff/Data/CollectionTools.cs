@@ -135,22 +135,22 @@ namespace PriteTro.CollectionStuff.Data
         {
             Element retElem = null;
 
-            Element objname = obj;
+            Element current = obj;
             int level = 0;
             do
             {
-                retElem = objname.FindByName(name) as Element;
+                retElem = current.FindByName(name) as Element;
                 if (retElem != null)
                 {
                     break;
                 }
                 else
                 {
-                    objname = objname.Parent;
+                    current = current.Parent;
                 }
 
                 // Safeguard
-                if (objname == null || level > 1000)
+                if (current == null || level > 1000)
                 {
                     break;
                 }
@@ -270,12 +270,12 @@ namespace PriteTro.CollectionStuff.Data
                 }
                 VisualElement targetRefreshElement = targetElem;
 
-                if (e.TryGetProperty("refreshName", out JsonElement acceleratorSP))
+                if (e.TryGetProperty("refreshName", out JsonElement refreshName))
                 {
-                    var acelem = GetElementByName(obj as Element, acceleratorSP.GetString().Trim()) as VisualElement;
-                    if (acelem != null)
+                    var refreshElem = GetElementByName(obj as Element, refreshName.GetString().Trim()) as VisualElement;
+                    if (refreshElem != null)
                     {
-                        targetRefreshElement = acelem;
+                        targetRefreshElement = refreshElem;
                     }
                 }
 
@@ -318,7 +318,7 @@ namespace PriteTro.CollectionStuff.Data
                         {
                             if (e.TryGetProperty("param", out parObj))
                             {
-                                Image exampLabel = targetElem as Image;
+                                Image image = targetElem as Image;
                                 string field = "img";
 
                                 if (e.TryGetProperty("field", out JsonElement prop2))
@@ -331,7 +331,7 @@ namespace PriteTro.CollectionStuff.Data
                                     break;
                                 }
 
-                                var cxt = exampLabel.BindingContext as CellDynamicBinding;
+                                var cxt = image.BindingContext as CellDynamicBinding;
                                 if(cxt == null)
                                 {
                                     break;
@@ -1701,7 +1701,7 @@ namespace PriteTro.CollectionStuff.Data
             return dResult;
         }
 
-        private static object BAD_EXPERIMENTAL_DynamicJsonDesirealizer(JsonElement element)
+        private static object BAD_EXPERIMENTAL_DynamicJsonDeserializer(JsonElement element)
         {
             switch (element.ValueKind)
             {
@@ -1723,7 +1723,7 @@ namespace PriteTro.CollectionStuff.Data
                     var ary = new List<object>();
                     foreach (var je in element.EnumerateArray())
                     {
-                        ary.Add(BAD_EXPERIMENTAL_DynamicJsonDesirealizer(je));
+                        ary.Add(BAD_EXPERIMENTAL_DynamicJsonDeserializer(je));
                     }
                     return ary;
 
@@ -1731,7 +1731,7 @@ namespace PriteTro.CollectionStuff.Data
                     var obj = new Dictionary<string, object>();
                     foreach (JsonProperty jp in element.EnumerateObject())
                     {
-                        obj.Add(jp.Name, BAD_EXPERIMENTAL_DynamicJsonDesirealizer(jp.Value));
+                        obj.Add(jp.Name, BAD_EXPERIMENTAL_DynamicJsonDeserializer(jp.Value));
                     }
                     return obj;
 
@@ -1740,11 +1740,11 @@ namespace PriteTro.CollectionStuff.Data
             }
         }
 
-        private static object BAD_EXPERIMENTAL_DynamicJsonDesirealizer(string jsonString)
+        private static object BAD_EXPERIMENTAL_DynamicJsonDeserializer(string jsonString)
         {
             try
             {
-                return BAD_EXPERIMENTAL_DynamicJsonDesirealizer(JsonDocument.Parse(jsonString).RootElement);
+                return BAD_EXPERIMENTAL_DynamicJsonDeserializer(JsonDocument.Parse(jsonString).RootElement);
             }
             catch { }
             return null;
@@ -1822,7 +1822,7 @@ namespace PriteTro.CollectionStuff.Data
                     {
                         if(curType.Type == typeof(Array))
                         {
-                            if (BAD_EXPERIMENTAL_DynamicJsonDesirealizer(dataElem.GetValue(kvp.Key)) is List<object> dataElemList
+                            if (BAD_EXPERIMENTAL_DynamicJsonDeserializer(dataElem.GetValue(kvp.Key)) is List<object> dataElemList
                                 && kvp.Value is List<List<object>> formStateList)
                             {
                                 for (int row = formStateList.Count - 1; row >= 0; row--)
