@@ -42,7 +42,7 @@ namespace PriteTro.ViewModels {
 		public ImageCacher ImageCacher { get; set; }
 		//------------
 
-		public CollectionViewModel(Item Collection = null) {
+		public CollectionViewModel(Item item = null) {
 			ListTabChanged = new Command<Models.TabItem>(async (i) => {
 				if(cleanUp)
 					return;
@@ -68,7 +68,7 @@ namespace PriteTro.ViewModels {
 					doViewModelThrobber(false);
 				}
 			});
-			SetItem(Collection);
+			SetItem(item);
 		}
 		public double AppHeight => Application.Current.MainPage.Height;
 
@@ -112,10 +112,10 @@ namespace PriteTro.ViewModels {
 						tabID = tab.Substring(4);
 					var filters = item.Data.FirstOrDefault((s) => s.StartsWith("filters="));
 					if(!string.IsNullOrEmpty(filters)) {
-						var distr = filters.Substring(8);
+						var filterList = filters.Substring(8);
 						DefaultFilters = null;  // the filters of this command replace the ones given before
-						if(!string.IsNullOrEmpty(distr)) {
-							distr.Split(';').ForEach((aFilter) => {
+						if(!string.IsNullOrEmpty(filterList)) {
+							filterList.Split(';').ForEach((aFilter) => {
 								if(!string.IsNullOrEmpty(aFilter.Trim()) && aFilter.Contains('=')) {  //if - because filters=name= may just disable filtering
 									var s = aFilter.Split('=');
 									if(DefaultFilters == null)
@@ -156,12 +156,12 @@ namespace PriteTro.ViewModels {
 				updateVisualData();
 				if(pendingUpdateCommandChain != null) {
 					var de = collect.Data?.FirstOrDefault();
-					string restOfComands = pendingUpdateCommandChain;
+					string restOfCommands = pendingUpdateCommandChain;
 					pendingUpdateCommandChain = null;
 					Task.Run(async () => { //wait foR PageApeared will be set true... 1000 ms deley
 						for(var i = 0; i < 10; i++) {//allow for 1000 ms
 							if(PageAppeared) {
-								ProcessCommand(restOfComands, de);
+								ProcessCommand(restOfCommands, de);
 								break;
 							}
 							await Task.Delay(100).ConfigureAwait(false);
@@ -178,19 +178,19 @@ namespace PriteTro.ViewModels {
 			JsonDocument jsd;
 			try {
 				jsd = JsonDocument.Parse(item.Text);
-				var pp = jsd.RootElement.GetProperty("cparams").GetString();
-				if(pp != null) {
+				var cparams = jsd.RootElement.GetProperty("cparams").GetString();
+				if(cparams != null) {
 					paramTrain = new Dictionary<string, string>();
-					var fla = pp.Split(';');
+					var paramList = cparams.Split(';');
 					if(item.Data != null) {
-						var _a = item.Data.ToArray();
-						var _b = new string[fla.Length + _a.Length];
-						fla.CopyTo(_b, 0);
-						_a.CopyTo(_b, fla.Length);
-						fla = _b;
+						var itemData = item.Data.ToArray();
+						var merged = new string[paramList.Length + itemData.Length];
+						paramList.CopyTo(merged, 0);
+						itemData.CopyTo(merged, paramList.Length);
+						paramList = merged;
 					}
 
-					fla.Select((v) => {
+					paramList.Select((v) => {
 						var i = v.IndexOf("=");
 						if(i > 0 && !v.StartsWith("INITIALCOMMANDS")) {
 							return new string[] { v.Substring(0, i), v.Substring(i + 1) };
@@ -248,7 +248,7 @@ namespace PriteTro.ViewModels {
 			v = jsonDoc.RootElement;
 			if(v.TryGetProperty("xamlcardtemplates", out template) && template.ValueKind == JsonValueKind.Array) {
 				foreach(var aTemplates in template.EnumerateArray()) {
-					string nameNtemplate = null;
+					string cardName = null;
 					string xaml = null;
 					if(aTemplates.ValueKind == JsonValueKind.Array) {
 						short i = 0;
@@ -257,9 +257,9 @@ namespace PriteTro.ViewModels {
 								break;
 							switch(i) {
 								case 0:
-									nameNtemplate = nt.GetString();
-									if(string.IsNullOrEmpty(nameNtemplate))
-										nameNtemplate = null;
+									cardName = nt.GetString();
+									if(string.IsNullOrEmpty(cardName))
+										cardName = null;
 									break;
 								case 1:
 									xaml = nt.GetString();
@@ -271,10 +271,10 @@ namespace PriteTro.ViewModels {
 							}
 							i++;
 						}
-						if(nameNtemplate != null && xaml != null) {
+						if(cardName != null && xaml != null) {
 							if(CardXamlTemplates == null)
 								CardXamlTemplates = new List<KeyValuePair<string, string>>();
-							CardXamlTemplates.Add(new KeyValuePair<string, string>(nameNtemplate, xaml));
+							CardXamlTemplates.Add(new KeyValuePair<string, string>(cardName, xaml));
 						}
 
 					}

@@ -168,11 +168,11 @@ namespace PriteTro.Views
             try
             {
                 jsondoc = JsonDocument.Parse(item.Text);
-                var example = jsondoc.RootElement.GetProperty("cparams").GetString();
-                if (example != null)
+                var cparams = jsondoc.RootElement.GetProperty("cparams").GetString();
+                if (cparams != null)
                 {
                     paramTrain = new Dictionary<string, string>();
-                    var additional = example.Split(';');
+                    var additional = cparams.Split(';');
 
                     if (item.Data != null)
                     {
@@ -238,7 +238,7 @@ namespace PriteTro.Views
             {
                 foreach (var v in je.EnumerateArray())
                 {
-                    string sDataevelope = null;
+                    string cardName = null;
                     string sTemplate = null;
 
                     if (v.ValueKind == JsonValueKind.Array)
@@ -252,9 +252,9 @@ namespace PriteTro.Views
                             switch (n)
                             {
                                 case 0:
-                                    sDataevelope = vv.GetString();
-                                    if (string.IsNullOrEmpty(sDataevelope)) 
-                                        sDataevelope = null;
+                                    cardName = vv.GetString();
+                                    if (string.IsNullOrEmpty(cardName)) 
+                                        cardName = null;
                                     break;
                                 case 1:
                                     sTemplate = vv.GetString();
@@ -269,12 +269,12 @@ namespace PriteTro.Views
                             n++;
                         };
 
-                        if (sDataevelope != null && sTemplate != null)
+                        if (cardName != null && sTemplate != null)
                         {
                             if (CardXamlTemplates == null)
                                 CardXamlTemplates = new List<KeyValuePair<string, string>>();
 
-                            CardXamlTemplates.Add(new KeyValuePair<string, string>(sDataevelope, sTemplate));
+                            CardXamlTemplates.Add(new KeyValuePair<string, string>(cardName, sTemplate));
                         }
                     }
                 }

@@ -55,7 +55,7 @@ namespace PriteTro.Views {
                     if (t is CheckBox tx)
                         r= tx.IsChecked;
                     else if (t is Picker p)
-                        r= p.SelectedItem is KeyValuePair<string, string> Key ? Key.Key : null;
+                        r= p.SelectedItem is KeyValuePair<string, string> pair ? pair.Key : null;
                     else if (t is DatePicker d)
                         r= d.Date;
                     else if (t is Entry y)

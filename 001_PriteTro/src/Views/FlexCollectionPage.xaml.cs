@@ -105,12 +105,12 @@ namespace PriteTro.Views
 		
 		public void DoAction(object sender, EventArgs e)
 		{
-			Frame what = sender as Frame;
-			if (what != null)
+			Frame frame = sender as Frame;
+			if (frame != null)
 			{
-				FlexCommanParameter foo = (FlexCommanParameter)((TapGestureRecognizer)what.GestureRecognizers[0]).CommandParameter;
-				string command = foo.command;
-				PriteTro.CollectionStuff.Data.Collection.DataElement element = foo.data;
+				FlexCommanParameter parameter = (FlexCommanParameter)((TapGestureRecognizer)frame.GestureRecognizers[0]).CommandParameter;
+				string command = parameter.command;
+				PriteTro.CollectionStuff.Data.Collection.DataElement element = parameter.data;
 
 				if (command.Contains("TUGGLEIMAGE"))
 				{
@@ -120,12 +120,12 @@ namespace PriteTro.Views
 				PriteTro.CollectionStuff.Data.CollectionTools.ProcessCommand(command, element);
 				return;
 			}
-			Image what2 = sender as Image;
-			if (what2 != null)
+			Image image = sender as Image;
+			if (image != null)
 			{
-				FlexCommanParameter foo = (FlexCommanParameter)((TapGestureRecognizer)what2.GestureRecognizers[0]).CommandParameter;
-				string command = foo.command;
-				PriteTro.CollectionStuff.Data.Collection.DataElement element = foo.data;
+				FlexCommanParameter parameter = (FlexCommanParameter)((TapGestureRecognizer)image.GestureRecognizers[0]).CommandParameter;
+				string command = parameter.command;
+				PriteTro.CollectionStuff.Data.Collection.DataElement element = parameter.data;
 
 				if (command.Contains("TUGGLEIMAGE"))
 				{
@@ -136,7 +136,7 @@ namespace PriteTro.Views
 					{
 						if (q.Type == "Image")
 						{
-							if (q.XamlElementID == what2.Id.ToString())
+							if (q.XamlElementID == image.Id.ToString())
 							{
 								q.TuggleImageSource();
 							}
@@ -161,11 +161,11 @@ namespace PriteTro.Views
 
 					LoadMore(0);
 				}
-				catch (Exception q)
+				catch (Exception ex)
 				{
 					mainContainer.Children.Add(new Label()
 					{
-						Text = $"Ошибка при чтении XML-шаблона FCP-страницей: \n{q.Message}",
+						Text = $"Ошибка при чтении XML-шаблона FCP-страницей: \n{ex.Message}",
 						TextColor = Color.Red
 					});
 				}
@@ -185,7 +185,7 @@ namespace PriteTro.Views
 
 		public void RenderCustomNavigationBar()
 		{
-			Label actiB = new Label()
+			Label titleLabel = new Label()
 			{
 				Text = Title,
 				FontAttributes = FontAttributes.Bold,
@@ -193,7 +193,7 @@ namespace PriteTro.Views
 				TextColor = Color.Black
 			};
 
-			NavigationPage.SetTitleView(this, actiB);
+			NavigationPage.SetTitleView(this, titleLabel);
 		}
 		
 

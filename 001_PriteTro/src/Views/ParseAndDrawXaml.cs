@@ -256,7 +256,7 @@ namespace PriteTro.Views
                         var srsArr = new ImageSource[el.imageSourceStrings.Length];
                         for (var iterI = 0; iterI < el.imageSourceStrings.Length; iterI++)
                         {
-                            srsArr[iterI] = GetImageSourse(GetValueFromData(el.imageSourceStrings[iterI], data), page.FlexImageCacher);
+                            srsArr[iterI] = GetImageSource(GetValueFromData(el.imageSourceStrings[iterI], data), page.FlexImageCacher);
                         }
                         el.SetImageSources = srsArr;
                         var newImage = new Image() { Source = el.ImageSource };
@@ -370,7 +370,7 @@ namespace PriteTro.Views
         public static List<FlexElement> ParseOneLvlXaml(string sListXamlTemplate)
         {
             var regexSingleTag = @"<(\w)(.)*((>)|(/>))";
-            var regexPairOpenTag = @"</((\w)|(\s)|[=,"",\\])*>";
+            var regexCloseTag = @"</((\w)|(\s)|[=,"",\\])*>";
 
             sListXamlTemplate = sListXamlTemplate
                             .Replace("<Label.FormattedText>", "")
@@ -386,7 +386,7 @@ namespace PriteTro.Views
             var resultIncludingElements = new List<FlexElement>();
 
             var allSingleTags = GetAllMatches(sListXamlTemplate, regexSingleTag);
-            var allPairOpenTags = GetAllMatches(sListXamlTemplate, regexPairOpenTag);
+            var allCloseTags = GetAllMatches(sListXamlTemplate, regexCloseTag);
 
             string debStrSingleTag = "";
             if (allSingleTags != null)
@@ -396,12 +396,12 @@ namespace PriteTro.Views
                     debStrSingleTag += "  " + GetTagType(matchSingleTag.Value);
                 }
             }
-            string debStrOpenTag = "";
-            if (allPairOpenTags != null)
+            string debStrCloseTag = "";
+            if (allCloseTags != null)
             {
-                foreach (Match matchOpenTag in allPairOpenTags)
+                foreach (Match matchCloseTag in allCloseTags)
                 {
-                    debStrOpenTag += "  " + matchOpenTag.Value;
+                    debStrCloseTag += "  " + matchCloseTag.Value;
                 }
             }
             if (allSingleTags == null) return null;
@@ -425,14 +425,14 @@ namespace PriteTro.Views
                     ) continue;
                 if (!runningMatchIsSingleTag)
                 {
-                    foreach (Match matchOpenTag in allPairOpenTags)
+                    foreach (Match matchCloseTag in allCloseTags)
                     {
                         var notNestedIterCount = 0;
-                        if (notNestedCloseTag == null && matchOpenTag.Index > from && GetTagType(matchOpenTag.Value) == runningMatchType)
+                        if (notNestedCloseTag == null && matchCloseTag.Index > from && GetTagType(matchCloseTag.Value) == runningMatchType)
                         {
                             foreach (Match matchSingleIterTag in allSingleTags)
                             {
-                                if (matchSingleIterTag.Index > from && matchSingleIterTag.Index < matchOpenTag.Index)
+                                if (matchSingleIterTag.Index > from && matchSingleIterTag.Index < matchCloseTag.Index)
                                 {
                                     fromIdxSkipList.Add(matchSingleIterTag.Index);
                                     if (GetTagType(matchSingleIterTag.Value) == runningMatchType)
@@ -441,9 +441,9 @@ namespace PriteTro.Views
                                     }
                                 }
                             }
-                            foreach (Match matchIterCloseTag in allPairOpenTags)
+                            foreach (Match matchIterCloseTag in allCloseTags)
                             {
-                                if (matchIterCloseTag.Index > from && matchIterCloseTag.Index < matchOpenTag.Index)
+                                if (matchIterCloseTag.Index > from && matchIterCloseTag.Index < matchCloseTag.Index)
                                 {
                                     if (GetTagType(matchIterCloseTag.Value) == runningMatchType)
                                     {
@@ -452,7 +452,7 @@ namespace PriteTro.Views
 
                                 }
                             }
-                            if (notNestedIterCount == 0) notNestedCloseTag = matchOpenTag;
+                            if (notNestedIterCount == 0) notNestedCloseTag = matchCloseTag;
                         }
                     }
 
@@ -469,7 +469,7 @@ namespace PriteTro.Views
                         {
                             newElement.gridColumnDefinitionWidth = GetColumnDefinitionWidth(newElement.Content);
                             newElement.gridRowDefinitionHeight = GetRowDefinitionHeight(newElement.Content);
-                            newElement.Content = ReplaceGridDifinitions(newElement.Content);
+                            newElement.Content = ReplaceGridDefinitions(newElement.Content);
                         }
 
                     }
@@ -495,7 +495,7 @@ namespace PriteTro.Views
 
         public static FlexElement ParseTagParams(FlexElement flexElement)
         {
-            var regexImageSourse = @"ConverterParameter(\s*)=[\w,_,\s]*(})";
+            var regexImageSource = @"ConverterParameter(\s*)=[\w,_,\s]*(})";
             var regexSource = @"Source(\s*)=(("")|(\""))[\w,{,},\s]*(("")|(\""))";
             var regexBindingContext = @"BindingContext(\s*)=(("")|(\""))([\w,{,},=,\s]|(,))*(("")|(\""))";
             var regexClip = @"Clip(\s*)=(("")|(\""))[\w,{,},\s]*(("")|(\""))";
@@ -523,21 +523,21 @@ namespace PriteTro.Views
             switch (flexElement.Type)
             {
                 case "Image":
-                    var imgSouresKeysMatches = GetAllMatches(flexElement.TextProperties, regexImageSourse);
-                    var imgSouresMatches = GetAllMatches(flexElement.TextProperties, regexSource);
+                    var imgSourceKeysMatches = GetAllMatches(flexElement.TextProperties, regexImageSource);
+                    var imgSourceMatches = GetAllMatches(flexElement.TextProperties, regexSource);
                     var bindingContextMatches = GetAllMatches(flexElement.TextProperties, regexBindingContext);
                     var clipMatches = GetAllMatches(flexElement.TextProperties, regexClip);
-                    if (imgSouresKeysMatches != null && imgSouresKeysMatches.Count > 0)
+                    if (imgSourceKeysMatches != null && imgSourceKeysMatches.Count > 0)
                     {
-                        var imgKey = imgSouresKeysMatches[0].Value;
+                        var imgKey = imgSourceKeysMatches[0].Value;
                         imgKey = imgKey.Replace(" ", "");
                         imgKey = imgKey.Replace("ConverterParameter=", "");
                         imgKey = imgKey.Replace("}", "");
                         flexElement.imageSourceStrings = new string[] { imgKey, imgKey+"Alter" };
                     }
-                    if (imgSouresMatches != null && imgSouresMatches.Count > 0)
+                    if (imgSourceMatches != null && imgSourceMatches.Count > 0)
                     {
-                        flexElement.TextProperties = flexElement.TextProperties.Replace(imgSouresMatches[0].Value, "");
+                        flexElement.TextProperties = flexElement.TextProperties.Replace(imgSourceMatches[0].Value, "");
                     }
                     if (bindingContextMatches != null && bindingContextMatches.Count > 0)
                     {
@@ -910,7 +910,7 @@ namespace PriteTro.Views
             return null;
         }
         #endregion
-        public static string ReplaceGridDifinitions(string sXaml)
+        public static string ReplaceGridDefinitions(string sXaml)
         {
             var columnDefinitionsOpenTag = @"<Grid.ColumnDefinitions>";
             var columnDefinitionsCloseTag = @"</Grid.ColumnDefinitions>";
@@ -972,7 +972,7 @@ namespace PriteTro.Views
             }
             return result.ToArray();
         }
-        public static ImageSource GetImageSourse(string sVal, List<KeyValuePair<string, ImageSource>> imgCacher)
+        public static ImageSource GetImageSource(string sVal, List<KeyValuePair<string, ImageSource>> imgCacher)
         {
             if (imgCacher == null) imgCacher = new List<KeyValuePair<string, ImageSource>>();
             foreach (var item in imgCacher) {

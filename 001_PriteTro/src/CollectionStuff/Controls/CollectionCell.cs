@@ -40,13 +40,13 @@ namespace PriteTro.CollectionStuff.Controls
             this.LoadFromXaml(xp);
             BindingContext = new CellDynamicBinding(dataElement);
           }
-          catch (Exception exxxx)
+          catch (Exception ex)
           {
             Content = new Label()
             {
               BackgroundColor = Color.DarkRed,
               TextColor = Color.LightYellow,
-              Text = exxxx.Message
+              Text = ex.Message
             };
           }
 

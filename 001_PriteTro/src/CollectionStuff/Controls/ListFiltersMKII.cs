@@ -118,7 +118,7 @@ namespace PriteTro.CollectionStuff.Controls
         // NotOpen - 0
         // OpenMedium - 1
         // OpenOver - 2
-        static uint d = 0;
+        static uint drawerState = 0;
         #endregion
         #region events
 
@@ -144,7 +144,7 @@ namespace PriteTro.CollectionStuff.Controls
 
             button.Clicked += openFiltersDlg;
             Children.Add(button);
-            d = 0;
+            drawerState = 0;
 
 
 
@@ -157,7 +157,7 @@ namespace PriteTro.CollectionStuff.Controls
             if (model != null)
             {
                 BuildFilter(model, currentValues);
-                d = 1;
+                drawerState = 1;
                 OpenDrawer();
                 OnVisibleCloseButton();
             }
@@ -397,7 +397,7 @@ namespace PriteTro.CollectionStuff.Controls
             });
 
             InitFilter = true;  // the presets are used until the user applies his own
-            d = 0;
+            drawerState = 0;
             await CloseDrawer();
             await Task.Delay((int)duration);
             Changed?.Invoke(this, currentValues.ToList());
@@ -460,18 +460,18 @@ namespace PriteTro.CollectionStuff.Controls
                 {
                     if (yT < height / 3)
                     {
-                        d = 2;
+                        drawerState = 2;
                         await OpenDrawer();
                     }
                     else if ((yT < height / 2 && yT > height / 3) || (yT < height / 3 * 2 && yT > height / 2))
                     {
-                        d = 1;
+                        drawerState = 1;
                         await OpenDrawer();
 
                     }
                     else
                     {
-                        d = 0;
+                        drawerState = 0;
                         await CloseDrawer();
                     }
                 }
@@ -483,7 +483,7 @@ namespace PriteTro.CollectionStuff.Controls
                     }
                     else
                     {
-                        d = 0;
+                        drawerState = 0;
                         await CloseDrawer();
                     }
                 }
@@ -545,7 +545,7 @@ namespace PriteTro.CollectionStuff.Controls
         }
         private void UpdateDrawer()
         {
-            switch (d)
+            switch (drawerState)
             {
                 case 0:
                     CloseDrawer();
@@ -559,7 +559,7 @@ namespace PriteTro.CollectionStuff.Controls
         }
         async Task OpenDrawer()
         {
-            double openY = d == 1 ? getMiddleHeight() : getMaxHeight();
+            double openY = drawerState == 1 ? getMiddleHeight() : getMaxHeight();
 
             Device.BeginInvokeOnMainThread(async () =>
          {
@@ -586,7 +586,7 @@ namespace PriteTro.CollectionStuff.Controls
         }
         private void CloseDrawerTap(object obj)
         {
-            d = 0;
+            drawerState = 0;
             CloseDrawer();
         }
         async Task CloseDrawer()

@@ -61,21 +61,21 @@ namespace PriteTro.CollectionStuff.Converters
                   {
                     double heightPage = Application.Current.MainPage.Height;
                     double widthPage = Application.Current.MainPage.Width;
-                    var smth = sVal.Split(';');
-                    Thickness thickNess = new Thickness(0);
-                    if (smth.Length == 1)
-                      thickNess = new Thickness(getValueForDouble(smth[0].ToString(), widthPage));
+                    var parts = sVal.Split(';');
+                    Thickness thickness = new Thickness(0);
+                    if (parts.Length == 1)
+                      thickness = new Thickness(getValueForDouble(parts[0], widthPage));
                     else
-                    if (smth.Length == 2)
-                      thickNess = new Thickness(getValueForDouble(smth[0].ToString(), widthPage), getValueForDouble(smth[1].ToString(), heightPage));
+                    if (parts.Length == 2)
+                      thickness = new Thickness(getValueForDouble(parts[0], widthPage), getValueForDouble(parts[1], heightPage));
                     else
-                    if (smth.Length == 4)
-                      thickNess = new Thickness(getValueForDouble(smth[0].ToString(), widthPage)
-                      , getValueForDouble(smth[1].ToString(), heightPage)
-                      , getValueForDouble(smth[2].ToString(), widthPage)
-                      , getValueForDouble(smth[3].ToString(), heightPage));
+                    if (parts.Length == 4)
+                      thickness = new Thickness(getValueForDouble(parts[0], widthPage)
+                      , getValueForDouble(parts[1], heightPage)
+                      , getValueForDouble(parts[2], widthPage)
+                      , getValueForDouble(parts[3], heightPage));
 
-                    return thickNess;
+                    return thickness;
                   }
                   else
                   if (targetType == typeof(GridLength))
@@ -84,20 +84,20 @@ namespace PriteTro.CollectionStuff.Converters
                       return GridLength.Auto;
                     else
                     {
-                      GridUnitType typet;
+                      GridUnitType unitType;
                       if (sVal.IndexOf("*") >= 0)
                       {
                         sVal = sVal.Replace("*", "");
-                        typet = GridUnitType.Star;
+                        unitType = GridUnitType.Star;
                       }
                       else
-                        typet = GridUnitType.Absolute;
+                        unitType = GridUnitType.Absolute;
 
-                      int gridLenght;
-                      if (!int.TryParse(sVal, out gridLenght))
-                        gridLenght = 1;
+                      int gridLength;
+                      if (!int.TryParse(sVal, out gridLength))
+                        gridLength = 1;
 
-                      return new GridLength(gridLenght, typet);
+                      return new GridLength(gridLength, unitType);
                     }
                   }
                   else
@@ -113,11 +113,11 @@ namespace PriteTro.CollectionStuff.Converters
                       return null;
                     }
 
-                    var Multiname = new Collection(cellsData.Collection.ID, true);
+                    var nestedCollection = new Collection(cellsData.Collection.ID, true);
                     if (json.RootElement.ValueKind == JsonValueKind.Array)
                       foreach (JsonElement item in json.RootElement.EnumerateArray())
                       {
-                        var val = new DataElement(Multiname);
+                        var val = new DataElement(nestedCollection);
                         if (item.ValueKind == JsonValueKind.Object)
                         {
                           foreach (var citem in item.EnumerateObject())
@@ -125,11 +125,11 @@ namespace PriteTro.CollectionStuff.Converters
                             val.Add(new KeyValuePair<string, BrandedValue>(citem.Name, CollectionTools.JsonPropertyToBrandedValue(citem.Value)));
                           }
                         }
-                        Multiname.Data.Add(val);
+                        nestedCollection.Data.Add(val);
                       }
 
                     var obsColl = new System.Collections.ObjectModel.ObservableCollection<CellDynamicBinding>();
-                    Multiname.Data.ForEach(d => obsColl.Add(new CellDynamicBinding(d)));
+                    nestedCollection.Data.ForEach(d => obsColl.Add(new CellDynamicBinding(d)));
                     return obsColl;
                   }
                   else
@@ -142,13 +142,13 @@ namespace PriteTro.CollectionStuff.Converters
                   else
                   if (targetType == typeof(double))
                   {
-                    var fNL = sVal.Split(':');
-                    if (fNL.Length == 2)
+                    var parts = sVal.Split(':');
+                    if (parts.Length == 2)
                     {
                       double heightPage = Application.Current.MainPage.Height;
                       double widthPage = Application.Current.MainPage.Width;
 
-                      return (fNL[0].ToString().ToLower() == "height") ? getValueForDouble(fNL[1], heightPage) : getValueForDouble(fNL[1], widthPage);
+                      return (parts[0].ToLower() == "height") ? getValueForDouble(parts[1], heightPage) : getValueForDouble(parts[1], widthPage);
                     }
                     else
                     {

@@ -10,29 +10,29 @@ namespace PriteTro.CollectionStuff.Converters
     {
       if (parameter != null && parameter.ToString().IndexOf('_') != -1)
       {
-        string[] smth = parameter.ToString().Trim().ToLower().Split('_');
-        if (smth.Length != 0)
+        string[] parts = parameter.ToString().Trim().ToLower().Split('_');
+        if (parts.Length != 0)
         {
-          if (smth[0] == "height")
+          if (parts[0] == "height")
           {
             double heightPage = Application.Current.MainPage.Height;
-            return heightPage * (double.Parse(smth[1]) / 100);
+            return heightPage * (double.Parse(parts[1]) / 100);
           }
           else
-          if (smth[0] == "width")
+          if (parts[0] == "width")
           {
-            return getPercentWidth(ConvertDouble(smth[1].ToString(), 1));
+            return getPercentWidth(ConvertDouble(parts[1], 1));
           }
           else
-          if (smth[0] == "padding" || smth[0] == "margin")
+          if (parts[0] == "padding" || parts[0] == "margin")
           {
-            if (smth.Length == 5)
-              return new Thickness(getPercentWidth(ConvertDouble(smth[1].ToString(), 0)), getPercentWidth(ConvertDouble(smth[2].ToString(), 0)), getPercentWidth(ConvertDouble(smth[3].ToString(), 0)), getPercentWidth(ConvertDouble(smth[4].ToString(), 0)));
+            if (parts.Length == 5)
+              return new Thickness(getPercentWidth(ConvertDouble(parts[1], 0)), getPercentWidth(ConvertDouble(parts[2], 0)), getPercentWidth(ConvertDouble(parts[3], 0)), getPercentWidth(ConvertDouble(parts[4], 0)));
             else
             {
-              if (smth.Length == 3 || smth.Length == 4)
+              if (parts.Length == 3 || parts.Length == 4)
               {
-                return new Thickness(getPercentWidth(ConvertDouble(smth[1].ToString(), 0)), getPercentWidth(ConvertDouble(smth[2].ToString(), 0)));
+                return new Thickness(getPercentWidth(ConvertDouble(parts[1], 0)), getPercentWidth(ConvertDouble(parts[2], 0)));
               }
             }
           }
