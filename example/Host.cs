@@ -288,7 +288,7 @@ namespace PriteTro.Example
         void Touch(string rest)
         {
             var w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            int n = w.Length >= 5 ? 4 : 2;
+            int n = w.Length >= 5 && w.Skip(w.Length - 4).All(x => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) ? 4 : 2;
             var p = w.Skip(Math.Max(0, w.Length - n)).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
             var target = Screen.Find(string.Join(" ", w.Take(w.Length - n)), x => x.Element is SkiaSharp.Views.Forms.SKCanvasView ? () => { } : null).FirstOrDefault();
             if (target == null || p.Length < 2) { Note("! nothing to touch: " + rest); return; }

@@ -232,25 +232,28 @@ namespace PriteTro.Example
             return "(" + src.GetType().Name + ")";
         }
 
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<StreamImageSource, string> loaded = new System.Runtime.CompilerServices.ConditionalWeakTable<StreamImageSource, string>();
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<StreamImageSource, System.Threading.Tasks.Task<long>> loaded = new System.Runtime.CompilerServices.ConditionalWeakTable<StreamImageSource, System.Threading.Tasks.Task<long>>();
 
-        // a stream image as a phone draws it: its bytes read once, off the UI thread
-        static string Loaded(StreamImageSource src) => loaded.GetValue(src, s =>
+        // a stream image as a phone draws it: its bytes read once, off the UI thread; one still loading is asked again on the next screen
+        static string Loaded(StreamImageSource src)
         {
-            var open = s.Stream;
-            var t = System.Threading.Tasks.Task.Run(async () =>
+            var t = loaded.GetValue(src, s =>
             {
-                using (var stream = open == null ? null : await open(System.Threading.CancellationToken.None))
+                var open = s.Stream;
+                return System.Threading.Tasks.Task.Run(async () =>
                 {
-                    if (stream == null) return -1L;
-                    var ms = new System.IO.MemoryStream();
-                    await stream.CopyToAsync(ms);
-                    return ms.Length;
-                }
+                    using (var stream = open == null ? null : await open(System.Threading.CancellationToken.None))
+                    {
+                        if (stream == null) return -1L;
+                        var ms = new System.IO.MemoryStream();
+                        await stream.CopyToAsync(ms);
+                        return ms.Length;
+                    }
+                });
             });
             try { return !t.Wait(20000) ? "(image loading)" : t.Result < 0 ? "(no image)" : $"(image {t.Result} bytes)"; }
             catch { return "(no image)"; }
-        });
+        }
 
         // the native web view of a web view's renderer: what it loaded (address, title)
         public static Android.Webkit.WebView NativeWeb(Element e) => e is WebView w && AndroidPlatform.GetRenderer(w) is WebViewRenderer r ? r.Control : null;
