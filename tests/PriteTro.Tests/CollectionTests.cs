@@ -58,6 +58,7 @@ namespace PriteTro.Tests
             Assert.Matches("Label \"Write report\"\\s+Label \"Open\"\\s+Label \"\\+\"\\s+Image \\(image 69 bytes\\)\\s+ImageButton arrow_right.png\\s+Button \"Finish\"", tasks);
             var team = Run("back", "tap Team", "wait");
             Assert.Matches("Image#photo \\(image 69 bytes\\)\\s+Label \"Maria Lopez\"\\s+Label \"Manager\"\\s+Button \"Card\"\\s+Button \"Boss\"", team);
+            Assert.Equal(5.5, host.Invoke(() => Screen.Nodes(Screen.TopPage(out _)).Select(n => n.Element).OfType<Image>().First().HeightRequest * 100 / Application.Current.MainPage.Height), 3);   // height_5:5
             var archive = Run("back", "tap Archive", "wait");
             Assert.Contains("Label \"" + Language.Empty + "\"", archive);
             Assert.Contains("(0 items)", archive);

@@ -153,7 +153,7 @@ namespace PriteTro.Converters
                 if (field.Length > 0)
                     if (field[0] == "height")
                     {
-                        return Application.Current.MainPage.Height * (double.Parse(field[1]) / 100d);
+                        return Application.Current.MainPage.Height * (ConvertDouble(field[1], 0) / 100d);
 
                     }
                     else if (field[0] == "width")

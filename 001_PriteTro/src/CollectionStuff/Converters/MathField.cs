@@ -16,7 +16,7 @@ namespace PriteTro.CollectionStuff.Converters
           if (parts[0] == "height")
           {
             double heightPage = Application.Current.MainPage.Height;
-            return heightPage * (double.Parse(parts[1]) / 100);
+            return heightPage * (ConvertDouble(parts[1], 0) / 100);
           }
           else
           if (parts[0] == "width")
