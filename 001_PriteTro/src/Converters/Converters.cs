@@ -20,7 +20,7 @@ namespace PriteTro.Converters
             }
             else if (value is IEnumerable)
             {
-                return ((IEnumerable<object>)value).FirstOrDefault() == null;
+                return ((IEnumerable)value).Cast<object>().FirstOrDefault() == null;
             }
             else if (valueType.IsPrimitive)
             {
@@ -46,7 +46,7 @@ namespace PriteTro.Converters
             }
             else if (value is IEnumerable)
             {
-                return ((IEnumerable<object>)value).FirstOrDefault() != null;
+                return ((IEnumerable)value).Cast<object>().FirstOrDefault() != null;
             }
             else if (valueType.IsPrimitive)
             {
@@ -96,9 +96,9 @@ namespace PriteTro.Converters
             {
                 parsed = DateTime.Now;
             }
-            else
+            else if (!DateTime.TryParse(strvalue, out parsed))
             {
-                DateTime.TryParse(strvalue, out parsed);
+                return null;
             }
             return parsed;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Threading.Tasks;
 using PriteTro.CollectionStuff.Data;
 using static PriteTro.CollectionStuff.Data.Collection;
@@ -24,9 +25,10 @@ namespace PriteTro.CollectionStuff.Converters
               return new TaskCompletionNotifier<ImageSource>(Task.Run(async () =>
               {
                 var stream = await CollectionTools.GetImageStream(sVal).ConfigureAwait(false);
+                var data = (stream as MemoryStream)?.ToArray();
                 return ImageSource.FromStream(() =>
                 {
-                  return stream;
+                  return data == null ? null : new MemoryStream(data);
                 });
               }));
             }

@@ -971,11 +971,13 @@ namespace PriteTro.CollectionStuff.Data
                         if(stream == null || contentLength > AppConstants.BigImageMaxSize)
                         {
                             c.Failed = true;
+                            imagesCache[url] = c;
                             imageSubscribers.TryRemove(url, out _);
                         }
                         else if(contentLength > AppConstants.ImageMaxSize)
                         {
                             c.Applicable = false;
+                            imagesCache[url] = c;
                             if(imageSubscribers.TryRemove(url, out var bag))
                             {
                                 MemoryStream bigStream = new MemoryStream();
@@ -1008,6 +1010,7 @@ namespace PriteTro.CollectionStuff.Data
                                 stream.CopyTo(bigStream);
                                 c.Data = bigStream.ToArray();
                             }
+                            imagesCache[url] = c;
                             if (imageSubscribers.TryRemove(url, out var bag))
                             {
                                 try
@@ -1024,7 +1027,6 @@ namespace PriteTro.CollectionStuff.Data
                                 catch { }
                             }
                         }
-                        imagesCache[url] = c;
                     }
                 });
             }
