@@ -95,6 +95,7 @@ namespace PriteTro.Tests
             host.Invoke(() => native.HideCustomView());
             Assert.StartsWith("== PortholePage \"Hello page\"", Run(host, "show"));
             Assert.False(host.Activity.IsFullScreen);
+            Assert.False(host.Invoke(() => App.MainPageInstance.IsGestureEnabled));   // back on the page: the menu's swipe stays off
         }
 
         [Fact]

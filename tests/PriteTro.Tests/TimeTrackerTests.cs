@@ -154,6 +154,10 @@ namespace PriteTro.Tests
             var row = screen.Split('\n').SkipWhile(l => !l.Contains("PumpedImageButton tt_play_white.png")).Skip(1).Take(2).Select(l => l.Split('"')[1]).ToList();
             screen = Run(host, "tap PumpedImageButton[1]", "wait");
             InOrder(screen, row[0], row[1], "tt_stop_white.png", "00:00:0", Language.Time_Today);
+            // a task the server says was started more than a day ago: the hours go on past 24
+            host.Invoke(() => ((ViewModels.TimeTrackerViewModel)Screen.TopPage(out _).BindingContext).RunningTask.Offset = TimeSpan.FromHours(26));
+            Thread.Sleep(1500);
+            Assert.Contains("\"26:00:0", host.Show());
 
             screen = Run(host, "back", "tap Time tracker", "wait");
             InOrder(screen, row[0], row[1], "tt_stop_white.png", Language.Time_Today);

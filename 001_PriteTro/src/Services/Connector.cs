@@ -175,6 +175,7 @@ namespace PriteTro.Services
                 var response = await Connector.Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
                 if (!response.IsSuccessStatusCode) {
                     Logger.Get?.WriteLine($"Download file {url} failed with connection error: {response.StatusCode}] {response.ReasonPhrase}");
+                    response.Dispose();
                     return null;
                 }
                 var iTotalData = response.Content.Headers.ContentLength ?? -1L;
@@ -191,7 +192,7 @@ namespace PriteTro.Services
             var client = Connector.Client;
             int bufferSize = 4096;
             try {
-                var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
+                using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
                 if (!response.IsSuccessStatusCode) {
                     Logger.Get?.WriteLine($"Download file {url} failed with connection error: {response.StatusCode}] {response.ReasonPhrase}");
                     return $"[{response.StatusCode}] {response.ReasonPhrase}";
@@ -200,7 +201,7 @@ namespace PriteTro.Services
                 bool bMonitor = iTotalData != -1 && progress != null;
                 if (maxSize > 0 && iTotalData > maxSize) {
                     Logger.Get?.WriteLine($"Download file {url} abort: return size {iTotalData} exceeds allowed size of {maxSize}");
-                    return null;
+                    return $"[-1] Size {iTotalData} exceeds {maxSize}";
                 }
                 Stream fileStream = null;
                 if (Resource is DbResource) {
@@ -220,7 +221,7 @@ namespace PriteTro.Services
                         return $"[-1] Invalid file name";
                     }
                     FSR.Path = sFileName;
-                    fileStream = new FileStream(sFileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, bufferSize);
+                    fileStream = new FileStream(sFileName, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize);
                 }
                 using (fileStream)
                 using (var stream = await response.Content.ReadAsStreamAsync()) {

@@ -50,7 +50,7 @@ namespace PriteTro.Services
                     }
                     else ctx.Response.StatusCode = 404;
                 }
-                catch (Exception) { ctx.Response.StatusCode = 500; }
+                catch (Exception) { try { ctx.Response.StatusCode = 500; } catch (InvalidOperationException) { } }
                 ctx.Response.Close();
             }
         }

@@ -46,7 +46,7 @@ namespace PriteTro.Services
                     var attr = el_error.Attribute("value");
                     if (attr != null)
                     {
-                        int.TryParse(attr.Value, out errorValue);
+                        if (!int.TryParse(attr.Value, out errorValue)) errorValue = -3;
                         errorText = el_error.Value;
                     }
                     else

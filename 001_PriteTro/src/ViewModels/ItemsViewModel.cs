@@ -69,8 +69,9 @@ namespace PriteTro.ViewModels
             {
                 await RebuildDataSet();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Tools.DisplayError(e.Message);
             }
             finally
             {
@@ -87,7 +88,7 @@ namespace PriteTro.ViewModels
             if (bForce || (IsTileView != bIsTileView))
             {
                 IsTileView = bIsTileView;
-                int clayoutSpan = bIsTileView ? getTileColumns() : 1;
+                int clayoutSpan = layoutSpan = bIsTileView ? getTileColumns() : 1;
                 LayoutChangedEvent?.Invoke(bIsTileView, clayoutSpan);
             }
         }

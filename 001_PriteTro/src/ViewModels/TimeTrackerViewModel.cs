@@ -140,7 +140,7 @@ namespace PriteTro.ViewModels
                 TimeSpan ts = stopWatch.Elapsed;
                 if (runningTask != null)
                     ts = ts.Add(runningTask.Offset);
-                return ts.ToString(@"hh\:mm\:ss");
+                return $@"{(int)ts.TotalHours:00}:{ts:mm\:ss}";
             }
         }
 

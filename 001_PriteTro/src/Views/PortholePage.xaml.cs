@@ -72,6 +72,7 @@ namespace PriteTro.Views
     #region Инициализация
     protected override void OnAppearing()
     {
+      App.MainPageInstance.IsGestureEnabled = false;
       // Выполнение при первом открытии страницы
       if (!init)
       {
