@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using PriteTro.Example;
 using PriteTro.Resources;
 using Xunit;
@@ -107,6 +108,22 @@ namespace PriteTro.Tests
         }
 
         [Fact]
+        public void ACatalogPageThatFailedToLoadIsAskedForAgainOnTheNextScroll()
+        {
+            using var host = new Host(dir);
+            int port;
+            using (var first = new ServerFixture(null))
+            {
+                port = new Uri(first.Url).Port;
+                Login(host, first.Url);
+                Assert.Contains("(50 items)", Run(host, "tap close_gray", "tap Forms", "tap Leave request", "wait", "tap Entry[6]", "wait"));
+            }
+            Assert.Contains("-- alert \"" + Language.Error + "\"", host.Run("scroll ActionFormCollection"));   // the server is gone
+            using var again = new ServerFixture(null, port);
+            Assert.Contains("Label \"Zurich\"", Run(host, "tap OK", "scroll ActionFormCollection", "wait"));
+        }
+
+        [Fact]
         public void AnEmptyNonemptyFieldIsNamedAndNothingIsSent()
         {
             using var host = new Host(dir);
@@ -151,7 +168,7 @@ namespace PriteTro.Tests
         }
 
         [Fact]
-        public void ACancelledPickLeavesTheFieldEmptyAndDeniedAccessIsShown()
+        public void ACancelledPickLeavesTheFieldEmptyAndAFailedPickOrDeniedAccessIsShown()
         {
             using var host = new Host(dir);
             Open(host, "Leave request");
@@ -159,6 +176,8 @@ namespace PriteTro.Tests
             var screen = Run(host, "file cancel");
             Assert.DoesNotContain("-- picking a file", screen);
             Assert.Contains("Label \"Attachment *\"\n    Entry \"\"", screen);
+            Xamarin.Essentials.FilePicker.PickHandler = _ => Task.FromException<Xamarin.Essentials.FileResult>(new IOException("The file could not be read"));
+            Assert.Contains($"Entry \"{Language.Error} The file could not be read\"", Run(host, "tap Entry[4]"));
             Xamarin.Essentials.Permissions.Answer = Xamarin.Essentials.PermissionStatus.Denied;
             Assert.Contains($"Entry \"{Language.Error} {Language.AccessDenied}\"", Run(host, "tap Entry[4]"));
             screen = Run(host, "tap Entry[5]");

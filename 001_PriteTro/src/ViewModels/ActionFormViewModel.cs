@@ -217,7 +217,7 @@ namespace PriteTro.ViewModels
 					if (submitted)
 						drawForm(root);
 					else
-						drawWhenShown(root);
+						Device.BeginInvokeOnMainThread(() => drawWhenShown(root));
 				}
 				catch (JsonException e)
 				{
@@ -235,7 +235,7 @@ namespace PriteTro.ViewModels
 			DrawingFormEvent?.Invoke(form, fieldsProperty);
 		}
 
-		// The first form waits until its page has appeared.
+		// The first form waits until its page has appeared (on the UI thread, where the page tells it so).
 		void drawWhenShown(JsonElement form)
 		{
 			if (PageAppeared)

@@ -370,7 +370,8 @@ namespace PriteTro.Views
 															curEntry.Text = result.FileName;
 															SetFormData (elemName, result);
 														}
-													} catch {
+													} catch (Exception ex) {
+														curEntry.Text = Language.Error + " " + ex.Message;
 													}
 												}
 												else {

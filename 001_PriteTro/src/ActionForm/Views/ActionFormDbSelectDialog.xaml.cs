@@ -104,7 +104,7 @@ namespace PriteTro.ActionForm.Views
                 try
                 {
                     step = "parsing";
-                    var o = JsonDocument.Parse(json); //parsing a buffer
+                    using var o = JsonDocument.Parse(json); //parsing a buffer
 
                     step = "getting property: data"; //getting array
                     var data = o.RootElement.GetProperty("data");
@@ -152,10 +152,12 @@ namespace PriteTro.ActionForm.Views
                 }
                 catch (Exception ex)
                 {
+                    if (nextPage) page--; // that page is asked for again on the next scroll
                     Tools.DisplayError($"JSON parse error: Step [{step}], {ex.Message}");
                 }
                 step = null;
             }
+            else if (nextPage) page--;
 
             Device.BeginInvokeOnMainThread(() => {
                 IsBusy = false;
