@@ -94,8 +94,11 @@ namespace PriteTro.Tests
             Assert.Contains("-- alert \"" + Language.Info + "\": Forest", Run("tap Forest"));
             var card = Run("tap OK", "back", "tap Profile", "wait");
             Assert.StartsWith("== CollectionCardPage \"Profile\"", card);
-            Assert.Matches("Label \"Anna Petrova\"\\s+Label \"anna@example.org\"\\s+Image#photo \\(image 69 bytes\\)", card);
+            Assert.Matches("Label \"" + Language.Login + "\"\\s+Label \"Anna Petrova\"\\s+Label \"anna@example.org\"\\s+Image#photo \\(image 69 bytes\\)", card);   // main:Word in the template
             Assert.DoesNotContain("Second Row", card);
+            var refused = Run("back", "tap Old card", "wait");   // a card whose collection the server refuses
+            Assert.Contains("-- alert \"" + Language.Error + "\": [10] unknown collection 'c_old'", refused);
+            Assert.Contains("Label \"Нет записей\"", refused);
         }
 
         [Fact]
@@ -174,6 +177,18 @@ namespace PriteTro.Tests
             var team = Run("back", "tap Team", "wait", "tap filter.png", "tap Developers", "tap Показать", "wait");
             Assert.Contains("(1 items)", team);
             Assert.Contains("Oleg Sidorov", team);
+        }
+
+        [Fact]
+        public void ADrawerLeftOpenOnAnotherListDoesNotOpenThisOneWhenThePhoneTurns()
+        {
+            Open("Tasks");
+            Run("tap ImageButton[5]", "tap Team", "wait", "tap OK", "tap filter.png", "back", "back");   // Team's drawer open when it closed
+            host.Invoke(() => Application.Current.MainPage.Layout(new Rectangle(0, 0, 800, 400)));
+            var turned = Run("wait");
+            host.Invoke(() => Application.Current.MainPage.Layout(new Rectangle(0, 0, 400, 800)));
+            Assert.StartsWith("== CollectionPage \"Tasks\"", turned);
+            Assert.DoesNotContain("Backdrop", turned);
         }
 
         [Fact]

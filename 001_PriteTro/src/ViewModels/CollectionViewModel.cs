@@ -208,7 +208,7 @@ namespace PriteTro.ViewModels {
 				Error("collection parameters parsing error: " + e.Message);
 				return;
 			}
-			settleParameters(jsd);
+			await settleParameters(jsd);
 			doViewModelThrobber(true);
 			string json = await CollectionTools.ExecuteCollection(item.ID, gatherFormAuxParams()).ConfigureAwait(false);
 			if(json != null) {
@@ -237,7 +237,7 @@ namespace PriteTro.ViewModels {
 			}
 			return null;
 		}
-		async void settleParameters(JsonDocument jsonDoc) {
+		async Task settleParameters(JsonDocument jsonDoc) {
 			var v = jsonDoc.RootElement;
 			bool offline = isOffline;
 			if(v.TryGetProperty("xamllisttemplate", out var template) && template.ValueKind == JsonValueKind.String) {

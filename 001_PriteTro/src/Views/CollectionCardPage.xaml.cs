@@ -93,7 +93,7 @@ namespace PriteTro.Views
                     await doItLongWay(item);
 
                     
-                    SXaml = CurrentCollection.ListXamlTemplate;
+                    SXaml = CurrentCollection?.ListXamlTemplate;
 
                     if (!string.IsNullOrEmpty(SXaml) && CurrentCollection.Data.ToArray().Length > 0)
                     {
@@ -104,7 +104,7 @@ namespace PriteTro.Views
                             "mc:Ignorable=\"d\" " +
                             "xmlns:control=\"clr-namespace:PriteTro.Controls;assembly=PriteTro\" " +
                             "xmlns:cc=\"clr-namespace:PriteTro.CollectionStuff.Converters;assembly=PriteTro\" " +
-                            "xmlns:main=\"clr -namespace:PriteTro\">" +
+                            "xmlns:main=\"clr-namespace:PriteTro;assembly=PriteTro\">" +
                             "<ContentView.Resources>" +
                             "<ResourceDictionary>" +
                             "<cc:MathField x:Key=\"MathField\"/>" +
@@ -204,6 +204,7 @@ namespace PriteTro.Views
             }
 
             settleParameters(jsondoc);
+            jsondoc.Dispose();
             var json = await CollectionTools.ExecuteCollection(item.ID,
                 gatherFormAuxParams()).ConfigureAwait(false);
             if (json != null)

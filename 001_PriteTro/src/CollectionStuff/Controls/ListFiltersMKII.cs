@@ -118,7 +118,7 @@ namespace PriteTro.CollectionStuff.Controls
         // NotOpen - 0
         // OpenMedium - 1
         // OpenOver - 2
-        static uint drawerState = 0;
+        uint drawerState = 0;
         #endregion
         #region events
 
