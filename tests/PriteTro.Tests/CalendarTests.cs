@@ -107,7 +107,7 @@ namespace PriteTro.Tests
         public void DateAndTimeEntriesTakeATypedValueMarkABadOneAndShowThePickersValue()
         {
             using var host = new Host(dir);
-            Open(host, "Meeting");
+            var card = Open(host, "Meeting");
             var typed = Run(host, "type PumpedEntry[2] 24.12.2026", "type PumpedEntry[3] 9:05");
             Assert.Contains("PumpedEntry#entry \"24.12.2026\"\n", typed);
             Assert.Contains("DatePicker#datePicker 2026-12-24", typed);
@@ -117,12 +117,13 @@ namespace PriteTro.Tests
             Assert.Contains("PumpedEntry#entry \"31.02.2026\" bg=#FFFF0000", bad);  // BadColor; the date stays
             Assert.Contains("DatePicker#datePicker 2026-12-24", bad);
             Assert.Contains("PumpedEntry#entry \"25:99\" bg=#FFFF0000", bad);
-            var picked = Run(host, "tap date_white.png", "pick DatePicker 2027-01-15", "tap time_white.png", "pick TimePicker 16:45");
+            var picked = Run(host, "tap date_black.png", "pick DatePicker 2027-01-15", "tap time_black.png", "pick TimePicker 16:45");   // the markup's images
             Assert.Contains("PumpedEntry#entry \"15.01.2027\"\n", picked);
             Assert.Contains("PumpedEntry#entry \"16:45\"\n", picked);
-            // the toggle button's Toggled drives its visual states (ToggledOn / ToggledOff set the text)
-            Assert.Contains("ToggleButton#Remind \"Reminder on\" [on]", Run(host, "tap Remind"));
-            Assert.Contains("ToggleButton#Remind \"Remind me\"\n", Run(host, "tap Reminder on"));
+            // the toggle button's Toggled drives its visual states (ToggledOn / ToggledOff set the text); the markup sets it on
+            Assert.Contains("ToggleButton#Remind \"Reminder on\" [on]", card);
+            Assert.Contains("ToggleButton#Remind \"Remind me\"\n", Run(host, "tap Remind"));
+            Assert.Contains("ToggleButton#Remind \"Reminder on\" [on]", Run(host, "tap Remind me"));
         }
 
         [Fact]

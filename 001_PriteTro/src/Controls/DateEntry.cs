@@ -70,7 +70,8 @@ namespace PriteTro.Controls
 		}
 
 		public string Format { get; set; }
-		public string ImageSource { get; set; } = "date_white.png";
+		private string imageSource = "date_white.png";
+		public string ImageSource { get => imageSource; set { imageSource = value; imageButton.Source = value; } }
 		public Color BadColor { get; set; } = Color.Red;
 
 		public DateEntry()

@@ -47,7 +47,8 @@ namespace PriteTro.Controls
 			}
 		}
 
-		public string ImageSource { get; set; } = "time_white.png";
+		private string imageSource = "time_white.png";
+		public string ImageSource { get => imageSource; set { imageSource = value; imageButton.Source = value; } }
 		public Color BadColor { get; set; } = Color.Red;
 
 		public TimeEntry()

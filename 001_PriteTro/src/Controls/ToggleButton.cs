@@ -52,6 +52,7 @@ namespace PriteTro.Controls
 		{
 			var control = (ToggleButton)bindable;
 			bool value = (bool)newValue;
+			control._isToggled = value;
 			control.Toggled?.Invoke(control, new ToggledEventArgs(value));
 			VisualStateManager.GoToState(control, value ? "ToggledOn" : "ToggledOff");
         }
