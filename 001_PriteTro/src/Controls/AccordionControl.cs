@@ -77,7 +77,7 @@ namespace PriteTro.Controls
       {
         if (AccordionPanel.IsVisible)
         {
-          Task.WhenAll(
+          await Task.WhenAll(
                AccordionPanel.FadeTo(0, 100, Xamarin.Forms.Easing.SinIn),
                 AccordionImg.RelRotateTo(180, 100)
               );

@@ -10,7 +10,7 @@ namespace PriteTro.Controls
 	public class ButtonPanel : FlexLayout
 	{
 		public static readonly BindableProperty TabChangedProperty =
-			BindableProperty.Create("Command", typeof(ICommand), typeof(TabPanel), null, BindingMode.OneWay);
+			BindableProperty.Create(nameof(TabChanged), typeof(ICommand), typeof(ButtonPanel), null, BindingMode.OneWay);
 
 		// Public command on tab change
         public ICommand TabChanged
@@ -22,7 +22,7 @@ namespace PriteTro.Controls
 		public static readonly BindableProperty ItemsSourceProperty =
             BindableProperty.Create(nameof(ItemsSource),
 				typeof(System.Collections.Generic.IEnumerable<TabItem>),
-				typeof(CarouselIndicators),
+				typeof(ButtonPanel),
 				Enumerable.Empty<TabItem>(),
 				BindingMode.OneWay,
 				null,

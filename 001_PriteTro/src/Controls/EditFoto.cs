@@ -81,7 +81,7 @@ namespace PriteTro.Controls
 
             if (!string.IsNullOrEmpty(param))
             {
-                var data = JsonDocument.Parse(param);
+                using var data = JsonDocument.Parse(param);
                 var item = data.RootElement;
                 if (item.ValueKind == JsonValueKind.Object)
                 {
@@ -574,7 +574,9 @@ namespace PriteTro.Controls
                     }
                 });
 
-                var stream = SKImage.FromPixels(bitmap.PeekPixels()).Encode().AsStream();
+                using var pixmap = bitmap.PeekPixels();
+                using var image = SKImage.FromPixels(pixmap);
+                using var stream = image.Encode().AsStream(true);
                 
                 var newFile = System.IO.Path.Combine(FileSystem.AppDataDirectory, Path.ChangeExtension(file.FileName ?? "", "png"));
 

@@ -797,7 +797,7 @@ namespace PriteTro.Views
                     result = Device.GetNamedSize(NamedSize.Default, typeof(Span));
                     return true;
                 case "Micro":
-                    result = Device.GetNamedSize(NamedSize.Default, typeof(Span));
+                    result = Device.GetNamedSize(NamedSize.Micro, typeof(Span));
                     return true;
                 case "Small":
                     result = Device.GetNamedSize(NamedSize.Small, typeof(Span));

@@ -71,6 +71,7 @@ namespace PriteTro.TimeTracker.Controls
 
             }
 
+#if DEBUG
             //====DEBUG ZONES DRAWING============
             foreach (var item in Zones)
             {
@@ -87,6 +88,7 @@ namespace PriteTro.TimeTracker.Controls
                     });
             }
             //======END DEBUG ZONES DRAWING==========
+#endif
 
             zoneskipping = null;
             drawing = false;
