@@ -87,6 +87,7 @@ namespace PriteTro.Tests
             Assert.StartsWith("== FlexCollectionPage \"Gallery\"", flex);
             Assert.Equal(3, Regex.Matches(flex, "Frame \\(tap\\)").Count);
             Assert.Contains("Label \"Morning at the lake\"", flex);
+            Assert.Contains("Label \"Label: nature/outdoor\"", flex);   // the template's text as written
             var more = Run("scroll mainScroll");
             Assert.Equal(6, Regex.Matches(more, "Frame \\(tap\\)").Count);
             Assert.Contains("Label \"Sea at noon\"", more);

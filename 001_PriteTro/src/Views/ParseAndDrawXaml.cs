@@ -509,7 +509,7 @@ namespace PriteTro.Views
             var regexGridColumn = @"Grid.Column=""((\d))*""";
             var regexGridRow = @"Grid.Row=""((\d))*""";
             var regexIsVisible = @"IsVisible=""((\d)|(#)|(\w))*""";
-            var regexText = @"Text=""((\d)|(#)|(\w)|(\s)|[,.!:=])*""";
+            var regexText = @"Text=""((\d)|(#)|(\w)|(\s)|[,.!:=/])*""";
             var regexFontAttributes = @"FontAttributes=""(\w)*""";
             var regexFontSize = @"FontSize=""((\d)|(#)|(\w))*""";
             var regexWidthRequest = @"WidthRequest=""((\d)|(#)|(\w))*""";
@@ -684,12 +684,7 @@ namespace PriteTro.Views
         }
         public static string GetTagParams(string tag)
         {
-            var tParam = tag.Replace("<", "").Replace("/", "").Replace(">", "").Replace(GetTagType(tag), "").Trim();
-            if (GetTagType(tag) == "Grid")
-            {
-                tParam = tParam.Replace(".Row=", "Grid.Row=");
-                tParam = tParam.Replace(".Column=", "Grid.Column=");
-            }
+            var tParam = tag.Trim().TrimEnd('>').TrimEnd('/').Substring(GetTagType(tag).Length + 1).Trim();
             return tParam;
         }
         public static string GetGridColumn(string id, List<FlexElement> flexElements)
